@@ -1,0 +1,7 @@
+namespace Evbevik.GUI.Shared.Settings
+{
+    /// <summary>
+    /// Copy and paste through the system clipboard or an internal one.
+    /// </summary>
+    public enum ClipboardUsageMode {System, Internal}
+}

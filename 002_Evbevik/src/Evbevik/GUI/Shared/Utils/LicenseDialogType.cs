@@ -1,0 +1,15 @@
+namespace Evbevik.GUI.Shared.Utils
+{
+    /// <summary>
+    /// Which license or trial dialog to show; None shows nothing.
+    /// </summary>
+    public enum LicenseDialogType
+    {
+        None,
+        DemoExpired,
+        ExtendedDemoExpired,
+        UpgradeDemoExpired,
+        LicenseExpiredOfferTrial,
+        VersionOutdated
+    }
+}

@@ -1,0 +1,12 @@
+namespace Evbevik.GUI.Shared.Utils
+{
+    /// <summary>
+    /// Release stage of the running build.
+    /// </summary>
+    public enum ProductReleaseType
+    {
+        Alpha,
+        Beta,
+        Final
+    }
+}

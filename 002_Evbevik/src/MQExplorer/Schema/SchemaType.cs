@@ -1,0 +1,14 @@
+namespace MQExplorer.Schema
+{
+    public enum SchemaType
+    {
+        Machine,
+        Vhost,
+        Queues,
+        Topics,
+        Exchanges,
+        Policies,
+        Bindings,
+        Subscriptions
+    }
+}

@@ -1,0 +1,8 @@
+namespace MQExplorer.Utils
+{
+    public enum EditMode
+    {
+        CreateNew,
+        Edit
+    }
+}

@@ -1,0 +1,14 @@
+namespace Evbevik.ASB
+{
+    /// <summary>
+    /// Transport choice for connecting to the bus.
+    /// </summary>
+    public enum ASBTransportType
+    {
+        Auto,
+        SBMP,
+        Amqp,
+        AmqpWebSockets
+    }
+
+}

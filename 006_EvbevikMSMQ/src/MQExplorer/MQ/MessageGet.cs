@@ -1,0 +1,9 @@
+using System;
+
+namespace MQExplorer.MQ
+{
+  [AttributeUsage(AttributeTargets.Field)]
+  public class MessageGet : Attribute
+  {
+  }
+}

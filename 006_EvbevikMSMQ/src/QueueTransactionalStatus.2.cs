@@ -1,0 +1,7 @@
+using System;
+
+namespace Evbevik.MSMQ
+{
+    [Serializable]
+    public enum QueueTransactionalStatus { Transactional, NonTransactional, Unknown };
+}

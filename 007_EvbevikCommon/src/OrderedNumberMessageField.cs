@@ -1,0 +1,20 @@
+namespace Evbevik.Common
+{
+    public class OrderedNumberMessageField : DisplayableField
+    {
+        public OrderedNumberMessageField()
+            : base("_$OrderNumber", "Msg #", typeof(uint)) { }
+
+        /// <summary>
+        /// Always null: the number shown in this column is not read from the displayed object.
+        /// </summary>
+        public override object GetValue(object displayableObject)
+        {
+            return null;
+        }
+
+        public override DisplayableFieldType DisplayableFieldType => DisplayableFieldType.Predefined;
+
+        public override bool IsSettable => false;
+    }
+}

@@ -1,0 +1,37 @@
+using System;
+
+namespace Evbevik.Common.Utils
+{
+    public class KilobyteFormatterFromKBToKB : IDisplayableFieldFormatter
+    {
+        public object PrepareValue(object value)
+        {
+            try
+            {
+                return Math.Ceiling(Convert.ToDouble(value));
+            }
+            catch
+            {
+                return value;
+            }
+        }
+
+        public string Format(object value)
+        {
+            if (value == null)
+            {
+                return string.Empty;
+            }
+
+            try
+            {
+                var realValue = (double)value;
+                return realValue.ToString("0 KB");
+            }
+            catch
+            {
+                return Convert.ToString(value);
+            }
+        }
+    }
+}
