@@ -580,7 +580,7 @@ namespace Evbevik.MSMQ
             var bits = adaptedFormatName.Split(new char[] { '\\' });
             if (bits[0].IndexOf("localhost", StringComparison.OrdinalIgnoreCase) >= 0)
             {
-                bits[0] = bits[0].Replace("localhost", Environment.MachineName, StringComparison.InvariantCultureIgnoreCase);
+                bits[0] = System.Text.RegularExpressions.Regex.Replace(bits[0], "localhost", Environment.MachineName, System.Text.RegularExpressions.RegexOptions.IgnoreCase);
                 adaptedFormatName = string.Join("\\", bits);
             }
             return adaptedFormatName;

@@ -119,7 +119,8 @@ namespace System.Messaging
             var address = QueueAddress.Parse(path);
             if (address.IsFormatName || address.Suffix != null || address.IsSystem)
                 throw new MessageQueueException(MessageQueueErrorCode.IllegalQueuePathName);
-            if (!address.IsLocal)
+            bool isPublic = !address.Name.StartsWith("private$\\", StringComparison.OrdinalIgnoreCase);
+            if (!address.IsLocal || (isPublic && Environment.GetEnvironmentVariable("MSMQ_DS_ENABLED") != "1"))
                 throw new MessageQueueException(MessageQueueErrorCode.UnsupportedOperation);
             lock (typeof(MessageStore))
             {

@@ -5,11 +5,8 @@ using System.Runtime.Serialization;
 using Evbevik.Common;
 using Evbevik.Common.Utils;
 using Evbevik.MSMQ.Utils;
-using MQExplorer.Configuration;
-using MQExplorer.IO;
 using MQExplorer.MQ;
 using MessageProxyLib.MQ;
-using MessageQueue = MQExplorer.MQ.MessageQueue;
 
 namespace Evbevik.MSMQ.Projects
 {

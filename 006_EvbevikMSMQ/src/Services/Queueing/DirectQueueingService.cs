@@ -64,7 +64,7 @@ namespace Evbevik.MSMQ.Services.Queueing
             this.machine = machine;
 
             using var imp = new MSMQImpersonationService(machine);
-            using var loader = new MachineQueuesLoader(machine.MachineName, fullLoad: true);
+            using var loader = new MachineQueuesLoader(machine.MachineName, showNonWritableQueues: true);
             // Loads every queue category in one pass; the per-type methods below each build a
             // separate loader.
             loader.LoadAll(worker, null);
@@ -156,7 +156,7 @@ namespace Evbevik.MSMQ.Services.Queueing
 
         #endregion
 
-        private MachineQueuesLoader GetLoader(string machineName) => new MachineQueuesLoader(machineName, fullLoad: true);
+        private MachineQueuesLoader GetLoader(string machineName) => new MachineQueuesLoader(machineName, showNonWritableQueues: true);
 
         #region Get DataInfo from message proxies
 
@@ -439,7 +439,7 @@ namespace Evbevik.MSMQ.Services.Queueing
                 props["LastModifyTime"] = queueProps.GetTime(PROPID_Q_MODIFY_TIME);
                 props["Authenticate"] = queueProps.GetBool(PROPID_Q_AUTHENTICATE);
                 props["EncryptionRequired"] = (EncryptionRequired)queueProps.GetUI4(PROPID_Q_PRIV_LEVEL);
-                queue.TransactionalStatus = queueProps.GetBool(PROPID_Q_TRANSACTION) ? QueueTransactionalStatus.Transactional : QueueTransactionalStatus.Nontransactional;
+                queue.TransactionalStatus = queueProps.GetBool(PROPID_Q_TRANSACTION) ? QueueTransactionalStatus.Transactional : QueueTransactionalStatus.NonTransactional;
             }
             catch { }
 
