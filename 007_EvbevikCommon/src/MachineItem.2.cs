@@ -17,7 +17,7 @@ namespace Evbevik.Common
     /// </summary>
     [Serializable]
     [SerializableExtraType(typeof(MachineItem), typeof(CustomQueueFolder))]
-    [System.Runtime.Serialization.DataContract(Namespace = "qe.example")]
+    [System.Runtime.Serialization.DataContract(Namespace = "qe.evbevik.com")]
     public abstract class MachineItem : ProjectItem
     {
         [System.Runtime.Serialization.DataMember] public string MachineName;
@@ -81,7 +81,7 @@ namespace Evbevik.Common
         public abstract MessagingSystemType MessagingSystemType { get; }
 
         [JsonProperty]
-        public abstract bool ShouldPopupBeforeConnect { get; }
+        public virtual bool ShouldPopupBeforeConnect => false;
 
         public abstract string GetConnectionDescription();
 

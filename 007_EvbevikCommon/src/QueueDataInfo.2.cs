@@ -13,7 +13,7 @@ namespace Evbevik.Common
     [Serializable]
     [SerializableExtraType(typeof(QueueDataInfo), typeof(MachineItem))]
     [System.Runtime.Serialization.KnownType("DerivedTypes")]
-    [System.Runtime.Serialization.DataContract(Namespace = "qe.example")]
+    [System.Runtime.Serialization.DataContract(Namespace = "qe.evbevik.com")]
     public abstract class QueueDataInfo : IDisplayableProperties
     {
         [System.Runtime.Serialization.DataMember] public string TreeId;

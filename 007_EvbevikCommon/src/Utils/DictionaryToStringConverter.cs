@@ -19,3 +19,21 @@ namespace Evbevik.Common.Utils
         }
     }
 }
+
+namespace Evbevik.Common.Utils
+{
+    public static class DictionaryToStringConverter<TValue>
+    {
+        /// <summary>
+        /// The same "key=value" text for any dictionary whose keys are strings.
+        /// </summary>
+        public static string Convert(IEnumerable<KeyValuePair<string, TValue>> dict, string separator = "; ")
+        {
+            if (dict == null)
+            {
+                return "";
+            }
+            return string.Join(separator, dict.Select((pair) => { return pair.Key + "=" + CustomValueHelper.ConvertCollectionsToString(pair.Value); }));
+        }
+    }
+}

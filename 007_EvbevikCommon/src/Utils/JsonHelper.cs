@@ -10,7 +10,7 @@ namespace Evbevik.Common.Utils
         /// <summary>
         /// Compact JSON; byte arrays are written as UTF-8 strings by the header converter.
         /// </summary>
-        public static string ConvertToJSON(object value)
+        public static string ConvertToJSON(this object value)
         {
             if (value == null)
             {

@@ -4,7 +4,7 @@ namespace Evbevik.Common.Utils
 {
     public static class TypeUtil
     {
-        public static bool IsNumericType(Type type)
+        public static bool IsNumericType(this Type type)
         {
             if (type.IsEnum)
                 return false;

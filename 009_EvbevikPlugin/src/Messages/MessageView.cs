@@ -9,7 +9,9 @@ namespace Evbevik.Plugin.Messages
     public enum ViewType
     {
         BodyView,
-        ExtensionView
+        ExtensionView,
+        Message,
+        MessageExtension
     }
 /// <summary>
 /// A pluggable viewer and editor for message bytes; the host picks one by priority and disposes it

@@ -11,7 +11,7 @@ namespace Evbevik.Common.Utils.Extensions
         /// <returns>
         /// Если не получилось, вернет null
         /// </returns>
-        public static Nullable<DateTime> TryParse(string text)
+        public static Nullable<DateTime> TryParse(this string text)
         {
             DateTime dt;
 

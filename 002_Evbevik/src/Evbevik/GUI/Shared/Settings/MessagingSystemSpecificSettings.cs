@@ -42,7 +42,9 @@ namespace Evbevik.GUI.Shared.Settings
                     return new MessagingSystemSpecificSettings() {NumberOfDisplayedMessages = 1000};
 
                 case MessagingSystemType.ActiveMQ:
-                    // ActiveMQ and ServiceBus show 100 messages and turn off message auto-refresh,
+                case MessagingSystemType.RabbitMQ:
+                case MessagingSystemType.Kaf:
+                    // ActiveMQ, RabbitMQ, Kafka and ServiceBus show 100 messages and turn off message auto-refresh,
                     // while queue auto-refresh stays on.
                     return new MessagingSystemSpecificSettings() {NumberOfDisplayedMessages = 100, AutoRefreshMessages = false, AutoRefreshQueues = true};
 

@@ -7,6 +7,7 @@ namespace Evbevik.GUI.Shared.Utils
     {
         None,
         DemoExpired,
+        NewDemoExpired,
         ExtendedDemoExpired,
         UpgradeDemoExpired,
         LicenseExpiredOfferTrial,

@@ -7,6 +7,7 @@ namespace Evbevik.GUI.Shared.Utils
     {
         Alpha,
         Beta,
+        Nightly,
         Final
     }
 }

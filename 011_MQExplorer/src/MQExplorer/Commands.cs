@@ -1,0 +1,413 @@
+using System;
+using System.Collections.Generic;
+using System.ComponentModel;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using Evbevik.Common;
+using Evbevik.Common.Projects;
+using Evbevik.Common.Services;
+using Evbevik.GUI.Shared.CustomFields;
+using Evbevik.GUI.Shared.MessageViews;
+using Evbevik.GUI.Shared.Settings;
+using Evbevik.GUI.Shared.Utils;
+using MessageProxyLib.MQ;
+using MQExplorer.MQ;
+using MQExplorer.Utils;
+
+namespace MQExplorer
+{
+	/// <summary>
+	/// The commands of the program. A queue is named by its path in the tree as `tree` prints it.
+	/// </summary>
+	public class Commands
+	{
+		private static readonly string[] ChangingCommands = { "send", "delete", "purge", "move", "create", "delete-queue", "set", "import-schema" };
+
+		private readonly ProjectGroup project;
+		private readonly TextWriter output;
+		private readonly bool readOnly;
+		private readonly IWorker worker = new ForegroundWorker();
+
+		public Commands(ProjectGroup project, TextWriter output, bool readOnly)
+		{
+			this.project = project;
+			this.output = output;
+			this.readOnly = readOnly;
+		}
+
+		public int Execute(List<string> args)
+		{
+			if (args.Count == 0)
+				throw new ArgumentException("Usage: MQExplorer.exe [-ReadOnly] [-Project=<file>] <command> [arguments]");
+			string command = args[0].ToLowerInvariant();
+			if (readOnly && ChangingCommands.Contains(command))
+				throw new InvalidOperationException("Read-only mode: '" + command + "' would change the broker.");
+
+			switch (command)
+			{
+				case "machines":
+					foreach (var machine in project.GetAllMachines())
+						output.WriteLine(machine.UserFriendlyName + "\t" + machine.MessagingSystemType + "\t" + machine.GetConnectionDescription());
+					break;
+				case "add-machine":
+					AddMachine(Arg(args, 1, "system"), Arg(args, 2, "name"), Properties(args, 3));
+					break;
+				case "remove-machine":
+					RemoveMachine(FindMachine(Arg(args, 1, "machine")));
+					break;
+				case "tree":
+					PrintTree(LoadTree(FindMachine(Arg(args, 1, "machine"))), 0, "");
+					break;
+				case "properties":
+					PrintProperties(Arg(args, 1, "machine"), Arg(args, 2, "queue"));
+					break;
+				case "view":
+					View(FindQueue(Arg(args, 1, "machine"), Arg(args, 2, "queue")), Properties(args, 3));
+					break;
+				case "messages":
+					var listed = FindQueue(Arg(args, 1, "machine"), Arg(args, 2, "queue"));
+					int max = args.Count > 3 ? int.Parse(args[3]) : UserSettings.Settings.GetSystemSpecificSettings(listed.MessagingSystemType).NumberOfDisplayedMessages;
+					PrintMessages(listed, max);
+					break;
+				case "send":
+					Send(FindQueue(Arg(args, 1, "machine"), Arg(args, 2, "queue")), Arg(args, 3, "file"), Properties(args, 4));
+					break;
+				case "delete":
+					var queue = FindQueue(Arg(args, 1, "machine"), Arg(args, 2, "queue"));
+					Program.Services.GetQueueService(queue).DeleteMessagesAsync(FindMessages(queue, args.Skip(3)), worker).Wait();
+					break;
+				case "purge":
+					Program.Services.GetQueueService(FindQueue(Arg(args, 1, "machine"), Arg(args, 2, "queue"))).PurgeAsync(worker).Wait();
+					break;
+				case "move":
+					Move(FindQueue(Arg(args, 1, "machine"), Arg(args, 2, "queue")), Arg(args, 3, "action"), args.Skip(4));
+					break;
+				case "create":
+					Program.Services.Create(FindMachine(Arg(args, 1, "machine")), Arg(args, 2, "kind").ToLowerInvariant(), Arg(args, 3, "name"), Properties(args, 4));
+					break;
+				case "delete-queue":
+					var machineItem = FindMachine(Arg(args, 1, "machine"));
+					Program.Services.GetBrokerService(machineItem).DeleteQueueAsync(FindQueue(machineItem, Arg(args, 2, "queue"))).Wait();
+					break;
+				case "set":
+					Program.Services.SetQueue(FindQueue(Arg(args, 1, "machine"), Arg(args, 2, "queue")), Properties(args, 3));
+					break;
+				default:
+					throw new ArgumentException("Unknown command: " + args[0]);
+			}
+			return Program.Success;
+		}
+
+		private static string Arg(List<string> args, int index, string name)
+		{
+			if (args.Count <= index)
+				throw new ArgumentException("Missing argument: " + name);
+			return args[index];
+		}
+
+		/// <summary>
+		/// The Name=value arguments from the index on.
+		/// </summary>
+		private static Dictionary<string, string> Properties(List<string> args, int from)
+		{
+			var result = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+			foreach (var arg in args.Skip(from))
+			{
+				int separator = arg.IndexOf('=');
+				if (separator <= 0)
+					throw new ArgumentException("Expected Name=value: " + arg);
+				string name = arg.Substring(0, separator);
+				// Repeated names (Column=...) keep every value, one per line.
+				result[name] = result.TryGetValue(name, out var previous) ? previous + "\n" + arg.Substring(separator + 1) : arg.Substring(separator + 1);
+			}
+			return result;
+		}
+
+		/// <summary>
+		/// Sets the public properties or fields of the target from their text.
+		/// </summary>
+		public static void SetMembers(object target, Dictionary<string, string> values)
+		{
+			foreach (var pair in values)
+			{
+				const BindingFlags flags = BindingFlags.Public | BindingFlags.Instance | BindingFlags.IgnoreCase;
+				var property = target.GetType().GetProperty(pair.Key, flags);
+				var field = property == null ? target.GetType().GetField(pair.Key, flags) : null;
+				Type type = property?.PropertyType ?? field?.FieldType;
+				if (type == null || (property != null && !property.CanWrite))
+					throw new ArgumentException(target.GetType().Name + " has no settable " + pair.Key);
+				object value = ConvertText(pair.Value, type);
+				if (property != null)
+					property.SetValue(target, value);
+				else
+					field.SetValue(target, value);
+			}
+		}
+
+		private static object ConvertText(string text, Type type)
+		{
+			var underlying = Nullable.GetUnderlyingType(type);
+			if (underlying != null)
+				return string.IsNullOrEmpty(text) ? null : ConvertText(text, underlying);
+			if (type.IsEnum)
+				return Enum.Parse(type, text, true);
+			return TypeDescriptor.GetConverter(type).ConvertFromInvariantString(text);
+		}
+
+		private void AddMachine(string system, string name, Dictionary<string, string> properties)
+		{
+			if (!MachineTypes.BySystem.TryGetValue(system, out var type))
+				throw new ArgumentException("Unknown messaging system: " + system + ". Known: " + string.Join(", ", MachineTypes.BySystem.Keys));
+			if (project.GetAllMachines().Any(m => string.Equals(m.UserFriendlyName, name, StringComparison.OrdinalIgnoreCase)))
+				throw new ArgumentException("A machine named " + name + " exists already.");
+			var machine = (MachineItem)Activator.CreateInstance(type);
+			machine.Id = Guid.NewGuid();
+			machine.MachineName = name;
+			SetMembers(machine, properties);
+			project.AddItem(machine);
+			output.WriteLine("Added " + machine.UserFriendlyName);
+		}
+
+		private void RemoveMachine(MachineItem machine)
+		{
+			RemoveFrom(project, machine);
+			output.WriteLine("Removed " + machine.UserFriendlyName);
+		}
+
+		private static bool RemoveFrom(ProjectGroup group, ProjectItem item)
+		{
+			return group.Items.Remove(item) || group.Items.OfType<ProjectGroup>().Any(g => RemoveFrom(g, item));
+		}
+
+		private MachineItem FindMachine(string name)
+		{
+			var machines = project.GetAllMachines().ToList();
+			return machines.FirstOrDefault(m => string.Equals(m.UserFriendlyName, name, StringComparison.OrdinalIgnoreCase))
+			       ?? machines.FirstOrDefault(m => string.Equals(m.MachineName, name, StringComparison.OrdinalIgnoreCase))
+			       ?? throw new ArgumentException("No machine named " + name);
+		}
+
+		private TreeItem LoadTree(MachineItem machine)
+		{
+			var broker = Program.Services.GetBrokerService(machine);
+			machine.LoadedMachine = broker.LoadMachine(worker, false, null);
+			return broker.GetQueuesTree(true);
+		}
+
+		/// <summary>
+		/// The path of a node below the machine: the tree paths of its ancestors joined by "/".
+		/// </summary>
+		private static string PathOf(TreeItem item, string parentPath)
+		{
+			string segment = item.TreePath ?? item.TreeLabel;
+			return parentPath.Length == 0 ? segment : parentPath + "/" + segment;
+		}
+
+		private void PrintTree(TreeItem item, int depth, string path)
+		{
+			foreach (var child in item.GetChildItems())
+			{
+				string childPath = PathOf(child, path);
+				output.WriteLine(new string(' ', depth * 2) + child.TreeNodeText + "\t[" + childPath + "]");
+				PrintTree(child, depth + 1, childPath);
+			}
+		}
+
+		private static IEnumerable<KeyValuePair<string, TreeItem>> AllItems(TreeItem item, string path)
+		{
+			foreach (var child in item.GetChildItems())
+			{
+				string childPath = PathOf(child, path);
+				yield return new KeyValuePair<string, TreeItem>(childPath, child);
+				foreach (var inner in AllItems(child, childPath))
+					yield return inner;
+			}
+		}
+
+		private QueueDataInfo FindQueue(string machineName, string path)
+		{
+			return FindQueue(FindMachine(machineName), path);
+		}
+
+		private QueueDataInfo FindQueue(MachineItem machine, string path)
+		{
+			var items = AllItems(LoadTree(machine), "").Where(i => i.Value.Queue != null).ToList();
+			var found = items.FirstOrDefault(i => i.Key == path).Value
+			            ?? items.FirstOrDefault(i => i.Value.Queue.Path == path).Value
+			            ?? throw new ArgumentException("No queue " + path + " on " + machine.UserFriendlyName);
+			return found.Queue;
+		}
+
+		private void PrintProperties(string machineName, string path)
+		{
+			var machine = FindMachine(machineName);
+			var queue = FindQueue(machine, path);
+			var fieldSet = UserSettings.Settings.QueueFieldsRepository.GetFieldSet(queue.QueueType);
+			var loaded = Program.Services.GetBrokerService(machine)
+				.LoadMultiQueuePropertiesAsync(new[] { queue }, fieldSet.AllAvailableFields.ToList(), worker).Result;
+			var withProperties = loaded != null && loaded.Length > 0 ? loaded[0] : queue;
+			foreach (var field in fieldSet.AllAvailableFields)
+				output.WriteLine(field.DisplayName + ": " + field.GetFormattedValue(field.GetValue(withProperties)));
+		}
+
+		private void View(QueueDataInfo queue, Dictionary<string, string> settings)
+		{
+			var repository = QueueViewsRepository.GetInstance(queue.MessagingSystemType);
+			var view = repository.GetView(queue);
+			if (settings.Count > 0)
+			{
+				if (!FeaturesManager.Instance.QueueViews)
+					throw new InvalidOperationException("Saved queue views need the Professional edition.");
+				view = repository.GetViewIfExists(queue)?.Copy() ?? QueueViewSettings.CreateDefaultFromUserSettings(queue.QueueType, queue.Path);
+				foreach (var setting in settings)
+				{
+					switch (setting.Key.ToLowerInvariant())
+					{
+						case "compression":
+							view.BodyCompression = (CompressionType)Enum.Parse(typeof(CompressionType), setting.Value, true);
+							break;
+						case "encoding":
+							view.BodyTextEncoding = (BodyTextEncoding)Enum.Parse(typeof(BodyTextEncoding), setting.Value, true);
+							break;
+						case "column":
+							foreach (var column in setting.Value.Split('\n'))
+								view.MessageFieldSet.SelectedFields.Add(CreateColumn(column));
+							break;
+						default:
+							throw new ArgumentException("Unknown view setting: " + setting.Key);
+					}
+				}
+				repository.SetView(view, queue.Path);
+				QueueViewsRepository.Save();
+				QueueViewsRepository.SaveViewAssignements();
+			}
+
+			output.WriteLine("Compression: " + view.BodyCompression);
+			output.WriteLine("Encoding: " + view.BodyTextEncoding);
+			foreach (var field in view.MessageFieldSet.SelectedFields)
+				output.WriteLine("Column: " + field.ColumnPickerName);
+		}
+
+		/// <summary>
+		/// A custom column from "caption:kind:expression", kind json, xpath, regex or property.
+		/// </summary>
+		private static DisplayableField CreateColumn(string text)
+		{
+			var parts = text.Split(new[] { ':' }, 3);
+			if (parts.Length < 3)
+				throw new ArgumentException("Expected Column=<caption>:<json|xpath|regex|property>:<expression>");
+			switch (parts[1].ToLowerInvariant())
+			{
+				case "json":
+					return new CustomJSONField(parts[2], parts[0], typeof(string), FieldSourceType.Body);
+				case "xpath":
+					return new CustomXPathField(parts[2], parts[0], typeof(string), FieldSourceType.Body);
+				case "regex":
+					return new CustomRegexField(parts[2], parts[0], typeof(string), FieldSourceType.Body);
+				case "property":
+					return new CustomPropertyField(parts[2], parts[0], typeof(string));
+				default:
+					throw new ArgumentException("Unknown column kind: " + parts[1]);
+			}
+		}
+
+		private IMessageListService StartListing(QueueDataInfo queue, QueueViewSettings view)
+		{
+			var list = Program.Services.GetMessageListService(queue);
+			list.StartFetchingMessages(queue, view.MessageFieldSet.SelectedFields, null);
+			return list;
+		}
+
+		private void PrintMessages(QueueDataInfo queue, int max)
+		{
+			var view = QueueViewsRepository.GetViewForQueue(queue);
+			var list = StartListing(queue, view);
+			try
+			{
+				for (int i = 0; i < max; i++)
+				{
+					var message = list.GetNextMessage();
+					if (message == null)
+						break;
+					output.WriteLine("--- " + (i + 1));
+					foreach (var field in view.MessageFieldSet.SelectedFields)
+						output.WriteLine(field.DisplayName + ": " + field.GetFormattedValue(field.GetValue(message)));
+					output.WriteLine("Body: " + BodyTextDecoder.Decode(message, message.MessageBody, view.BodyTextEncoding, view.BodyViewSettings));
+				}
+			}
+			finally
+			{
+				list.Close();
+			}
+		}
+
+		/// <summary>
+		/// The listed messages whose id is one of the ids.
+		/// </summary>
+		private MessageGroup FindMessages(QueueDataInfo queue, IEnumerable<string> ids)
+		{
+			var wanted = new HashSet<string>(ids);
+			if (wanted.Count == 0)
+				throw new ArgumentException("Missing argument: message id");
+			var group = new MessageGroup();
+			var list = StartListing(queue, QueueViewsRepository.GetViewForQueue(queue));
+			try
+			{
+				IMessage message;
+				while (group.Count < wanted.Count && (message = list.GetNextMessage()) != null)
+				{
+					if (wanted.Contains(message.MessageId))
+						group.Add(message);
+				}
+			}
+			finally
+			{
+				list.Close();
+			}
+			if (group.Count < wanted.Count)
+				throw new ArgumentException("Messages not found: " + string.Join(" ", wanted.Except(group.Messages.Select(m => m.MessageId))));
+			return group;
+		}
+
+		private void Send(QueueDataInfo queue, string file, Dictionary<string, string> properties)
+		{
+			var message = Program.Services.CreateMessage(queue);
+			message.MessageBody = file == "-" ? ReadAll(Console.OpenStandardInput()) : File.ReadAllBytes(file);
+			SetMembers(message, properties);
+			string id = Program.Services.GetQueueService(queue).SendMessageAsync(message, new SendingParams()).Result;
+			output.WriteLine("Sent " + id);
+		}
+
+		private static byte[] ReadAll(Stream stream)
+		{
+			using (var memory = new MemoryStream())
+			{
+				stream.CopyTo(memory);
+				return memory.ToArray();
+			}
+		}
+
+		private void Move(QueueDataInfo queue, string action, IEnumerable<string> ids)
+		{
+			var messages = FindMessages(queue, ids);
+			int separator = action.IndexOf('=');
+			string name = (separator < 0 ? action : action.Substring(0, separator)).ToLowerInvariant();
+			string argument = separator < 0 ? null : action.Substring(separator + 1);
+			var service = Program.Services.GetQueueService(queue);
+			switch (name)
+			{
+				case "requeue":
+					foreach (var destination in service.RequeueMessagesAsync(worker, messages, new SendingParams()).Result ?? new List<QueueDataInfo>())
+						output.WriteLine("Moved to " + destination.Path);
+					break;
+				case "back":
+					service.SendToBack(worker, messages);
+					break;
+				default:
+					Program.Services.MoveMessages(queue, name, argument, messages, worker);
+					break;
+			}
+		}
+	}
+}

@@ -1,0 +1,60 @@
+using System;
+using System.Collections.Generic;
+using Evbevik.Common;
+using Evbevik.GUI.Shared.MQ;
+using MessageProxyLib.MQ;
+
+namespace MQExplorer
+{
+	/// <summary>
+	/// The column sets of messages or of queues, one per queue type, built from the field
+	/// factories of the messaging systems.
+	/// </summary>
+	public class DisplayFieldRepository : IDisplayFieldRepository
+	{
+		/// <summary>
+		/// Message columns: the factory and the messaging system of each queue type.
+		/// </summary>
+		public static readonly Dictionary<QueueType, Func<IDisplayableFieldsFactory>> MessageFieldFactories = new Dictionary<QueueType, Func<IDisplayableFieldsFactory>>
+		{
+		};
+
+		/// <summary>
+		/// Queue columns, likewise.
+		/// </summary>
+		public static readonly Dictionary<QueueType, Func<IDisplayableFieldsFactory>> QueueFieldFactories = new Dictionary<QueueType, Func<IDisplayableFieldsFactory>>
+		{
+		};
+
+		/// <summary>
+		/// The messaging system of each queue type that has columns.
+		/// </summary>
+		public static readonly Dictionary<QueueType, MessagingSystemType> Systems = new Dictionary<QueueType, MessagingSystemType>
+		{
+		};
+
+		private readonly Dictionary<QueueType, Func<IDisplayableFieldsFactory>> factories;
+		private readonly bool areMessageFields;
+		private readonly Dictionary<QueueType, DisplayableFieldSet> fieldSets = new Dictionary<QueueType, DisplayableFieldSet>();
+
+		public DisplayFieldRepository(bool areMessageFields)
+		{
+			this.areMessageFields = areMessageFields;
+			factories = areMessageFields ? MessageFieldFactories : QueueFieldFactories;
+		}
+
+		public IEnumerable<QueueType> UsedQueueTypes => fieldSets.Keys;
+
+		public DisplayableFieldSet GetFieldSet(QueueType queueType)
+		{
+			if (!fieldSets.TryGetValue(queueType, out var fieldSet))
+			{
+				if (!factories.TryGetValue(queueType, out var factory))
+					throw new NotSupportedException("No columns for " + queueType);
+				fieldSet = new DisplayableFieldSet(factory(), Systems[queueType], areMessageFields);
+				fieldSets[queueType] = fieldSet;
+			}
+			return fieldSet;
+		}
+	}
+}

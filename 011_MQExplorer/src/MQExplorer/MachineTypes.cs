@@ -1,0 +1,15 @@
+using System;
+using System.Collections.Generic;
+
+namespace MQExplorer
+{
+	/// <summary>
+	/// The machine class of each messaging system, by the name add-machine takes.
+	/// </summary>
+	public static class MachineTypes
+	{
+		public static readonly Dictionary<string, Type> BySystem = new Dictionary<string, Type>(StringComparer.OrdinalIgnoreCase)
+		{
+		};
+	}
+}

@@ -1,0 +1,6 @@
+// Namespaces that files of the first commit import but that hold no type the program uses.
+namespace Evbevik.GUI.Settings { }
+namespace Evbevik.Common.Exceptions { }
+namespace Evbevik.Common.Utils.Json { }
+namespace MessageProxyLib.EventLog { }
+namespace MessageProxyLib.Utils { }

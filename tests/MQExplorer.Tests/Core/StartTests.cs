@@ -1,0 +1,44 @@
+using System;
+using Evbevik.GUI.Shared.Utils;
+using Xunit;
+
+namespace MQExplorer.Tests.Core
+{
+	public class StartTests
+	{
+		[Fact]
+		public void StartRefusesWhenTheTrialHasEnded()
+		{
+			Assert.Equal(0, Cli.Run("machines").Code);
+			try
+			{
+				SystemTime.Now = () => DateTime.Now.AddDays(LicenseManager.DemoDays + 1);
+				var result = Cli.Run("machines");
+				Assert.Equal(2, result.Code);
+				Assert.Contains("trial period has ended", result.Output);
+			}
+			finally
+			{
+				SystemTime.Now = () => DateTime.Now;
+			}
+			Assert.Equal(0, Cli.Run("machines").Code);
+		}
+
+		[Fact]
+		public void ReadOnlyRefusesCommandsThatChangeABroker()
+		{
+			var result = Cli.Run("-ReadOnly", "purge", "any", "queue");
+			Assert.Equal(1, result.Code);
+			Assert.Contains("Read-only mode", result.Output);
+		}
+
+		[Fact]
+		public void UnknownCommandsAndSystemsFail()
+		{
+			Assert.Contains("Unknown command", Cli.Run("frobnicate").Output);
+			var result = Cli.Run("add-machine", "NoSuchSystem", "m1");
+			Assert.Equal(1, result.Code);
+			Assert.Contains("Unknown messaging system", result.Output);
+		}
+	}
+}
