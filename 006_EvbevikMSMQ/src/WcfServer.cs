@@ -15,6 +15,8 @@ namespace Evbevik.MSMQ
 
         private ServiceHost queueingHost;
         private ServiceHost messagingHost;
+        // Both hosts share one port, as the Net.Tcp Port Sharing service lets them on Windows; Mono needs the stand-in.
+        private NetTcpPortSharing.PortSharingListener portSharing;
 
         ILogger log = LogFactory.Instance;
 
@@ -31,6 +33,7 @@ namespace Evbevik.MSMQ
         public void Start()
         {
             log.Info("Starting server on port {0} at {1}", port, Environment.MachineName);
+            portSharing = new NetTcpPortSharing.PortSharingListener(port);
             queueingHost = StartHost(new ServiceHost(new WCFQueueingService()), typeof(IWCFQueueingService), GetBinding(), GetQueueingServiceAddress("localhost"));
             messagingHost = StartHost(new ServiceHost(typeof(WCFMessageListService)), typeof(IWCFMessageListService), GetBinding(), GetMessagingServiceAddress("localhost"));
             log.Info("Server started");
@@ -38,7 +41,7 @@ namespace Evbevik.MSMQ
 
         private ServiceHost StartHost(ServiceHost host, Type serviceInterfaceType, Binding binding, string address)
         {
-            host.AddServiceEndpoint(serviceInterfaceType, binding, address);
+            host.AddServiceEndpoint(serviceInterfaceType, binding, address, portSharing.Register(address));
             host.Open();
             return host;
         }
@@ -54,6 +57,7 @@ namespace Evbevik.MSMQ
             {
                 messagingHost.Abort();
             }
+            portSharing?.Dispose();
             log.Info("Server stopped");
         }
 

@@ -93,6 +93,16 @@ namespace MQExplorer
 				case "set":
 					Program.Services.SetQueue(FindQueue(Arg(args, 1, "machine"), Arg(args, 2, "queue")), Properties(args, 3));
 					break;
+				case "msmq-agent":
+					// Serves this machine's MSMQ to remote programs until the input closes.
+					using (var server = new Evbevik.MSMQ.WcfServer())
+					{
+						server.Start();
+						output.WriteLine("Serving " + Evbevik.MSMQ.WcfServer.GetQueueingServiceAddress(Environment.MachineName) + " until the input closes.");
+						output.Flush();
+						Console.In.ReadToEnd();
+					}
+					break;
 				default:
 					throw new ArgumentException("Unknown command: " + args[0]);
 			}

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using Evbevik.Common;
+using Evbevik.MSMQ;
 using Evbevik.GUI.Shared.MQ;
 using MessageProxyLib.MQ;
 
@@ -17,6 +18,14 @@ namespace MQExplorer
 		/// </summary>
 		public static readonly Dictionary<QueueType, Func<IDisplayableFieldsFactory>> MessageFieldFactories = new Dictionary<QueueType, Func<IDisplayableFieldsFactory>>
 		{
+			// MSMQ: user queues as inboxes, outgoing queues as connections, system (dead-letter) queues as acknowledgments
+			[QueueType.Private] = () => new MSMQMessageFieldFactory(QueueType.Inbox),
+			[QueueType.Public] = () => new MSMQMessageFieldFactory(QueueType.Inbox),
+			[QueueType.RemotePrivate] = () => new MSMQMessageFieldFactory(QueueType.Inbox),
+			[QueueType.Journal] = () => new MSMQMessageFieldFactory(QueueType.Inbox),
+			[QueueType.Subqueue] = () => new MSMQMessageFieldFactory(QueueType.Inbox),
+			[QueueType.Outgoing] = () => new MSMQMessageFieldFactory(QueueType.Connection),
+			[QueueType.System] = () => new MSMQMessageFieldFactory(QueueType.Acknowledgment),
 		};
 
 		/// <summary>
@@ -24,6 +33,14 @@ namespace MQExplorer
 		/// </summary>
 		public static readonly Dictionary<QueueType, Func<IDisplayableFieldsFactory>> QueueFieldFactories = new Dictionary<QueueType, Func<IDisplayableFieldsFactory>>
 		{
+			// MSMQ
+			[QueueType.Private] = () => new UserQueueFieldFactory(),
+			[QueueType.Public] = () => new UserQueueFieldFactory(),
+			[QueueType.RemotePrivate] = () => new RemoteQueueFieldFactory(),
+			[QueueType.Journal] = () => new JournalQueueFieldFactory(),
+			[QueueType.Outgoing] = () => new OutgoingQueueFieldFactory(),
+			[QueueType.System] = () => new SystemQueueFieldFactory(),
+			[QueueType.Subqueue] = () => new SystemQueueFieldFactory(),
 		};
 
 		/// <summary>
@@ -31,6 +48,14 @@ namespace MQExplorer
 		/// </summary>
 		public static readonly Dictionary<QueueType, MessagingSystemType> Systems = new Dictionary<QueueType, MessagingSystemType>
 		{
+			// MSMQ
+			[QueueType.Private] = MessagingSystemType.MSMQ,
+			[QueueType.Public] = MessagingSystemType.MSMQ,
+			[QueueType.RemotePrivate] = MessagingSystemType.MSMQ,
+			[QueueType.Journal] = MessagingSystemType.MSMQ,
+			[QueueType.Outgoing] = MessagingSystemType.MSMQ,
+			[QueueType.System] = MessagingSystemType.MSMQ,
+			[QueueType.Subqueue] = MessagingSystemType.MSMQ,
 		};
 
 		private readonly Dictionary<QueueType, Func<IDisplayableFieldsFactory>> factories;

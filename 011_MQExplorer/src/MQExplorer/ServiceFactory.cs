@@ -1,7 +1,14 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using Evbevik.Common;
 using Evbevik.Common.Services;
+using Evbevik.GUI.Shared.Settings;
+using Evbevik.MSMQ;
+using Evbevik.MSMQ.Projects;
+using Evbevik.MSMQ.Services;
+using Evbevik.MSMQ.Services.Messaging;
+using Evbevik.MSMQ.Services.Queueing;
 using MessageProxyLib.MQ;
 using MQExplorer.MQ;
 using MQExplorer.Utils;
@@ -18,6 +25,8 @@ namespace MQExplorer
 		{
 			switch (machine)
 			{
+				case MSMQMachineItem msmq:
+					return new MSMQBrokerService(msmq, GetMSMQQueueingService(msmq));
 				default:
 					throw Unsupported(machine.MessagingSystemType, "browsing");
 			}
@@ -27,6 +36,8 @@ namespace MQExplorer
 		{
 			switch (queue.Machine)
 			{
+				case MSMQMachineItem msmq:
+					return new MSMQQueueService((MSMQQueueDataInfo)queue, GetMSMQQueueingService(msmq));
 				default:
 					throw Unsupported(queue.MessagingSystemType, "this queue operation");
 			}
@@ -36,6 +47,8 @@ namespace MQExplorer
 		{
 			switch (queue.Machine)
 			{
+				case MSMQMachineItem msmq:
+					return msmq.UseRemoteQueueProxy ? new RemoteMessageListService(msmq) : new DirectMessageListService(msmq);
 				default:
 					throw Unsupported(queue.MessagingSystemType, "message listing");
 			}
@@ -48,6 +61,17 @@ namespace MQExplorer
 		{
 			switch (queue.Machine)
 			{
+				case MSMQMachineItem _:
+					var defaults = UserSettings.Settings.GetDefaultMessageSettings().MSMQ;
+					var message = MessageProxy.CreateDefaultMessage(queue.Path);
+					message.TimeToBeReceived = TimeSpan.FromTicks(defaults.TimeToBeReceived);
+					message.Recoverable = defaults.Recoverable;
+					message.UseDeadLetterQueue = defaults.UseDeadLetter;
+					message.UseJournalQueue = defaults.UseJournal;
+					message.Priority = (System.Messaging.MessagePriority)defaults.Priority;
+					message.BodyType = defaults.BodyType;
+					message.UseTracing = defaults.UseTracing;
+					return message;
 				default:
 					throw Unsupported(queue.MessagingSystemType, "sending");
 			}
@@ -60,6 +84,11 @@ namespace MQExplorer
 		{
 			switch (queue.Machine)
 			{
+				case MSMQMachineItem msmq when action == "subqueue":
+					// A subqueue is named after its parent queue's format name, also when moving from a sibling subqueue.
+					var parentPath = (queue as SubQueueDataInfo)?.ParentPath ?? queue.Path;
+					GetMSMQQueueingService(msmq).MoveToSubqueue(queue, MessageProxyMapper.GetMSMQLookupIds(messages), new QueueFormatParser(parentPath).PartialFormat + ";" + argument, worker);
+					break;
 				default:
 					throw Unsupported(queue.MessagingSystemType, "move " + action);
 			}
@@ -72,6 +101,14 @@ namespace MQExplorer
 		{
 			switch (machine)
 			{
+				case MSMQMachineItem msmq when kind == "queue":
+					// The name as MSMQ spells it: private$\name for a private queue, name for a public one.
+					var transactional = properties.TryGetValue("Transactional", out var value) && bool.Parse(value);
+					if (properties.Keys.Any(key => !key.Equals("Transactional", StringComparison.OrdinalIgnoreCase)))
+						throw new ArgumentException("An MSMQ queue is created with Transactional=true|false only; set the rest with set.");
+					GetMSMQQueueingService(msmq).CreateQueue(new UserQueueDataInfo(msmq.MachineName + "\\" + name,
+						transactional ? QueueTransactionalStatus.Transactional : QueueTransactionalStatus.NonTransactional, QueueType.Private, msmq));
+					break;
 				default:
 					throw Unsupported(machine.MessagingSystemType, "create " + kind);
 			}
@@ -84,9 +121,30 @@ namespace MQExplorer
 		{
 			switch (queue.Machine)
 			{
+				case MSMQMachineItem msmq when queue is UserQueueDataInfo userQueue:
+					// SaveProperties writes the full set, so the current one is loaded and changed first.
+					var service = GetMSMQQueueingService(msmq);
+					var loaded = service.LoadProperties(userQueue);
+					foreach (var property in properties)
+					{
+						var key = loaded.Properties.Keys.FirstOrDefault(k => k.Equals(property.Key, StringComparison.OrdinalIgnoreCase))
+						          ?? throw new ArgumentException("No MSMQ queue property " + property.Key);
+						var type = loaded.Properties[key]?.GetType() ?? typeof(string);
+						loaded.Properties[key] = type.IsEnum ? Enum.Parse(type, property.Value, true) : Convert.ChangeType(property.Value, type);
+					}
+					service.SaveProperties(loaded);
+					break;
 				default:
 					throw Unsupported(queue.MessagingSystemType, "set");
 			}
+		}
+
+		/// <summary>
+		/// MSMQ is reached directly, or through the msmq-agent on the machine when its connection type says so.
+		/// </summary>
+		private static IMSMQQueueingService GetMSMQQueueingService(MSMQMachineItem machine)
+		{
+			return machine.UseRemoteQueueProxy ? new RemoteQueueingService(machine) : new DirectQueueingService(machine);
 		}
 
 		private static Exception Unsupported(MessagingSystemType system, string operation)
