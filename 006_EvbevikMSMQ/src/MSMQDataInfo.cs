@@ -16,6 +16,17 @@ public abstract class MSMQQueueDataInfo : QueueDataInfo
     [DataMember] public bool CanReadMSMQProperties;
 
     /// <summary>
+    /// QueueDataInfo.Machine is no data member, yet the agent dereferences it (outgoing queues,
+    /// subqueues, requeue), so MSMQ queues carry it over WCF here.
+    /// </summary>
+    [DataMember(Name = "Machine")]
+    private MachineItem MachineOnTheWire
+    {
+        get => Machine;
+        set => Machine = value;
+    }
+
+    /// <summary>
     /// Parameterless constructors exist so the serializers can rebuild the object; they leave path,
     /// names and machine unset.
     /// </summary>

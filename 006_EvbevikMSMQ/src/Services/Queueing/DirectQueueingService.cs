@@ -639,8 +639,13 @@ namespace Evbevik.MSMQ.Services.Queueing
         public void SendToBack(QueueDataInfo queue, List<long> messageLookups, QueueTransactionalStatus transactionStatus, IWorker worker)
         {
             using var imp = new MSMQImpersonationService(machine);
+            var queueProxy = GetQueueProxy(queue);
 
-            GetQueueProxy(queue).SendToBack(worker, messageLookups, transactionStatus == QueueTransactionalStatus.Transactional);
+            // As in SendMessage: Unknown (what the agent passes) means the queue's own setting decides.
+            if (transactionStatus == QueueTransactionalStatus.Unknown)
+                transactionStatus = queueProxy.NativeTransactionalStatus;
+
+            queueProxy.SendToBack(worker, messageLookups, transactionStatus == QueueTransactionalStatus.Transactional);
         }
 
         public void MoveToSubqueue(QueueDataInfo queue, List<long> messageLookups, string subqueuePath, IWorker worker)
