@@ -15,7 +15,7 @@ namespace Evbevik.ActiveMQ.Internal
         protected AMQQueueDataInfo()
         { }
 
-        public AMQQueueDataInfo(string queueName, MachineItem machine) : base(machine, QueueType.Queue)
+        public AMQQueueDataInfo(string queueName, MachineItem machine) : base(machine, QueueType.AMQQueue)
         {
 
             if (queueName.StartsWith("queue://", StringComparison.InvariantCultureIgnoreCase))

@@ -19,7 +19,7 @@ namespace Evbevik.ActiveMQ.Internal
         protected AMQTopicDataInfo()
         { }
 
-        public AMQTopicDataInfo(string topicName, MachineItem machine) : base(machine, QueueType.Topic)
+        public AMQTopicDataInfo(string topicName, MachineItem machine) : base(machine, QueueType.AMQTopic)
         {
             if (topicName.StartsWith("topic://", StringComparison.InvariantCultureIgnoreCase))
             {

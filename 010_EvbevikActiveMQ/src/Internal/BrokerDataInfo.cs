@@ -1,8 +1,4 @@
 using System.Collections.Generic;
-using Apache.NMS.ActiveMQ;
-using Apache.NMS;
-using Apache.NMS.ActiveMQ.Commands;
-using Apache.NMS.Util;
 using Evbevik.Common.Utils;
 using Evbevik.Common.Message;
 using Evbevik.Common.Utils.ThreadPools;

@@ -1,0 +1,28 @@
+using System;
+using Evbevik.Common;
+using MessageProxyLib.MQ;
+
+namespace Evbevik.ActiveMQ.Projects
+{
+    /// <summary>
+    /// An ActiveMQ broker, reached through its JMX over HTTP (Jolokia) at MachineName:Port.
+    /// </summary>
+    [Serializable]
+    public class AMQMachineItem : MachineItem
+    {
+        public int Port = 8161;
+        public string JolokiaPath = "/api/jolokia";
+
+        public AMQLoadedMachine AMQLoadedMachine => LoadedMachine as AMQLoadedMachine;
+
+        public override string UserFriendlyName => string.Format("{0} (ActiveMQ)", base.UserFriendlyName);
+
+        public override string StatusBarDescription => "ActiveMQ";
+
+        public override MessagingSystemType MessagingSystemType => MessagingSystemType.ActiveMQ;
+
+        public override string GetConnectionDescription() => "ActiveMQ";
+
+        public string JolokiaUrl => "http://" + MachineName + ":" + Port + JolokiaPath;
+    }
+}
