@@ -20,3 +20,30 @@ namespace MQExplorer.Tests
 		}
 	}
 }
+
+namespace MQExplorer.Tests
+{
+	using System.Collections.Concurrent;
+	using System.Text;
+	using MessageProxyLib.MQ;
+
+	/// <summary>
+	/// A message with only a body, for the rules that read message bodies.
+	/// </summary>
+	public class BodyMessage : BaseMessage, IMessage
+	{
+		public BodyMessage(string body) : this(Encoding.UTF8.GetBytes(body)) { }
+		public BodyMessage(byte[] body) { MessageBody = body; }
+		public string MessageId => "1";
+		public string UniqueMessageId => "1";
+		public bool AreAllFieldsLoaded => true;
+		public byte[] MessageBody { get; set; }
+		public string MessageBodyString => Encoding.UTF8.GetString(MessageBody);
+		public byte[] MessageExtension { get; set; }
+		public string MessageLabel { get; set; }
+		public int Size => MessageBody.Length;
+		public MessagingSystemType MessagingSystemType => MessagingSystemType.RabbitMQ;
+		public void RemoveBodyFromMemory() { }
+		public bool AreEqual(IMessage message2) => ReferenceEquals(this, message2);
+	}
+}

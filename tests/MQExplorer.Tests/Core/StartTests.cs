@@ -1,5 +1,7 @@
 using System;
+using Evbevik.GUI.Shared.Settings;
 using Evbevik.GUI.Shared.Utils;
+using MessageProxyLib.MQ;
 using Xunit;
 
 namespace MQExplorer.Tests.Core
@@ -22,6 +24,17 @@ namespace MQExplorer.Tests.Core
 				SystemTime.Now = () => DateTime.Now;
 			}
 			Assert.Equal(0, Cli.Run("machines").Code);
+		}
+
+		[Fact]
+		public void SettingsAreSavedAndLoadedByEachRun()
+		{
+			Assert.Equal(0, Cli.Run("machines").Code);
+			UserSettings.Settings.GetSystemSpecificSettings(MessagingSystemType.Kaf).NumberOfDisplayedMessages = 7;
+			UserSettings.Save();
+			UserSettings.Settings.GetSystemSpecificSettings(MessagingSystemType.Kaf).NumberOfDisplayedMessages = 0;
+			Assert.Equal(0, Cli.Run("machines").Code);
+			Assert.Equal(7, UserSettings.Settings.GetSystemSpecificSettings(MessagingSystemType.Kaf).NumberOfDisplayedMessages);
 		}
 
 		[Fact]
