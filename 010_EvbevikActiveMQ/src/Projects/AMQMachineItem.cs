@@ -5,11 +5,13 @@ using MessageProxyLib.MQ;
 namespace Evbevik.ActiveMQ.Projects
 {
     /// <summary>
-    /// An ActiveMQ broker, reached through its JMX over HTTP (Jolokia) at MachineName:Port.
+    /// An ActiveMQ broker, reached through its JMX over HTTP (Jolokia) at Host:Port; without a
+    /// Host the machine name is the host.
     /// </summary>
     [Serializable]
     public class AMQMachineItem : MachineItem
     {
+        public string Host;
         public int Port = 8161;
         public string JolokiaPath = "/api/jolokia";
 
@@ -23,6 +25,6 @@ namespace Evbevik.ActiveMQ.Projects
 
         public override string GetConnectionDescription() => "ActiveMQ";
 
-        public string JolokiaUrl => "http://" + MachineName + ":" + Port + JolokiaPath;
+        public string JolokiaUrl => "http://" + (Host ?? MachineName) + ":" + Port + JolokiaPath;
     }
 }

@@ -32,6 +32,19 @@ namespace Evbevik.ActiveMQ.Services
         /// </summary>
         public TreeItem GetQueuesTree(bool showNonWritableQueues)
         {
+            return CreateTree(true);
+        }
+
+        /// <summary>
+        /// Subscribers are no part of a schema, so the tree to compare has none.
+        /// </summary>
+        public TreeItem GetSchemaCompareTree()
+        {
+            return CreateTree(false);
+        }
+
+        private TreeItem CreateTree(bool withSubscribers)
+        {
             var loaded = machine.AMQLoadedMachine;
             var root = TreeItem.CreateForMachine(machine);
 
@@ -41,14 +54,16 @@ namespace Evbevik.ActiveMQ.Services
 
             var topics = TreeItem.CreateForQueueingGroup("Topics", machine, QueueIcon.Folder, QueueType.AMQTopic);
             root.Add(topics);
-            loaded.Topics.ForEach(t => topics.Add(TreeItem.CreateForQueue(t)));
+            foreach (var topic in loaded.Topics)
+            {
+                var topicItem = TreeItem.CreateForQueue(topic);
+                topics.Add(topicItem);
+                if (withSubscribers)
+                    topic.Subscribers.ForEach(s => topicItem.Add(TreeItem.CreateForQueueingGroup(
+                        s.Properties["SubscriptionName"] + " (" + s.Properties["ClientId"] + ")", machine, QueueIcon.LocalSubgroup, QueueType.AMQTopic, s)));
+            }
 
             return root;
-        }
-
-        public TreeItem GetSchemaCompareTree()
-        {
-            return GetQueuesTree(true);
         }
 
         public TreeItem LoadTreeItem(IWorker worker, TreeItem treeItem, bool showNonWritableQueues, bool isAutoRefresh, QueueDataInfo selectedQueue)

@@ -9,11 +9,14 @@ using Evbevik.Common.Projects;
 using Evbevik.Common.Services;
 using Evbevik.GUI.Shared.CustomFields;
 using Evbevik.GUI.Shared.MessageViews;
+using Evbevik.GUI.Shared.Schema;
 using Evbevik.GUI.Shared.Settings;
 using Evbevik.GUI.Shared.Utils;
 using MessageProxyLib.MQ;
 using MQExplorer.MQ;
+using MQExplorer.Schema;
 using MQExplorer.Utils;
+using Newtonsoft.Json.Linq;
 
 namespace MQExplorer
 {
@@ -92,6 +95,13 @@ namespace MQExplorer
 					break;
 				case "set":
 					Program.Services.SetQueue(FindQueue(Arg(args, 1, "machine"), Arg(args, 2, "queue")), Properties(args, 3));
+					break;
+				case "export-schema":
+					ExportSchema(FindMachine(Arg(args, 1, "machine")), Arg(args, 2, "file"), args.Skip(3).ToList());
+					break;
+				case "compare-schema":
+				case "import-schema":
+					CompareSchema(FindMachine(Arg(args, 1, "machine")), Arg(args, 2, "file"), command == "import-schema");
 					break;
 				default:
 					throw new ArgumentException("Unknown command: " + args[0]);
@@ -242,6 +252,14 @@ namespace MQExplorer
 		private void PrintProperties(string machineName, string path)
 		{
 			var machine = FindMachine(machineName);
+			// A tree item that is no queue (a subscriber) shows the columns of its Tag.
+			var item = AllItems(LoadTree(machine), "").FirstOrDefault(i => i.Key == path && i.Value.Queue == null).Value;
+			if (item?.Tag != null && DisplayFieldRepository.ItemFieldFactories.TryGetValue(item.Tag.GetType(), out var itemFields))
+			{
+				foreach (var field in itemFields().AllAvailableFields)
+					output.WriteLine(field.DisplayName + ": " + field.GetFormattedValue(field.GetValue(item.Tag)));
+				return;
+			}
 			var queue = FindQueue(machine, path);
 			var fieldSet = UserSettings.Settings.QueueFieldsRepository.GetFieldSet(queue.QueueType);
 			var loaded = Program.Services.GetBrokerService(machine)
@@ -249,6 +267,62 @@ namespace MQExplorer
 			var withProperties = loaded != null && loaded.Length > 0 ? loaded[0] : queue;
 			foreach (var field in fieldSet.AllAvailableFields)
 				output.WriteLine(field.DisplayName + ": " + field.GetFormattedValue(field.GetValue(withProperties)));
+		}
+
+		/// <summary>
+		/// The whole machine, or the tree items named by their paths, as SchemaExporter does.
+		/// </summary>
+		private void ExportSchema(MachineItem machine, string file, List<string> paths)
+		{
+			var tree = LoadTree(machine);
+			var items = AllItems(tree, "").ToList();
+			var selected = paths.Count == 0 ? new List<TreeItem> { tree } : paths.Select(p => items.FirstOrDefault(i => i.Key == p).Value
+				?? throw new ArgumentException("No item " + p + " on " + machine.UserFriendlyName)).ToList();
+			var exporter = SchemaFactoriesRepository.Instance.GetSpecificExporter(machine);
+			var json = new JObject();
+			if (selected[0].ItemType == TreeItemType.Machine)
+			{
+				exporter.SetHeader(json, machine, SchemaType.Machine);
+				exporter.ExportMachineToJsonAsync(json, worker).Wait();
+			}
+			else
+				exporter.SetHeader(json, machine, exporter.ExportSelectedItemsToJsonAsync(json, selected, worker).Result);
+			File.WriteAllText(file, json.ToString());
+			output.WriteLine("Exported " + json["SchemaType"] + " of " + machine.UserFriendlyName + " to " + file);
+		}
+
+		/// <summary>
+		/// Prints what importing the schema file would create or change; with apply it does so.
+		/// Items the importer can exclude (e.g. advisory topics) are left out.
+		/// </summary>
+		private void CompareSchema(MachineItem machine, string file, bool apply)
+		{
+			var imported = SchemaImporter.ImportSchema(File.ReadAllText(file), machine);
+			if (!SchemaTypeManager.CanBeImported(imported.Machine.MessagingSystemType, imported.SchemaType, machine.MessagingSystemType, SchemaType.Machine))
+				throw new SchemaComparisonException("Cannot import a " + imported.SchemaType + " schema of " + imported.Machine.MessagingSystemType + " into " + machine.UserFriendlyName);
+			var broker = Program.Services.GetBrokerService(machine);
+			machine.LoadedMachine = broker.LoadMachine(worker, false, null);
+			var currentTree = broker.GetSchemaCompareTree();
+			var importedTree = Program.Services.GetBrokerService(imported.Machine).GetSchemaCompareTree();
+			var importer = SchemaFactoriesRepository.Instance.GetSpecificImporter(machine.MessagingSystemType, machine);
+			importer.LoadMissingDataAsync(broker, machine, currentTree, worker).Wait();
+			var changes = new SchemaComparer(machine, importedTree, currentTree).CompareSchemas(currentTree).GetChanges();
+			foreach (var change in changes)
+			{
+				string name = change.Item.Queue?.Path ?? change.Item.TreeLabel;
+				if (importer.CanItemBeExcluded(change.Item))
+				{
+					output.WriteLine("Excluded (" + importer.TextThatCanBeExcluded() + "): " + name);
+					continue;
+				}
+				output.WriteLine(change.ChangeType + ": " + name);
+				if (apply && change.ChangeType == SchemaChangeType.Create)
+					importer.CreateObjectAsync(machine, change.Item, worker).Wait();
+				else if (apply)
+					importer.UpdateObjectAsync(machine, change, worker).Wait();
+			}
+			if (changes.Count == 0)
+				output.WriteLine("No differences.");
 		}
 
 		private void View(QueueDataInfo queue, Dictionary<string, string> settings)

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using Evbevik.ActiveMQ;
 using Evbevik.Common;
 using Evbevik.GUI.Shared.MQ;
 using MessageProxyLib.MQ;
@@ -17,6 +18,8 @@ namespace MQExplorer
 		/// </summary>
 		public static readonly Dictionary<QueueType, Func<IDisplayableFieldsFactory>> MessageFieldFactories = new Dictionary<QueueType, Func<IDisplayableFieldsFactory>>
 		{
+			[QueueType.AMQQueue] = () => new AMQMessageFieldFactory(),
+			[QueueType.AMQTopic] = () => new AMQMessageFieldFactory(),
 		};
 
 		/// <summary>
@@ -24,6 +27,8 @@ namespace MQExplorer
 		/// </summary>
 		public static readonly Dictionary<QueueType, Func<IDisplayableFieldsFactory>> QueueFieldFactories = new Dictionary<QueueType, Func<IDisplayableFieldsFactory>>
 		{
+			[QueueType.AMQQueue] = () => new AMQQueueFieldFactory(),
+			[QueueType.AMQTopic] = () => new AMQTopicFieldFactory(),
 		};
 
 		/// <summary>
@@ -31,6 +36,16 @@ namespace MQExplorer
 		/// </summary>
 		public static readonly Dictionary<QueueType, MessagingSystemType> Systems = new Dictionary<QueueType, MessagingSystemType>
 		{
+			[QueueType.AMQQueue] = MessagingSystemType.ActiveMQ,
+			[QueueType.AMQTopic] = MessagingSystemType.ActiveMQ,
+		};
+
+		/// <summary>
+		/// Columns of tree items that are no queue (their Tag), by the Tag's type.
+		/// </summary>
+		public static readonly Dictionary<Type, Func<IDisplayableFieldsFactory>> ItemFieldFactories = new Dictionary<Type, Func<IDisplayableFieldsFactory>>
+		{
+			[typeof(AMQTopicSubscriber)] = () => new AMQSubscriberFieldFactory(),
 		};
 
 		private readonly Dictionary<QueueType, Func<IDisplayableFieldsFactory>> factories;

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using Evbevik.ActiveMQ.Projects;
 
 namespace MQExplorer
 {
@@ -10,6 +11,7 @@ namespace MQExplorer
 	{
 		public static readonly Dictionary<string, Type> BySystem = new Dictionary<string, Type>(StringComparer.OrdinalIgnoreCase)
 		{
+			["ActiveMQ"] = typeof(AMQMachineItem),
 		};
 	}
 }

@@ -7,6 +7,7 @@ using Evbevik.Common;
 using Evbevik.Common.Projects;
 using Evbevik.GUI.Shared.MQ;
 using Evbevik.GUI.Shared.Projects;
+using Evbevik.GUI.Shared.Schema;
 using Evbevik.GUI.Shared.Settings;
 using Evbevik.GUI.Shared.Utils;
 using Evbevik.GUI.Shared.Utils.Updater;
@@ -61,6 +62,7 @@ namespace MQExplorer
 
 			DisplayFieldsFactory.CreateMessageFieldRepository = () => new DisplayFieldRepository(true);
 			DisplayFieldsFactory.CreateQueueFieldRepository = () => new DisplayFieldRepository(false);
+			SchemaFactoriesRepository.Instance = new SchemaFactories();
 			UserSettings.Load();
 			QueueViewsRepository.ResetInstances();
 

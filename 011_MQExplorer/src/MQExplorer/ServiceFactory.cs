@@ -1,5 +1,8 @@
 using System;
 using System.Collections.Generic;
+using Evbevik.ActiveMQ.Internal;
+using Evbevik.ActiveMQ.Projects;
+using Evbevik.ActiveMQ.Services;
 using Evbevik.Common;
 using Evbevik.Common.Services;
 using MessageProxyLib.MQ;
@@ -18,6 +21,8 @@ namespace MQExplorer
 		{
 			switch (machine)
 			{
+				case AMQMachineItem amq:
+					return new AMQBrokerService(amq);
 				default:
 					throw Unsupported(machine.MessagingSystemType, "browsing");
 			}
@@ -72,6 +77,12 @@ namespace MQExplorer
 		{
 			switch (machine)
 			{
+				case AMQMachineItem amq when kind == "queue":
+					new AMQBrokerProxy(amq).CreateQueue(name);
+					break;
+				case AMQMachineItem amq when kind == "topic":
+					new AMQBrokerProxy(amq).CreateTopic(name);
+					break;
 				default:
 					throw Unsupported(machine.MessagingSystemType, "create " + kind);
 			}

@@ -1,0 +1,39 @@
+using System;
+using Evbevik.ActiveMQ.Projects;
+using Evbevik.Common;
+using Evbevik.GUI.Shared.Schema;
+using MessageProxyLib.MQ;
+using MQExplorer.Schema;
+using MQExplorer.Schema.Specific;
+
+namespace MQExplorer
+{
+	/// <summary>
+	/// The schema exporter and importer of each messaging system. Each system adds its own
+	/// branch; a system without a branch has no schema export or import.
+	/// </summary>
+	public class SchemaFactories : ISchemaFactories
+	{
+		public BaseSchemaImporter GetSpecificImporter(MessagingSystemType type, MachineItem targetMachine)
+		{
+			switch (type)
+			{
+				case MessagingSystemType.ActiveMQ:
+					return new AMQSchemaImporter();
+				default:
+					throw new NotSupportedException(type + " has no schema import.");
+			}
+		}
+
+		public BaseSchemaExporter GetSpecificExporter(MachineItem machine)
+		{
+			switch (machine)
+			{
+				case AMQMachineItem amq:
+					return new AMQSchemaExporter(amq);
+				default:
+					throw new NotSupportedException(machine.MessagingSystemType + " has no schema export.");
+			}
+		}
+	}
+}
