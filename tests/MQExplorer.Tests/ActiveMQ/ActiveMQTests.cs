@@ -1,0 +1,125 @@
+using System;
+using System.IO;
+using System.Net;
+using Evbevik.ActiveMQ.Internal;
+using Evbevik.ActiveMQ.Projects;
+using Evbevik.Common;
+using MQExplorer.Schema.Specific;
+using Xunit;
+
+namespace MQExplorer.Tests.ActiveMQ
+{
+	/// <summary>
+	/// The ActiveMQ jobs from the program's start, against the local broker (.ci/hosts/activemq.sh).
+	/// </summary>
+	public class ActiveMQTests
+	{
+		private const string M = "amqtests";
+		private static readonly string Port = Environment.GetEnvironmentVariable("AMQ_JOLOKIA_PORT") ?? "8161";
+
+		public ActiveMQTests()
+		{
+			if (!Cli.Run("machines").Output.Contains(M))
+				Assert.Equal(0, Cli.Run("add-machine", "ActiveMQ", M, "Host=127.0.0.1", "Port=" + Port).Code);
+		}
+
+		/// <summary>
+		/// Calls the broker's JMX directly, for what the program has no command for.
+		/// </summary>
+		private static void Jmx(string mbean, string operation, string arguments = "")
+		{
+			string request = "{\"type\":\"exec\",\"mbean\":\"org.apache.activemq:type=Broker,brokerName=localhost" + mbean + "\",\"operation\":\"" + operation
+			                 + "\",\"arguments\":[" + arguments + "]}";
+			using (var web = new WebClient())
+			{
+				web.Headers[HttpRequestHeader.ContentType] = "application/json";
+				Assert.Contains("\"status\":200", web.UploadString("http://127.0.0.1:" + Port + "/api/jolokia", request));
+			}
+		}
+
+		private static string Ok(params string[] args)
+		{
+			var result = Cli.Run(args);
+			Assert.True(result.Code == 0, result.Output);
+			return result.Output;
+		}
+
+		[Fact]
+		public void AddMachineTakesHostAndPort()
+		{
+			Assert.Contains(M + " (ActiveMQ)\t", Ok("machines"));
+			var result = Cli.Run("add-machine", "ActiveMQ", "amqbad", "Host=127.0.0.1", "Port=1");
+			Assert.Equal(0, result.Code);
+			Assert.Equal(1, Cli.Run("tree", "amqbad").Code);
+			Ok("remove-machine", "amqbad");
+		}
+
+		[Fact]
+		public void CreateQueueTopicAndTreeWithSubscribers()
+		{
+			Ok("create", M, "queue", "t.orders");
+			Ok("create", M, "topic", "t.news");
+			Jmx("", "createDurableSubscriber", "\"c1\",\"s1\",\"t.news\",null");
+			string tree = Ok("tree", M);
+			Assert.Contains("t.orders (0)\t[Queues/t.orders]", tree);
+			Assert.Contains("t.news\t[Topics/t.news]", tree);
+			Assert.Contains("s1 (c1)\t[Topics/t.news/s1 (c1)]", tree);
+		}
+
+		[Fact]
+		public void PropertiesAreTheBrokerStatistics()
+		{
+			Ok("create", M, "queue", "t.stats");
+			Jmx(",destinationType=Queue,destinationName=t.stats", "purge");
+			Jmx(",destinationType=Queue,destinationName=t.stats", "sendTextMessage(java.lang.String)", "\"" + new string('x', 3000) + "\"");
+			Assert.Contains("t.stats (1)", Ok("tree", M));
+			string queue = Ok("properties", M, "Queues/t.stats");
+			Assert.Contains("Count: 1\n", queue.Replace("\r", ""));
+			Assert.Contains("DLQ: False", queue);
+			Assert.Matches("Memory Usage: [1-9][0-9]* KB", queue);
+
+			Ok("create", M, "topic", "t.subs");
+			Jmx("", "createDurableSubscriber", "\"c2\",\"s2\",\"t.subs\",null");
+			Assert.Contains("Consumer #: 1", Ok("properties", M, "Topics/t.subs"));
+			string subscriber = Ok("properties", M, "Topics/t.subs/s2 (c2)");
+			Assert.Contains("Client ID: c2", subscriber);
+			Assert.Contains("Destination: t.subs", subscriber);
+		}
+
+		[Fact]
+		public void SchemaExportCompareImportRoundTrip()
+		{
+			Ok("create", M, "queue", "t.schema");
+			string file = Path.GetTempFileName();
+			Ok("export-schema", M, file, "Queues/t.schema");
+			Assert.Contains("\"Name\": \"t.schema\"", File.ReadAllText(file));
+			Assert.Contains("No differences.", Ok("compare-schema", M, file));
+
+			Ok("delete-queue", M, "Queues/t.schema");
+			File.WriteAllText(file, File.ReadAllText(file).Replace("\"Topics\": []", "\"Topics\": [{\"Name\": \"ActiveMQ.Advisory.t\"}]"));
+			Assert.Contains("Create: " + M + "/queue://t.schema", Ok("compare-schema", M, file));
+			Assert.DoesNotContain("t.schema", Ok("tree", M));
+
+			string import = Ok("import-schema", M, file);
+			Assert.Contains("Excluded (Advisory topics): " + M + "/topic://ActiveMQ.Advisory.t", import);
+			string tree = Ok("tree", M);
+			Assert.Contains("[Queues/t.schema]", tree);
+			Assert.DoesNotContain("ActiveMQ.Advisory.t\t", tree);
+		}
+
+		[Fact]
+		public void DestinationNamesAndPaths()
+		{
+			var machine = new AMQMachineItem { MachineName = "m" };
+			var queue = new AMQQueueDataInfo("QUEUE://orders", machine);
+			Assert.Equal(("orders", "m/queue://orders", "queue://orders", QueueType.AMQQueue), (queue.QueueName, queue.Path, queue.AMQPath, queue.QueueType));
+			var topic = new AMQTopicDataInfo("topic://ActiveMQ.Advisory.Queue", machine);
+			Assert.Equal(("ActiveMQ.Advisory.Queue", "m/topic://ActiveMQ.Advisory.Queue", QueueType.AMQTopic), (topic.QueueName, topic.Path, topic.QueueType));
+
+			var importer = new AMQSchemaImporter();
+			Assert.True(importer.CanItemBeExcluded(TreeItem.CreateForQueue(topic)));
+			Assert.False(importer.CanItemBeExcluded(TreeItem.CreateForQueue(new AMQQueueDataInfo("ActiveMQ.Advisory.Queue", machine))));
+			Assert.False(importer.CanItemBeExcluded(TreeItem.CreateForQueue(new AMQTopicDataInfo("news", machine))));
+		}
+	}
+}
