@@ -7,8 +7,9 @@ state="${MQE_STATE:-/tmp/mqe-state}/activemq"
 port="${AMQ_JOLOKIA_PORT:-8161}"
 case "$1" in
   install)
-    dpkg -s activemq libjolokia-core-java libjetty9-java >/dev/null 2>&1 ||
-      DEBIAN_FRONTEND=noninteractive apt-get -o DPkg::Lock::Timeout=900 install -y activemq libjolokia-core-java libjetty9-java
+    pkgs="activemq libjolokia-core-java libjetty9-java"
+    dpkg -s $pkgs >/dev/null 2>&1 || DEBIAN_FRONTEND=noninteractive apt-get -o DPkg::Lock::Timeout=900 install -y -qq $pkgs ||
+      { apt-get update -qq; DEBIAN_FRONTEND=noninteractive apt-get -o DPkg::Lock::Timeout=900 install -y -qq $pkgs; }
     ;;
   start)
     rm -rf "$state"
