@@ -6,6 +6,7 @@ set -e
 here="$(cd "$(dirname "$0")" && pwd)"
 base="${1:?state folder}"
 port="${AMQ_JOLOKIA_PORT:-8161}"
+if curl -s -o /dev/null "http://127.0.0.1:$port/"; then echo "127.0.0.1:$port is in use already" >&2; exit 1; fi
 mkdir -p "$base/conf" "$base/data" "$base/lib"
 cp "$here/activemq.xml" "$here/log4j.properties" "$base/conf/"
 for j in jetty9-server jetty9-servlet jetty9-http jetty9-io jetty9-util jetty9-security servlet-api jolokia-core json-simple; do
