@@ -9,6 +9,7 @@ using Evbevik.Common.Projects;
 using Evbevik.Common.Services;
 using Evbevik.GUI.Shared.CustomFields;
 using Evbevik.GUI.Shared.MessageViews;
+using Evbevik.GUI.Shared.MessageViews.Compression;
 using Evbevik.GUI.Shared.Schema;
 using Evbevik.GUI.Shared.Settings;
 using Evbevik.GUI.Shared.Utils;
@@ -388,7 +389,7 @@ namespace MQExplorer
 
 		private IMessageListService StartListing(QueueDataInfo queue, QueueViewSettings view)
 		{
-			var list = Program.Services.GetMessageListService(queue);
+			var list = new CompressionMessageListAdapter(Program.Services.GetMessageListService(queue), view);
 			list.StartFetchingMessages(queue, view.MessageFieldSet.SelectedFields, null);
 			return list;
 		}
@@ -449,7 +450,8 @@ namespace MQExplorer
 			var message = Program.Services.CreateMessage(queue);
 			message.MessageBody = file == "-" ? ReadAll(Console.OpenStandardInput()) : File.ReadAllBytes(file);
 			SetMembers(message, properties);
-			string id = Program.Services.GetQueueService(queue).SendMessageAsync(message, new SendingParams()).Result;
+			var service = new CompressionQueueServiceAdapter(Program.Services.GetQueueService(queue), QueueViewsRepository.GetViewForQueue(queue));
+			string id = service.SendMessageAsync(message, new SendingParams()).Result;
 			output.WriteLine("Sent " + id);
 		}
 

@@ -2,6 +2,9 @@ using System.Text;
 using Evbevik.Common;
 using Evbevik.GUI.Shared.CustomFields;
 using Evbevik.GUI.Shared.MessageViews;
+using Evbevik.GUI.Shared.MessageViews.Compression;
+using Evbevik.GUI.Shared.Settings;
+using MessageProxyLib.MQ;
 using Xunit;
 
 namespace MQExplorer.Tests.Core
@@ -36,6 +39,33 @@ namespace MQExplorer.Tests.Core
 			Assert.Equal("hé", BodyTextDecoder.Decode(null, Encoding.Unicode.GetBytes("hé"), BodyTextEncoding.AUTO, null));
 			Assert.Equal("hé", BodyTextDecoder.Decode(null, Encoding.UTF8.GetBytes("hé"), BodyTextEncoding.AUTO, null));
 			Assert.Equal("", BodyTextDecoder.Decode(null, null, BodyTextEncoding.UTF8, null));
+		}
+	
+		[Theory]
+		[InlineData(CompressionType.GZIP)]
+		[InlineData(CompressionType.DEFLATE)]
+		[InlineData(CompressionType.ZIP)]
+		public void CompressedBodiesRoundTrip(CompressionType compression)
+		{
+			Assert.Equal(0, Cli.Run("machines").Code);
+			var view = QueueViewSettings.CreateDefaultFromUserSettings(QueueType.AMQQueue, "compressed");
+			view.BodyCompression = compression;
+			var sent = new BodyMessage("hello hello hello");
+			BodyCompressor.BeforeSending(sent, view);
+			byte[] wire = sent.MessageBody;
+			BodyCompressor.AfterSending(sent, view);
+			Assert.Equal("hello hello hello", Encoding.UTF8.GetString(sent.MessageBody));
+			Assert.NotEqual(sent.MessageBody, wire);
+
+			var received = new BodyMessage(wire);
+			BodyCompressor.Decompress(received, compression);
+			Assert.Equal("hello hello hello", Encoding.UTF8.GetString(received.MessageBody));
+			Assert.Equal(wire, received.CompressionInfo.OriginalBody);
+
+			var plain = new BodyMessage("not compressed");
+			BodyCompressor.Decompress(plain, compression);
+			Assert.True(plain.CompressionInfo.DecompressionFailed);
+			Assert.Equal("not compressed", Encoding.UTF8.GetString(plain.MessageBody));
 		}
 	}
 }
