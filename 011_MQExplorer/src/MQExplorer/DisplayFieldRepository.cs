@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using Evbevik.ActiveMQ;
 using Evbevik.Common;
 using Evbevik.MSMQ;
 using Evbevik.GUI.Shared.MQ;
@@ -26,6 +27,8 @@ namespace MQExplorer
 			[QueueType.Subqueue] = () => new MSMQMessageFieldFactory(QueueType.Inbox),
 			[QueueType.Outgoing] = () => new MSMQMessageFieldFactory(QueueType.Connection),
 			[QueueType.System] = () => new MSMQMessageFieldFactory(QueueType.Acknowledgment),
+			[QueueType.AMQQueue] = () => new AMQMessageFieldFactory(),
+			[QueueType.AMQTopic] = () => new AMQMessageFieldFactory(),
 		};
 
 		/// <summary>
@@ -41,6 +44,8 @@ namespace MQExplorer
 			[QueueType.Outgoing] = () => new OutgoingQueueFieldFactory(),
 			[QueueType.System] = () => new SystemQueueFieldFactory(),
 			[QueueType.Subqueue] = () => new SystemQueueFieldFactory(),
+			[QueueType.AMQQueue] = () => new AMQQueueFieldFactory(),
+			[QueueType.AMQTopic] = () => new AMQTopicFieldFactory(),
 		};
 
 		/// <summary>
@@ -56,6 +61,16 @@ namespace MQExplorer
 			[QueueType.Outgoing] = MessagingSystemType.MSMQ,
 			[QueueType.System] = MessagingSystemType.MSMQ,
 			[QueueType.Subqueue] = MessagingSystemType.MSMQ,
+			[QueueType.AMQQueue] = MessagingSystemType.ActiveMQ,
+			[QueueType.AMQTopic] = MessagingSystemType.ActiveMQ,
+		};
+
+		/// <summary>
+		/// Columns of tree items that are no queue (their Tag), by the Tag's type.
+		/// </summary>
+		public static readonly Dictionary<Type, Func<IDisplayableFieldsFactory>> ItemFieldFactories = new Dictionary<Type, Func<IDisplayableFieldsFactory>>
+		{
+			[typeof(AMQTopicSubscriber)] = () => new AMQSubscriberFieldFactory(),
 		};
 
 		private readonly Dictionary<QueueType, Func<IDisplayableFieldsFactory>> factories;

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using Evbevik.ActiveMQ.Projects;
 
 namespace MQExplorer
 {
@@ -11,6 +12,7 @@ namespace MQExplorer
 		public static readonly Dictionary<string, Type> BySystem = new Dictionary<string, Type>(StringComparer.OrdinalIgnoreCase)
 		{
 			["MSMQ"] = typeof(Evbevik.MSMQ.Projects.MSMQMachineItem),
+			["ActiveMQ"] = typeof(AMQMachineItem),
 		};
 	}
 }

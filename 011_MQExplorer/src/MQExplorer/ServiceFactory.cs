@@ -1,6 +1,9 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using Evbevik.ActiveMQ.Internal;
+using Evbevik.ActiveMQ.Projects;
+using Evbevik.ActiveMQ.Services;
 using Evbevik.Common;
 using Evbevik.Common.Services;
 using Evbevik.GUI.Shared.Settings;
@@ -27,6 +30,8 @@ namespace MQExplorer
 			{
 				case MSMQMachineItem msmq:
 					return new MSMQBrokerService(msmq, GetMSMQQueueingService(msmq));
+				case AMQMachineItem amq:
+					return new AMQBrokerService(amq);
 				default:
 					throw Unsupported(machine.MessagingSystemType, "browsing");
 			}
@@ -108,6 +113,12 @@ namespace MQExplorer
 						throw new ArgumentException("An MSMQ queue is created with Transactional=true|false only; set the rest with set.");
 					GetMSMQQueueingService(msmq).CreateQueue(new UserQueueDataInfo(msmq.MachineName + "\\" + name,
 						transactional ? QueueTransactionalStatus.Transactional : QueueTransactionalStatus.NonTransactional, QueueType.Private, msmq));
+					break;
+				case AMQMachineItem amq when kind == "queue":
+					new AMQBrokerProxy(amq).CreateQueue(name);
+					break;
+				case AMQMachineItem amq when kind == "topic":
+					new AMQBrokerProxy(amq).CreateTopic(name);
 					break;
 				default:
 					throw Unsupported(machine.MessagingSystemType, "create " + kind);
