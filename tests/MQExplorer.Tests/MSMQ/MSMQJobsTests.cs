@@ -3,6 +3,11 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
+using Evbevik.Common;
+using Evbevik.MSMQ;
+using Evbevik.MSMQ.Projects;
+using Evbevik.MSMQ.Services.Queueing;
+using MQExplorer.MQ;
 using Xunit;
 
 namespace MQExplorer.Tests.MSMQ
@@ -65,12 +70,14 @@ namespace MQExplorer.Tests.MSMQ
 		{
 			var queue = NewQueue("tree");
 			Send(queue, "t");
+			var local = new MSMQMachineItem { MachineName = "localhost" };
+			new DirectQueueingService(local).SendMessage(new UserQueueDataInfo(@"otherhost\private$\" + prefix + "far", QueueTransactionalStatus.Unknown, QueueType.PrivateRemote, local), new MessageProxy(), QueueTransactionalStatus.Unknown);
 			var tree = Ok("tree", Machine);
+			Assert.Contains("otherhost\\private$\\" + prefix + "far (", tree);
 			Assert.Contains(prefix + "tree (1)\t[" + queue + "]", tree);
 			Assert.Contains("journal (0)\t[" + queue + "/journal]", tree);
 			Assert.Contains("[System queues/Transactional dead-letter messages]", tree);
 			Assert.Contains("Public queues", tree);
-			Assert.Contains("Outgoing queues", tree);
 		}
 
 		[Fact]

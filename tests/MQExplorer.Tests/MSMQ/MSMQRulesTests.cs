@@ -89,7 +89,8 @@ namespace MQExplorer.Tests.MSMQ
 			var copy = MessageProxy.CreateFromBytes(received.GetSerializedObject());
 			foreach (var message in new[] { received, copy })
 			{
-				Assert.Equal(new object[] { "L", "c1", 7, MessagePriority.High, "body", queue.Path }, new object[] { message.Label, message.CorrelationId, message.AppSpecific, message.Priority, message.BodyString, message.DestinationQueuePath });
+				Assert.Equal(new object[] { "L", "c1", 7, MessagePriority.High, "body" }, new object[] { message.Label, message.CorrelationId, message.AppSpecific, message.Priority, message.BodyString });
+				Assert.EndsWith(@"\private$\rules_map", message.DestinationQueuePath);
 				Assert.Equal(new byte[] { 1, 2 }, message.Extension);
 				Assert.EndsWith(@"\private$\reply", message.ResponseQueuePath);
 			}

@@ -489,7 +489,8 @@ namespace Evbevik.MSMQ.Services.Queueing
             properties["UnacknowledgedMessagesCount"] = managementProps.GetUI4(PROPID_MGMT_QUEUE_EOD_NO_ACK_COUNT);
             properties["UnprocessedMessagesCount"] = managementProps.GetUI4(PROPID_MGMT_QUEUE_EOD_NO_READ_COUNT);
             properties["QueueState"] = managementProps.GetString(PROPID_MGMT_QUEUE_STATE);
-            properties["MessageQuotaUsed"] = managementProps.GetUI4(PROPID_MGMT_QUEUE_USED_QUOTA);
+            // Bytes, shown in whole kilobytes as for user queues.
+            properties["MessageQuotaUsed"] = (uint)Math.Ceiling(managementProps.GetUI4(PROPID_MGMT_QUEUE_USED_QUOTA) / 1024D);
             // Null hops become an empty string so the entry is always present.
             var hops = MSMQProxy.GetNextHops(queue.MachineName, pf.CountPath);
             properties["NextHops"] = hops != null ? string.Join(" | ", hops) : "";
