@@ -7,7 +7,9 @@ STATE="${MQE_STATE:-/tmp/mqe-state}"
 STORE="$STATE/msmq-store"
 case "${1:-}" in
   install)
-    command -v gcc >/dev/null || apt-get -o DPkg::Lock::Timeout=900 install -y gcc libc6-dev
+    if ! command -v gcc >/dev/null; then
+      apt-get -o DPkg::Lock::Timeout=900 install -y gcc libc6-dev || { apt-get update -qq && apt-get -o DPkg::Lock::Timeout=900 install -y gcc libc6-dev; }
+    fi
     ;;
   start)
     mkdir -p "$STATE"
