@@ -5,7 +5,7 @@ namespace Evbevik.ASB
     /// </summary>
     public enum ASBConnectionType
     {
-        SharedString,
+        ConnectionString,
         AzureLogin,
         Emulator
     }

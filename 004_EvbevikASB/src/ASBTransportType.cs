@@ -5,7 +5,7 @@ namespace Evbevik.ASB
     /// </summary>
     public enum ASBTransportType
     {
-        Auto,
+        Default,
         SBMP,
         Amqp,
         AmqpWebSockets

@@ -1,6 +1,5 @@
 using Azure.Messaging.ServiceBus;
 using Evbevik.AzureSB;
-using Common.Queue.Repositories;
 using Evbevik.ASB.Internal;
 using Newtonsoft.Json;
 using MessageProxyLib.MQ;
