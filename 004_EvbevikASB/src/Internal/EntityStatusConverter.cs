@@ -55,5 +55,23 @@ namespace Evbevik.ASB.Internal
             return Azure.Messaging.ServiceBus.Administration.EntityStatus.Disabled;
            
         }
+
+        /// <summary>
+        /// Copies the description's fields to the properties of the same name. Status is an enum of
+        /// its own on each side, and the SDK names the expiry dead-lettering flag
+        /// DeadLetteringOnMessageExpiration. Unset (null) fields are left out, as the SDK refuses them.
+        /// </summary>
+        public static void CopySettings(object description, object properties)
+        {
+            foreach (var field in description.GetType().GetFields())
+            {
+                var property = properties.GetType().GetProperty(field.Name == "EnableDeadLetteringOnMessageExpiration" ? "DeadLetteringOnMessageExpiration" : field.Name);
+                object value = field.GetValue(description);
+                if (property != null && property.GetSetMethod() != null && value != null)
+                {
+                    property.SetValue(properties, value is EntityStatus status ? EntityStatusConverter.Convert(status) : value);
+                }
+            }
+        }
     }
 }

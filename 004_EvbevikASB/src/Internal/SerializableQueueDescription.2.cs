@@ -138,7 +138,7 @@ namespace Evbevik.ASB.Internal
         public CreateQueueOptions GetCreateOptions()
         {
             CreateQueueOptions options = new CreateQueueOptions(Path);
-            ReflectionUtil.CopyObjWithFieldsToObjWithProps(this, options);
+            EntityStatusConverter.CopySettings(this, options);
             return options;
         }
     }

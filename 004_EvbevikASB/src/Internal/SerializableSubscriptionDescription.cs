@@ -118,7 +118,7 @@ namespace Evbevik.ASB.Internal
         internal CreateSubscriptionOptions GetCreateOptions()
         {
             CreateSubscriptionOptions options = new CreateSubscriptionOptions(TopicPath,Name);
-            ReflectionUtil.CopyObjWithFieldsToObjWithProps(this, options);
+            EntityStatusConverter.CopySettings(this, options);
             return options;
         }
     }

@@ -112,7 +112,7 @@ namespace Evbevik.ASB.Internal
         public CreateTopicOptions GetCreateOptions()
         {
             CreateTopicOptions options = new CreateTopicOptions(Path);
-            ReflectionUtil.CopyObjWithFieldsToObjWithProps(this, options);
+            EntityStatusConverter.CopySettings(this, options);
             return options;
         }
 

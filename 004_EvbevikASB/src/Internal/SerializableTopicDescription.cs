@@ -81,8 +81,8 @@ namespace Evbevik.ASB.Internal
         {
             var description = new CreateTopicOptions(Path);
             // Path goes through the constructor. The other settings are copied by
-            // ReflectionUtil.CopyObjWithFieldsToObjWithProps.
-            ReflectionUtil.CopyObjWithFieldsToObjWithProps(this, description);
+            // EntityStatusConverter.CopySettings.
+            EntityStatusConverter.CopySettings(this, description);
             return description;
         }
     }

@@ -74,7 +74,7 @@ namespace Evbevik.ASB.Services
             // The current properties are fetched first so that fields the description does not
             // carry keep their server values when the update is sent.
             QueueProperties properties = (await adminClient.GetQueueAsync(queue.AzurePath)).Value;
-            ReflectionUtil.CopyObjWithFieldsToObjWithProps(queue.QueueDescription, properties);
+            EntityStatusConverter.CopySettings(queue.QueueDescription, properties);
             await adminClient.UpdateQueueAsync(properties);
         }
 
@@ -94,7 +94,7 @@ namespace Evbevik.ASB.Services
         public async Task UpdateTopicAsync(ASBTopicDataInfo topic)
         {
             TopicProperties properties = (await adminClient.GetTopicAsync(topic.AzurePath)).Value;
-            ReflectionUtil.CopyObjWithFieldsToObjWithProps(topic.TopicDescription, properties);
+            EntityStatusConverter.CopySettings(topic.TopicDescription, properties);
             await adminClient.UpdateTopicAsync(properties);
         }
 
@@ -120,7 +120,7 @@ namespace Evbevik.ASB.Services
         public async Task UpdateSubscriptionAsync(ASBSubscriptionInfo subscription, List<ASBRuleInfo> rules)
         {
             SubscriptionProperties properties = (await adminClient.GetSubscriptionAsync(subscription.SubsDescription.TopicPath, subscription.SubsDescription.Name)).Value;
-            ReflectionUtil.CopyObjWithFieldsToObjWithProps(subscription.SubsDescription, properties);
+            EntityStatusConverter.CopySettings(subscription.SubsDescription, properties);
             await adminClient.UpdateSubscriptionAsync(properties);
 
             // Unlike creation, rules are synced on every update, so a null list here reaches

@@ -55,11 +55,11 @@ namespace Evbevik.ASB.Services
 
         public SerializableMessageCountDetails FetchCountDetails()
         {
-            switch (queue.QueueType)
+            switch (queue is ASBSubqueue ? QueueType.Subqueue : queue.QueueType)
             {
-                case QueueType.Queue:
+                case QueueType.ASBQueue:
                     return SerializableQueueDescription.CreateCounts(ASB2ConnectionFactory.GetAdminClient(machine).GetQueueRuntimePropertiesAsync(queue.DisplayName).Result);
-                case QueueType.Topic:
+                case QueueType.ASBTopic:
                     var topicMessageCountDetails = SerializableTopicDescription.CreateCounts(ASB2ConnectionFactory.GetAdminClient(machine).GetTopicRuntimePropertiesAsync(queue.DisplayName).Result);
                     // Topic counts are combined with the sums over its subscriptions before being
                     // returned.
@@ -144,7 +144,7 @@ namespace Evbevik.ASB.Services
             }
             else
             {
-                ServiceBusReceiver receiver = Client.CreateReceiver(queue.AzurePath, new ServiceBusReceiverOptions() { ReceiveMode = ServiceBusReceiveMode.ReceiveAndDelete });
+                ServiceBusReceiver receiver = ASB2ConnectionFactory.CreateReceiver(Client, queue, ServiceBusReceiveMode.ReceiveAndDelete);
                 try
                 {
                     purgedCount = 0;

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using Evbevik.ASB;
 using Evbevik.Common;
 using Evbevik.GUI.Shared.MQ;
 using MessageProxyLib.MQ;
@@ -17,6 +18,14 @@ namespace MQExplorer
 		/// </summary>
 		public static readonly Dictionary<QueueType, Func<IDisplayableFieldsFactory>> MessageFieldFactories = new Dictionary<QueueType, Func<IDisplayableFieldsFactory>>
 		{
+			{ QueueType.ASBQueue, () => new ASBMessageFieldFactory(QueueType.ASBQueue) },
+			{ QueueType.ASBTopic, () => new ASBMessageFieldFactory(QueueType.ASBTopic) },
+			{ QueueType.ASBSubscription, () => new ASBMessageFieldFactory(QueueType.ASBSubscription) },
+			{ QueueType.ASBDeadletter, () => new ASBMessageFieldFactory(QueueType.ASBDeadletter) },
+			{ QueueType.ASBScheduled, () => new ASBMessageFieldFactory(QueueType.ASBScheduled) },
+			{ QueueType.ASBDeferred, () => new ASBMessageFieldFactory(QueueType.ASBDeferred) },
+			{ QueueType.ASBTransfer, () => new ASBMessageFieldFactory(QueueType.ASBTransfer) },
+			{ QueueType.ASBTransferDeadletter, () => new ASBMessageFieldFactory(QueueType.ASBTransferDeadletter) },
 		};
 
 		/// <summary>
@@ -24,6 +33,14 @@ namespace MQExplorer
 		/// </summary>
 		public static readonly Dictionary<QueueType, Func<IDisplayableFieldsFactory>> QueueFieldFactories = new Dictionary<QueueType, Func<IDisplayableFieldsFactory>>
 		{
+			{ QueueType.ASBQueue, () => new ASBQueueFieldFactory() },
+			{ QueueType.ASBTopic, () => new ASBTopicFieldFactory() },
+			{ QueueType.ASBSubscription, () => new ASBSubscriptionFieldFactory() },
+			{ QueueType.ASBDeadletter, () => new ASBSubqueueFieldFactory() },
+			{ QueueType.ASBScheduled, () => new ASBSubqueueFieldFactory() },
+			{ QueueType.ASBDeferred, () => new ASBSubqueueFieldFactory() },
+			{ QueueType.ASBTransfer, () => new ASBSubqueueFieldFactory() },
+			{ QueueType.ASBTransferDeadletter, () => new ASBSubqueueFieldFactory() },
 		};
 
 		/// <summary>
@@ -31,6 +48,14 @@ namespace MQExplorer
 		/// </summary>
 		public static readonly Dictionary<QueueType, MessagingSystemType> Systems = new Dictionary<QueueType, MessagingSystemType>
 		{
+			{ QueueType.ASBQueue, MessagingSystemType.AzureSB },
+			{ QueueType.ASBTopic, MessagingSystemType.AzureSB },
+			{ QueueType.ASBSubscription, MessagingSystemType.AzureSB },
+			{ QueueType.ASBDeadletter, MessagingSystemType.AzureSB },
+			{ QueueType.ASBScheduled, MessagingSystemType.AzureSB },
+			{ QueueType.ASBDeferred, MessagingSystemType.AzureSB },
+			{ QueueType.ASBTransfer, MessagingSystemType.AzureSB },
+			{ QueueType.ASBTransferDeadletter, MessagingSystemType.AzureSB },
 		};
 
 		private readonly Dictionary<QueueType, Func<IDisplayableFieldsFactory>> factories;

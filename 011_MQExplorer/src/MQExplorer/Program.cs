@@ -7,6 +7,7 @@ using Evbevik.Common;
 using Evbevik.Common.Projects;
 using Evbevik.GUI.Shared.MQ;
 using Evbevik.GUI.Shared.Projects;
+using Evbevik.GUI.Shared.Services;
 using Evbevik.GUI.Shared.Settings;
 using Evbevik.GUI.Shared.Utils;
 using Evbevik.GUI.Shared.Utils.Updater;
@@ -59,6 +60,7 @@ namespace MQExplorer
 				licenseManager.NotifyNagDisplayed();
 			}
 
+			ServiceFactoryRepository.Instance = Services;
 			DisplayFieldsFactory.CreateMessageFieldRepository = () => new DisplayFieldRepository(true);
 			DisplayFieldsFactory.CreateQueueFieldRepository = () => new DisplayFieldRepository(false);
 			UserSettings.Load();

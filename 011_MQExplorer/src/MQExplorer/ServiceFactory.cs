@@ -1,10 +1,15 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
+using Evbevik.ASB;
+using Evbevik.ASB.Internal;
+using Evbevik.ASB.Services;
 using Evbevik.Common;
 using Evbevik.Common.Services;
 using MessageProxyLib.MQ;
 using MQExplorer.MQ;
 using MQExplorer.Utils;
+using Evbevik.GUI.Shared.Services;
 
 namespace MQExplorer
 {
@@ -12,21 +17,30 @@ namespace MQExplorer
 	/// The services of each messaging system for a machine or a queue. Each system adds its own
 	/// branch; a system without a branch does not offer the operation.
 	/// </summary>
-	public class ServiceFactory
+	public class ServiceFactory : IServiceFactory
 	{
 		public IBrokerService GetBrokerService(MachineItem machine)
 		{
 			switch (machine)
 			{
+				case ASBMachineItem asbMachine:
+					return GetASBBrokerService(asbMachine);
 				default:
 					throw Unsupported(machine.MessagingSystemType, "browsing");
 			}
+		}
+
+		public IASBBrokerService GetASBBrokerService(ASBMachineItem machine)
+		{
+			return new ASB2BrokerService(machine);
 		}
 
 		public IQueueService GetQueueService(QueueDataInfo queue)
 		{
 			switch (queue.Machine)
 			{
+				case ASBMachineItem _:
+					return ASB2QueueServiceFactory.GetQueueService(queue);
 				default:
 					throw Unsupported(queue.MessagingSystemType, "this queue operation");
 			}
@@ -36,6 +50,12 @@ namespace MQExplorer
 		{
 			switch (queue.Machine)
 			{
+				case ASBMachineItem _:
+					var asbList = new ASB2MessageListService();
+					// A session queue lists its messages session by session.
+					if (((ASBDestinationInfo)queue).DisplayGroupedSessions)
+						asbList.InitForSessions(ASB2QueueServiceFactory.GetQueueService(queue).GetSessionsAsync(new ForegroundWorker()).Result.ToList());
+					return asbList;
 				default:
 					throw Unsupported(queue.MessagingSystemType, "message listing");
 			}
@@ -48,6 +68,8 @@ namespace MQExplorer
 		{
 			switch (queue.Machine)
 			{
+				case ASBMachineItem _:
+					return new ASBMessage();
 				default:
 					throw Unsupported(queue.MessagingSystemType, "sending");
 			}
@@ -60,6 +82,16 @@ namespace MQExplorer
 		{
 			switch (queue.Machine)
 			{
+				case ASBMachineItem _ when action == "deadletter" || action == "defer" || action == "schedule":
+					var asbService = ASB2QueueServiceFactory.GetQueueService(queue);
+					if (action == "deadletter")
+						asbService.MoveToDeadLetterAsync(messages, argument, null, false, worker).Wait();
+					else if (action == "defer")
+						asbService.DeferMessagesAsync(messages, worker).Wait();
+					else
+						asbService.ScheduleMessagesAsync(messages, new SendingParams { ScheduledTime = DateTime.Parse(argument) }, worker).Wait();
+					asbService.CloseAsync().Wait();
+					return;
 				default:
 					throw Unsupported(queue.MessagingSystemType, "move " + action);
 			}
@@ -72,6 +104,26 @@ namespace MQExplorer
 		{
 			switch (machine)
 			{
+				case ASBMachineItem asbMachine when kind == "queue":
+					var queueDescription = new SerializableQueueDescription(name);
+					Commands.SetMembers(queueDescription, properties);
+					GetASBBrokerService(asbMachine).CreateQueueAsync(new ASBQueueDataInfo(name, asbMachine, queueDescription)).Wait();
+					return;
+				case ASBMachineItem asbMachine when kind == "topic":
+					var topicDescription = new SerializableTopicDescription(name);
+					Commands.SetMembers(topicDescription, properties);
+					GetASBBrokerService(asbMachine).CreateTopicAsync(new ASBTopicDataInfo(name, asbMachine, topicDescription)).Wait();
+					return;
+				case ASBMachineItem asbMachine when kind == "subscription":
+					// <topic>/<subscription>, rules as Rule=<name>:<SQL filter>
+					var broker = GetASBBrokerService(asbMachine);
+					asbMachine.LoadedMachine = broker.LoadMachine(new ForegroundWorker(), false, null);
+					var rules = TakeASBRules(properties);
+					var subsDescription = new SerializableSubscriptionDescription(name.Split('/')[0], name.Split('/')[1]);
+					Commands.SetMembers(subsDescription, properties);
+					var topic = asbMachine.ASBLoadedMachine.Topics.Find(t => t.AzurePath == subsDescription.TopicPath) ?? throw new ArgumentException("No topic " + subsDescription.TopicPath);
+					broker.CreateSubscriptionAsync(new ASBSubscriptionInfo(asbMachine, subsDescription, topic), rules).Wait();
+					return;
 				default:
 					throw Unsupported(machine.MessagingSystemType, "create " + kind);
 			}
@@ -84,9 +136,47 @@ namespace MQExplorer
 		{
 			switch (queue.Machine)
 			{
+				case ASBMachineItem asbMachine:
+					var asbBroker = GetASBBrokerService(asbMachine);
+					if (properties.TryGetValue("Status", out var status))
+					{
+						properties.Remove("Status");
+						asbBroker.SetStatusAsync(new[] { (ASBDestinationInfo)queue }, (EntityStatus)Enum.Parse(typeof(EntityStatus), status, true), new ForegroundWorker()).Wait();
+					}
+					if (properties.Count == 0)
+						return;
+					var rulesToSet = TakeASBRules(properties);
+					if (queue is ASBQueueDataInfo asbQueue)
+					{
+						Commands.SetMembers(asbQueue.QueueDescription, properties);
+						asbBroker.UpdateQueueAsync(asbQueue).Wait();
+					}
+					else if (queue is ASBTopicDataInfo asbTopic)
+					{
+						Commands.SetMembers(asbTopic.TopicDescription, properties);
+						asbBroker.UpdateTopicAsync(asbTopic).Wait();
+					}
+					else
+					{
+						var subscription = (ASBSubscriptionInfo)queue;
+						Commands.SetMembers(subscription.SubsDescription, properties);
+						asbBroker.UpdateSubscriptionAsync(subscription, rulesToSet ?? asbBroker.GetRulesAsync(subscription).Result).Wait();
+					}
+					return;
 				default:
 					throw Unsupported(queue.MessagingSystemType, "set");
 			}
+		}
+
+		/// <summary>
+		/// Takes the Service Bus rules, Rule=<name>:<SQL filter> (one per line), out of the properties.
+		/// </summary>
+		private static List<ASBRuleInfo> TakeASBRules(Dictionary<string, string> properties)
+		{
+			if (!properties.TryGetValue("Rule", out var text))
+				return null;
+			properties.Remove("Rule");
+			return text.Split('\n').Select(r => new ASBRuleInfo { Name = r.Substring(0, r.IndexOf(':')), FilterType = ASBFilterType.SQL, SQLFilterText = r.Substring(r.IndexOf(':') + 1) }).ToList();
 		}
 
 		private static Exception Unsupported(MessagingSystemType system, string operation)
