@@ -375,7 +375,7 @@ namespace MQExplorer
 			var message = Program.Services.CreateMessage(queue);
 			message.MessageBody = file == "-" ? ReadAll(Console.OpenStandardInput()) : File.ReadAllBytes(file);
 			SetMembers(message, properties);
-			string id = Program.Services.GetQueueService(queue).SendMessageAsync(message, new SendingParams()).Result;
+			string id = Program.Services.GetQueueService(queue).SendMessageAsync(message, new SendingParams { UseScheduleTimeFromMessage = true }).Result;
 			output.WriteLine("Sent " + id);
 		}
 
