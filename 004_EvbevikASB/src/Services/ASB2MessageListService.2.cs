@@ -142,8 +142,9 @@ namespace Evbevik.ASB.Services
         {
             try
             {
-                // Exceptions are swallowed so Close can always run from Dispose. Only the receiver
-                // is disposed here.
+                // Exceptions are swallowed so Close can always run from Dispose. Ending the
+                // enumeration closes the session receivers a partly read listing still holds.
+                messageEnumerator?.Dispose();
                 receiver?.DisposeAsync().AsTask().ConfigureAwait(false).GetAwaiter().GetResult();
             }
             catch
