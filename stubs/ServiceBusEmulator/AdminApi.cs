@@ -203,6 +203,9 @@ class AdminApi
     {
         description.Elements().Where(e => RuntimeFields.Contains(e.Name.LocalName)).Remove();
         if (description.Element(Sb + "Status") == null) description.Add(new XElement(Sb + "Status", "Active"));
+        // The namespace's default history window, which the client leaves out unless duplicate detection is on.
+        if (description.Name.LocalName != "SubscriptionDescription" && description.Element(Sb + "DuplicateDetectionHistoryTimeWindow") == null)
+            description.Add(new XElement(Sb + "DuplicateDetectionHistoryTimeWindow", "PT10M"));
         return description;
     }
 

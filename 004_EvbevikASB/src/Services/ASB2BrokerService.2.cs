@@ -1,4 +1,5 @@
 using Azure;
+using Newtonsoft.Json.Linq;
 using Azure.Messaging.ServiceBus.Administration;
 using Evbevik.ASB.Internal;
 using Evbevik.Common;
@@ -187,9 +188,16 @@ namespace Evbevik.ASB.Services
             var rules = properties.Select(ASBRuleInfo.CreateFromRuleProperties).ToList();
             subs.ApplyRules(rules);
         }
-        public async Task<List<ASBRuleInfo>> GetRulesAsync(ASBSubscriptionInfo subscription)
+        /// <summary>
+        /// The rules the subscription carries (loaded from the broker, or read from a schema), as
+        /// the schema import creates and updates subscriptions with them; no RulesJson means the
+        /// default rule alone.
+        /// </summary>
+        public Task<List<ASBRuleInfo>> GetRulesAsync(ASBSubscriptionInfo subscription)
         {
-            return (await GetRulesAsync(subscription.SubsDescription)).ToList();
+            return Task.FromResult(subscription.RulesJson != null
+                ? JArray.Parse(subscription.RulesJson).ToObject<List<ASBRuleInfo>>()
+                : new List<ASBRuleInfo> { ASBRuleInfo.CreateDefaultRule() });
         }
 
         public async Task<IEnumerable<ASBRuleInfo>> GetRulesAsync(SerializableSubscriptionDescription subsDescription)

@@ -13,6 +13,9 @@ using Evbevik.GUI.Shared.Settings;
 using Evbevik.GUI.Shared.Utils;
 using MessageProxyLib.MQ;
 using MQExplorer.MQ;
+using MQExplorer.Schema;
+using Evbevik.GUI.Shared.Schema;
+using Newtonsoft.Json.Linq;
 using MQExplorer.Utils;
 
 namespace MQExplorer
@@ -92,6 +95,15 @@ namespace MQExplorer
 					break;
 				case "set":
 					Program.Services.SetQueue(FindQueue(Arg(args, 1, "machine"), Arg(args, 2, "queue")), Properties(args, 3));
+					break;
+				case "export-schema":
+					ExportSchema(FindMachine(Arg(args, 1, "machine")), Arg(args, 2, "file"), args.Skip(3));
+					break;
+				case "compare-schema":
+					PrintComparison(CompareSchema(FindMachine(Arg(args, 1, "machine")), Arg(args, 2, "file")), "");
+					break;
+				case "import-schema":
+					ImportSchema(FindMachine(Arg(args, 1, "machine")), Arg(args, 2, "file"));
 					break;
 				default:
 					throw new ArgumentException("Unknown command: " + args[0]);
@@ -385,6 +397,72 @@ namespace MQExplorer
 			{
 				stream.CopyTo(memory);
 				return memory.ToArray();
+			}
+		}
+
+		/// <summary>
+		/// Writes the machine's schema, or that of the named queues, as JSON.
+		/// </summary>
+		private void ExportSchema(MachineItem machine, string file, IEnumerable<string> queues)
+		{
+			var json = new JObject();
+			var selected = queues.Select(q => FindQueue(machine, q)).ToList();
+			if (selected.Count == 0)
+				LoadTree(machine);
+			var exporter = SchemaFactoriesRepository.Instance.GetSpecificExporter(machine);
+			if (selected.Count == 0)
+			{
+				exporter.SetHeader(json, machine, SchemaType.Machine);
+				exporter.ExportMachineToJsonAsync(json, worker).Wait();
+			}
+			else
+				exporter.SetHeader(json, machine, exporter.ExportQueuesToJsonAsync(json, selected, worker).Result);
+			File.WriteAllText(file, json.ToString());
+			output.WriteLine("Exported to " + file);
+		}
+
+		/// <summary>
+		/// The schema in the file compared with the machine's current one.
+		/// </summary>
+		private ComparedTreeItem CompareSchema(MachineItem machine, string file)
+		{
+			var imported = SchemaImporter.ImportSchema(File.ReadAllText(file), machine);
+			var importedTree = Program.Services.GetBrokerService(imported.Machine).GetSchemaCompareTree();
+			var broker = Program.Services.GetBrokerService(machine);
+			LoadTree(machine);
+			var currentTree = broker.GetSchemaCompareTree();
+			SchemaFactoriesRepository.Instance.GetSpecificImporter(machine.MessagingSystemType, machine).LoadMissingDataAsync(broker, machine, currentTree, worker).Wait();
+			return new SchemaComparer(machine, importedTree, currentTree).CompareSchemas(currentTree);
+		}
+
+		private void PrintComparison(ComparedTreeItem item, string path)
+		{
+			foreach (var child in item.ChildItems ?? new List<ComparedTreeItem>())
+			{
+				string childPath = (path.Length == 0 ? "" : path + "/") + (child.ImportedName ?? child.CurrentName);
+				if ((child.ImportedItem ?? child.CurrentItem).IsQueue)
+				{
+					string state = child.IsNew ? "new" : child.IsRightOnly ? "only here" : child.IsConflict ? child.Conflict : child.IsModified ? "changed: " + ComparedTreeItem.GetChanges(new List<ComparedTreeItem> { child })[0].AllowedChangesText : "same";
+					output.WriteLine(childPath + "\t" + state.Replace("\n", "; "));
+				}
+				PrintComparison(child, childPath);
+			}
+		}
+
+		/// <summary>
+		/// Creates what the schema has and the machine lacks and updates what differs, leaving
+		/// out changes the broker refuses (conflicts).
+		/// </summary>
+		private void ImportSchema(MachineItem machine, string file)
+		{
+			var importer = SchemaFactoriesRepository.Instance.GetSpecificImporter(machine.MessagingSystemType, machine);
+			foreach (var change in CompareSchema(machine, file).GetChanges().Where(c => !c.IsConflict))
+			{
+				if (change.ChangeType == SchemaChangeType.Create)
+					importer.CreateObjectAsync(machine, change.Item, worker).Wait();
+				else
+					importer.UpdateObjectAsync(machine, change, worker).Wait();
+				output.WriteLine((change.ChangeType == SchemaChangeType.Create ? "Created " : "Updated ") + change.Item.TreeLabel);
 			}
 		}
 

@@ -7,6 +7,7 @@ using Evbevik.Common;
 using Evbevik.Common.Projects;
 using Evbevik.GUI.Shared.MQ;
 using Evbevik.GUI.Shared.Projects;
+using Evbevik.GUI.Shared.Schema;
 using Evbevik.GUI.Shared.Services;
 using Evbevik.GUI.Shared.Settings;
 using Evbevik.GUI.Shared.Utils;
@@ -61,6 +62,7 @@ namespace MQExplorer
 			}
 
 			ServiceFactoryRepository.Instance = Services;
+			SchemaFactoriesRepository.Instance = new SchemaFactories();
 			DisplayFieldsFactory.CreateMessageFieldRepository = () => new DisplayFieldRepository(true);
 			DisplayFieldsFactory.CreateQueueFieldRepository = () => new DisplayFieldRepository(false);
 			UserSettings.Load();
@@ -81,7 +83,7 @@ namespace MQExplorer
 			catch (Exception e)
 			{
 				var error = e is AggregateException aggregate ? aggregate.Flatten().InnerExceptions.First() : e;
-				output.WriteLine("Error: " + error.Message);
+				output.WriteLine("Error: " + error.Message); if (Environment.GetEnvironmentVariable("MQE_TRACE") != null) output.WriteLine(error);
 				result = Failure;
 			}
 

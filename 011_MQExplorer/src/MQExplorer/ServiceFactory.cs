@@ -160,7 +160,7 @@ namespace MQExplorer
 					{
 						var subscription = (ASBSubscriptionInfo)queue;
 						Commands.SetMembers(subscription.SubsDescription, properties);
-						asbBroker.UpdateSubscriptionAsync(subscription, rulesToSet ?? asbBroker.GetRulesAsync(subscription).Result).Wait();
+						asbBroker.UpdateSubscriptionAsync(subscription, rulesToSet ?? asbBroker.GetRulesAsync(subscription.SubsDescription).Result.ToList()).Wait();
 					}
 					return;
 				default:
