@@ -83,7 +83,7 @@ namespace MQExplorer
 			catch (Exception e)
 			{
 				var error = e is AggregateException aggregate ? aggregate.Flatten().InnerExceptions.First() : e;
-				output.WriteLine("Error: " + error.Message); if (Environment.GetEnvironmentVariable("MQE_TRACE") != null) output.WriteLine(error);
+				output.WriteLine("Error: " + error.Message);
 				result = Failure;
 			}
 
