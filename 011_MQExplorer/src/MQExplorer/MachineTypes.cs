@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using Evbevik.ActiveMQ.Projects;
 
 namespace MQExplorer
 {
@@ -10,7 +11,8 @@ namespace MQExplorer
 	{
 		public static readonly Dictionary<string, Type> BySystem = new Dictionary<string, Type>(StringComparer.OrdinalIgnoreCase)
 		{
-			{ "ServiceBus", typeof(Evbevik.ASB.ASBMachineItem) },
+			["ActiveMQ"] = typeof(AMQMachineItem),
+			["ServiceBus"] = typeof(Evbevik.ASB.ASBMachineItem),
 		};
 	}
 }

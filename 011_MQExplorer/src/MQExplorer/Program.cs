@@ -65,6 +65,7 @@ namespace MQExplorer
 			SchemaFactoriesRepository.Instance = new SchemaFactories();
 			DisplayFieldsFactory.CreateMessageFieldRepository = () => new DisplayFieldRepository(true);
 			DisplayFieldsFactory.CreateQueueFieldRepository = () => new DisplayFieldRepository(false);
+			SchemaFactoriesRepository.Instance = new SchemaFactories();
 			UserSettings.Load();
 			QueueViewsRepository.ResetInstances();
 

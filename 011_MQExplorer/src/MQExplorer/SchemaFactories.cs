@@ -1,5 +1,6 @@
 using System;
 using Evbevik.ASB;
+using Evbevik.ActiveMQ.Projects;
 using Evbevik.Common;
 using Evbevik.GUI.Shared.Schema;
 using MessageProxyLib.MQ;
@@ -9,7 +10,8 @@ using MQExplorer.Schema.Specific;
 namespace MQExplorer
 {
 	/// <summary>
-	/// The schema exporter and importer of each messaging system. Each system adds its own branch.
+	/// The schema exporter and importer of each messaging system. Each system adds its own
+	/// branch; a system without a branch has no schema export or import.
 	/// </summary>
 	public class SchemaFactories : ISchemaFactories
 	{
@@ -19,8 +21,10 @@ namespace MQExplorer
 			{
 				case MessagingSystemType.AzureSB:
 					return new ASBSchemaImporter((ASBMachineItem)targetMachine);
+				case MessagingSystemType.ActiveMQ:
+					return new AMQSchemaImporter();
 				default:
-					throw new NotSupportedException(type + " does not support schema import.");
+					throw new NotSupportedException(type + " has no schema import.");
 			}
 		}
 
@@ -30,8 +34,10 @@ namespace MQExplorer
 			{
 				case ASBMachineItem asbMachine:
 					return new ASBSchemaExporter(asbMachine);
+				case AMQMachineItem amq:
+					return new AMQSchemaExporter(amq);
 				default:
-					throw new NotSupportedException(machine.MessagingSystemType + " does not support schema export.");
+					throw new NotSupportedException(machine.MessagingSystemType + " has no schema export.");
 			}
 		}
 	}

@@ -4,6 +4,9 @@ using System.Linq;
 using Evbevik.ASB;
 using Evbevik.ASB.Internal;
 using Evbevik.ASB.Services;
+using Evbevik.ActiveMQ.Internal;
+using Evbevik.ActiveMQ.Projects;
+using Evbevik.ActiveMQ.Services;
 using Evbevik.Common;
 using Evbevik.Common.Services;
 using MessageProxyLib.MQ;
@@ -25,6 +28,8 @@ namespace MQExplorer
 			{
 				case ASBMachineItem asbMachine:
 					return GetASBBrokerService(asbMachine);
+				case AMQMachineItem amq:
+					return new AMQBrokerService(amq);
 				default:
 					throw Unsupported(machine.MessagingSystemType, "browsing");
 			}
@@ -124,6 +129,12 @@ namespace MQExplorer
 					var topic = asbMachine.ASBLoadedMachine.Topics.Find(t => t.AzurePath == subsDescription.TopicPath) ?? throw new ArgumentException("No topic " + subsDescription.TopicPath);
 					broker.CreateSubscriptionAsync(new ASBSubscriptionInfo(asbMachine, subsDescription, topic), rules).Wait();
 					return;
+				case AMQMachineItem amq when kind == "queue":
+					new AMQBrokerProxy(amq).CreateQueue(name);
+					break;
+				case AMQMachineItem amq when kind == "topic":
+					new AMQBrokerProxy(amq).CreateTopic(name);
+					break;
 				default:
 					throw Unsupported(machine.MessagingSystemType, "create " + kind);
 			}
