@@ -40,7 +40,7 @@ class Entity
     public DateTime Created = DateTime.UtcNow, Updated = DateTime.UtcNow, Accessed = DateTime.UtcNow;
     public SortedDictionary<string, Entity> Subscriptions = new(StringComparer.OrdinalIgnoreCase);
     public List<XElement> Rules = new();
-    public Store Messages, DeadLetters, TransferDeadLetters;
+    public Store Messages, DeadLetters, Transfers, TransferDeadLetters;
     public Dictionary<string, byte[]> SessionStates = new();
     public Dictionary<string, (object Owner, DateTime Until)> SessionLocks = new();
     public long NextSeq = 1;
@@ -48,7 +48,7 @@ class Entity
     public Entity(string kind, string name, XElement description)
     {
         Kind = kind; Name = name; Description = description;
-        Messages = new Store(this); DeadLetters = new Store(this); TransferDeadLetters = new Store(this);
+        Messages = new Store(this); DeadLetters = new Store(this); Transfers = new Store(this); TransferDeadLetters = new Store(this);
     }
 
     public string Path => Kind == "subscription" ? $"{Topic.Name}/Subscriptions/{Name}" : Name;
@@ -70,7 +70,7 @@ class Broker
         LockedKey = "x-opt-locked-until", LockTokenKey = "x-opt-lock-token", ScheduledKey = "x-opt-scheduled-enqueue-time",
         DlSourceKey = "x-opt-deadletter-source";
 
-    /// <summary>Resolves an AMQP address (q, q/$DeadLetterQueue, t/Subscriptions/s, .../$Transfer/$DeadLetterQueue) to its store.</summary>
+    /// <summary>Resolves an AMQP address (q, q/$DeadLetterQueue, t/Subscriptions/s, .../$Transfer, .../$Transfer/$DeadLetterQueue) to its store.</summary>
     public Store Resolve(string address)
     {
         if (address == null) return null;
@@ -92,6 +92,8 @@ class Broker
         if (rest == "") return e.Messages;
         if (rest.Equals("$DeadLetterQueue", StringComparison.OrdinalIgnoreCase)) return e.DeadLetters;
         if (rest.Equals("$Transfer/$DeadLetterQueue", StringComparison.OrdinalIgnoreCase)) return e.TransferDeadLetters;
+        // Nothing is auto-forwarded here, so the transfer queue stays empty.
+        if (rest.Equals("$Transfer", StringComparison.OrdinalIgnoreCase)) return e.Transfers;
         return null;
     }
 

@@ -54,6 +54,8 @@ namespace MQExplorer.Tests.ServiceBus
 				Assert.Contains("[" + path + "]", tree);
 			Assert.StartsWith("Deadletter (1)", TreeLine("Queues/" + S + "tree-q/Deadletter"));
 			Assert.StartsWith(S + "tree-q (1", TreeLine("Queues/" + S + "tree-q"));
+			Assert.Equal("b", Ids("Queues/" + S + "tree-q/Deadletter"));
+			Assert.Equal("", Ids("Queues/" + S + "tree-q/Transfer"));
 		}
 
 		[Fact]
