@@ -1,4 +1,5 @@
 using Azure;
+using Newtonsoft.Json.Linq;
 using Azure.Messaging.ServiceBus.Administration;
 using Evbevik.ASB.Internal;
 using Evbevik.Common;
@@ -74,7 +75,7 @@ namespace Evbevik.ASB.Services
             // The current properties are fetched first so that fields the description does not
             // carry keep their server values when the update is sent.
             QueueProperties properties = (await adminClient.GetQueueAsync(queue.AzurePath)).Value;
-            ReflectionUtil.CopyObjWithFieldsToObjWithProps(queue.QueueDescription, properties);
+            EntityStatusConverter.CopySettings(queue.QueueDescription, properties);
             await adminClient.UpdateQueueAsync(properties);
         }
 
@@ -94,7 +95,7 @@ namespace Evbevik.ASB.Services
         public async Task UpdateTopicAsync(ASBTopicDataInfo topic)
         {
             TopicProperties properties = (await adminClient.GetTopicAsync(topic.AzurePath)).Value;
-            ReflectionUtil.CopyObjWithFieldsToObjWithProps(topic.TopicDescription, properties);
+            EntityStatusConverter.CopySettings(topic.TopicDescription, properties);
             await adminClient.UpdateTopicAsync(properties);
         }
 
@@ -120,7 +121,7 @@ namespace Evbevik.ASB.Services
         public async Task UpdateSubscriptionAsync(ASBSubscriptionInfo subscription, List<ASBRuleInfo> rules)
         {
             SubscriptionProperties properties = (await adminClient.GetSubscriptionAsync(subscription.SubsDescription.TopicPath, subscription.SubsDescription.Name)).Value;
-            ReflectionUtil.CopyObjWithFieldsToObjWithProps(subscription.SubsDescription, properties);
+            EntityStatusConverter.CopySettings(subscription.SubsDescription, properties);
             await adminClient.UpdateSubscriptionAsync(properties);
 
             // Unlike creation, rules are synced on every update, so a null list here reaches
@@ -187,9 +188,16 @@ namespace Evbevik.ASB.Services
             var rules = properties.Select(ASBRuleInfo.CreateFromRuleProperties).ToList();
             subs.ApplyRules(rules);
         }
-        public async Task<List<ASBRuleInfo>> GetRulesAsync(ASBSubscriptionInfo subscription)
+        /// <summary>
+        /// The rules the subscription carries (loaded from the broker, or read from a schema), as
+        /// the schema import creates and updates subscriptions with them; no RulesJson means the
+        /// default rule alone.
+        /// </summary>
+        public Task<List<ASBRuleInfo>> GetRulesAsync(ASBSubscriptionInfo subscription)
         {
-            return (await GetRulesAsync(subscription.SubsDescription)).ToList();
+            return Task.FromResult(subscription.RulesJson != null
+                ? JArray.Parse(subscription.RulesJson).ToObject<List<ASBRuleInfo>>()
+                : new List<ASBRuleInfo> { ASBRuleInfo.CreateDefaultRule() });
         }
 
         public async Task<IEnumerable<ASBRuleInfo>> GetRulesAsync(SerializableSubscriptionDescription subsDescription)

@@ -461,7 +461,7 @@ namespace MQExplorer
 			message.MessageBody = file == "-" ? ReadAll(Console.OpenStandardInput()) : File.ReadAllBytes(file);
 			SetMembers(message, properties);
 			var service = new CompressionQueueServiceAdapter(Program.Services.GetQueueService(queue), QueueViewsRepository.GetViewForQueue(queue));
-			string id = service.SendMessageAsync(message, new SendingParams()).Result;
+			string id = service.SendMessageAsync(message, new SendingParams { UseScheduleTimeFromMessage = true }).Result;
 			output.WriteLine("Sent " + id);
 		}
 

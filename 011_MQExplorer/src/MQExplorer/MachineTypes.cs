@@ -13,6 +13,7 @@ namespace MQExplorer
 		{
 			["MSMQ"] = typeof(Evbevik.MSMQ.Projects.MSMQMachineItem),
 			["ActiveMQ"] = typeof(AMQMachineItem),
+			["ServiceBus"] = typeof(Evbevik.ASB.ASBMachineItem),
 		};
 	}
 }

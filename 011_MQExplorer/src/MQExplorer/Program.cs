@@ -8,6 +8,7 @@ using Evbevik.Common.Projects;
 using Evbevik.GUI.Shared.MQ;
 using Evbevik.GUI.Shared.Projects;
 using Evbevik.GUI.Shared.Schema;
+using Evbevik.GUI.Shared.Services;
 using Evbevik.GUI.Shared.Settings;
 using Evbevik.GUI.Shared.Utils;
 using Evbevik.GUI.Shared.Utils.Updater;
@@ -60,6 +61,8 @@ namespace MQExplorer
 				licenseManager.NotifyNagDisplayed();
 			}
 
+			ServiceFactoryRepository.Instance = Services;
+			SchemaFactoriesRepository.Instance = new SchemaFactories();
 			DisplayFieldsFactory.CreateMessageFieldRepository = () => new DisplayFieldRepository(true);
 			DisplayFieldsFactory.CreateQueueFieldRepository = () => new DisplayFieldRepository(false);
 			SchemaFactoriesRepository.Instance = new SchemaFactories();

@@ -1,4 +1,5 @@
 using System;
+using Evbevik.ASB;
 using Evbevik.ActiveMQ.Projects;
 using Evbevik.Common;
 using Evbevik.GUI.Shared.Schema;
@@ -18,6 +19,8 @@ namespace MQExplorer
 		{
 			switch (type)
 			{
+				case MessagingSystemType.AzureSB:
+					return new ASBSchemaImporter((ASBMachineItem)targetMachine);
 				case MessagingSystemType.ActiveMQ:
 					return new AMQSchemaImporter();
 				default:
@@ -29,6 +32,8 @@ namespace MQExplorer
 		{
 			switch (machine)
 			{
+				case ASBMachineItem asbMachine:
+					return new ASBSchemaExporter(asbMachine);
 				case AMQMachineItem amq:
 					return new AMQSchemaExporter(amq);
 				default:

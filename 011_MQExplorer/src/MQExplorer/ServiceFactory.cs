@@ -1,6 +1,9 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using Evbevik.ASB;
+using Evbevik.ASB.Internal;
+using Evbevik.ASB.Services;
 using Evbevik.ActiveMQ.Internal;
 using Evbevik.ActiveMQ.Projects;
 using Evbevik.ActiveMQ.Services;
@@ -15,6 +18,7 @@ using Evbevik.MSMQ.Services.Queueing;
 using MessageProxyLib.MQ;
 using MQExplorer.MQ;
 using MQExplorer.Utils;
+using Evbevik.GUI.Shared.Services;
 
 namespace MQExplorer
 {
@@ -22,7 +26,7 @@ namespace MQExplorer
 	/// The services of each messaging system for a machine or a queue. Each system adds its own
 	/// branch; a system without a branch does not offer the operation.
 	/// </summary>
-	public class ServiceFactory
+	public class ServiceFactory : IServiceFactory
 	{
 		public IBrokerService GetBrokerService(MachineItem machine)
 		{
@@ -30,11 +34,18 @@ namespace MQExplorer
 			{
 				case MSMQMachineItem msmq:
 					return new MSMQBrokerService(msmq, GetMSMQQueueingService(msmq));
+				case ASBMachineItem asbMachine:
+					return GetASBBrokerService(asbMachine);
 				case AMQMachineItem amq:
 					return new AMQBrokerService(amq);
 				default:
 					throw Unsupported(machine.MessagingSystemType, "browsing");
 			}
+		}
+
+		public IASBBrokerService GetASBBrokerService(ASBMachineItem machine)
+		{
+			return new ASB2BrokerService(machine);
 		}
 
 		public IQueueService GetQueueService(QueueDataInfo queue)
@@ -43,6 +54,8 @@ namespace MQExplorer
 			{
 				case MSMQMachineItem msmq:
 					return new MSMQQueueService((MSMQQueueDataInfo)queue, GetMSMQQueueingService(msmq));
+				case ASBMachineItem _:
+					return ASB2QueueServiceFactory.GetQueueService(queue);
 				default:
 					throw Unsupported(queue.MessagingSystemType, "this queue operation");
 			}
@@ -54,6 +67,12 @@ namespace MQExplorer
 			{
 				case MSMQMachineItem msmq:
 					return msmq.UseRemoteQueueProxy ? new RemoteMessageListService(msmq) : new DirectMessageListService(msmq);
+				case ASBMachineItem _:
+					var asbList = new ASB2MessageListService();
+					// A session queue lists its messages session by session.
+					if (((ASBDestinationInfo)queue).DisplayGroupedSessions)
+						asbList.InitForSessions(ASB2QueueServiceFactory.GetQueueService(queue).GetSessionsAsync(new ForegroundWorker()).Result.ToList());
+					return asbList;
 				default:
 					throw Unsupported(queue.MessagingSystemType, "message listing");
 			}
@@ -77,6 +96,8 @@ namespace MQExplorer
 					message.BodyType = defaults.BodyType;
 					message.UseTracing = defaults.UseTracing;
 					return message;
+				case ASBMachineItem _:
+					return new ASBMessage();
 				default:
 					throw Unsupported(queue.MessagingSystemType, "sending");
 			}
@@ -94,6 +115,16 @@ namespace MQExplorer
 					var parentPath = (queue as SubQueueDataInfo)?.ParentPath ?? queue.Path;
 					GetMSMQQueueingService(msmq).MoveToSubqueue(queue, MessageProxyMapper.GetMSMQLookupIds(messages), new QueueFormatParser(parentPath).PartialFormat + ";" + argument, worker);
 					break;
+				case ASBMachineItem _ when action == "deadletter" || action == "defer" || action == "schedule":
+					var asbService = ASB2QueueServiceFactory.GetQueueService(queue);
+					if (action == "deadletter")
+						asbService.MoveToDeadLetterAsync(messages, argument, null, false, worker).Wait();
+					else if (action == "defer")
+						asbService.DeferMessagesAsync(messages, worker).Wait();
+					else
+						asbService.ScheduleMessagesAsync(messages, new SendingParams { ScheduledTime = DateTime.Parse(argument) }, worker).Wait();
+					asbService.CloseAsync().Wait();
+					return;
 				default:
 					throw Unsupported(queue.MessagingSystemType, "move " + action);
 			}
@@ -114,6 +145,26 @@ namespace MQExplorer
 					GetMSMQQueueingService(msmq).CreateQueue(new UserQueueDataInfo(msmq.MachineName + "\\" + name,
 						transactional ? QueueTransactionalStatus.Transactional : QueueTransactionalStatus.NonTransactional, QueueType.Private, msmq));
 					break;
+				case ASBMachineItem asbMachine when kind == "queue":
+					var queueDescription = new SerializableQueueDescription(name);
+					Commands.SetMembers(queueDescription, properties);
+					GetASBBrokerService(asbMachine).CreateQueueAsync(new ASBQueueDataInfo(name, asbMachine, queueDescription)).Wait();
+					return;
+				case ASBMachineItem asbMachine when kind == "topic":
+					var topicDescription = new SerializableTopicDescription(name);
+					Commands.SetMembers(topicDescription, properties);
+					GetASBBrokerService(asbMachine).CreateTopicAsync(new ASBTopicDataInfo(name, asbMachine, topicDescription)).Wait();
+					return;
+				case ASBMachineItem asbMachine when kind == "subscription":
+					// <topic>/<subscription>, rules as Rule=<name>:<SQL filter>
+					var broker = GetASBBrokerService(asbMachine);
+					asbMachine.LoadedMachine = broker.LoadMachine(new ForegroundWorker(), false, null);
+					var rules = TakeASBRules(properties);
+					var subsDescription = new SerializableSubscriptionDescription(name.Split('/')[0], name.Split('/')[1]);
+					Commands.SetMembers(subsDescription, properties);
+					var topic = asbMachine.ASBLoadedMachine.Topics.Find(t => t.AzurePath == subsDescription.TopicPath) ?? throw new ArgumentException("No topic " + subsDescription.TopicPath);
+					broker.CreateSubscriptionAsync(new ASBSubscriptionInfo(asbMachine, subsDescription, topic), rules).Wait();
+					return;
 				case AMQMachineItem amq when kind == "queue":
 					new AMQBrokerProxy(amq).CreateQueue(name);
 					break;
@@ -145,6 +196,33 @@ namespace MQExplorer
 					}
 					service.SaveProperties(loaded);
 					break;
+				case ASBMachineItem asbMachine:
+					var asbBroker = GetASBBrokerService(asbMachine);
+					if (properties.TryGetValue("Status", out var status))
+					{
+						properties.Remove("Status");
+						asbBroker.SetStatusAsync(new[] { (ASBDestinationInfo)queue }, (EntityStatus)Enum.Parse(typeof(EntityStatus), status, true), new ForegroundWorker()).Wait();
+					}
+					if (properties.Count == 0)
+						return;
+					var rulesToSet = TakeASBRules(properties);
+					if (queue is ASBQueueDataInfo asbQueue)
+					{
+						Commands.SetMembers(asbQueue.QueueDescription, properties);
+						asbBroker.UpdateQueueAsync(asbQueue).Wait();
+					}
+					else if (queue is ASBTopicDataInfo asbTopic)
+					{
+						Commands.SetMembers(asbTopic.TopicDescription, properties);
+						asbBroker.UpdateTopicAsync(asbTopic).Wait();
+					}
+					else
+					{
+						var subscription = (ASBSubscriptionInfo)queue;
+						Commands.SetMembers(subscription.SubsDescription, properties);
+						asbBroker.UpdateSubscriptionAsync(subscription, rulesToSet ?? asbBroker.GetRulesAsync(subscription.SubsDescription).Result.ToList()).Wait();
+					}
+					return;
 				default:
 					throw Unsupported(queue.MessagingSystemType, "set");
 			}
@@ -156,6 +234,17 @@ namespace MQExplorer
 		private static IMSMQQueueingService GetMSMQQueueingService(MSMQMachineItem machine)
 		{
 			return machine.UseRemoteQueueProxy ? new RemoteQueueingService(machine) : new DirectQueueingService(machine);
+		}
+
+		/// <summary>
+		/// Takes the Service Bus rules, Rule=<name>:<SQL filter> (one per line), out of the properties.
+		/// </summary>
+		private static List<ASBRuleInfo> TakeASBRules(Dictionary<string, string> properties)
+		{
+			if (!properties.TryGetValue("Rule", out var text))
+				return null;
+			properties.Remove("Rule");
+			return text.Split('\n').Select(r => new ASBRuleInfo { Name = r.Substring(0, r.IndexOf(':')), FilterType = ASBFilterType.SQL, SQLFilterText = r.Substring(r.IndexOf(':') + 1) }).ToList();
 		}
 
 		private static Exception Unsupported(MessagingSystemType system, string operation)
