@@ -24,7 +24,10 @@ namespace Evbevik.Common
 					return queueType.ToString();
 	            case QueueType.AMQTopic:
 	            case QueueType.ASBTopic:
+	            case QueueType.KafTopic:
 		            return "Topic";
+	            case QueueType.KafPartition:
+		            return "Partition";
 	            case QueueType.ASBSubscription:
 		            return "Subscription";
 	            case QueueType.ASBDeadletter:
@@ -110,6 +113,9 @@ namespace Evbevik.Common
                 case QueueType.ASBTransfer:
                 case QueueType.ASBTransferDeadletter:
                     return MessagingSystemType.ASBMessaging;
+                case QueueType.KafTopic:
+                case QueueType.KafPartition:
+                    return MessagingSystemType.Kaf;
                 case QueueType.Undefined:
                 default:
                     return MessagingSystemType.Unknown;
@@ -209,6 +215,9 @@ namespace Evbevik.Common
                     break;
                 case MessagingSystemType.ASBMessaging:
                     msgSys = "Azure SB";
+                    break;
+                case MessagingSystemType.Kaf:
+                    msgSys = "Kafka";
                     break;
                 default:
                     throw new ArgumentOutOfRangeException();

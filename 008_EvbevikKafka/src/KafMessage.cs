@@ -80,6 +80,7 @@ namespace Evbevik.Kafka
             {
                 Key = Key,
                 Value = MessageBodyString,
+                Headers = new Headers(),
             };
             foreach (var kvp in Properties)
             {

@@ -60,10 +60,11 @@ namespace Evbevik.Kafka
             {
                 HighOffset = offsets.High;
                 LowOffset = offsets.Low;
+                Count = HighOffset - LowOffset;
             }
             else
             {
-                LowOffset = HighOffset = 0;
+                LowOffset = HighOffset = Count = 0;
             }
         }
     }

@@ -18,7 +18,7 @@ namespace Evbevik.Kafka.Services
         /// Reads a partition from its low watermark up to the high watermark captured here; newer
         /// messages are not listed.
         /// </summary>
-        public void StartFetchingMessages(QueueDataInfo queue, List<DisplayableField> messageFields)
+        public void StartFetchingMessages(QueueDataInfo queue, List<DisplayableField> messageFields, IMessageLoadingDetails details = null)
         {
             KafPartitionDataInfo partition = (KafPartitionDataInfo)queue;
             KafMachineItem machine = (KafMachineItem)partition.Machine;

@@ -163,6 +163,15 @@ namespace MQExplorer
 				return string.IsNullOrEmpty(text) ? null : ConvertText(text, underlying);
 			if (type.IsEnum)
 				return Enum.Parse(type, text, true);
+			if (type.IsArray && type != typeof(byte[]))
+			{
+				// A list such as Brokers=host1,host2: comma-separated items.
+				var items = text.Split(',');
+				var array = Array.CreateInstance(type.GetElementType(), items.Length);
+				for (int i = 0; i < items.Length; i++)
+					array.SetValue(ConvertText(items[i], type.GetElementType()), i);
+				return array;
+			}
 			return TypeDescriptor.GetConverter(type).ConvertFromInvariantString(text);
 		}
 

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using Evbevik.ActiveMQ;
 using Evbevik.Common;
 using Evbevik.GUI.Shared.MQ;
+using Evbevik.Kafka;
 using MessageProxyLib.MQ;
 
 namespace MQExplorer
@@ -20,6 +21,7 @@ namespace MQExplorer
 		{
 			[QueueType.AMQQueue] = () => new AMQMessageFieldFactory(),
 			[QueueType.AMQTopic] = () => new AMQMessageFieldFactory(),
+			[QueueType.KafPartition] = () => new KafMessageFieldFactory(),
 		};
 
 		/// <summary>
@@ -29,6 +31,8 @@ namespace MQExplorer
 		{
 			[QueueType.AMQQueue] = () => new AMQQueueFieldFactory(),
 			[QueueType.AMQTopic] = () => new AMQTopicFieldFactory(),
+			[QueueType.KafTopic] = () => new KafTopicFieldFactory(),
+			[QueueType.KafPartition] = () => new KafPartitionFieldFactory(),
 		};
 
 		/// <summary>
@@ -38,6 +42,8 @@ namespace MQExplorer
 		{
 			[QueueType.AMQQueue] = MessagingSystemType.ActiveMQ,
 			[QueueType.AMQTopic] = MessagingSystemType.ActiveMQ,
+			[QueueType.KafTopic] = MessagingSystemType.Kaf,
+			[QueueType.KafPartition] = MessagingSystemType.Kaf,
 		};
 
 		/// <summary>

@@ -12,6 +12,7 @@ namespace MQExplorer
 		public static readonly Dictionary<string, Type> BySystem = new Dictionary<string, Type>(StringComparer.OrdinalIgnoreCase)
 		{
 			["ActiveMQ"] = typeof(AMQMachineItem),
+			["Kafka"] = typeof(Evbevik.Kafka.KafMachineItem),
 		};
 	}
 }

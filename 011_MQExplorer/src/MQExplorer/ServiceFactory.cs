@@ -5,6 +5,8 @@ using Evbevik.ActiveMQ.Projects;
 using Evbevik.ActiveMQ.Services;
 using Evbevik.Common;
 using Evbevik.Common.Services;
+using Evbevik.Kafka;
+using Evbevik.Kafka.Services;
 using MessageProxyLib.MQ;
 using MQExplorer.MQ;
 using MQExplorer.Utils;
@@ -23,6 +25,8 @@ namespace MQExplorer
 			{
 				case AMQMachineItem amq:
 					return new AMQBrokerService(amq);
+				case KafMachineItem kafMachine:
+					return new KafClusterService(kafMachine);
 				default:
 					throw Unsupported(machine.MessagingSystemType, "browsing");
 			}
@@ -32,6 +36,8 @@ namespace MQExplorer
 		{
 			switch (queue.Machine)
 			{
+				case KafMachineItem _ when queue is KafPartitionDataInfo partition:
+					return new KafPartitionService(partition);
 				default:
 					throw Unsupported(queue.MessagingSystemType, "this queue operation");
 			}
@@ -41,6 +47,8 @@ namespace MQExplorer
 		{
 			switch (queue.Machine)
 			{
+				case KafMachineItem _ when queue is KafPartitionDataInfo:
+					return new KafMessageListService();
 				default:
 					throw Unsupported(queue.MessagingSystemType, "message listing");
 			}
@@ -53,6 +61,8 @@ namespace MQExplorer
 		{
 			switch (queue.Machine)
 			{
+				case KafMachineItem _:
+					return new KafMessage();
 				default:
 					throw Unsupported(queue.MessagingSystemType, "sending");
 			}

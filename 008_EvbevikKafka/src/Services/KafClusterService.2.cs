@@ -1,0 +1,38 @@
+using Evbevik.Common;
+using Confluent.Kafka;
+using MQExplorer.Utils;
+using System.Collections.Generic;
+using System.Threading.Tasks;
+
+namespace Evbevik.Kafka.Services
+{
+    public partial class KafClusterService
+    {
+        public TreeItem GetSchemaCompareTree()
+        {
+            return GetQueuesTree(true);
+        }
+
+        /// <summary>
+        /// Deletes the topic through the admin client; a partition cannot be deleted on its own.
+        /// </summary>
+        public async Task DeleteQueueAsync(QueueDataInfo queue)
+        {
+            var topic = (KafTopicDataInfo)queue;
+            using (var adminClient = new AdminClientBuilder(machine.GetAdminClientConfig()).Build())
+            {
+                await adminClient.DeleteTopicsAsync(new[] { topic.QueueName });
+            }
+        }
+
+        public Task<QueueDataInfo[]> LoadMultiQueuePropertiesAsync(QueueDataInfo[] queues, IWorker worker)
+        {
+            return Task.FromResult(LoadMultiQueueProperties(queues, worker));
+        }
+
+        public Task<QueueDataInfo[]> LoadMultiQueuePropertiesAsync(QueueDataInfo[] queues, List<DisplayableField> fields, IWorker worker)
+        {
+            return Task.FromResult(LoadMultiQueueProperties(queues, fields, worker));
+        }
+    }
+}
