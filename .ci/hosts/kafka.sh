@@ -5,7 +5,7 @@ set -e
 ROOT="$(cd "$(dirname "$0")/../.." && pwd)"
 STATE="${MQE_STATE:-/tmp/mqe-state}"
 DIR="$STATE/kafka"
-TOPICS="mqe-orders:3 mqe-events"
+TOPICS="mqe-orders:3 mqe-events mqe-range"
 case "$1" in
 install)
   ;; # nothing from apt: librdkafka comes with the NuGet package librdkafka.redist

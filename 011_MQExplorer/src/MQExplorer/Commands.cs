@@ -143,6 +143,15 @@ namespace MQExplorer
 			foreach (var pair in values)
 			{
 				const BindingFlags flags = BindingFlags.Public | BindingFlags.Instance | BindingFlags.IgnoreCase;
+				int dot = pair.Key.IndexOf('.');
+				if (dot > 0 && target.GetType().GetProperty(pair.Key.Substring(0, dot), flags)?.GetValue(target) is System.Collections.IDictionary dictionary)
+				{
+					// Name.Key=value sets one entry of a dictionary, e.g. Properties.source=test;
+					// an entry of type object takes the text's UTF-8 bytes, as received headers are.
+					var valueType = dictionary.GetType().GetGenericArguments().LastOrDefault() ?? typeof(object);
+					dictionary[pair.Key.Substring(dot + 1)] = ConvertText(pair.Value, valueType == typeof(object) ? typeof(byte[]) : valueType);
+					continue;
+				}
 				var property = target.GetType().GetProperty(pair.Key, flags);
 				var field = property == null ? target.GetType().GetField(pair.Key, flags) : null;
 				Type type = property?.PropertyType ?? field?.FieldType;
@@ -163,7 +172,9 @@ namespace MQExplorer
 				return string.IsNullOrEmpty(text) ? null : ConvertText(text, underlying);
 			if (type.IsEnum)
 				return Enum.Parse(type, text, true);
-			if (type.IsArray && type != typeof(byte[]))
+			if (type == typeof(byte[]))
+				return System.Text.Encoding.UTF8.GetBytes(text);
+			if (type.IsArray)
 			{
 				// A list such as Brokers=host1,host2: comma-separated items.
 				var items = text.Split(',');
