@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
+using System.Threading.Tasks;
 using Confluent.Kafka;
 using Evbevik.Common;
 using Evbevik.Common.Services;
@@ -125,19 +126,19 @@ namespace MQExplorer.Tests.Kafka
 		}
 
 		[Fact]
-		public void ListingStopsAtTheHighWatermarkSeenAtItsStart()
+		public async Task ListingStopsAtTheHighWatermarkSeenAtItsStart()
 		{
 			var machine = new KafMachineItem { Brokers = new[] { Bootstrap }, BrokersPort = 0, SecurityProtocol = SecurityProtocol.Plaintext };
 			var partition = new KafPartitionDataInfo(machine, "mqe-range", 0);
 			var service = new KafPartitionService(partition);
-			service.SendMessageAsync(new KafMessage { MessageBodyString = "a" }, new SendingParams()).Wait();
-			service.SendMessageAsync(new KafMessage { MessageBodyString = "b" }, new SendingParams()).Wait();
+			await service.SendMessageAsync(new KafMessage { MessageBodyString = "a" }, new SendingParams());
+			await service.SendMessageAsync(new KafMessage { MessageBodyString = "b" }, new SendingParams());
 			long count = service.GetCount();
 			Assert.Equal(partition.HighOffset - partition.LowOffset, count);
 
 			var list = new KafMessageListService();
 			list.StartFetchingMessages(partition, null);
-			service.SendMessageAsync(new KafMessage { MessageBodyString = "late" }, new SendingParams()).Wait();
+			await service.SendMessageAsync(new KafMessage { MessageBodyString = "late" }, new SendingParams());
 			var offsets = new List<string>();
 			for (IMessage message; (message = list.GetNextMessage()) != null;)
 				offsets.Add(message.MessageId);
