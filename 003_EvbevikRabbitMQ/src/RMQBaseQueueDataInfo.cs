@@ -3,7 +3,9 @@ using System.Collections.Generic;
 using Evbevik.Common;
 using Evbevik.Common.Projects;
 using Evbevik.Common.Utils;
+using Evbevik.RabbitMQ.Services;
 using MessageProxyLib.MQ;
+using System.Xml.Serialization;
 
 namespace Evbevik.RabbitMQ
 {
@@ -29,6 +31,47 @@ namespace Evbevik.RabbitMQ
     /// Queue arguments
     /// </summary>
     public SerializableDictionary<string, object>       Arguments;
+    /// <summary>
+    /// Virtual host with its policies
+    /// </summary>
+    [ XmlIgnore ]
+    public RMQVhost   Vhost;
+    /// <summary>
+    /// Bindings of the virtual host
+    /// </summary>
+    [ XmlIgnore ]
+    public RMQBindingRepository Bindings;
+    /// <summary>
+    /// Names of the policies the broker applies
+    /// </summary>
+    public string     UserPolicyName;
+    public string     OperatorPolicyName;
+
+    /// <summary>
+    /// Virtual host name
+    /// </summary>
+    public string VHostName { get { return VHost; } set { VHost = value; } }
+
+    /// <summary>
+    /// Is it a dead-letter target?
+    /// </summary>
+    public bool IsDeadletter { get; private set; }
+
+    public void SetDeadletter(bool isDeadletter)
+    {
+      IsDeadletter = isDeadletter;
+    }
+
+    /// <summary>
+    /// The argument, or else the value the policies give for it (policy keys have no "x-").
+    /// </summary>
+    public object GetArgumentValueIncludingPolicies(string key)
+    {
+      object value;
+      if (Arguments != null && Arguments.TryGetValue(key, out value))
+        return value;
+      return Vhost?.GetDefinition(key.StartsWith("x-") ? key.Substring(2) : key, UserPolicyName, OperatorPolicyName);
+    }
 
     /// <summary>
     /// Protected default constructor
@@ -74,6 +117,11 @@ namespace Evbevik.RabbitMQ
     /// Can messages be sent back from this queue?
     /// </summary>
     public override bool CanSendBack { get { return false; } }
+
+    /// <summary>
+    /// Can messages be requeued?
+    /// </summary>
+    public override bool CanRequeueMessages { get { return false; } }
 
     /// <summary>
     /// Get MessagingSystem type

@@ -1,6 +1,6 @@
 using Evbevik.Common;
 using Evbevik.Common.Utils;
-using EasyNetQ.Management.Client.Model;
+using Evbevik.RabbitMQ.Services;
 
 namespace Evbevik.RabbitMQ
 {
@@ -10,18 +10,19 @@ namespace Evbevik.RabbitMQ
     /// </summary>
     public class RMQBindingFieldFactory
     {
+        public static readonly Evbevik.Common.DisplayableField Source =
+            new LambdaField<RMQBinding>("Source", typeof (string), b => b.Source, null);
         public static readonly Evbevik.Common.DisplayableField Destination =
-            new LambdaField<Binding>("Destination", typeof (string), b => b.Destination, null);
+            new LambdaField<RMQBinding>("Destination", typeof (string), b => b.Destination, null);
         public static readonly Evbevik.Common.DisplayableField DestinationType =
-            new LambdaField<Binding>("Destination Type", typeof(string), b => b.DestinationType, null);
+            new LambdaField<RMQBinding>("Destination Type", typeof(RMQDestinationType), b => b.DestinationType, (b, value) => b.DestinationType = (RMQDestinationType)value);
         public static readonly Evbevik.Common.DisplayableField RoutingKey =
-            new LambdaField<Binding>("Routing Key", typeof(string), b => b.RoutingKey, null);
+            new LambdaField<RMQBinding>("Routing Key", typeof(string), b => b.RoutingKey, (b, value) => b.RoutingKey = (string)value);
         /// <summary>
-        /// Shows the binding arguments dictionary as a single string, using the string-typed
-        /// converter.
+        /// Shows the binding arguments dictionary as a single string.
         /// </summary>
         public static readonly Evbevik.Common.DisplayableField Arguments =
-            new LambdaField<Binding>("Arguments", typeof(string), b => DictionaryToStringConverter<string>.Convert(b.Arguments), null);
+            new LambdaField<RMQBinding>("Arguments", typeof(string), b => DictionaryToStringConverter<object>.Convert(b.Arguments), null);
 
         public static DisplayableField[] GetFieldsForExchangeType(RMQExchangeType exchangeType)
         {
@@ -32,6 +33,14 @@ namespace Evbevik.RabbitMQ
 
             return new DisplayableField[] { Destination, DestinationType, RoutingKey, Arguments };
 
+        }
+
+        /// <summary>
+        /// For the bindings of a queue the queue is the destination, so the source is shown.
+        /// </summary>
+        public static DisplayableField[] GetFieldsForQueue()
+        {
+            return new DisplayableField[] { Source, RoutingKey, Arguments };
         }
 
     }

@@ -3,6 +3,7 @@ using System.Xml.Serialization;
 using Evbevik.Common;
 using Evbevik.Common.Projects;
 using Evbevik.Common.Utils;
+using Evbevik.RabbitMQ.Services;
 using EasyNetQ.Management.Client.Model;
 using MessageProxyLib.MQ;
 
@@ -25,12 +26,6 @@ namespace Evbevik.RabbitMQ
     public RMQExchangeType      ExchangeType;
 
     /// <summary>
-    /// Bindings
-    /// </summary>
-    [ XmlIgnore ]
-    public Binding[]   Bindings;
-
-    /// <summary>
     /// Protected default constructor (used with serialization)
     /// </summary>
     protected RMQExchangeDataInfo()
@@ -49,6 +44,17 @@ namespace Evbevik.RabbitMQ
     {
       // The type is kept separately because the path built by the base class does not record it.
       this.ExchangeType = exchangeType;
+    }
+
+    /// <summary>
+    /// Exchange loaded with its vhost and the vhost's bindings
+    /// </summary>
+    public RMQExchangeDataInfo(string exchangeName, RMQVhost vhost, MachineItem machine, RMQExchangeType exchangeType, QueueType queueType, RMQBindingRepository bindings)
+      : base(exchangeName, vhost.Name, machine, queueType, "exchanges")
+    {
+      this.ExchangeType = exchangeType;
+      this.Vhost = vhost;
+      this.Bindings = bindings;
     }
 
     /// <summary>
@@ -87,14 +93,7 @@ namespace Evbevik.RabbitMQ
     /// <summary>
     /// Number of bindings
     /// </summary>
-    public int  BindingCount
-    {
-      get
-      {
-        // Bindings is not serialized, so after deserialization it is null and the count is 0.
-        return this.Bindings == null ? 0 : this.Bindings.Length;
-      }
-    }
+    public int  BindingCount { get; set; }
 
     /*********************************/
     /*** Exchange type description ***/

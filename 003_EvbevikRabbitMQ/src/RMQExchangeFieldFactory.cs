@@ -19,7 +19,7 @@ namespace Evbevik.RabbitMQ
         public static readonly Evbevik.Common.DisplayableField Durable =
             new LambdaField<RMQBaseQueueDataInfo>("Durable", typeof(bool), q => q.Durable, null);
         public static readonly Evbevik.Common.DisplayableField Internal =
-	        new LambdaField<RMQExchangeDataInfo>("Internal", typeof (bool), q => q.Internal, null);
+	        new LambdaField<RMQExchangeDataInfo>("Internal", typeof (bool), q => q.Internal, (q, value) => q.Internal = (bool)value);
         public static readonly Evbevik.Common.DisplayableField Type =
             new LambdaField<RMQExchangeDataInfo>("Type", typeof(RMQExchangeType), e => e.ExchangeType, null);
 

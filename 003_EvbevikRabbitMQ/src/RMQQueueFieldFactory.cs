@@ -21,12 +21,17 @@ namespace Evbevik.RabbitMQ
 		/// header leaves the lookup intact.
 		/// </summary>
 		public static readonly PropertyField ActiveConsumers = new PropertyField("ActiveConsumers", "Active Consumers", typeof(int));
-		public static readonly DisplayableField AutoDelete = new LambdaField<RMQBaseQueueDataInfo>("Auto Delete", typeof(bool), q => q.AutoDelete);
+		public static readonly DisplayableField AutoDelete = new LambdaField<RMQBaseQueueDataInfo>("Auto Delete", typeof(bool), q => q.AutoDelete, (q, value) => q.AutoDelete = (bool)value);
 		public static readonly PropertyField Consumers = new PropertyField("Consumers", "Consumers", typeof(int));
-		public static readonly DisplayableField Durable = new LambdaField<RMQBaseQueueDataInfo>("Durable", typeof(bool), q => q.Durable);
+		public static readonly DisplayableField Durable = new LambdaField<RMQBaseQueueDataInfo>("Durable", typeof(bool), q => q.Durable, (q, value) => q.Durable = (bool)value);
 		public static readonly PropertyField ExclusiveConsumerTag = new PropertyField("ExclusiveConsumerTag", "Exclusive Consumer Tag", typeof(string));
 		public static readonly PropertyField IdleSince = new PropertyField("IdleSince", "Idle Since", typeof(System.DateTime));
 		public static readonly PropertyField Memory = new PropertyField("Memory", "Memory", typeof(long));
+		public static readonly PropertyField MessagesTotal = new PropertyField("MessagesTotal", "Messages Total", typeof(long));
+		/// <summary>
+		/// Classic, quorum or stream.
+		/// </summary>
+		public static readonly DisplayableField QueueType = new LambdaField<RMQQueueDataInfo>("QueueType", typeof(RMQQueueSubtype), q => q.Subtype, (q, value) => q.Subtype = (RMQQueueSubtype)value) { DefaultValue = RMQQueueSubtype.Classic };
 		public static readonly PropertyField MessagesReady = new PropertyField("MessagesReady", "Messages Ready", typeof(int));
 		public static readonly PropertyField MessagesUnacknowledged = new PropertyField("MessagesUnacknowledged", "Unacknowledged Messages", typeof(int));
 		public static readonly PropertyField Node = new PropertyField("Node", "Node", typeof(string));

@@ -2,7 +2,7 @@ using Evbevik.Common;
 
 namespace Evbevik.RabbitMQ
 {
-    public class RMQStreamMessageFieldFactory : RMQMessageFieldFactory
+    public class RMQStreamMessageFieldFactory : RMQMessageFieldFactory, IDisplayableFieldsFactory
     {
         /// <summary>
         /// A new array is built on each read. The stream offset and timestamp columns come first,

@@ -87,6 +87,7 @@ namespace Evbevik.RabbitMQ
   {
     Classic,
     Quorum,
-    Stream
+    Stream,
+    None
   }
 }

@@ -5,6 +5,7 @@ using MQExplorer.MQ;
 using MQExplorer.Utils;
 using System;
 using System.Linq;
+using System.Threading.Tasks;
 using Evbevik.Common;
 using Evbevik.Common.Services;
 using Evbevik.Common.Utils;
@@ -19,11 +20,47 @@ namespace Evbevik.RabbitMQ.Services
     {
         private RMQMachineItem machine;
         private ManagementClient client;
+        private bool reuseConnections;
+        private IQueueRefreshRepository queueRefreshRepository;
         
         public RMQBrokerService(RMQMachineItem machine)
         {
             this.machine = machine;
             client = machine.CreateManagementClient();
+        }
+
+        public RMQBrokerService(RMQMachineItem machine, bool reuseConnections, IQueueRefreshRepository queueRefreshRepository, RMQCountMode countMode)
+            : this(machine)
+        {
+            this.reuseConnections = reuseConnections;
+            this.queueRefreshRepository = queueRefreshRepository;
+        }
+
+        /// <summary>
+        /// Loads the whole broker into the machine's RMQLoadedMachine.
+        /// </summary>
+        public ILoadedMachine LoadMachine(IWorker worker, bool isAutoRefresh, QueueDataInfo selectedQueue)
+        {
+            return new RMQMachineLoader(machine, queueRefreshRepository, reuseConnections).LoadMachine(client, worker);
+        }
+
+        /// <summary>
+        /// The tree of the loaded machine.
+        /// </summary>
+        public TreeItem GetQueuesTree(bool showNonWritableQueues)
+        {
+            return new RMQTreeItemMapper(machine, false).GetQueuesTree();
+        }
+
+        public TreeItem GetSchemaCompareTree()
+        {
+            return new RMQTreeItemMapper(machine, true).GetQueuesTree();
+        }
+
+        public TreeItem LoadTreeItem(IWorker worker, TreeItem treeItem, bool showNonWritableQueues, bool isAutoRefresh, QueueDataInfo selectedQueue)
+        {
+            LoadMachine(worker, isAutoRefresh, selectedQueue);
+            return GetQueuesTree(showNonWritableQueues);
         }
 
         public TreeItem GetQueuesTree(IWorker worker, bool showNonWritableQueues)
@@ -129,7 +166,7 @@ namespace Evbevik.RabbitMQ.Services
                 Internal = exchange.Internal,
 
                 Arguments = SerializableDictionary<string, object>.CreateFrom(exchange.Arguments),
-                Bindings = bindings.ToArray()
+                Bindings = new RMQBindingRepository(bindings.Select(RMQBinding.CreateFromNative).ToList())
             });
         }
 
@@ -137,6 +174,22 @@ namespace Evbevik.RabbitMQ.Services
         {
             // nothing to do here, all properties have already been loaded in GetQueuesTree method
             return queues;
+        }
+
+        public Task<QueueDataInfo[]> LoadMultiQueuePropertiesAsync(QueueDataInfo[] queues, IWorker worker)
+        {
+            return Task.FromResult(LoadMultiQueueProperties(queues, worker));
+        }
+
+        public Task<QueueDataInfo[]> LoadMultiQueuePropertiesAsync(QueueDataInfo[] queues, System.Collections.Generic.List<DisplayableField> fields, IWorker worker)
+        {
+            return Task.FromResult(LoadMultiQueueProperties(queues, worker));
+        }
+
+        public Task DeleteQueueAsync(QueueDataInfo queue)
+        {
+            DeleteQueue(queue);
+            return Task.CompletedTask;
         }
 
         public void DeleteQueue(QueueDataInfo queue)
@@ -226,6 +279,90 @@ namespace Evbevik.RabbitMQ.Services
         public System.Collections.Generic.IEnumerable<string> GetVHosts()
         {
             return client.GetVHosts().Select(vh => vh.Name);
+        }
+
+        /// <summary>
+        /// Creates a queue, or an exchange when given one; a quorum or stream queue gets its
+        /// x-queue-type argument if it lacks it.
+        /// </summary>
+        public void CreateQueue(RMQBaseQueueDataInfo queue)
+        {
+            InputArguments arguments = new InputArguments();
+            foreach (var pair in queue.Arguments ?? new SerializableDictionary<string, object>())
+                arguments[pair.Key] = pair.Value;
+            Vhost vhost = new Vhost() { Name = queue.VHostName };
+
+            if (queue is RMQExchangeDataInfo exchange)
+            {
+                client.CreateExchange(new ExchangeInfo(exchange.QueueName, exchange.ExchangeType.ToString().ToLower(), exchange.AutoDelete, exchange.Durable, exchange.Internal, arguments), vhost);
+                return;
+            }
+
+            RMQQueueSubtype subtype = ((RMQQueueDataInfo)queue).Subtype;
+            if ((subtype == RMQQueueSubtype.Quorum || subtype == RMQQueueSubtype.Stream) && !arguments.ContainsKey("x-queue-type"))
+                arguments["x-queue-type"] = subtype.ToString().ToLower();
+            client.CreateQueue(new QueueInfo(queue.QueueName, queue.AutoDelete, queue.Durable, arguments), vhost);
+        }
+
+        public void CreateBinding(RMQBinding binding)
+        {
+            CreateBinding(new RMQExchangeDataInfo(binding.Source, binding.Vhost, machine, RMQExchangeType.Direct), binding.Destination,
+                binding.DestinationType == RMQDestinationType.Queue ? QueueType.PlainRMQQueue : QueueType.RMQExchange, binding.RoutingKey, binding.Arguments);
+        }
+
+        public void CreateUpdatePolicy(RawPolicy policy, PolicyType policyType)
+        {
+            client.CreatePolicy(policy, policyType);
+        }
+
+        public void CreateVhost(RMQVhost vhost)
+        {
+            client.CreateVirtualHost(vhost.Vhost);
+        }
+
+        public void UpdateVhost(RMQVhost vhost)
+        {
+            client.UpdateVirtualHost(vhost.Vhost);
+        }
+
+        /// <summary>
+        /// Reads max-connections and max-queues; a broker that refuses the call leaves the limits
+        /// marked unavailable.
+        /// </summary>
+        public void LoadVhostLimits(RMQVhost vhost)
+        {
+            try
+            {
+                var limits = client.GetVhostLimits(vhost.Vhost);
+                vhost.MaxConnections = limits.TryGetValue("max-connections", out object maxConnections) ? Convert.ToInt32(maxConnections) : (int?)null;
+                vhost.MaxQueues = limits.TryGetValue("max-queues", out object maxQueues) ? Convert.ToInt32(maxQueues) : (int?)null;
+                vhost.AreLimitsLoaded = true;
+            }
+            catch
+            {
+                vhost.AreLimitsAvailable = false;
+            }
+        }
+
+        /// <summary>
+        /// Bindings where the exchange is the source, or the destination of an exchange binding,
+        /// read live.
+        /// </summary>
+        public RMQBinding[] GetBindingsForExchange(RMQExchangeDataInfo exchange)
+        {
+            return client.GetBindings()
+                .Where(b => b.Vhost == exchange.VHostName && (b.Source == exchange.QueueName || (b.DestinationType == "exchange" && b.Destination == exchange.QueueName)))
+                .Select(RMQBinding.CreateFromNative).ToArray();
+        }
+
+        /// <summary>
+        /// Bindings to the queue, read live; those of the default exchange are left out.
+        /// </summary>
+        public RMQBinding[] GetBindingsForQueue(RMQQueueDataInfo queue)
+        {
+            return client.GetBindings()
+                .Where(b => b.Vhost == queue.VHostName && b.DestinationType == "queue" && b.Destination == queue.QueueName && b.Source != "")
+                .Select(RMQBinding.CreateFromNative).ToArray();
         }
     }
 }

@@ -16,7 +16,7 @@ namespace Evbevik.RabbitMQ.Services
         string consumerTag;
 
         uint countToFetch;
-        SharedQueue bufferQueue = new SharedQueue();
+        System.Collections.Concurrent.BlockingCollection<object> bufferQueue = new System.Collections.Concurrent.BlockingCollection<object>();
 
         public RMQConsumeMessageListService(RMQMachineItem machine, bool reuseConnections)
             : base(machine, reuseConnections)
@@ -40,7 +40,7 @@ namespace Evbevik.RabbitMQ.Services
             {
                 highestFetchedTag = args.DeliveryTag;
                 var message = RMQMessage.CreateFromResult(args.BasicProperties, args.Body, args.RoutingKey, args.Exchange, args.DeliveryTag);
-				bufferQueue.Enqueue(message);
+				bufferQueue.Add(message);
             };
             // Cancellation or shutdown zeroes the remaining count, so later calls return null
             // without waiting.
@@ -71,7 +71,7 @@ namespace Evbevik.RabbitMQ.Services
 
             // Waits up to 10000 ms per message. A timeout returns null and still uses up one unit
             // of the count.
-            if (bufferQueue.Dequeue(10000, out var res))
+            if (bufferQueue.TryTake(out var res, 10000))
             {
                 receivedCnt++;
                 return (IMessage) res;

@@ -11,7 +11,7 @@ namespace Evbevik.RabbitMQ.Services
 {
 	public class RMQExclusiveConsumeMessageListService : RMQMessageListService
 	{
-		readonly SharedQueue bufferQueue = new SharedQueue();
+		readonly System.Collections.Concurrent.BlockingCollection<object> bufferQueue = new System.Collections.Concurrent.BlockingCollection<object>();
 		EventingBasicConsumer consumer;
 		string consumerTag;
 		uint countToFetch;
@@ -37,7 +37,7 @@ namespace Evbevik.RabbitMQ.Services
 			consumer.Received += ((sender, args) =>
 			{
 				RMQMessage msg = RMQMessage.CreateFromResult(args.BasicProperties, args.Body, args.RoutingKey, args.Exchange, args.DeliveryTag);
-				bufferQueue.Enqueue(msg);
+				bufferQueue.Add(msg);
 			});
 			consumer.ConsumerCancelled += ((sender, args) =>
 			{
@@ -65,7 +65,7 @@ namespace Evbevik.RabbitMQ.Services
 			object result;
 			// Waits up to 10 seconds for a delivery. On timeout it returns null, but the count has
 			// already been decreased.
-			if (bufferQueue.Dequeue(10000, out result))
+			if (bufferQueue.TryTake(out result, 10000))
 			{
 				++receivedCnt;
 				return (IMessage) result;

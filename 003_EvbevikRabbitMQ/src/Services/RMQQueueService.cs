@@ -2,6 +2,7 @@ using Evbevik.RabbitMQ.Projects;
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Threading.Tasks;
 using RabbitMQ.Client;
 using EasyNetQ.Management.Client;
 using System.Collections.Concurrent;
@@ -44,6 +45,29 @@ namespace Evbevik.RabbitMQ.Services
         public void Purge(IWorker worker)
         {
             client.Purge(((RMQQueueDataInfo)queue).RMQQueue);
+        }
+
+        public Task PurgeAsync(IWorker worker)
+        {
+            Purge(worker);
+            return Task.CompletedTask;
+        }
+
+        public Task DeleteMessagesAsync(MessageGroup messages, IWorker worker)
+        {
+            DeleteMessages(messages, worker);
+            return Task.CompletedTask;
+        }
+
+        public Task<string> SendMessageAsync(IMessage message, SendingParams sendingParam)
+        {
+            SendMessage(message, sendingParam);
+            return Task.FromResult(message.MessageId);
+        }
+
+        public Task<IList<QueueDataInfo>> RequeueMessagesAsync(IWorker worker, MessageGroup messages, SendingParams sendingParams)
+        {
+            throw new NotImplementedException();
         }
 
         public void DeleteMessage(IMessage message)
@@ -95,7 +119,7 @@ namespace Evbevik.RabbitMQ.Services
             }
         }
 
-        public void SendMessages(IWorker worker, MessageGroup messages, object sendingParam)
+        public void SendMessages(IWorker worker, MessageGroup messages, SendingParams sendingParam)
         {
             using (RMQConnection connection = new RMQConnection())
             {
