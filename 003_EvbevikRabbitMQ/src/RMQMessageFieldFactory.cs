@@ -28,7 +28,7 @@ namespace Evbevik.RabbitMQ
 
         public DisplayableField[] DefaultFields => new DisplayableField[]
         {
-            RMQMessage.FieldId, FieldRoutingKey, RMQMessage.FieldSize, RMQMessage.FieldBody, RMQMessage.FieldAllHeaders,
+            RMQMessage.FieldId, FieldRoutingKey, RMQMessage.FieldSize, RMQMessage.FieldAllHeaders,
         };
     }
 }

@@ -41,7 +41,7 @@ namespace Evbevik.RabbitMQ
     /// Queue loaded with its vhost and the vhost's bindings
     /// </summary>
     public RMQQueueDataInfo(string queueName, RMQVhost vhost, RMQQueueSubtype subtype, MachineItem machine, RMQBindingRepository bindings)
-      : base(queueName, vhost.Name, machine, QueueType.RMQQueue, "queues")
+      : base(queueName, vhost.Name, machine, subtype == RMQQueueSubtype.Stream ? QueueType.RMQStream : QueueType.RMQQueue, "queues")
     {
       this.Vhost = vhost;
       this.Subtype = subtype;

@@ -4,3 +4,5 @@ namespace Evbevik.Common.Exceptions { }
 namespace Evbevik.Common.Utils.Json { }
 namespace MessageProxyLib.EventLog { }
 namespace MessageProxyLib.Utils { }
+namespace Evbevik.RabbitMQ.Properties { }
+namespace MessageProxyLib.LogManager { }

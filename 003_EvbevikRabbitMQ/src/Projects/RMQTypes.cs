@@ -41,6 +41,7 @@ namespace Evbevik.RabbitMQ.Services
   public enum BindingListWhichFieldIsFixed
   {
     Source,
+    SOURCE = Source,
     Destination
   }
 

@@ -194,9 +194,9 @@ namespace Evbevik.RabbitMQ.Services
 
         public void DeleteQueue(QueueDataInfo queue)
         {
-            // Anything that is not a plain queue is taken to be an exchange, and any other type
+            // Anything that is not a queue or stream is taken to be an exchange, and any other type
             // makes the cast throw.
-            if (queue.QueueType == QueueType.PlainRMQQueue)
+            if (QueueTypeService.IsRMQQueueOrStream(queue.QueueType))
             {
                 RMQQueueDataInfo qdi = (RMQQueueDataInfo)queue;
                 // Only vhost and name are set, since the broker identifies a queue or exchange by

@@ -137,9 +137,9 @@ namespace Evbevik.RabbitMQ.Services
         {
             IBasicProperties props = message.FillBasicProperties(channel.CreateBasicProperties());
 
-            // A plain queue is reached through the default exchange, which routes by queue name.
+            // A queue or stream is reached through the default exchange, which routes by queue name.
             // Otherwise the name is an exchange and the message's own routing key is used.
-            if (queue.QueueType == QueueType.PlainRMQQueue)
+            if (QueueTypeService.IsRMQQueueOrStream(queue.QueueType))
             {
                 // With mandatory=true the broker returns the message instead of dropping it when
                 // no queue matches.

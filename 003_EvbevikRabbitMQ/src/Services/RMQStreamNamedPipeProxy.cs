@@ -28,7 +28,8 @@ public class RMQStreamNamedPipeProxy : IDisposable {
    }
 
    public void StartProcess() {
-      string fileName = "Evbevik.RabbitMQ.Stream.exe";
+      // Next to the program: Mono looks for a bare name only in the current folder and the PATH.
+      string fileName = System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Evbevik.RabbitMQ.Stream.exe");
 
       lock (lockObject) {
          // Calling StartProcess again while the helper is alive does nothing.

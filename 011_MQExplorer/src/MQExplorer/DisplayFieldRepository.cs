@@ -17,6 +17,8 @@ namespace MQExplorer
 		/// </summary>
 		public static readonly Dictionary<QueueType, Func<IDisplayableFieldsFactory>> MessageFieldFactories = new Dictionary<QueueType, Func<IDisplayableFieldsFactory>>
 		{
+			{ QueueType.RMQQueue, () => new Evbevik.RabbitMQ.RMQMessageFieldFactory() },
+			{ QueueType.RMQStream, () => new Evbevik.RabbitMQ.RMQStreamMessageFieldFactory() },
 		};
 
 		/// <summary>
@@ -24,6 +26,10 @@ namespace MQExplorer
 		/// </summary>
 		public static readonly Dictionary<QueueType, Func<IDisplayableFieldsFactory>> QueueFieldFactories = new Dictionary<QueueType, Func<IDisplayableFieldsFactory>>
 		{
+			{ QueueType.RMQQueue, () => new Evbevik.RabbitMQ.RMQQueueFieldFactory() },
+			{ QueueType.RMQStream, () => new Evbevik.RabbitMQ.RMQQueueFieldFactory() },
+			{ QueueType.RMQExchange, () => new Evbevik.RabbitMQ.RMQExchangeFieldFactory() },
+			{ QueueType.RMQSystemExchange, () => new Evbevik.RabbitMQ.RMQExchangeFieldFactory() },
 		};
 
 		/// <summary>
@@ -31,6 +37,10 @@ namespace MQExplorer
 		/// </summary>
 		public static readonly Dictionary<QueueType, MessagingSystemType> Systems = new Dictionary<QueueType, MessagingSystemType>
 		{
+			{ QueueType.RMQQueue, MessagingSystemType.RabbitMQ },
+			{ QueueType.RMQStream, MessagingSystemType.RabbitMQ },
+			{ QueueType.RMQExchange, MessagingSystemType.RabbitMQ },
+			{ QueueType.RMQSystemExchange, MessagingSystemType.RabbitMQ },
 		};
 
 		private readonly Dictionary<QueueType, Func<IDisplayableFieldsFactory>> factories;

@@ -10,6 +10,7 @@ namespace MQExplorer
 	{
 		public static readonly Dictionary<string, Type> BySystem = new Dictionary<string, Type>(StringComparer.OrdinalIgnoreCase)
 		{
+			{ "RabbitMQ", typeof(Evbevik.RabbitMQ.Projects.RMQMachineItem) },
 		};
 	}
 }

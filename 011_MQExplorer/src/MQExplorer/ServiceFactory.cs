@@ -1,10 +1,15 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using Evbevik.Common;
 using Evbevik.Common.Services;
 using MessageProxyLib.MQ;
 using MQExplorer.MQ;
 using MQExplorer.Utils;
+using Evbevik.GUI.Shared.Settings;
+using Evbevik.RabbitMQ;
+using Evbevik.RabbitMQ.Projects;
+using Evbevik.RabbitMQ.Services;
 
 namespace MQExplorer
 {
@@ -18,6 +23,8 @@ namespace MQExplorer
 		{
 			switch (machine)
 			{
+				case RMQMachineItem rmq:
+					return new RMQBrokerService(rmq, UserSettings.Settings.RMQReuseConnections, null, UserSettings.Settings.RMQCountMode);
 				default:
 					throw Unsupported(machine.MessagingSystemType, "browsing");
 			}
@@ -27,6 +34,8 @@ namespace MQExplorer
 		{
 			switch (queue.Machine)
 			{
+				case RMQMachineItem rmq:
+					return new RMQQueueService(rmq, (RMQBaseQueueDataInfo)queue);
 				default:
 					throw Unsupported(queue.MessagingSystemType, "this queue operation");
 			}
@@ -36,6 +45,14 @@ namespace MQExplorer
 		{
 			switch (queue.Machine)
 			{
+				case RMQMachineItem rmq:
+					// Streams are read through the stream helper; other queues by basic.get, or by an
+					// exclusive consumer when the settings say so.
+					if (queue.QueueType == QueueType.RMQStream)
+						return new RMQStreamListService();
+					if (UserSettings.Settings.RMQExclusiveConsumers)
+						return new RMQExclusiveConsumeMessageListService(rmq, UserSettings.Settings.RMQReuseConnections);
+					return new RMQBasicGetMessageListService(rmq, UserSettings.Settings.RMQReuseConnections);
 				default:
 					throw Unsupported(queue.MessagingSystemType, "message listing");
 			}
@@ -48,6 +65,8 @@ namespace MQExplorer
 		{
 			switch (queue.Machine)
 			{
+				case RMQMachineItem _:
+					return new RMQMessage();
 				default:
 					throw Unsupported(queue.MessagingSystemType, "sending");
 			}
@@ -60,6 +79,20 @@ namespace MQExplorer
 		{
 			switch (queue.Machine)
 			{
+				case RMQMachineItem _ when action == "deadletter":
+					// The messages are looked up again and rejected, so the broker dead-letters them.
+					var processing = new RMQMessageProcessingService((RMQQueueDataInfo)queue, messages.Messages,
+						(list, deliveryTag) => list.MoveToDeadletter(deliveryTag), UserSettings.Settings.RMQReuseConnections, UserSettings.Settings.RMQExclusiveConsumers);
+					try
+					{
+						foreach (var message in messages.Messages)
+							processing.ProcessMessage(message, worker);
+					}
+					finally
+					{
+						processing.Dispose();
+					}
+					break;
 				default:
 					throw Unsupported(queue.MessagingSystemType, "move " + action);
 			}
@@ -72,6 +105,9 @@ namespace MQExplorer
 		{
 			switch (machine)
 			{
+				case RMQMachineItem rmq:
+					CreateRMQ(rmq, kind, name, properties);
+					break;
 				default:
 					throw Unsupported(machine.MessagingSystemType, "create " + kind);
 			}
@@ -86,6 +122,48 @@ namespace MQExplorer
 			{
 				default:
 					throw Unsupported(queue.MessagingSystemType, "set");
+			}
+		}
+
+		/// <summary>
+		/// Vhost=&lt;name&gt; (default "/") picks the vhost; x-... properties are queue or exchange
+		/// arguments, the rest are members of the queue, exchange, binding or vhost.
+		/// </summary>
+		private void CreateRMQ(RMQMachineItem machine, string kind, string name, Dictionary<string, string> properties)
+		{
+			var broker = (RMQBrokerService)GetBrokerService(machine);
+			var members = new Dictionary<string, string>(properties, StringComparer.OrdinalIgnoreCase);
+			string vhost = members.TryGetValue("Vhost", out var vhostName) ? vhostName : "/";
+			members.Remove("Vhost");
+			var arguments = new Evbevik.Common.Utils.SerializableDictionary<string, object>();
+			foreach (var argument in members.Where(p => p.Key.StartsWith("x-")).ToList())
+			{
+				arguments[argument.Key] = long.TryParse(argument.Value, out long number) ? (object)number : argument.Value;
+				members.Remove(argument.Key);
+			}
+			switch (kind)
+			{
+				case "queue":
+				case "exchange":
+					RMQBaseQueueDataInfo queue = kind == "queue"
+						? new RMQQueueDataInfo(name, vhost, machine)
+						: new RMQExchangeDataInfo(name, vhost, machine, RMQExchangeType.Direct);
+					queue.Arguments = arguments;
+					Commands.SetMembers(queue, members);
+					broker.CreateQueue(queue);
+					break;
+				case "binding":
+					var binding = new RMQBinding { Source = name, Vhost = vhost };
+					Commands.SetMembers(binding, members);
+					broker.CreateBinding(binding);
+					break;
+				case "vhost":
+					var rmqVhost = new RMQVhost { Name = name };
+					Commands.SetMembers(rmqVhost, members);
+					broker.CreateVhost(rmqVhost);
+					break;
+				default:
+					throw Unsupported(machine.MessagingSystemType, "create " + kind);
 			}
 		}
 
