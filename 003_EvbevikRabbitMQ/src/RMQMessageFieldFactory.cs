@@ -5,7 +5,7 @@ using Evbevik.RabbitMQ.Services;
 namespace Evbevik.RabbitMQ
 {
     /// <summary>
-    /// Message columns; the offset and timestamp columns apply to stream messages only.
+    /// Message columns; the offset and timestamp columns have values for stream messages only.
     /// </summary>
     public class RMQMessageFieldFactory : IDisplayableFieldsFactory
     {
@@ -24,6 +24,7 @@ namespace Evbevik.RabbitMQ
         {
             RMQMessage.FieldId, FieldRoutingKey, FieldExchange, FieldCorrelationId, FieldContentType, FieldSentTime,
             FieldPriority, FieldDeliveryMode, FieldRedelivered, RMQMessage.FieldSize, RMQMessage.FieldBody, RMQMessage.FieldAllHeaders,
+            FieldOffset, FieldTimestamp,
         };
 
         public DisplayableField[] DefaultFields => new DisplayableField[]

@@ -27,7 +27,7 @@ namespace Evbevik.Common
         RMQAllPolices,
         RMQBinding,
         Binding = RMQBinding,
-        Bindings,
+        Bindings = RMQBinding,
         RMQShovels,
         RMQUserPolicies,
         PolicyUser = RMQUserPolicies,

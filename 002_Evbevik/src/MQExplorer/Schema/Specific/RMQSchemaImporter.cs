@@ -361,7 +361,7 @@ namespace MQExplorer.Schema.Specific
         {
             if (targetRootItem.ItemType != TreeItemType.Menu)
             {
-                RMQLoadedVHost parentVhost = SpecificTreeItem.FindParentVhost(targetRootItem);
+                RMQVhost parentVhost = SpecificTreeItem.FindParentVhost(targetRootItem);
                 // When no parent vhost is found, null is passed on, and ApplyVhost then
                 // dereferences it for queue, binding and policy items.
                 ApplyVhost(comparisonItem, parentVhost?.Vhost);
