@@ -6,3 +6,5 @@ namespace MessageProxyLib.EventLog { }
 namespace MessageProxyLib.Utils { }
 namespace Evbevik.RabbitMQ.Properties { }
 namespace MessageProxyLib.LogManager { }
+namespace Evbevik.Common.Message { }
+namespace Evbevik.Common.Utils.ThreadPools { }

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using Evbevik.ActiveMQ;
 using Evbevik.Common;
 using Evbevik.GUI.Shared.MQ;
 using MessageProxyLib.MQ;
@@ -17,8 +18,10 @@ namespace MQExplorer
 		/// </summary>
 		public static readonly Dictionary<QueueType, Func<IDisplayableFieldsFactory>> MessageFieldFactories = new Dictionary<QueueType, Func<IDisplayableFieldsFactory>>
 		{
-			{ QueueType.RMQQueue, () => new Evbevik.RabbitMQ.RMQMessageFieldFactory() },
-			{ QueueType.RMQStream, () => new Evbevik.RabbitMQ.RMQStreamMessageFieldFactory() },
+			[QueueType.RMQQueue] = () => new Evbevik.RabbitMQ.RMQMessageFieldFactory(),
+			[QueueType.RMQStream] = () => new Evbevik.RabbitMQ.RMQStreamMessageFieldFactory(),
+			[QueueType.AMQQueue] = () => new AMQMessageFieldFactory(),
+			[QueueType.AMQTopic] = () => new AMQMessageFieldFactory(),
 		};
 
 		/// <summary>
@@ -26,10 +29,12 @@ namespace MQExplorer
 		/// </summary>
 		public static readonly Dictionary<QueueType, Func<IDisplayableFieldsFactory>> QueueFieldFactories = new Dictionary<QueueType, Func<IDisplayableFieldsFactory>>
 		{
-			{ QueueType.RMQQueue, () => new Evbevik.RabbitMQ.RMQQueueFieldFactory() },
-			{ QueueType.RMQStream, () => new Evbevik.RabbitMQ.RMQQueueFieldFactory() },
-			{ QueueType.RMQExchange, () => new Evbevik.RabbitMQ.RMQExchangeFieldFactory() },
-			{ QueueType.RMQSystemExchange, () => new Evbevik.RabbitMQ.RMQExchangeFieldFactory() },
+			[QueueType.RMQQueue] = () => new Evbevik.RabbitMQ.RMQQueueFieldFactory(),
+			[QueueType.RMQStream] = () => new Evbevik.RabbitMQ.RMQQueueFieldFactory(),
+			[QueueType.RMQExchange] = () => new Evbevik.RabbitMQ.RMQExchangeFieldFactory(),
+			[QueueType.RMQSystemExchange] = () => new Evbevik.RabbitMQ.RMQExchangeFieldFactory(),
+			[QueueType.AMQQueue] = () => new AMQQueueFieldFactory(),
+			[QueueType.AMQTopic] = () => new AMQTopicFieldFactory(),
 		};
 
 		/// <summary>
@@ -37,10 +42,20 @@ namespace MQExplorer
 		/// </summary>
 		public static readonly Dictionary<QueueType, MessagingSystemType> Systems = new Dictionary<QueueType, MessagingSystemType>
 		{
-			{ QueueType.RMQQueue, MessagingSystemType.RabbitMQ },
-			{ QueueType.RMQStream, MessagingSystemType.RabbitMQ },
-			{ QueueType.RMQExchange, MessagingSystemType.RabbitMQ },
-			{ QueueType.RMQSystemExchange, MessagingSystemType.RabbitMQ },
+			[QueueType.RMQQueue] = MessagingSystemType.RabbitMQ,
+			[QueueType.RMQStream] = MessagingSystemType.RabbitMQ,
+			[QueueType.RMQExchange] = MessagingSystemType.RabbitMQ,
+			[QueueType.RMQSystemExchange] = MessagingSystemType.RabbitMQ,
+			[QueueType.AMQQueue] = MessagingSystemType.ActiveMQ,
+			[QueueType.AMQTopic] = MessagingSystemType.ActiveMQ,
+		};
+
+		/// <summary>
+		/// Columns of tree items that are no queue (their Tag), by the Tag's type.
+		/// </summary>
+		public static readonly Dictionary<Type, Func<IDisplayableFieldsFactory>> ItemFieldFactories = new Dictionary<Type, Func<IDisplayableFieldsFactory>>
+		{
+			[typeof(AMQTopicSubscriber)] = () => new AMQSubscriberFieldFactory(),
 		};
 
 		private readonly Dictionary<QueueType, Func<IDisplayableFieldsFactory>> factories;

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using Evbevik.ActiveMQ.Projects;
 
 namespace MQExplorer
 {
@@ -10,7 +11,8 @@ namespace MQExplorer
 	{
 		public static readonly Dictionary<string, Type> BySystem = new Dictionary<string, Type>(StringComparer.OrdinalIgnoreCase)
 		{
-			{ "RabbitMQ", typeof(Evbevik.RabbitMQ.Projects.RMQMachineItem) },
+			["RabbitMQ"] = typeof(Evbevik.RabbitMQ.Projects.RMQMachineItem),
+			["ActiveMQ"] = typeof(AMQMachineItem),
 		};
 	}
 }

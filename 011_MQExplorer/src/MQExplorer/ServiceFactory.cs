@@ -1,6 +1,9 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using Evbevik.ActiveMQ.Internal;
+using Evbevik.ActiveMQ.Projects;
+using Evbevik.ActiveMQ.Services;
 using Evbevik.Common;
 using Evbevik.Common.Services;
 using MessageProxyLib.MQ;
@@ -25,6 +28,8 @@ namespace MQExplorer
 			{
 				case RMQMachineItem rmq:
 					return new RMQBrokerService(rmq, UserSettings.Settings.RMQReuseConnections, null, UserSettings.Settings.RMQCountMode);
+				case AMQMachineItem amq:
+					return new AMQBrokerService(amq);
 				default:
 					throw Unsupported(machine.MessagingSystemType, "browsing");
 			}
@@ -107,6 +112,12 @@ namespace MQExplorer
 			{
 				case RMQMachineItem rmq:
 					CreateRMQ(rmq, kind, name, properties);
+					break;
+				case AMQMachineItem amq when kind == "queue":
+					new AMQBrokerProxy(amq).CreateQueue(name);
+					break;
+				case AMQMachineItem amq when kind == "topic":
+					new AMQBrokerProxy(amq).CreateTopic(name);
 					break;
 				default:
 					throw Unsupported(machine.MessagingSystemType, "create " + kind);
