@@ -102,7 +102,7 @@ namespace MQExplorer
 					break;
 				case "compare-schema":
 				case "import-schema":
-					CompareSchema(FindMachine(Arg(args, 1, "machine")), Arg(args, 2, "file"), command == "import-schema");
+					CompareSchema(FindMachine(Arg(args, 1, "machine")), Arg(args, 2, "file"), command == "import-schema", args.Count > 3 ? args[3] : null);
 					break;
 				default:
 					throw new ArgumentException("Unknown command: " + args[0]);
@@ -294,20 +294,23 @@ namespace MQExplorer
 
 		/// <summary>
 		/// Prints what importing the schema file would create or change; with apply it does so.
-		/// Items the importer can exclude (e.g. advisory topics) are left out.
+		/// Items the importer can exclude (e.g. advisory topics) are left out. The target is the
+		/// item at the path of the schema tree (e.g. a RabbitMQ vhost), or the whole machine.
 		/// </summary>
-		private void CompareSchema(MachineItem machine, string file, bool apply)
+		private void CompareSchema(MachineItem machine, string file, bool apply, string path)
 		{
 			var imported = SchemaImporter.ImportSchema(File.ReadAllText(file), machine);
-			if (!SchemaTypeManager.CanBeImported(imported.Machine.MessagingSystemType, imported.SchemaType, machine.MessagingSystemType, SchemaType.Machine))
-				throw new SchemaComparisonException("Cannot import a " + imported.SchemaType + " schema of " + imported.Machine.MessagingSystemType + " into " + machine.UserFriendlyName);
 			var broker = Program.Services.GetBrokerService(machine);
 			machine.LoadedMachine = broker.LoadMachine(worker, false, null);
 			var currentTree = broker.GetSchemaCompareTree();
+			var target = path == null ? currentTree : AllItems(currentTree, "").FirstOrDefault(i => i.Key == path).Value
+				?? throw new ArgumentException("No item " + path + " on " + machine.UserFriendlyName);
+			if (!SchemaTypeManager.CanBeImported(imported.Machine.MessagingSystemType, imported.SchemaType, machine.MessagingSystemType, SchemaTypeManager.GetSchemaType(target)))
+				throw new SchemaComparisonException("Cannot import a " + imported.SchemaType + " schema of " + imported.Machine.MessagingSystemType + " into " + (path ?? machine.UserFriendlyName));
 			var importedTree = Program.Services.GetBrokerService(imported.Machine).GetSchemaCompareTree();
 			var importer = SchemaFactoriesRepository.Instance.GetSpecificImporter(machine.MessagingSystemType, machine);
 			importer.LoadMissingDataAsync(broker, machine, currentTree, worker).Wait();
-			var changes = new SchemaComparer(machine, importedTree, currentTree).CompareSchemas(currentTree).GetChanges();
+			var changes = new SchemaComparer(machine, importedTree, currentTree).CompareSchemas(target).GetChanges();
 			foreach (var change in changes)
 			{
 				string name = change.Item.Queue?.Path ?? change.Item.TreeLabel;
@@ -316,7 +319,9 @@ namespace MQExplorer
 					output.WriteLine("Excluded (" + importer.TextThatCanBeExcluded() + "): " + name);
 					continue;
 				}
-				output.WriteLine(change.ChangeType + ": " + name);
+				output.WriteLine(change.ChangeType + ": " + name + (change.IsConflict ? " (conflict, not applied: " + change.AllChangesText + ")" : ""));
+				if (change.IsConflict)
+					continue;
 				if (apply && change.ChangeType == SchemaChangeType.Create)
 					importer.CreateObjectAsync(machine, change.Item, worker).Wait();
 				else if (apply)

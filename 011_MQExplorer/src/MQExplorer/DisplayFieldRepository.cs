@@ -20,6 +20,8 @@ namespace MQExplorer
 		{
 			[QueueType.RMQQueue] = () => new Evbevik.RabbitMQ.RMQMessageFieldFactory(),
 			[QueueType.RMQStream] = () => new Evbevik.RabbitMQ.RMQStreamMessageFieldFactory(),
+			[QueueType.RMQExchange] = () => new Evbevik.RabbitMQ.RMQMessageFieldFactory(),
+			[QueueType.RMQSystemExchange] = () => new Evbevik.RabbitMQ.RMQMessageFieldFactory(),
 			[QueueType.AMQQueue] = () => new AMQMessageFieldFactory(),
 			[QueueType.AMQTopic] = () => new AMQMessageFieldFactory(),
 		};

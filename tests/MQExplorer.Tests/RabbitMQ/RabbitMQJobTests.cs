@@ -70,7 +70,7 @@ namespace MQExplorer.Tests.RabbitMQ
 				Assert.Contains("Message Id: b2", Ok("messages", M, Queue(q)));
 				string again = Ok("messages", M, Queue(q), "1");
 				Assert.Contains("Message Id: b1", again);
-				Assert.DoesNotContain("b2", again);
+				Assert.DoesNotContain("Message Id: b2", again);
 			});
 		}
 
@@ -94,9 +94,9 @@ namespace MQExplorer.Tests.RabbitMQ
 				Send(M, Queue(q), "body " + id, "MessageId=" + id);
 			Ok("delete", M, Queue(q), "d2");
 			string messages = Ok("messages", M, Queue(q));
-			Assert.Contains("d1", messages);
-			Assert.DoesNotContain("d2", messages);
-			Assert.Contains("d3", messages);
+			Assert.Contains("Message Id: d1", messages);
+			Assert.DoesNotContain("Message Id: d2", messages);
+			Assert.Contains("Message Id: d3", messages);
 		}
 
 		[Fact]
@@ -119,7 +119,7 @@ namespace MQExplorer.Tests.RabbitMQ
 			Send(M, Queue(work), "keep", "MessageId=w1");
 			Send(M, Queue(work), "move", "MessageId=w2");
 			Ok("move", M, Queue(work), "deadletter", "w2");
-			Assert.DoesNotContain("w2", Ok("messages", M, Queue(work)));
+			Assert.DoesNotContain("Message Id: w2", Ok("messages", M, Queue(work)));
 			string deadLettered = Ok("messages", M, Queue(dead));
 			Assert.Contains("Message Id: w2", deadLettered);
 			Assert.Contains("\"reason\":\"rejected\"", deadLettered);
