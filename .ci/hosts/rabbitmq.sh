@@ -33,6 +33,8 @@ default_permissions.configure = .*
 default_permissions.read = .*
 default_permissions.write = .*
 CONF
+  # epmd is shared by all Erlang nodes: it is stopped later only if this start launched it.
+  EPMD_BEFORE="$(pidof epmd || true)"
   echo '[rabbitmq_management,rabbitmq_stream,rabbitmq_stream_management,rabbitmq_shovel,rabbitmq_shovel_management].' >"$D/enabled_plugins"
   ( export HOME="$D" RABBITMQ_NODENAME=$NODE RABBITMQ_NODE_IP_ADDRESS=127.0.0.1 RABBITMQ_DIST_PORT=$DIST \
       RABBITMQ_CONFIG_FILE="$D/rabbitmq.conf" RABBITMQ_ENABLED_PLUGINS_FILE="$D/enabled_plugins" \
@@ -45,6 +47,7 @@ CONF
     sleep 0.5
   done
   curl -sf -u test:test "http://127.0.0.1:$MGMT/api/overview" >/dev/null || { echo "RabbitMQ did not start" >&2; tail -50 "$D/server.out" >&2; exit 1; }
+  [ -n "$EPMD_BEFORE" ] || pidof epmd >"$D/epmd.pid" || true
   cat >>"$STATE/env" <<ENV
 export MQE_RMQ_HOST=localhost
 export MQE_RMQ_AMQP_PORT=$AMQP
@@ -59,7 +62,8 @@ stop)
   ctl stop >/dev/null 2>&1 || true
   for i in $(seq 1 100); do kill -0 "$PID" 2>/dev/null || break; sleep 0.1; done
   kill -- -"$PID" 2>/dev/null || true
-  rm -f "$D/server.pid"
+  [ -s "$D/epmd.pid" ] && kill "$(cat "$D/epmd.pid")" 2>/dev/null || true
+  rm -f "$D/server.pid" "$D/epmd.pid"
   ;;
 *) echo "usage: $0 install|start|stop" >&2; exit 2 ;;
 esac
