@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using Evbevik.ASB;
 using Evbevik.ActiveMQ;
 using Evbevik.Common;
 using Evbevik.GUI.Shared.MQ;
@@ -24,6 +25,14 @@ namespace MQExplorer
 			[QueueType.RMQSystemExchange] = () => new Evbevik.RabbitMQ.RMQMessageFieldFactory(),
 			[QueueType.AMQQueue] = () => new AMQMessageFieldFactory(),
 			[QueueType.AMQTopic] = () => new AMQMessageFieldFactory(),
+			[QueueType.ASBQueue] = () => new ASBMessageFieldFactory(QueueType.ASBQueue),
+			[QueueType.ASBTopic] = () => new ASBMessageFieldFactory(QueueType.ASBTopic),
+			[QueueType.ASBSubscription] = () => new ASBMessageFieldFactory(QueueType.ASBSubscription),
+			[QueueType.ASBDeadletter] = () => new ASBMessageFieldFactory(QueueType.ASBDeadletter),
+			[QueueType.ASBScheduled] = () => new ASBMessageFieldFactory(QueueType.ASBScheduled),
+			[QueueType.ASBDeferred] = () => new ASBMessageFieldFactory(QueueType.ASBDeferred),
+			[QueueType.ASBTransfer] = () => new ASBMessageFieldFactory(QueueType.ASBTransfer),
+			[QueueType.ASBTransferDeadletter] = () => new ASBMessageFieldFactory(QueueType.ASBTransferDeadletter),
 		};
 
 		/// <summary>
@@ -37,6 +46,14 @@ namespace MQExplorer
 			[QueueType.RMQSystemExchange] = () => new Evbevik.RabbitMQ.RMQExchangeFieldFactory(),
 			[QueueType.AMQQueue] = () => new AMQQueueFieldFactory(),
 			[QueueType.AMQTopic] = () => new AMQTopicFieldFactory(),
+			[QueueType.ASBQueue] = () => new ASBQueueFieldFactory(),
+			[QueueType.ASBTopic] = () => new ASBTopicFieldFactory(),
+			[QueueType.ASBSubscription] = () => new ASBSubscriptionFieldFactory(),
+			[QueueType.ASBDeadletter] = () => new ASBSubqueueFieldFactory(),
+			[QueueType.ASBScheduled] = () => new ASBSubqueueFieldFactory(),
+			[QueueType.ASBDeferred] = () => new ASBSubqueueFieldFactory(),
+			[QueueType.ASBTransfer] = () => new ASBSubqueueFieldFactory(),
+			[QueueType.ASBTransferDeadletter] = () => new ASBSubqueueFieldFactory(),
 		};
 
 		/// <summary>
@@ -50,6 +67,14 @@ namespace MQExplorer
 			[QueueType.RMQSystemExchange] = MessagingSystemType.RabbitMQ,
 			[QueueType.AMQQueue] = MessagingSystemType.ActiveMQ,
 			[QueueType.AMQTopic] = MessagingSystemType.ActiveMQ,
+			[QueueType.ASBQueue] = MessagingSystemType.AzureSB,
+			[QueueType.ASBTopic] = MessagingSystemType.AzureSB,
+			[QueueType.ASBSubscription] = MessagingSystemType.AzureSB,
+			[QueueType.ASBDeadletter] = MessagingSystemType.AzureSB,
+			[QueueType.ASBScheduled] = MessagingSystemType.AzureSB,
+			[QueueType.ASBDeferred] = MessagingSystemType.AzureSB,
+			[QueueType.ASBTransfer] = MessagingSystemType.AzureSB,
+			[QueueType.ASBTransferDeadletter] = MessagingSystemType.AzureSB,
 		};
 
 		/// <summary>

@@ -13,6 +13,7 @@ namespace MQExplorer
 		{
 			["RabbitMQ"] = typeof(Evbevik.RabbitMQ.Projects.RMQMachineItem),
 			["ActiveMQ"] = typeof(AMQMachineItem),
+			["ServiceBus"] = typeof(Evbevik.ASB.ASBMachineItem),
 		};
 	}
 }

@@ -1,4 +1,5 @@
 using System;
+using Evbevik.ASB;
 using Evbevik.ActiveMQ.Projects;
 using Evbevik.Common;
 using Evbevik.GUI.Shared.Schema;
@@ -18,8 +19,12 @@ namespace MQExplorer
 		{
 			switch (type)
 			{
+				case MessagingSystemType.AzureSB:
+					return new ASBSchemaImporter((ASBMachineItem)targetMachine);
 				case MessagingSystemType.ActiveMQ:
 					return new AMQSchemaImporter();
+				case MessagingSystemType.RabbitMQ:
+					return new RMQSchemaImporter();
 				default:
 					throw new NotSupportedException(type + " has no schema import.");
 			}
@@ -29,6 +34,8 @@ namespace MQExplorer
 		{
 			switch (machine)
 			{
+				case ASBMachineItem asbMachine:
+					return new ASBSchemaExporter(asbMachine);
 				case AMQMachineItem amq:
 					return new AMQSchemaExporter(amq);
 				case Evbevik.RabbitMQ.Projects.RMQMachineItem rmq:

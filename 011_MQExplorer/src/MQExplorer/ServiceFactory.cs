@@ -1,6 +1,9 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using Evbevik.ASB;
+using Evbevik.ASB.Internal;
+using Evbevik.ASB.Services;
 using Evbevik.ActiveMQ.Internal;
 using Evbevik.ActiveMQ.Projects;
 using Evbevik.ActiveMQ.Services;
@@ -13,6 +16,7 @@ using Evbevik.GUI.Shared.Settings;
 using Evbevik.RabbitMQ;
 using Evbevik.RabbitMQ.Projects;
 using Evbevik.RabbitMQ.Services;
+using Evbevik.GUI.Shared.Services;
 
 namespace MQExplorer
 {
@@ -20,7 +24,7 @@ namespace MQExplorer
 	/// The services of each messaging system for a machine or a queue. Each system adds its own
 	/// branch; a system without a branch does not offer the operation.
 	/// </summary>
-	public class ServiceFactory
+	public class ServiceFactory : IServiceFactory
 	{
 		public IBrokerService GetBrokerService(MachineItem machine)
 		{
@@ -28,11 +32,18 @@ namespace MQExplorer
 			{
 				case RMQMachineItem rmq:
 					return new RMQBrokerService(rmq, UserSettings.Settings.RMQReuseConnections, null, UserSettings.Settings.RMQCountMode);
+				case ASBMachineItem asbMachine:
+					return GetASBBrokerService(asbMachine);
 				case AMQMachineItem amq:
 					return new AMQBrokerService(amq);
 				default:
 					throw Unsupported(machine.MessagingSystemType, "browsing");
 			}
+		}
+
+		public IASBBrokerService GetASBBrokerService(ASBMachineItem machine)
+		{
+			return new ASB2BrokerService(machine);
 		}
 
 		public IQueueService GetQueueService(QueueDataInfo queue)
@@ -41,6 +52,8 @@ namespace MQExplorer
 			{
 				case RMQMachineItem rmq:
 					return new RMQQueueService(rmq, (RMQBaseQueueDataInfo)queue);
+				case ASBMachineItem _:
+					return ASB2QueueServiceFactory.GetQueueService(queue);
 				default:
 					throw Unsupported(queue.MessagingSystemType, "this queue operation");
 			}
@@ -58,6 +71,12 @@ namespace MQExplorer
 					if (UserSettings.Settings.RMQExclusiveConsumers)
 						return new RMQExclusiveConsumeMessageListService(rmq, UserSettings.Settings.RMQReuseConnections);
 					return new RMQBasicGetMessageListService(rmq, UserSettings.Settings.RMQReuseConnections);
+				case ASBMachineItem _:
+					var asbList = new ASB2MessageListService();
+					// A session queue lists its messages session by session.
+					if (((ASBDestinationInfo)queue).DisplayGroupedSessions)
+						asbList.InitForSessions(ASB2QueueServiceFactory.GetQueueService(queue).GetSessionsAsync(new ForegroundWorker()).Result.ToList());
+					return asbList;
 				default:
 					throw Unsupported(queue.MessagingSystemType, "message listing");
 			}
@@ -72,6 +91,8 @@ namespace MQExplorer
 			{
 				case RMQMachineItem _:
 					return new RMQMessage();
+				case ASBMachineItem _:
+					return new ASBMessage();
 				default:
 					throw Unsupported(queue.MessagingSystemType, "sending");
 			}
@@ -98,6 +119,16 @@ namespace MQExplorer
 						processing.Dispose();
 					}
 					break;
+				case ASBMachineItem _ when action == "deadletter" || action == "defer" || action == "schedule":
+					var asbService = ASB2QueueServiceFactory.GetQueueService(queue);
+					if (action == "deadletter")
+						asbService.MoveToDeadLetterAsync(messages, argument, null, false, worker).Wait();
+					else if (action == "defer")
+						asbService.DeferMessagesAsync(messages, worker).Wait();
+					else
+						asbService.ScheduleMessagesAsync(messages, new SendingParams { ScheduledTime = DateTime.Parse(argument) }, worker).Wait();
+					asbService.CloseAsync().Wait();
+					return;
 				default:
 					throw Unsupported(queue.MessagingSystemType, "move " + action);
 			}
@@ -113,6 +144,26 @@ namespace MQExplorer
 				case RMQMachineItem rmq:
 					CreateRMQ(rmq, kind, name, properties);
 					break;
+				case ASBMachineItem asbMachine when kind == "queue":
+					var queueDescription = new SerializableQueueDescription(name);
+					Commands.SetMembers(queueDescription, properties);
+					GetASBBrokerService(asbMachine).CreateQueueAsync(new ASBQueueDataInfo(name, asbMachine, queueDescription)).Wait();
+					return;
+				case ASBMachineItem asbMachine when kind == "topic":
+					var topicDescription = new SerializableTopicDescription(name);
+					Commands.SetMembers(topicDescription, properties);
+					GetASBBrokerService(asbMachine).CreateTopicAsync(new ASBTopicDataInfo(name, asbMachine, topicDescription)).Wait();
+					return;
+				case ASBMachineItem asbMachine when kind == "subscription":
+					// <topic>/<subscription>, rules as Rule=<name>:<SQL filter>
+					var broker = GetASBBrokerService(asbMachine);
+					asbMachine.LoadedMachine = broker.LoadMachine(new ForegroundWorker(), false, null);
+					var rules = TakeASBRules(properties);
+					var subsDescription = new SerializableSubscriptionDescription(name.Split('/')[0], name.Split('/')[1]);
+					Commands.SetMembers(subsDescription, properties);
+					var topic = asbMachine.ASBLoadedMachine.Topics.Find(t => t.AzurePath == subsDescription.TopicPath) ?? throw new ArgumentException("No topic " + subsDescription.TopicPath);
+					broker.CreateSubscriptionAsync(new ASBSubscriptionInfo(asbMachine, subsDescription, topic), rules).Wait();
+					return;
 				case AMQMachineItem amq when kind == "queue":
 					new AMQBrokerProxy(amq).CreateQueue(name);
 					break;
@@ -131,6 +182,33 @@ namespace MQExplorer
 		{
 			switch (queue.Machine)
 			{
+				case ASBMachineItem asbMachine:
+					var asbBroker = GetASBBrokerService(asbMachine);
+					if (properties.TryGetValue("Status", out var status))
+					{
+						properties.Remove("Status");
+						asbBroker.SetStatusAsync(new[] { (ASBDestinationInfo)queue }, (EntityStatus)Enum.Parse(typeof(EntityStatus), status, true), new ForegroundWorker()).Wait();
+					}
+					if (properties.Count == 0)
+						return;
+					var rulesToSet = TakeASBRules(properties);
+					if (queue is ASBQueueDataInfo asbQueue)
+					{
+						Commands.SetMembers(asbQueue.QueueDescription, properties);
+						asbBroker.UpdateQueueAsync(asbQueue).Wait();
+					}
+					else if (queue is ASBTopicDataInfo asbTopic)
+					{
+						Commands.SetMembers(asbTopic.TopicDescription, properties);
+						asbBroker.UpdateTopicAsync(asbTopic).Wait();
+					}
+					else
+					{
+						var subscription = (ASBSubscriptionInfo)queue;
+						Commands.SetMembers(subscription.SubsDescription, properties);
+						asbBroker.UpdateSubscriptionAsync(subscription, rulesToSet ?? asbBroker.GetRulesAsync(subscription.SubsDescription).Result.ToList()).Wait();
+					}
+					return;
 				default:
 					throw Unsupported(queue.MessagingSystemType, "set");
 			}
@@ -176,6 +254,17 @@ namespace MQExplorer
 				default:
 					throw Unsupported(machine.MessagingSystemType, "create " + kind);
 			}
+		}
+
+		/// <summary>
+		/// Takes the Service Bus rules, Rule=<name>:<SQL filter> (one per line), out of the properties.
+		/// </summary>
+		private static List<ASBRuleInfo> TakeASBRules(Dictionary<string, string> properties)
+		{
+			if (!properties.TryGetValue("Rule", out var text))
+				return null;
+			properties.Remove("Rule");
+			return text.Split('\n').Select(r => new ASBRuleInfo { Name = r.Substring(0, r.IndexOf(':')), FilterType = ASBFilterType.SQL, SQLFilterText = r.Substring(r.IndexOf(':') + 1) }).ToList();
 		}
 
 		private static Exception Unsupported(MessagingSystemType system, string operation)

@@ -1,3 +1,4 @@
+using System.IO;
 using Xunit;
 using static MQExplorer.Tests.RabbitMQ.RMQ;
 
@@ -143,6 +144,25 @@ namespace MQExplorer.Tests.RabbitMQ
 			string q = NewQueue("gone");
 			Ok("delete-queue", M, Queue(q));
 			Assert.DoesNotContain(q, Ok("tree", M));
+		}
+
+		[Fact]
+		public void SchemaExportCompareAndImportRoundTrip()
+		{
+			string source = "src-" + Run, target = "dst-" + Run, file = Path.GetTempFileName();
+			Ok("create", M, "vhost", source);
+			Ok("create", M, "vhost", target);
+			Ok("create", M, "queue", "orders", "Vhost=" + source, "Durable=true", "x-max-length=5");
+			Ok("create", M, "exchange", "events", "Vhost=" + source, "ExchangeType=Topic");
+			Ok("create", M, "binding", "events", "Vhost=" + source, "Destination=orders", "DestinationType=Queue", "RoutingKey=o.#");
+			Assert.Contains("Exported Vhost", Ok("export-schema", M, file, "VHost: " + source));
+
+			string differences = Ok("compare-schema", M, file, "VHost: " + target);
+			Assert.Contains(";queues;orders", differences);
+			Assert.Contains("Create: events => orders (Queue), RK: o.#", differences);
+			Ok("import-schema", M, file, "VHost: " + target);
+			Assert.Contains("No differences.", Ok("compare-schema", M, file, "VHost: " + target));
+			Assert.Contains("Arguments: x-max-length=5", Ok("properties", M, Queue("orders", target)));
 		}
 	}
 }
