@@ -4,5 +4,7 @@ namespace Evbevik.Common.Exceptions { }
 namespace Evbevik.Common.Utils.Json { }
 namespace MessageProxyLib.EventLog { }
 namespace MessageProxyLib.Utils { }
+namespace Evbevik.RabbitMQ.Properties { }
+namespace MessageProxyLib.LogManager { }
 namespace Evbevik.Common.Message { }
 namespace Evbevik.Common.Utils.ThreadPools { }

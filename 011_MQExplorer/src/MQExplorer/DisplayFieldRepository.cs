@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using Evbevik.ASB;
 using Evbevik.ActiveMQ;
 using Evbevik.Common;
 using Evbevik.GUI.Shared.MQ;
@@ -19,9 +20,21 @@ namespace MQExplorer
 		/// </summary>
 		public static readonly Dictionary<QueueType, Func<IDisplayableFieldsFactory>> MessageFieldFactories = new Dictionary<QueueType, Func<IDisplayableFieldsFactory>>
 		{
+			[QueueType.RMQQueue] = () => new Evbevik.RabbitMQ.RMQMessageFieldFactory(),
+			[QueueType.RMQStream] = () => new Evbevik.RabbitMQ.RMQStreamMessageFieldFactory(),
+			[QueueType.RMQExchange] = () => new Evbevik.RabbitMQ.RMQMessageFieldFactory(),
+			[QueueType.RMQSystemExchange] = () => new Evbevik.RabbitMQ.RMQMessageFieldFactory(),
 			[QueueType.AMQQueue] = () => new AMQMessageFieldFactory(),
 			[QueueType.AMQTopic] = () => new AMQMessageFieldFactory(),
 			[QueueType.KafPartition] = () => new KafMessageFieldFactory(),
+			[QueueType.ASBQueue] = () => new ASBMessageFieldFactory(QueueType.ASBQueue),
+			[QueueType.ASBTopic] = () => new ASBMessageFieldFactory(QueueType.ASBTopic),
+			[QueueType.ASBSubscription] = () => new ASBMessageFieldFactory(QueueType.ASBSubscription),
+			[QueueType.ASBDeadletter] = () => new ASBMessageFieldFactory(QueueType.ASBDeadletter),
+			[QueueType.ASBScheduled] = () => new ASBMessageFieldFactory(QueueType.ASBScheduled),
+			[QueueType.ASBDeferred] = () => new ASBMessageFieldFactory(QueueType.ASBDeferred),
+			[QueueType.ASBTransfer] = () => new ASBMessageFieldFactory(QueueType.ASBTransfer),
+			[QueueType.ASBTransferDeadletter] = () => new ASBMessageFieldFactory(QueueType.ASBTransferDeadletter),
 		};
 
 		/// <summary>
@@ -29,10 +42,22 @@ namespace MQExplorer
 		/// </summary>
 		public static readonly Dictionary<QueueType, Func<IDisplayableFieldsFactory>> QueueFieldFactories = new Dictionary<QueueType, Func<IDisplayableFieldsFactory>>
 		{
+			[QueueType.RMQQueue] = () => new Evbevik.RabbitMQ.RMQQueueFieldFactory(),
+			[QueueType.RMQStream] = () => new Evbevik.RabbitMQ.RMQQueueFieldFactory(),
+			[QueueType.RMQExchange] = () => new Evbevik.RabbitMQ.RMQExchangeFieldFactory(),
+			[QueueType.RMQSystemExchange] = () => new Evbevik.RabbitMQ.RMQExchangeFieldFactory(),
 			[QueueType.AMQQueue] = () => new AMQQueueFieldFactory(),
 			[QueueType.AMQTopic] = () => new AMQTopicFieldFactory(),
 			[QueueType.KafTopic] = () => new KafTopicFieldFactory(),
 			[QueueType.KafPartition] = () => new KafPartitionFieldFactory(),
+			[QueueType.ASBQueue] = () => new ASBQueueFieldFactory(),
+			[QueueType.ASBTopic] = () => new ASBTopicFieldFactory(),
+			[QueueType.ASBSubscription] = () => new ASBSubscriptionFieldFactory(),
+			[QueueType.ASBDeadletter] = () => new ASBSubqueueFieldFactory(),
+			[QueueType.ASBScheduled] = () => new ASBSubqueueFieldFactory(),
+			[QueueType.ASBDeferred] = () => new ASBSubqueueFieldFactory(),
+			[QueueType.ASBTransfer] = () => new ASBSubqueueFieldFactory(),
+			[QueueType.ASBTransferDeadletter] = () => new ASBSubqueueFieldFactory(),
 		};
 
 		/// <summary>
@@ -40,10 +65,22 @@ namespace MQExplorer
 		/// </summary>
 		public static readonly Dictionary<QueueType, MessagingSystemType> Systems = new Dictionary<QueueType, MessagingSystemType>
 		{
+			[QueueType.RMQQueue] = MessagingSystemType.RabbitMQ,
+			[QueueType.RMQStream] = MessagingSystemType.RabbitMQ,
+			[QueueType.RMQExchange] = MessagingSystemType.RabbitMQ,
+			[QueueType.RMQSystemExchange] = MessagingSystemType.RabbitMQ,
 			[QueueType.AMQQueue] = MessagingSystemType.ActiveMQ,
 			[QueueType.AMQTopic] = MessagingSystemType.ActiveMQ,
 			[QueueType.KafTopic] = MessagingSystemType.Kaf,
 			[QueueType.KafPartition] = MessagingSystemType.Kaf,
+			[QueueType.ASBQueue] = MessagingSystemType.AzureSB,
+			[QueueType.ASBTopic] = MessagingSystemType.AzureSB,
+			[QueueType.ASBSubscription] = MessagingSystemType.AzureSB,
+			[QueueType.ASBDeadletter] = MessagingSystemType.AzureSB,
+			[QueueType.ASBScheduled] = MessagingSystemType.AzureSB,
+			[QueueType.ASBDeferred] = MessagingSystemType.AzureSB,
+			[QueueType.ASBTransfer] = MessagingSystemType.AzureSB,
+			[QueueType.ASBTransferDeadletter] = MessagingSystemType.AzureSB,
 		};
 
 		/// <summary>

@@ -11,8 +11,10 @@ namespace MQExplorer
 	{
 		public static readonly Dictionary<string, Type> BySystem = new Dictionary<string, Type>(StringComparer.OrdinalIgnoreCase)
 		{
+			["RabbitMQ"] = typeof(Evbevik.RabbitMQ.Projects.RMQMachineItem),
 			["ActiveMQ"] = typeof(AMQMachineItem),
 			["Kafka"] = typeof(Evbevik.Kafka.KafMachineItem),
+			["ServiceBus"] = typeof(Evbevik.ASB.ASBMachineItem),
 		};
 	}
 }

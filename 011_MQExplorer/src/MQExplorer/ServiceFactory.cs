@@ -1,5 +1,9 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
+using Evbevik.ASB;
+using Evbevik.ASB.Internal;
+using Evbevik.ASB.Services;
 using Evbevik.ActiveMQ.Internal;
 using Evbevik.ActiveMQ.Projects;
 using Evbevik.ActiveMQ.Services;
@@ -10,6 +14,11 @@ using Evbevik.Kafka.Services;
 using MessageProxyLib.MQ;
 using MQExplorer.MQ;
 using MQExplorer.Utils;
+using Evbevik.GUI.Shared.Settings;
+using Evbevik.RabbitMQ;
+using Evbevik.RabbitMQ.Projects;
+using Evbevik.RabbitMQ.Services;
+using Evbevik.GUI.Shared.Services;
 
 namespace MQExplorer
 {
@@ -17,12 +26,16 @@ namespace MQExplorer
 	/// The services of each messaging system for a machine or a queue. Each system adds its own
 	/// branch; a system without a branch does not offer the operation.
 	/// </summary>
-	public class ServiceFactory
+	public class ServiceFactory : IServiceFactory
 	{
 		public IBrokerService GetBrokerService(MachineItem machine)
 		{
 			switch (machine)
 			{
+				case RMQMachineItem rmq:
+					return new RMQBrokerService(rmq, UserSettings.Settings.RMQReuseConnections, null, UserSettings.Settings.RMQCountMode);
+				case ASBMachineItem asbMachine:
+					return GetASBBrokerService(asbMachine);
 				case AMQMachineItem amq:
 					return new AMQBrokerService(amq);
 				case KafMachineItem kafMachine:
@@ -32,12 +45,21 @@ namespace MQExplorer
 			}
 		}
 
+		public IASBBrokerService GetASBBrokerService(ASBMachineItem machine)
+		{
+			return new ASB2BrokerService(machine);
+		}
+
 		public IQueueService GetQueueService(QueueDataInfo queue)
 		{
 			switch (queue.Machine)
 			{
 				case KafMachineItem _ when queue is KafPartitionDataInfo partition:
 					return new KafPartitionService(partition);
+				case RMQMachineItem rmq:
+					return new RMQQueueService(rmq, (RMQBaseQueueDataInfo)queue);
+				case ASBMachineItem _:
+					return ASB2QueueServiceFactory.GetQueueService(queue);
 				default:
 					throw Unsupported(queue.MessagingSystemType, "this queue operation");
 			}
@@ -49,6 +71,20 @@ namespace MQExplorer
 			{
 				case KafMachineItem _ when queue is KafPartitionDataInfo:
 					return new KafMessageListService();
+				case RMQMachineItem rmq:
+					// Streams are read through the stream helper; other queues by basic.get, or by an
+					// exclusive consumer when the settings say so.
+					if (queue.QueueType == QueueType.RMQStream)
+						return new RMQStreamListService();
+					if (UserSettings.Settings.RMQExclusiveConsumers)
+						return new RMQExclusiveConsumeMessageListService(rmq, UserSettings.Settings.RMQReuseConnections);
+					return new RMQBasicGetMessageListService(rmq, UserSettings.Settings.RMQReuseConnections);
+				case ASBMachineItem _:
+					var asbList = new ASB2MessageListService();
+					// A session queue lists its messages session by session.
+					if (((ASBDestinationInfo)queue).DisplayGroupedSessions)
+						asbList.InitForSessions(ASB2QueueServiceFactory.GetQueueService(queue).GetSessionsAsync(new ForegroundWorker()).Result.ToList());
+					return asbList;
 				default:
 					throw Unsupported(queue.MessagingSystemType, "message listing");
 			}
@@ -63,6 +99,10 @@ namespace MQExplorer
 			{
 				case KafMachineItem _:
 					return new KafMessage();
+				case RMQMachineItem _:
+					return new RMQMessage();
+				case ASBMachineItem _:
+					return new ASBMessage();
 				default:
 					throw Unsupported(queue.MessagingSystemType, "sending");
 			}
@@ -75,6 +115,30 @@ namespace MQExplorer
 		{
 			switch (queue.Machine)
 			{
+				case RMQMachineItem _ when action == "deadletter":
+					// The messages are looked up again and rejected, so the broker dead-letters them.
+					var processing = new RMQMessageProcessingService((RMQQueueDataInfo)queue, messages.Messages,
+						(list, deliveryTag) => list.MoveToDeadletter(deliveryTag), UserSettings.Settings.RMQReuseConnections, UserSettings.Settings.RMQExclusiveConsumers);
+					try
+					{
+						foreach (var message in messages.Messages)
+							processing.ProcessMessage(message, worker);
+					}
+					finally
+					{
+						processing.Dispose();
+					}
+					break;
+				case ASBMachineItem _ when action == "deadletter" || action == "defer" || action == "schedule":
+					var asbService = ASB2QueueServiceFactory.GetQueueService(queue);
+					if (action == "deadletter")
+						asbService.MoveToDeadLetterAsync(messages, argument, null, false, worker).Wait();
+					else if (action == "defer")
+						asbService.DeferMessagesAsync(messages, worker).Wait();
+					else
+						asbService.ScheduleMessagesAsync(messages, new SendingParams { ScheduledTime = DateTime.Parse(argument) }, worker).Wait();
+					asbService.CloseAsync().Wait();
+					return;
 				default:
 					throw Unsupported(queue.MessagingSystemType, "move " + action);
 			}
@@ -87,6 +151,29 @@ namespace MQExplorer
 		{
 			switch (machine)
 			{
+				case RMQMachineItem rmq:
+					CreateRMQ(rmq, kind, name, properties);
+					break;
+				case ASBMachineItem asbMachine when kind == "queue":
+					var queueDescription = new SerializableQueueDescription(name);
+					Commands.SetMembers(queueDescription, properties);
+					GetASBBrokerService(asbMachine).CreateQueueAsync(new ASBQueueDataInfo(name, asbMachine, queueDescription)).Wait();
+					return;
+				case ASBMachineItem asbMachine when kind == "topic":
+					var topicDescription = new SerializableTopicDescription(name);
+					Commands.SetMembers(topicDescription, properties);
+					GetASBBrokerService(asbMachine).CreateTopicAsync(new ASBTopicDataInfo(name, asbMachine, topicDescription)).Wait();
+					return;
+				case ASBMachineItem asbMachine when kind == "subscription":
+					// <topic>/<subscription>, rules as Rule=<name>:<SQL filter>
+					var broker = GetASBBrokerService(asbMachine);
+					asbMachine.LoadedMachine = broker.LoadMachine(new ForegroundWorker(), false, null);
+					var rules = TakeASBRules(properties);
+					var subsDescription = new SerializableSubscriptionDescription(name.Split('/')[0], name.Split('/')[1]);
+					Commands.SetMembers(subsDescription, properties);
+					var topic = asbMachine.ASBLoadedMachine.Topics.Find(t => t.AzurePath == subsDescription.TopicPath) ?? throw new ArgumentException("No topic " + subsDescription.TopicPath);
+					broker.CreateSubscriptionAsync(new ASBSubscriptionInfo(asbMachine, subsDescription, topic), rules).Wait();
+					return;
 				case AMQMachineItem amq when kind == "queue":
 					new AMQBrokerProxy(amq).CreateQueue(name);
 					break;
@@ -105,9 +192,89 @@ namespace MQExplorer
 		{
 			switch (queue.Machine)
 			{
+				case ASBMachineItem asbMachine:
+					var asbBroker = GetASBBrokerService(asbMachine);
+					if (properties.TryGetValue("Status", out var status))
+					{
+						properties.Remove("Status");
+						asbBroker.SetStatusAsync(new[] { (ASBDestinationInfo)queue }, (EntityStatus)Enum.Parse(typeof(EntityStatus), status, true), new ForegroundWorker()).Wait();
+					}
+					if (properties.Count == 0)
+						return;
+					var rulesToSet = TakeASBRules(properties);
+					if (queue is ASBQueueDataInfo asbQueue)
+					{
+						Commands.SetMembers(asbQueue.QueueDescription, properties);
+						asbBroker.UpdateQueueAsync(asbQueue).Wait();
+					}
+					else if (queue is ASBTopicDataInfo asbTopic)
+					{
+						Commands.SetMembers(asbTopic.TopicDescription, properties);
+						asbBroker.UpdateTopicAsync(asbTopic).Wait();
+					}
+					else
+					{
+						var subscription = (ASBSubscriptionInfo)queue;
+						Commands.SetMembers(subscription.SubsDescription, properties);
+						asbBroker.UpdateSubscriptionAsync(subscription, rulesToSet ?? asbBroker.GetRulesAsync(subscription.SubsDescription).Result.ToList()).Wait();
+					}
+					return;
 				default:
 					throw Unsupported(queue.MessagingSystemType, "set");
 			}
+		}
+
+		/// <summary>
+		/// Vhost=&lt;name&gt; (default "/") picks the vhost; x-... properties are queue or exchange
+		/// arguments, the rest are members of the queue, exchange, binding or vhost.
+		/// </summary>
+		private void CreateRMQ(RMQMachineItem machine, string kind, string name, Dictionary<string, string> properties)
+		{
+			var broker = (RMQBrokerService)GetBrokerService(machine);
+			var members = new Dictionary<string, string>(properties, StringComparer.OrdinalIgnoreCase);
+			string vhost = members.TryGetValue("Vhost", out var vhostName) ? vhostName : "/";
+			members.Remove("Vhost");
+			var arguments = new Evbevik.Common.Utils.SerializableDictionary<string, object>();
+			foreach (var argument in members.Where(p => p.Key.StartsWith("x-")).ToList())
+			{
+				arguments[argument.Key] = long.TryParse(argument.Value, out long number) ? (object)number : argument.Value;
+				members.Remove(argument.Key);
+			}
+			switch (kind)
+			{
+				case "queue":
+				case "exchange":
+					RMQBaseQueueDataInfo queue = kind == "queue"
+						? new RMQQueueDataInfo(name, vhost, machine)
+						: new RMQExchangeDataInfo(name, vhost, machine, RMQExchangeType.Direct);
+					queue.Arguments = arguments;
+					Commands.SetMembers(queue, members);
+					broker.CreateQueue(queue);
+					break;
+				case "binding":
+					var binding = new RMQBinding { Source = name, Vhost = vhost };
+					Commands.SetMembers(binding, members);
+					broker.CreateBinding(binding);
+					break;
+				case "vhost":
+					var rmqVhost = new RMQVhost { Name = name };
+					Commands.SetMembers(rmqVhost, members);
+					broker.CreateVhost(rmqVhost);
+					break;
+				default:
+					throw Unsupported(machine.MessagingSystemType, "create " + kind);
+			}
+		}
+
+		/// <summary>
+		/// Takes the Service Bus rules, Rule=<name>:<SQL filter> (one per line), out of the properties.
+		/// </summary>
+		private static List<ASBRuleInfo> TakeASBRules(Dictionary<string, string> properties)
+		{
+			if (!properties.TryGetValue("Rule", out var text))
+				return null;
+			properties.Remove("Rule");
+			return text.Split('\n').Select(r => new ASBRuleInfo { Name = r.Substring(0, r.IndexOf(':')), FilterType = ASBFilterType.SQL, SQLFilterText = r.Substring(r.IndexOf(':') + 1) }).ToList();
 		}
 
 		private static Exception Unsupported(MessagingSystemType system, string operation)
