@@ -21,6 +21,7 @@ namespace KafkaBroker
         [DllImport(Lib)] static extern void rd_kafka_mock_cluster_destroy(IntPtr mcluster);
         [DllImport(Lib)] static extern IntPtr rd_kafka_mock_cluster_bootstraps(IntPtr mcluster);
         [DllImport(Lib)] static extern int rd_kafka_mock_topic_create(IntPtr mcluster, string topic, int partitions, int replicationFactor);
+        [DllImport(Lib)] static extern int rd_kafka_mock_set_controller_id(IntPtr mcluster, int brokerId);
 
         public static int Main(string[] args)
         {
@@ -33,6 +34,8 @@ namespace KafkaBroker
             if (rk == IntPtr.Zero) { Console.Error.WriteLine(err); return 1; }
             IntPtr mc = rd_kafka_mock_cluster_new(rk, 1);
             if (mc == IntPtr.Zero) { Console.Error.WriteLine("rd_kafka_mock_cluster_new failed"); return 1; }
+            // A real cluster names a controller in its metadata; the admin client waits for one.
+            rd_kafka_mock_set_controller_id(mc, 1);
             foreach (var arg in args)
             {
                 var parts = arg.Split(':');

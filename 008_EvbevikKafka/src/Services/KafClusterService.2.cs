@@ -1,6 +1,7 @@
 using Evbevik.Common;
 using Confluent.Kafka;
 using MQExplorer.Utils;
+using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
 
@@ -18,7 +19,8 @@ namespace Evbevik.Kafka.Services
         /// </summary>
         public async Task DeleteQueueAsync(QueueDataInfo queue)
         {
-            var topic = (KafTopicDataInfo)queue;
+            if (!(queue is KafTopicDataInfo topic))
+                throw new NotSupportedException("A Kafka partition cannot be deleted on its own.");
             using (var adminClient = new AdminClientBuilder(machine.GetAdminClientConfig()).Build())
             {
                 await adminClient.DeleteTopicsAsync(new[] { topic.QueueName });
