@@ -1,4 +1,8 @@
 using System;
+using System.IO;
+using System.Linq;
+using Evbevik.GUI.Shared.Projects;
+using Evbevik.RabbitMQ.Projects;
 using Evbevik.GUI.Shared.Settings;
 using Evbevik.GUI.Shared.Utils;
 using MessageProxyLib.MQ;
@@ -35,6 +39,22 @@ namespace MQExplorer.Tests.Core
 			UserSettings.Settings.GetSystemSpecificSettings(MessagingSystemType.Kaf).NumberOfDisplayedMessages = 0;
 			Assert.Equal(0, Cli.Run("machines").Code);
 			Assert.Equal(7, UserSettings.Settings.GetSystemSpecificSettings(MessagingSystemType.Kaf).NumberOfDisplayedMessages);
+		}
+
+		[Fact]
+		public void TheProjectFileKeepsMachinesAcrossRuns()
+		{
+			string file = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".qeproj");
+			Assert.Equal(0, Cli.Run("-Project=" + file, "add-machine", "RabbitMQ", "p1", "Username=u", "AmqpPort=5673").Code);
+			Assert.Equal(1, Cli.Run("-Project=" + file, "add-machine", "RabbitMQ", "p1").Code);
+			var machine = (RMQMachineItem)ProjectPersistence.Load(file).GetAllMachines().Single();
+			Assert.Equal(("p1", "u", 5673), (machine.MachineName, machine.Username, machine.AmqpPort));
+			Assert.Contains("p1 (RabbitMQ)", Cli.Run("-Project=" + file, "machines").Output);
+
+			Assert.Equal(0, Cli.Run("-Project=" + file, "remove-machine", "p1").Code);
+			Assert.Empty(ProjectPersistence.Load(file).GetAllMachines());
+			Assert.Equal(1, Cli.Run("-Project=" + file, "add-machine", "RabbitMQ", "p2", "NoSuchProperty=1").Code);
+			File.Delete(file);
 		}
 
 		[Fact]
