@@ -170,12 +170,12 @@ namespace MQExplorer
 		{
 			if (!MachineTypes.BySystem.TryGetValue(system, out var type))
 				throw new ArgumentException("Unknown messaging system: " + system + ". Known: " + string.Join(", ", MachineTypes.BySystem.Keys));
-			if (project.GetAllMachines().Any(m => string.Equals(m.UserFriendlyName, name, StringComparison.OrdinalIgnoreCase)))
-				throw new ArgumentException("A machine named " + name + " exists already.");
 			var machine = (MachineItem)Activator.CreateInstance(type);
 			machine.Id = Guid.NewGuid();
 			machine.MachineName = name;
 			SetMembers(machine, properties);
+			if (project.GetAllMachines().Any(m => string.Equals(m.UserFriendlyName, machine.UserFriendlyName, StringComparison.OrdinalIgnoreCase)))
+				throw new ArgumentException("The project has " + machine.UserFriendlyName + " already.");
 			project.AddItem(machine);
 			output.WriteLine("Added " + machine.UserFriendlyName);
 		}
