@@ -25,8 +25,9 @@ namespace MQExplorer.Tests.Kafka
 
 		public KafkaTests()
 		{
-			if (!Cli.Run("machines").Output.Contains(M + " (Kafka)"))
-				Ok("add-machine", "Kafka", M, "Brokers=" + Bootstrap, "BrokersPort=0", "SecurityProtocol=Plaintext");
+			// Added anew each time: a machine kept from an earlier run may name an earlier port.
+			Cli.Run("remove-machine", M);
+			Ok("add-machine", "Kafka", M, "Brokers=" + Bootstrap, "BrokersPort=0", "SecurityProtocol=Plaintext");
 		}
 
 		private static string Ok(params string[] args)
