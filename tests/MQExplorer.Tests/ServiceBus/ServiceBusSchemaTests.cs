@@ -17,6 +17,7 @@ namespace MQExplorer.Tests.ServiceBus
 		static string Machine(string tier)
 		{
 			string name = S + tier;
+			Cli.Run("remove-machine", name);
 			Ok("add-machine", "ServiceBus", name, "ConnectionType=Emulator", "EmulatorHost=127.0.0.1", "SelectedTier=" + tier,
 				"EmulatorPort=" + (Environment.GetEnvironmentVariable("MQE_ASB_AMQP_PORT") ?? "5682"),
 				"EmulatorAdminPort=" + (Environment.GetEnvironmentVariable("MQE_ASB_ADMIN_PORT") ?? "5310"));
