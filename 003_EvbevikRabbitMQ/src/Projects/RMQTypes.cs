@@ -41,6 +41,7 @@ namespace Evbevik.RabbitMQ.Services
   public enum BindingListWhichFieldIsFixed
   {
     Source,
+    SOURCE = Source,
     Destination
   }
 
@@ -87,6 +88,7 @@ namespace Evbevik.RabbitMQ
   {
     Classic,
     Quorum,
-    Stream
+    Stream,
+    None
   }
 }

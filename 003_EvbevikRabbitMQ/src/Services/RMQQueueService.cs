@@ -2,6 +2,7 @@ using Evbevik.RabbitMQ.Projects;
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Threading.Tasks;
 using RabbitMQ.Client;
 using EasyNetQ.Management.Client;
 using System.Collections.Concurrent;
@@ -44,6 +45,29 @@ namespace Evbevik.RabbitMQ.Services
         public void Purge(IWorker worker)
         {
             client.Purge(((RMQQueueDataInfo)queue).RMQQueue);
+        }
+
+        public Task PurgeAsync(IWorker worker)
+        {
+            Purge(worker);
+            return Task.CompletedTask;
+        }
+
+        public Task DeleteMessagesAsync(MessageGroup messages, IWorker worker)
+        {
+            DeleteMessages(messages, worker);
+            return Task.CompletedTask;
+        }
+
+        public Task<string> SendMessageAsync(IMessage message, SendingParams sendingParam)
+        {
+            SendMessage(message, sendingParam);
+            return Task.FromResult(message.MessageId);
+        }
+
+        public Task<IList<QueueDataInfo>> RequeueMessagesAsync(IWorker worker, MessageGroup messages, SendingParams sendingParams)
+        {
+            throw new NotImplementedException();
         }
 
         public void DeleteMessage(IMessage message)
@@ -95,7 +119,7 @@ namespace Evbevik.RabbitMQ.Services
             }
         }
 
-        public void SendMessages(IWorker worker, MessageGroup messages, object sendingParam)
+        public void SendMessages(IWorker worker, MessageGroup messages, SendingParams sendingParam)
         {
             using (RMQConnection connection = new RMQConnection())
             {
@@ -113,9 +137,9 @@ namespace Evbevik.RabbitMQ.Services
         {
             IBasicProperties props = message.FillBasicProperties(channel.CreateBasicProperties());
 
-            // A plain queue is reached through the default exchange, which routes by queue name.
+            // A queue or stream is reached through the default exchange, which routes by queue name.
             // Otherwise the name is an exchange and the message's own routing key is used.
-            if (queue.QueueType == QueueType.PlainRMQQueue)
+            if (QueueTypeService.IsRMQQueueOrStream(queue.QueueType))
             {
                 // With mandatory=true the broker returns the message instead of dropping it when
                 // no queue matches.

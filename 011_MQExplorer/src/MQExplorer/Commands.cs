@@ -112,7 +112,7 @@ namespace MQExplorer
 					break;
 				case "compare-schema":
 				case "import-schema":
-					CompareSchema(FindMachine(Arg(args, 1, "machine")), Arg(args, 2, "file"), command == "import-schema");
+					CompareSchema(FindMachine(Arg(args, 1, "machine")), Arg(args, 2, "file"), command == "import-schema", args.Count > 3 ? args[3] : null);
 					break;
 				default:
 					throw new ArgumentException("Unknown command: " + args[0]);
@@ -153,6 +153,15 @@ namespace MQExplorer
 			foreach (var pair in values)
 			{
 				const BindingFlags flags = BindingFlags.Public | BindingFlags.Instance | BindingFlags.IgnoreCase;
+				int dot = pair.Key.IndexOf('.');
+				if (dot > 0 && target.GetType().GetProperty(pair.Key.Substring(0, dot), flags)?.GetValue(target) is System.Collections.IDictionary dictionary)
+				{
+					// Name.Key=value sets one entry of a dictionary, e.g. Properties.source=test;
+					// an entry of type object takes the text's UTF-8 bytes, as received headers are.
+					var valueType = dictionary.GetType().GetGenericArguments().LastOrDefault() ?? typeof(object);
+					dictionary[pair.Key.Substring(dot + 1)] = ConvertText(pair.Value, valueType == typeof(object) ? typeof(byte[]) : valueType);
+					continue;
+				}
 				var property = target.GetType().GetProperty(pair.Key, flags);
 				var field = property == null ? target.GetType().GetField(pair.Key, flags) : null;
 				Type type = property?.PropertyType ?? field?.FieldType;
@@ -173,6 +182,17 @@ namespace MQExplorer
 				return string.IsNullOrEmpty(text) ? null : ConvertText(text, underlying);
 			if (type.IsEnum)
 				return Enum.Parse(type, text, true);
+			if (type == typeof(byte[]))
+				return System.Text.Encoding.UTF8.GetBytes(text);
+			if (type.IsArray)
+			{
+				// A list such as Brokers=host1,host2: comma-separated items.
+				var items = text.Split(',');
+				var array = Array.CreateInstance(type.GetElementType(), items.Length);
+				for (int i = 0; i < items.Length; i++)
+					array.SetValue(ConvertText(items[i], type.GetElementType()), i);
+				return array;
+			}
 			return TypeDescriptor.GetConverter(type).ConvertFromInvariantString(text);
 		}
 
@@ -180,12 +200,12 @@ namespace MQExplorer
 		{
 			if (!MachineTypes.BySystem.TryGetValue(system, out var type))
 				throw new ArgumentException("Unknown messaging system: " + system + ". Known: " + string.Join(", ", MachineTypes.BySystem.Keys));
-			if (project.GetAllMachines().Any(m => string.Equals(m.UserFriendlyName, name, StringComparison.OrdinalIgnoreCase)))
-				throw new ArgumentException("A machine named " + name + " exists already.");
 			var machine = (MachineItem)Activator.CreateInstance(type);
 			machine.Id = Guid.NewGuid();
 			machine.MachineName = name;
 			SetMembers(machine, properties);
+			if (project.GetAllMachines().Any(m => string.Equals(m.UserFriendlyName, machine.UserFriendlyName, StringComparison.OrdinalIgnoreCase)))
+				throw new ArgumentException("The project has " + machine.UserFriendlyName + " already.");
 			project.AddItem(machine);
 			output.WriteLine("Added " + machine.UserFriendlyName);
 		}
@@ -304,20 +324,23 @@ namespace MQExplorer
 
 		/// <summary>
 		/// Prints what importing the schema file would create or change; with apply it does so.
-		/// Items the importer can exclude (e.g. advisory topics) are left out.
+		/// Items the importer can exclude (e.g. advisory topics) are left out. The target is the
+		/// item at the path of the schema tree (e.g. a RabbitMQ vhost), or the whole machine.
 		/// </summary>
-		private void CompareSchema(MachineItem machine, string file, bool apply)
+		private void CompareSchema(MachineItem machine, string file, bool apply, string path)
 		{
 			var imported = SchemaImporter.ImportSchema(File.ReadAllText(file), machine);
-			if (!SchemaTypeManager.CanBeImported(imported.Machine.MessagingSystemType, imported.SchemaType, machine.MessagingSystemType, SchemaType.Machine))
-				throw new SchemaComparisonException("Cannot import a " + imported.SchemaType + " schema of " + imported.Machine.MessagingSystemType + " into " + machine.UserFriendlyName);
 			var broker = Program.Services.GetBrokerService(machine);
 			machine.LoadedMachine = broker.LoadMachine(worker, false, null);
 			var currentTree = broker.GetSchemaCompareTree();
+			var target = path == null ? currentTree : AllItems(currentTree, "").FirstOrDefault(i => i.Key == path).Value
+				?? throw new ArgumentException("No item " + path + " on " + machine.UserFriendlyName);
+			if (!SchemaTypeManager.CanBeImported(imported.Machine.MessagingSystemType, imported.SchemaType, machine.MessagingSystemType, SchemaTypeManager.GetSchemaType(target)))
+				throw new SchemaComparisonException("Cannot import a " + imported.SchemaType + " schema of " + imported.Machine.MessagingSystemType + " into " + (path ?? machine.UserFriendlyName));
 			var importedTree = Program.Services.GetBrokerService(imported.Machine).GetSchemaCompareTree();
 			var importer = SchemaFactoriesRepository.Instance.GetSpecificImporter(machine.MessagingSystemType, machine);
 			importer.LoadMissingDataAsync(broker, machine, currentTree, worker).Wait();
-			var changes = new SchemaComparer(machine, importedTree, currentTree).CompareSchemas(currentTree).GetChanges();
+			var changes = new SchemaComparer(machine, importedTree, currentTree).CompareSchemas(target).GetChanges();
 			foreach (var change in changes)
 			{
 				string name = change.Item.Queue?.Path ?? change.Item.TreeLabel;
@@ -326,7 +349,9 @@ namespace MQExplorer
 					output.WriteLine("Excluded (" + importer.TextThatCanBeExcluded() + "): " + name);
 					continue;
 				}
-				output.WriteLine(change.ChangeType + ": " + name);
+				output.WriteLine(change.ChangeType + ": " + name + (change.IsConflict ? " (conflict, not applied: " + change.AllChangesText + ")" : ""));
+				if (change.IsConflict)
+					continue;
 				if (apply && change.ChangeType == SchemaChangeType.Create)
 					importer.CreateObjectAsync(machine, change.Item, worker).Wait();
 				else if (apply)

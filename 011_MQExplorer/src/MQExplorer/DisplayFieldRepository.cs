@@ -5,6 +5,7 @@ using Evbevik.ActiveMQ;
 using Evbevik.Common;
 using Evbevik.MSMQ;
 using Evbevik.GUI.Shared.MQ;
+using Evbevik.Kafka;
 using MessageProxyLib.MQ;
 
 namespace MQExplorer
@@ -28,8 +29,13 @@ namespace MQExplorer
 			[QueueType.Subqueue] = () => new MSMQMessageFieldFactory(QueueType.Inbox),
 			[QueueType.Outgoing] = () => new MSMQMessageFieldFactory(QueueType.Connection),
 			[QueueType.System] = () => new MSMQMessageFieldFactory(QueueType.Acknowledgment),
+			[QueueType.RMQQueue] = () => new Evbevik.RabbitMQ.RMQMessageFieldFactory(),
+			[QueueType.RMQStream] = () => new Evbevik.RabbitMQ.RMQStreamMessageFieldFactory(),
+			[QueueType.RMQExchange] = () => new Evbevik.RabbitMQ.RMQMessageFieldFactory(),
+			[QueueType.RMQSystemExchange] = () => new Evbevik.RabbitMQ.RMQMessageFieldFactory(),
 			[QueueType.AMQQueue] = () => new AMQMessageFieldFactory(),
 			[QueueType.AMQTopic] = () => new AMQMessageFieldFactory(),
+			[QueueType.KafPartition] = () => new KafMessageFieldFactory(),
 			[QueueType.ASBQueue] = () => new ASBMessageFieldFactory(QueueType.ASBQueue),
 			[QueueType.ASBTopic] = () => new ASBMessageFieldFactory(QueueType.ASBTopic),
 			[QueueType.ASBSubscription] = () => new ASBMessageFieldFactory(QueueType.ASBSubscription),
@@ -53,8 +59,14 @@ namespace MQExplorer
 			[QueueType.Outgoing] = () => new OutgoingQueueFieldFactory(),
 			[QueueType.System] = () => new SystemQueueFieldFactory(),
 			[QueueType.Subqueue] = () => new SystemQueueFieldFactory(),
+			[QueueType.RMQQueue] = () => new Evbevik.RabbitMQ.RMQQueueFieldFactory(),
+			[QueueType.RMQStream] = () => new Evbevik.RabbitMQ.RMQQueueFieldFactory(),
+			[QueueType.RMQExchange] = () => new Evbevik.RabbitMQ.RMQExchangeFieldFactory(),
+			[QueueType.RMQSystemExchange] = () => new Evbevik.RabbitMQ.RMQExchangeFieldFactory(),
 			[QueueType.AMQQueue] = () => new AMQQueueFieldFactory(),
 			[QueueType.AMQTopic] = () => new AMQTopicFieldFactory(),
+			[QueueType.KafTopic] = () => new KafTopicFieldFactory(),
+			[QueueType.KafPartition] = () => new KafPartitionFieldFactory(),
 			[QueueType.ASBQueue] = () => new ASBQueueFieldFactory(),
 			[QueueType.ASBTopic] = () => new ASBTopicFieldFactory(),
 			[QueueType.ASBSubscription] = () => new ASBSubscriptionFieldFactory(),
@@ -78,8 +90,14 @@ namespace MQExplorer
 			[QueueType.Outgoing] = MessagingSystemType.MSMQ,
 			[QueueType.System] = MessagingSystemType.MSMQ,
 			[QueueType.Subqueue] = MessagingSystemType.MSMQ,
+			[QueueType.RMQQueue] = MessagingSystemType.RabbitMQ,
+			[QueueType.RMQStream] = MessagingSystemType.RabbitMQ,
+			[QueueType.RMQExchange] = MessagingSystemType.RabbitMQ,
+			[QueueType.RMQSystemExchange] = MessagingSystemType.RabbitMQ,
 			[QueueType.AMQQueue] = MessagingSystemType.ActiveMQ,
 			[QueueType.AMQTopic] = MessagingSystemType.ActiveMQ,
+			[QueueType.KafTopic] = MessagingSystemType.Kaf,
+			[QueueType.KafPartition] = MessagingSystemType.Kaf,
 			[QueueType.ASBQueue] = MessagingSystemType.AzureSB,
 			[QueueType.ASBTopic] = MessagingSystemType.AzureSB,
 			[QueueType.ASBSubscription] = MessagingSystemType.AzureSB,

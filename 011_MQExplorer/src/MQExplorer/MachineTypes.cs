@@ -12,7 +12,9 @@ namespace MQExplorer
 		public static readonly Dictionary<string, Type> BySystem = new Dictionary<string, Type>(StringComparer.OrdinalIgnoreCase)
 		{
 			["MSMQ"] = typeof(Evbevik.MSMQ.Projects.MSMQMachineItem),
+			["RabbitMQ"] = typeof(Evbevik.RabbitMQ.Projects.RMQMachineItem),
 			["ActiveMQ"] = typeof(AMQMachineItem),
+			["Kafka"] = typeof(Evbevik.Kafka.KafMachineItem),
 			["ServiceBus"] = typeof(Evbevik.ASB.ASBMachineItem),
 		};
 	}

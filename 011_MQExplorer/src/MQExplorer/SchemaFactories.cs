@@ -23,6 +23,8 @@ namespace MQExplorer
 					return new ASBSchemaImporter((ASBMachineItem)targetMachine);
 				case MessagingSystemType.ActiveMQ:
 					return new AMQSchemaImporter();
+				case MessagingSystemType.RabbitMQ:
+					return new RMQSchemaImporter();
 				default:
 					throw new NotSupportedException(type + " has no schema import.");
 			}
@@ -36,6 +38,8 @@ namespace MQExplorer
 					return new ASBSchemaExporter(asbMachine);
 				case AMQMachineItem amq:
 					return new AMQSchemaExporter(amq);
+				case Evbevik.RabbitMQ.Projects.RMQMachineItem rmq:
+					return new RMQSchemaExporter(rmq);
 				default:
 					throw new NotSupportedException(machine.MessagingSystemType + " has no schema export.");
 			}

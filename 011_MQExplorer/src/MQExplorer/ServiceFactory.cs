@@ -15,9 +15,15 @@ using Evbevik.MSMQ.Projects;
 using Evbevik.MSMQ.Services;
 using Evbevik.MSMQ.Services.Messaging;
 using Evbevik.MSMQ.Services.Queueing;
+using Evbevik.Kafka;
+using Evbevik.Kafka.Services;
 using MessageProxyLib.MQ;
 using MQExplorer.MQ;
 using MQExplorer.Utils;
+using Evbevik.GUI.Shared.Settings;
+using Evbevik.RabbitMQ;
+using Evbevik.RabbitMQ.Projects;
+using Evbevik.RabbitMQ.Services;
 using Evbevik.GUI.Shared.Services;
 
 namespace MQExplorer
@@ -34,10 +40,14 @@ namespace MQExplorer
 			{
 				case MSMQMachineItem msmq:
 					return new MSMQBrokerService(msmq, GetMSMQQueueingService(msmq));
+				case RMQMachineItem rmq:
+					return new RMQBrokerService(rmq, UserSettings.Settings.RMQReuseConnections, null, UserSettings.Settings.RMQCountMode);
 				case ASBMachineItem asbMachine:
 					return GetASBBrokerService(asbMachine);
 				case AMQMachineItem amq:
 					return new AMQBrokerService(amq);
+				case KafMachineItem kafMachine:
+					return new KafClusterService(kafMachine);
 				default:
 					throw Unsupported(machine.MessagingSystemType, "browsing");
 			}
@@ -54,6 +64,10 @@ namespace MQExplorer
 			{
 				case MSMQMachineItem msmq:
 					return new MSMQQueueService((MSMQQueueDataInfo)queue, GetMSMQQueueingService(msmq));
+				case KafMachineItem _ when queue is KafPartitionDataInfo partition:
+					return new KafPartitionService(partition);
+				case RMQMachineItem rmq:
+					return new RMQQueueService(rmq, (RMQBaseQueueDataInfo)queue);
 				case ASBMachineItem _:
 					return ASB2QueueServiceFactory.GetQueueService(queue);
 				default:
@@ -67,6 +81,16 @@ namespace MQExplorer
 			{
 				case MSMQMachineItem msmq:
 					return msmq.UseRemoteQueueProxy ? new RemoteMessageListService(msmq) : new DirectMessageListService(msmq);
+				case KafMachineItem _ when queue is KafPartitionDataInfo:
+					return new KafMessageListService();
+				case RMQMachineItem rmq:
+					// Streams are read through the stream helper; other queues by basic.get, or by an
+					// exclusive consumer when the settings say so.
+					if (queue.QueueType == QueueType.RMQStream)
+						return new RMQStreamListService();
+					if (UserSettings.Settings.RMQExclusiveConsumers)
+						return new RMQExclusiveConsumeMessageListService(rmq, UserSettings.Settings.RMQReuseConnections);
+					return new RMQBasicGetMessageListService(rmq, UserSettings.Settings.RMQReuseConnections);
 				case ASBMachineItem _:
 					var asbList = new ASB2MessageListService();
 					// A session queue lists its messages session by session.
@@ -96,6 +120,10 @@ namespace MQExplorer
 					message.BodyType = defaults.BodyType;
 					message.UseTracing = defaults.UseTracing;
 					return message;
+				case KafMachineItem _:
+					return new KafMessage();
+				case RMQMachineItem _:
+					return new RMQMessage();
 				case ASBMachineItem _:
 					return new ASBMessage();
 				default:
@@ -114,6 +142,20 @@ namespace MQExplorer
 					// A subqueue is named after its parent queue's format name, also when moving from a sibling subqueue.
 					var parentPath = (queue as SubQueueDataInfo)?.ParentPath ?? queue.Path;
 					GetMSMQQueueingService(msmq).MoveToSubqueue(queue, MessageProxyMapper.GetMSMQLookupIds(messages), new QueueFormatParser(parentPath).PartialFormat + ";" + argument, worker);
+					break;
+				case RMQMachineItem _ when action == "deadletter":
+					// The messages are looked up again and rejected, so the broker dead-letters them.
+					var processing = new RMQMessageProcessingService((RMQQueueDataInfo)queue, messages.Messages,
+						(list, deliveryTag) => list.MoveToDeadletter(deliveryTag), UserSettings.Settings.RMQReuseConnections, UserSettings.Settings.RMQExclusiveConsumers);
+					try
+					{
+						foreach (var message in messages.Messages)
+							processing.ProcessMessage(message, worker);
+					}
+					finally
+					{
+						processing.Dispose();
+					}
 					break;
 				case ASBMachineItem _ when action == "deadletter" || action == "defer" || action == "schedule":
 					var asbService = ASB2QueueServiceFactory.GetQueueService(queue);
@@ -144,6 +186,9 @@ namespace MQExplorer
 						throw new ArgumentException("An MSMQ queue is created with Transactional=true|false only; set the rest with set.");
 					GetMSMQQueueingService(msmq).CreateQueue(new UserQueueDataInfo(msmq.MachineName + "\\" + name,
 						transactional ? QueueTransactionalStatus.Transactional : QueueTransactionalStatus.NonTransactional, QueueType.Private, msmq));
+					break;
+				case RMQMachineItem rmq:
+					CreateRMQ(rmq, kind, name, properties);
 					break;
 				case ASBMachineItem asbMachine when kind == "queue":
 					var queueDescription = new SerializableQueueDescription(name);
@@ -234,6 +279,48 @@ namespace MQExplorer
 		private static IMSMQQueueingService GetMSMQQueueingService(MSMQMachineItem machine)
 		{
 			return machine.UseRemoteQueueProxy ? new RemoteQueueingService(machine) : new DirectQueueingService(machine);
+		}
+
+		/// <summary>
+		/// Vhost=&lt;name&gt; (default "/") picks the vhost; x-... properties are queue or exchange
+		/// arguments, the rest are members of the queue, exchange, binding or vhost.
+		/// </summary>
+		private void CreateRMQ(RMQMachineItem machine, string kind, string name, Dictionary<string, string> properties)
+		{
+			var broker = (RMQBrokerService)GetBrokerService(machine);
+			var members = new Dictionary<string, string>(properties, StringComparer.OrdinalIgnoreCase);
+			string vhost = members.TryGetValue("Vhost", out var vhostName) ? vhostName : "/";
+			members.Remove("Vhost");
+			var arguments = new Evbevik.Common.Utils.SerializableDictionary<string, object>();
+			foreach (var argument in members.Where(p => p.Key.StartsWith("x-")).ToList())
+			{
+				arguments[argument.Key] = long.TryParse(argument.Value, out long number) ? (object)number : argument.Value;
+				members.Remove(argument.Key);
+			}
+			switch (kind)
+			{
+				case "queue":
+				case "exchange":
+					RMQBaseQueueDataInfo queue = kind == "queue"
+						? new RMQQueueDataInfo(name, vhost, machine)
+						: new RMQExchangeDataInfo(name, vhost, machine, RMQExchangeType.Direct);
+					queue.Arguments = arguments;
+					Commands.SetMembers(queue, members);
+					broker.CreateQueue(queue);
+					break;
+				case "binding":
+					var binding = new RMQBinding { Source = name, Vhost = vhost };
+					Commands.SetMembers(binding, members);
+					broker.CreateBinding(binding);
+					break;
+				case "vhost":
+					var rmqVhost = new RMQVhost { Name = name };
+					Commands.SetMembers(rmqVhost, members);
+					broker.CreateVhost(rmqVhost);
+					break;
+				default:
+					throw Unsupported(machine.MessagingSystemType, "create " + kind);
+			}
 		}
 
 		/// <summary>
