@@ -182,11 +182,15 @@ namespace MQExplorer.Tests.MSMQ
 
 		/// <summary>
 		/// Each run on a thread of its own, as in a process of its own: Mono's WCF client leaves a completed
-		/// TransactionScope on the calling thread, which later local MSMQ moves would trip over.
+		/// TransactionScope on the thread that opens a channel, which later tests on that thread trip over.
 		/// </summary>
 		protected override (int Code, string Output) Run(params string[] args)
 		{
-			return System.Threading.Tasks.Task.Factory.StartNew(() => Cli.Run(args), System.Threading.Tasks.TaskCreationOptions.LongRunning).Result;
+			(int Code, string Output) result = default;
+			var thread = new System.Threading.Thread(() => result = Cli.Run(args));
+			thread.Start();
+			thread.Join();
+			return result;
 		}
 	}
 
