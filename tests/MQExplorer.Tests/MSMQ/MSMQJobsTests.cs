@@ -209,11 +209,10 @@ namespace MQExplorer.Tests.MSMQ
 			{
 				UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true
 			});
-			string line;
+			string line, seen = "";
 			while ((line = process.StandardOutput.ReadLine()) != null && !line.StartsWith("Serving"))
-			{
-			}
-			Assert.NotNull(line);
+				seen += line + "\n";
+			Assert.True(line != null, "msmq-agent did not start: " + seen);
 		}
 
 		public void Dispose()
