@@ -178,28 +178,26 @@ namespace MQExplorer.Tests.MSMQ
 
 	public class MSMQAgentJobsTests : MSMQLocalJobsTests, IClassFixture<MSMQAgent>
 	{
-		public MSMQAgentJobsTests(MSMQAgent agent) : base("127.0.0.1", "a", "MSMQ QueueProxy", "ConnectionType=RemoteQueueProxy") { }
+		private readonly MSMQAgent agent;
 
-		/// <summary>
-		/// Each run on a thread of its own, as in a process of its own: Mono's WCF client leaves a completed
-		/// TransactionScope on the thread that opens a channel, which later tests on that thread trip over.
-		/// </summary>
-		protected override (int Code, string Output) Run(params string[] args)
+		public MSMQAgentJobsTests(MSMQAgent agent) : base("127.0.0.1", "a", "MSMQ QueueProxy", "ConnectionType=RemoteQueueProxy")
 		{
-			(int Code, string Output) result = default;
-			var thread = new System.Threading.Thread(() => result = Cli.Run(args));
-			thread.Start();
-			thread.Join();
-			return result;
+			this.agent = agent;
 		}
+
+		protected override (int Code, string Output) Run(params string[] args) => agent.Run(args);
 	}
 
 	/// <summary>
-	/// `MQExplorer.exe msmq-agent` in a process of its own, serving until its input closes.
+	/// `MQExplorer.exe msmq-agent` in a process of its own, serving until its input closes. The
+	/// commands that reach it run in an application domain of their own: Mono's WCF client leaves
+	/// completed TransactionScopes on the threads it uses, which later tests would trip over.
 	/// </summary>
 	public sealed class MSMQAgent : IDisposable
 	{
 		private readonly Process process;
+		private readonly AppDomain domain;
+		private readonly ClientRunner client;
 
 		public MSMQAgent()
 		{
@@ -213,13 +211,31 @@ namespace MQExplorer.Tests.MSMQ
 			while ((line = process.StandardOutput.ReadLine()) != null && !line.StartsWith("Serving"))
 				seen += line + "\n";
 			Assert.True(line != null, "msmq-agent did not start: " + seen);
+			domain = AppDomain.CreateDomain("msmq-agent-client", null, AppDomain.CurrentDomain.SetupInformation);
+			client = (ClientRunner)domain.CreateInstanceAndUnwrap(typeof(ClientRunner).Assembly.FullName, typeof(ClientRunner).FullName);
+		}
+
+		public (int Code, string Output) Run(string[] args)
+		{
+			var result = client.Run(args);
+			return (int.Parse(result[0]), result[1]);
 		}
 
 		public void Dispose()
 		{
+			AppDomain.Unload(domain);
 			process.StandardInput.Close();
 			if (!process.WaitForExit(20000))
 				process.Kill();
+		}
+
+		private sealed class ClientRunner : MarshalByRefObject
+		{
+			public string[] Run(string[] args)
+			{
+				var result = Cli.Run(args);
+				return new[] { result.Code.ToString(), result.Output };
+			}
 		}
 	}
 }
