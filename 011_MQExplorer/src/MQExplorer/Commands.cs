@@ -369,7 +369,9 @@ namespace MQExplorer
 			{
 				if (!FeaturesManager.Instance.QueueViews)
 					throw new InvalidOperationException("Saved queue views need the Professional edition.");
-				view = repository.GetViewIfExists(queue)?.Copy() ?? QueueViewSettings.CreateDefaultFromUserSettings(queue.QueueType, queue.Path);
+				// A copy, so the columns added here stay out of the user's defaults and other views.
+				view = (repository.GetViewIfExists(queue) ?? view).Copy();
+				view.Name = queue.Path;
 				foreach (var setting in settings)
 				{
 					switch (setting.Key.ToLowerInvariant())

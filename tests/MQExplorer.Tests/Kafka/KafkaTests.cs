@@ -111,6 +111,7 @@ namespace MQExplorer.Tests.Kafka
 			Assert.Contains("Column: Source (Property)", Ok("view", M, queue, "Column=Source:property:source"));
 			Ok("send", M, queue, Body("v"), "Properties.source=viewtest");
 			Assert.Contains("Source: viewtest\n", Ok("messages", M, queue));
+			Assert.DoesNotContain("Source (Property)", Ok("view", M, "Topics/mqe-orders/Partition 1"));
 		}
 
 		[Fact]
