@@ -370,7 +370,7 @@ namespace MQExplorer
 				if (!FeaturesManager.Instance.QueueViews)
 					throw new InvalidOperationException("Saved queue views need the Professional edition.");
 				// A copy, so the columns added here stay out of the user's defaults and other views.
-				view = (repository.GetViewIfExists(queue) ?? view).Copy();
+				view = view.Copy();
 				view.Name = queue.Path;
 				foreach (var setting in settings)
 				{
