@@ -273,7 +273,12 @@ namespace MQExplorer
 
 		private QueueDataInfo FindQueue(MachineItem machine, string path)
 		{
-			var items = AllItems(LoadTree(machine), "").Where(i => i.Value.Queue != null).ToList();
+			return FindQueue(machine, AllItems(LoadTree(machine), "").ToList(), path);
+		}
+
+		private static QueueDataInfo FindQueue(MachineItem machine, List<KeyValuePair<string, TreeItem>> allItems, string path)
+		{
+			var items = allItems.Where(i => i.Value.Queue != null).ToList();
 			var found = items.FirstOrDefault(i => i.Key == path).Value
 			            ?? items.FirstOrDefault(i => i.Value.Queue.Path == path).Value
 			            ?? throw new ArgumentException("No queue " + path + " on " + machine.UserFriendlyName);
@@ -284,14 +289,15 @@ namespace MQExplorer
 		{
 			var machine = FindMachine(machineName);
 			// A tree item that is no queue (a subscriber) shows the columns of its Tag.
-			var item = AllItems(LoadTree(machine), "").FirstOrDefault(i => i.Key == path && i.Value.Queue == null).Value;
+			var items = AllItems(LoadTree(machine), "").ToList();
+			var item = items.FirstOrDefault(i => i.Key == path && i.Value.Queue == null).Value;
 			if (item?.Tag != null && DisplayFieldRepository.ItemFieldFactories.TryGetValue(item.Tag.GetType(), out var itemFields))
 			{
 				foreach (var field in itemFields().AllAvailableFields)
 					output.WriteLine(field.DisplayName + ": " + field.GetFormattedValue(field.GetValue(item.Tag)));
 				return;
 			}
-			var queue = FindQueue(machine, path);
+			var queue = FindQueue(machine, items, path);
 			var fieldSet = UserSettings.Settings.QueueFieldsRepository.GetFieldSet(queue.QueueType);
 			var loaded = Program.Services.GetBrokerService(machine)
 				.LoadMultiQueuePropertiesAsync(new[] { queue }, fieldSet.AllAvailableFields.ToList(), worker).Result;
