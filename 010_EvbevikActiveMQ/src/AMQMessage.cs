@@ -1,7 +1,10 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
+using System.Linq;
 using Evbevik.Common;
 using Evbevik.Common.Utils;
+using MessageProxyLib.MQ;
 
 namespace Evbevik.ActiveMQ
 {
@@ -9,12 +12,14 @@ namespace Evbevik.ActiveMQ
     /// An ActiveMQ (JMS) message and the columns it offers.
     /// </summary>
     [Serializable]
-    public class AMQMessage
+    public class AMQMessage : BaseMessage, IMessage, IDisplayableProperties
     {
-        public string Body;
         public string Id;
         public DateTime? SentTime;
-        public int Priority;
+        /// <summary>
+        /// JMS's default priority, which a message to be sent keeps unless it is given another.
+        /// </summary>
+        public int Priority = 4;
         public string Destination;
         public string ReplyTo;
         public string JmsType;
@@ -27,10 +32,55 @@ namespace Evbevik.ActiveMQ
         public int GroupSeq;
         public string TransactionID;
         public long BodySize;
-        public Dictionary<string, object> Properties = new Dictionary<string, object>();
+        public Dictionary<string, object> Properties { get; private set; } = new Dictionary<string, object>();
         public AMQMessageType MessageType;
 
-        public static readonly DisplayableField FieldBody = new LambdaField<AMQMessage>("Body", typeof(string), m => m.Body);
+        public string MessageId => Id;
+        public string UniqueMessageId => Id;
+        public bool AreAllFieldsLoaded => true;
+        public byte[] MessageBody { get; set; }
+        public string MessageBodyString => MessageBody == null ? null : EncodingUtil.UTF8WithoutBOM.GetString(MessageBody);
+        public byte[] MessageExtension { get; set; }
+        public string MessageLabel { get; set; }
+        public int Size => MessageBody?.Length ?? 0;
+        public MessagingSystemType MessagingSystemType => MessagingSystemType.ActiveMQ;
+
+        public void RemoveBodyFromMemory()
+        {
+        }
+
+        /// <summary>
+        /// Equal by message id, which the broker makes unique.
+        /// </summary>
+        public bool AreEqual(IMessage message2)
+        {
+            return message2 is AMQMessage other && other.Id == Id;
+        }
+
+        public Dictionary<string, object> GetProperties()
+        {
+            return Properties;
+        }
+
+        /// <summary>
+        /// The headers of a message to be sent, as the broker's sendTextMessage takes them: the JMS
+        /// headers that are set, by their JMS names, and the properties as text.
+        /// </summary>
+        public Dictionary<string, string> GetSendingHeaders()
+        {
+            var headers = Properties.ToDictionary(p => p.Key, p => p.Value is byte[] bytes ? EncodingUtil.UTF8WithoutBOM.GetString(bytes) : Convert.ToString(p.Value, CultureInfo.InvariantCulture));
+            headers["JMSPriority"] = Priority.ToString(CultureInfo.InvariantCulture);
+            if (CorrelationID != null) headers["JMSCorrelationID"] = CorrelationID;
+            if (JmsType != null) headers["JMSType"] = JmsType;
+            if (ReplyTo != null) headers["JMSReplyTo"] = ReplyTo;
+            if (DeliveryMode != null) headers["JMSDeliveryMode"] = DeliveryMode;
+            if (GroupId != null) headers["JMSXGroupID"] = GroupId;
+            if (GroupSeq != 0) headers["JMSXGroupSeq"] = GroupSeq.ToString(CultureInfo.InvariantCulture);
+            if (Expiration != 0) headers["JMSExpiration"] = Expiration.ToString(CultureInfo.InvariantCulture);
+            return headers;
+        }
+
+        public static readonly DisplayableField FieldBody = new LambdaField<AMQMessage>("Body", typeof(string), m => m.MessageBodyString);
         public static readonly DisplayableField FieldId = new LambdaField<AMQMessage>("Id", typeof(string), m => m.Id);
         public static readonly DisplayableField FieldSentTime = new LambdaField<AMQMessage>("Sent Time", typeof(DateTime), m => m.SentTime);
         public static readonly DisplayableField FieldPriority = new LambdaField<AMQMessage>("Priority", typeof(int), m => m.Priority);

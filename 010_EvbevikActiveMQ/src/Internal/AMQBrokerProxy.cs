@@ -10,7 +10,8 @@ namespace Evbevik.ActiveMQ.Internal
 {
     /// <summary>
     /// Talks to the broker's JMX MBeans over HTTP (Jolokia): loads destinations with their
-    /// statistics, creates and removes queues and topics.
+    /// statistics, creates and removes queues and topics, browses, sends, removes and purges
+    /// messages.
     /// </summary>
     public class AMQBrokerProxy
     {
@@ -30,6 +31,22 @@ namespace Evbevik.ActiveMQ.Internal
         public void RemoveQueue(string name) => Exec("removeQueue", name);
 
         public void RemoveTopic(string name) => Exec("removeTopic", name);
+
+        /// <summary>
+        /// The messages of a queue or topic, one JSON object each, as the MBean's browse() gives them.
+        /// </summary>
+        public JArray Browse(AMQDestinationInfo destination) => (JArray)Exec(destination, "browse()");
+
+        /// <summary>
+        /// Sends a text message (JMX carries no other body); the broker sets each header on it by
+        /// name, JMS headers (JMSCorrelationID, ...) as well as properties. Returns the message id.
+        /// </summary>
+        public string SendTextMessage(AMQDestinationInfo destination, Dictionary<string, string> headers, string body) =>
+            (string)Exec(destination, "sendTextMessage(java.util.Map,java.lang.String)", JObject.FromObject(headers), body);
+
+        public bool RemoveMessage(AMQDestinationInfo destination, string messageId) => (bool)Exec(destination, "removeMessage(java.lang.String)", messageId);
+
+        public void Purge(AMQDestinationInfo destination) => Exec(destination, "purge()");
 
         /// <summary>
         /// Queues and topics with their MBean attributes as properties; durable subscribers
@@ -81,6 +98,12 @@ namespace Evbevik.ActiveMQ.Internal
         private void Exec(string operation, string name)
         {
             Send(new JObject { ["type"] = "exec", ["mbean"] = BrokerMBean, ["operation"] = operation, ["arguments"] = new JArray(name) });
+        }
+
+        private JToken Exec(AMQDestinationInfo destination, string operation, params object[] arguments)
+        {
+            string mbean = BrokerMBean + ",destinationType=" + (destination is AMQTopicDataInfo ? "Topic" : "Queue") + ",destinationName=" + destination.QueueName;
+            return Send(new JObject { ["type"] = "exec", ["mbean"] = mbean, ["operation"] = operation, ["arguments"] = new JArray(arguments) });
         }
 
         /// <summary>

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Evbevik.ASB;
+using Evbevik.ActiveMQ;
 using Evbevik.ASB.Internal;
 using Evbevik.ASB.Services;
 using Evbevik.ActiveMQ.Internal;
@@ -70,6 +71,8 @@ namespace MQExplorer
 					return new RMQQueueService(rmq, (RMQBaseQueueDataInfo)queue);
 				case ASBMachineItem _:
 					return ASB2QueueServiceFactory.GetQueueService(queue);
+				case AMQMachineItem _:
+					return new AMQQueueService((AMQDestinationInfo)queue);
 				default:
 					throw Unsupported(queue.MessagingSystemType, "this queue operation");
 			}
@@ -97,6 +100,8 @@ namespace MQExplorer
 					if (((ASBDestinationInfo)queue).DisplayGroupedSessions)
 						asbList.InitForSessions(ASB2QueueServiceFactory.GetQueueService(queue).GetSessionsAsync(new ForegroundWorker()).Result.ToList());
 					return asbList;
+				case AMQMachineItem _:
+					return new AMQMessageListService();
 				default:
 					throw Unsupported(queue.MessagingSystemType, "message listing");
 			}
@@ -126,6 +131,8 @@ namespace MQExplorer
 					return new RMQMessage();
 				case ASBMachineItem _:
 					return new ASBMessage();
+				case AMQMachineItem _:
+					return new AMQMessage();
 				default:
 					throw Unsupported(queue.MessagingSystemType, "sending");
 			}

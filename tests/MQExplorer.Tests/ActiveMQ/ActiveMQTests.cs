@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Net;
+using System.Text.RegularExpressions;
 using Evbevik.ActiveMQ.Internal;
 using Evbevik.ActiveMQ.Projects;
 using Evbevik.Common;
@@ -16,6 +17,7 @@ namespace MQExplorer.Tests.ActiveMQ
 	{
 		private const string M = "amqtests";
 		private static readonly string Port = Environment.GetEnvironmentVariable("AMQ_JOLOKIA_PORT") ?? "8161";
+		private static readonly string Run = Guid.NewGuid().ToString("N").Substring(0, 6);
 
 		public ActiveMQTests()
 		{
@@ -24,17 +26,39 @@ namespace MQExplorer.Tests.ActiveMQ
 		}
 
 		/// <summary>
-		/// Calls the broker's JMX directly, for what the program has no command for.
+		/// Calls the broker's JMX directly, for what the program has no command for or to check what
+		/// it did.
 		/// </summary>
-		private static void Jmx(string mbean, string operation, string arguments = "")
+		private static string Jmx(string mbean, string operation, string arguments = "")
 		{
 			string request = "{\"type\":\"exec\",\"mbean\":\"org.apache.activemq:type=Broker,brokerName=localhost" + mbean + "\",\"operation\":\"" + operation
 			                 + "\",\"arguments\":[" + arguments + "]}";
 			using (var web = new WebClient())
 			{
 				web.Headers[HttpRequestHeader.ContentType] = "application/json";
-				Assert.Contains("\"status\":200", web.UploadString("http://127.0.0.1:" + Port + "/api/jolokia", request));
+				string response = web.UploadString("http://127.0.0.1:" + Port + "/api/jolokia", request);
+				Assert.Contains("\"status\":200", response);
+				return response;
 			}
+		}
+
+		/// <summary>
+		/// A new queue of this run holding text messages with the given bodies; returns its path.
+		/// </summary>
+		private static string QueueWith(string name, params string[] bodies)
+		{
+			name = name + "." + Run;
+			Ok("create", M, "queue", name);
+			foreach (var body in bodies)
+				Jmx(",destinationType=Queue,destinationName=" + name, "sendTextMessage(java.lang.String)", "\"" + body + "\"");
+			return "Queues/" + name;
+		}
+
+		private static string Body(string text)
+		{
+			string file = Path.GetTempFileName();
+			File.WriteAllText(file, text);
+			return file;
 		}
 
 		private static string Ok(params string[] args)
@@ -105,6 +129,62 @@ namespace MQExplorer.Tests.ActiveMQ
 			string tree = Ok("tree", M);
 			Assert.Contains("[Queues/t.schema]", tree);
 			Assert.DoesNotContain("ActiveMQ.Advisory.t\t", tree);
+		}
+
+		[Fact]
+		public void MessagesListsEachMessageWithItsColumns()
+		{
+			string messages = Ok("messages", M, QueueWith("t.list", "first", "second"));
+			Assert.Equal(2, Regex.Matches(messages, "^--- ", RegexOptions.Multiline).Count);
+			Assert.Matches("--- 1\\s+Id: ID:\\S+\\s+Body: first\\s+Body Size: 1 KB\\s+Sent Time: \\S+ \\S+\\s+Priority: 0", messages);
+			Assert.Contains("Body: second", messages);
+		}
+
+		[Fact]
+		public void SendSetsHeadersAndProperties()
+		{
+			string queue = QueueWith("t.send");
+			Ok("view", M, queue, "Column=Region:property:region");
+			Assert.Matches("Sent ID:", Ok("send", M, queue, Body("order"), "Priority=7", "CorrelationID=c-1", "Properties.region=north"));
+			string messages = Ok("messages", M, queue);
+			Assert.Contains("Priority: 7", messages);
+			Assert.Contains("Region: north", messages);
+			Assert.Contains("\"JMSCorrelationID\":\"c-1\"", Jmx(",destinationType=Queue,destinationName=" + queue.Substring(7), "browse()"));
+		}
+
+		[Fact]
+		public void DeleteRemovesOnlyTheGivenId()
+		{
+			string queue = QueueWith("t.delete", "keep", "drop");
+			string drop = Regex.Match(Ok("messages", M, queue), "Id: (\\S+)\\s+Body: drop").Groups[1].Value;
+			Ok("delete", M, queue, drop);
+			string messages = Ok("messages", M, queue);
+			Assert.Contains("Body: keep", messages);
+			Assert.DoesNotContain("drop", messages);
+		}
+
+		[Fact]
+		public void PurgeEmptiesTheQueue()
+		{
+			string queue = QueueWith("t.purge", "a", "b");
+			Ok("purge", M, queue);
+			Assert.DoesNotContain("---", Ok("messages", M, queue));
+		}
+
+		/// <summary>
+		/// What JMX or the destination's flags don't allow is refused with the reason.
+		/// </summary>
+		[Fact]
+		public void TopicPurgeAndBytesBodyAreRefused()
+		{
+			Ok("create", M, "topic", "t.refused");
+			var purge = Cli.Run("purge", M, "Topics/t.refused");
+			Assert.Equal((1, true), (purge.Code, purge.Output.Contains("Purge is not supported for the ActiveMQ topic t.refused.")));
+
+			string queue = QueueWith("t.zipped");
+			Ok("view", M, queue, "Compression=GZIP");
+			var send = Cli.Run("send", M, queue, Body("x"));
+			Assert.Equal((1, true), (send.Code, send.Output.Contains("sends text messages only")));
 		}
 
 		[Fact]
