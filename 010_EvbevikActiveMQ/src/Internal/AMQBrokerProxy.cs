@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Net.Http;
+using System.Net.Http.Headers;
 using System.Text;
 using Evbevik.ActiveMQ.Projects;
 using Newtonsoft.Json.Linq;
@@ -11,7 +12,7 @@ namespace Evbevik.ActiveMQ.Internal
     /// <summary>
     /// Talks to the broker's JMX MBeans over HTTP (Jolokia): loads destinations with their
     /// statistics, creates and removes queues and topics, browses, sends, removes and purges
-    /// messages.
+    /// messages. The machine's Username and Password, when set, go as basic authentication.
     /// </summary>
     public class AMQBrokerProxy
     {
@@ -112,8 +113,10 @@ namespace Evbevik.ActiveMQ.Internal
         /// </summary>
         private JToken Send(JToken request)
         {
-            var content = new StringContent(request.ToString(), Encoding.UTF8, "application/json");
-            var response = http.PostAsync(machine.JolokiaUrl, content).GetAwaiter().GetResult();
+            var message = new HttpRequestMessage(HttpMethod.Post, machine.JolokiaUrl) { Content = new StringContent(request.ToString(), Encoding.UTF8, "application/json") };
+            if (machine.Username != null)
+                message.Headers.Authorization = new AuthenticationHeaderValue("Basic", Convert.ToBase64String(Encoding.UTF8.GetBytes(machine.Username + ":" + machine.Password)));
+            var response = http.SendAsync(message).GetAwaiter().GetResult();
             response.EnsureSuccessStatusCode();
             var body = JToken.Parse(response.Content.ReadAsStringAsync().GetAwaiter().GetResult());
 

@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Net;
+using System.Text;
 using System.Text.RegularExpressions;
 using Evbevik.ActiveMQ.Internal;
 using Evbevik.ActiveMQ.Projects;
@@ -21,13 +22,14 @@ namespace MQExplorer.Tests.ActiveMQ
 
 		public ActiveMQTests()
 		{
-			if (!Cli.Run("machines").Output.Contains(M))
-				Assert.Equal(0, Cli.Run("add-machine", "ActiveMQ", M, "Host=127.0.0.1", "Port=" + Port).Code);
+			// Added anew each time: a machine kept from an earlier run may lack the user.
+			Cli.Run("remove-machine", M);
+			Ok("add-machine", "ActiveMQ", M, "Host=127.0.0.1", "Port=" + Port, "Username=admin", "Password=admin");
 		}
 
 		/// <summary>
-		/// Calls the broker's JMX directly, for what the program has no command for or to check what
-		/// it did.
+		/// Calls the broker's JMX directly (as the stand-in's user admin), for what the program has
+		/// no command for or to check what it did.
 		/// </summary>
 		private static string Jmx(string mbean, string operation, string arguments = "")
 		{
@@ -36,6 +38,7 @@ namespace MQExplorer.Tests.ActiveMQ
 			using (var web = new WebClient())
 			{
 				web.Headers[HttpRequestHeader.ContentType] = "application/json";
+				web.Headers[HttpRequestHeader.Authorization] = "Basic " + Convert.ToBase64String(Encoding.UTF8.GetBytes("admin:admin"));
 				string response = web.UploadString("http://127.0.0.1:" + Port + "/api/jolokia", request);
 				Assert.Contains("\"status\":200", response);
 				return response;
@@ -169,6 +172,16 @@ namespace MQExplorer.Tests.ActiveMQ
 			string queue = QueueWith("t.purge", "a", "b");
 			Ok("purge", M, queue);
 			Assert.DoesNotContain("---", Ok("messages", M, queue));
+		}
+
+		[Fact]
+		public void RequestWithoutTheUserIsRefused()
+		{
+			Ok("add-machine", "ActiveMQ", "amqnouser", "Host=127.0.0.1", "Port=" + Port);
+			var result = Cli.Run("tree", "amqnouser");
+			Ok("remove-machine", "amqnouser");
+			Assert.Equal(1, result.Code);
+			Assert.Contains("401 (Unauthorized)", result.Output);
 		}
 
 		/// <summary>
