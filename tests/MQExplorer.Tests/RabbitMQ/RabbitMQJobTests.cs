@@ -164,5 +164,20 @@ namespace MQExplorer.Tests.RabbitMQ
 			Assert.Contains("No differences.", Ok("compare-schema", M, file, "VHost: " + target));
 			Assert.Contains("Arguments: x-max-length=5", Ok("properties", M, Queue("orders", target)));
 		}
+
+		[Fact]
+		public void MachineSchemaComparesWithAndImportsIntoTheMachine()
+		{
+			string source = "msrc-" + Run, fresh = "mnew-" + Run, file = Path.GetTempFileName();
+			Ok("create", M, "vhost", source);
+			Ok("create", M, "queue", "stock", "Vhost=" + source, "Durable=true");
+			Assert.Contains("Exported Machine", Ok("export-schema", M, file));
+			Assert.Contains("No differences.", Ok("compare-schema", M, file));
+			// The same schema with that vhost renamed: one the broker lacks, created first.
+			File.WriteAllText(file, File.ReadAllText(file).Replace("\"" + source + "\"", "\"" + fresh + "\""));
+			Assert.Contains("Create: VHost: " + fresh, Ok("import-schema", M, file));
+			Assert.Contains("No differences.", Ok("compare-schema", M, file));
+			Assert.Contains("Durable: True", Ok("properties", M, Queue("stock", fresh)));
+		}
 	}
 }

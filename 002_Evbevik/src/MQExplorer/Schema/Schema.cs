@@ -396,6 +396,7 @@ namespace MQExplorer.Schema
 				return (IsNew || IsModified) &&
 					!ImportedItem.IsQueueGroup &&
 					!ImportedItem.IsSpecificPolicyGroup &&
+					(ImportedItem.ItemType != TreeItemType.RMQAllPolices) &&
 					(ImportedItem.ItemType != TreeItemType.Config) &&
 					(ImportedItem.ItemType != TreeItemType.Machine);
 			}

@@ -362,9 +362,10 @@ namespace MQExplorer.Schema.Specific
             if (targetRootItem.ItemType != TreeItemType.Menu)
             {
                 RMQVhost parentVhost = SpecificTreeItem.FindParentVhost(targetRootItem);
-                // When no parent vhost is found, null is passed on, and ApplyVhost then
-                // dereferences it for queue, binding and policy items.
-                ApplyVhost(comparisonItem, parentVhost?.Vhost);
+                // Without a parent vhost (the machine is the target) each item keeps its own
+                // vhost, and a missing vhost is created before its items.
+                if (parentVhost != null)
+                    ApplyVhost(comparisonItem, parentVhost.Vhost);
             }
 
             if (targetRootItem.IsSpecificPolicyGroup)
@@ -466,10 +467,13 @@ namespace MQExplorer.Schema.Specific
         }
 
         /// <summary>
-        /// RabbitMQ imports load everything up front, so there is nothing to fetch here.
+        /// RabbitMQ imports load everything up front but the vhost limits, which the exporter
+        /// loads for the schema; they are loaded here so that they compare.
         /// </summary>
         public override Task LoadMissingDataAsync(IBrokerService machineService, MachineItem machine, TreeItem startComparingFromThisItem, IWorker worker)
         {
+            foreach (var loadedVhost in ((RMQMachineItem)machine).RMQLoadedMachine.LoadedVhosts)
+                ((RMQBrokerService)machineService).LoadVhostLimits(loadedVhost.Vhost);
             return Task.CompletedTask;
         }
 
