@@ -294,7 +294,11 @@ namespace MQExplorer
 			var arguments = new Evbevik.Common.Utils.SerializableDictionary<string, object>();
 			foreach (var argument in members.Where(p => p.Key.StartsWith("x-")).ToList())
 			{
-				arguments[argument.Key] = long.TryParse(argument.Value, out long number) ? (object)number : argument.Value;
+				// A known argument goes as PredefinedParams types it; another as a number if it reads as one.
+				var type = PredefinedHeaderParamsFactory.QueueParams.FirstOrDefault(p => p.Key == argument.Key)?.Type;
+				arguments[argument.Key] = type == RMQArgType.Boolean ? bool.Parse(argument.Value)
+					: type == RMQArgType.Number ? long.Parse(argument.Value)
+					: type == null && long.TryParse(argument.Value, out long number) ? (object)number : argument.Value;
 				members.Remove(argument.Key);
 			}
 			switch (kind)

@@ -37,6 +37,13 @@ namespace MQExplorer.Tests.RabbitMQ
 		}
 
 		[Fact]
+		public void CreateSendsKnownArgumentsAsTheirType()
+		{
+			string q = NewQueue("solo", "x-single-active-consumer=true", "x-dead-letter-exchange=42");
+			Assert.Contains("Arguments: x-dead-letter-exchange=42; x-single-active-consumer=True", Ok("properties", M, Queue(q)));
+		}
+
+		[Fact]
 		public void ViewAddsAColumnThatMessagesShow()
 		{
 			string q = NewQueue("view");
