@@ -301,6 +301,8 @@ namespace Evbevik.RabbitMQ.Services
 			RMQQueueFieldFactory.IdleSince.SetValue(qdi, queue.IdleSince);
 			RMQQueueFieldFactory.Memory.SetValue(qdi, queue.Memory);
 			RMQQueueFieldFactory.MessagesTotal.SetValue(qdi, queue.Messages);
+			RMQQueueFieldFactory.MessagesReady.SetValue(qdi, queue.MessagesReady);
+			RMQQueueFieldFactory.Policy.SetValue(qdi, queue.Policy);
 			RMQQueueFieldFactory.MessagesUnacknowledged.SetValue(qdi, queue.MessagesUnacknowledged);
 			RMQQueueFieldFactory.Node.SetValue(qdi, queue.Node);
 

@@ -1,5 +1,7 @@
 using System;
+using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using Evbevik.GUI.Shared.Settings;
 using Xunit;
 
@@ -47,6 +49,24 @@ namespace MQExplorer.Tests.RabbitMQ
 			var result = Cli.Run(args);
 			Assert.True(result.Code == 0, string.Join(" ", args) + " => " + result.Output);
 			return result.Output;
+		}
+
+		/// <summary>
+		/// Runs rabbitmqctl on the local broker's node, with the cookie .ci/hosts/rabbitmq.sh keeps in its folder.
+		/// </summary>
+		public static void Ctl(params string[] args)
+		{
+			string folder = Path.Combine(Environment.GetEnvironmentVariable("MQE_STATE") ?? "/tmp/mqe-state", "rabbitmq");
+			var start = new ProcessStartInfo("rabbitmqctl", "--erlang-cookie " + File.ReadAllText(Path.Combine(folder, ".erlang.cookie")).Trim()
+				+ " -n mqe-rabbit@localhost " + string.Join(" ", args.Select(a => "\"" + a.Replace("\"", "\\\"") + "\"")))
+				{ UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
+			start.EnvironmentVariables["HOME"] = folder;
+			using (var process = Process.Start(start))
+			{
+				string output = process.StandardOutput.ReadToEnd() + process.StandardError.ReadToEnd();
+				process.WaitForExit();
+				Assert.True(process.ExitCode == 0, "rabbitmqctl " + string.Join(" ", args) + " => " + output);
+			}
 		}
 
 		public static string Queue(string name, string vhost = "/") => vhost + ";queues;" + name;

@@ -37,6 +37,20 @@ namespace MQExplorer.Tests.RabbitMQ
 		}
 
 		[Fact]
+		public void PropertiesShowThePolicyAndTheReadyMessages()
+		{
+			string q = NewQueue("policed"), policy = "capped-" + Run;
+			Ctl("set_policy", policy, q, "{\"max-length\":9}", "--apply-to", "queues");
+			Send(M, Queue(q), "x", "MessageId=r1");
+			// The broker's statistics lag some seconds behind.
+			string properties = "";
+			for (int i = 0; i < 30 && !properties.Contains("Messages Ready: 1"); i++, System.Threading.Thread.Sleep(500))
+				properties = Ok("properties", M, Queue(q));
+			Assert.Contains("Messages Ready: 1", properties);
+			Assert.Contains("Policy: " + policy, properties);
+		}
+
+		[Fact]
 		public void CreateSendsKnownArgumentsAsTheirType()
 		{
 			string q = NewQueue("solo", "x-single-active-consumer=true", "x-dead-letter-exchange=42");
