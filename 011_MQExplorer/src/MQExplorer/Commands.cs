@@ -13,6 +13,8 @@ using Evbevik.GUI.Shared.MessageViews.Compression;
 using Evbevik.GUI.Shared.Schema;
 using Evbevik.GUI.Shared.Settings;
 using Evbevik.GUI.Shared.Utils;
+using Evbevik.RabbitMQ;
+using Evbevik.RabbitMQ.Services;
 using MessageProxyLib.MQ;
 using MQExplorer.MQ;
 using MQExplorer.Schema;
@@ -26,7 +28,7 @@ namespace MQExplorer
 	/// </summary>
 	public class Commands
 	{
-		private static readonly string[] ChangingCommands = { "send", "delete", "purge", "move", "create", "delete-queue", "set", "import-schema" };
+		private static readonly string[] ChangingCommands = { "send", "delete", "purge", "move", "create", "delete-queue", "delete-binding", "set", "import-schema" };
 
 		private readonly ProjectGroup project;
 		private readonly TextWriter output;
@@ -93,6 +95,9 @@ namespace MQExplorer
 				case "delete-queue":
 					var machineItem = FindMachine(Arg(args, 1, "machine"));
 					Program.Services.GetBrokerService(machineItem).DeleteQueueAsync(FindQueue(machineItem, Arg(args, 2, "queue"))).Wait();
+					break;
+				case "delete-binding":
+					Program.Services.DeleteBinding(FindMachine(Arg(args, 1, "machine")), Arg(args, 2, "exchange"), Properties(args, 3));
 					break;
 				case "set":
 					Program.Services.SetQueue(FindQueue(Arg(args, 1, "machine"), Arg(args, 2, "queue")), Properties(args, 3));
@@ -304,6 +309,20 @@ namespace MQExplorer
 			var withProperties = loaded != null && loaded.Length > 0 ? loaded[0] : queue;
 			foreach (var field in fieldSet.AllAvailableFields)
 				output.WriteLine(field.DisplayName + ": " + field.GetFormattedValue(field.GetValue(withProperties)));
+			PrintBindings(machine, queue);
+		}
+
+		/// <summary>
+		/// The bindings of a RabbitMQ queue or exchange, read live as its binding list loads them.
+		/// </summary>
+		private void PrintBindings(MachineItem machine, QueueDataInfo queue)
+		{
+			if (!(queue is RMQBaseQueueDataInfo rmqObject))
+				return;
+			var request = new BindingListRequest(rmqObject, rmqObject is RMQExchangeDataInfo ? BindingListWhichFieldIsFixed.Source : BindingListWhichFieldIsFixed.Destination);
+			var fields = new[] { RMQBindingFieldFactory.Source, RMQBindingFieldFactory.Destination, RMQBindingFieldFactory.DestinationType, RMQBindingFieldFactory.RoutingKey, RMQBindingFieldFactory.Arguments };
+			foreach (var binding in request.LoadBindings((RMQBrokerService)Program.Services.GetBrokerService(machine)))
+				output.WriteLine("Binding: " + string.Join(", ", fields.Select(field => field.DisplayName + ": " + field.GetFormattedValue(field.GetValue(binding)))));
 		}
 
 		/// <summary>

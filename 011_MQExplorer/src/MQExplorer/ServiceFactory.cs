@@ -328,6 +328,25 @@ namespace MQExplorer
 		}
 
 		/// <summary>
+		/// Deletes the binding of the source exchange that the members of create ... binding name
+		/// (Vhost=, default "/", Destination=, DestinationType=, RoutingKey=).
+		/// </summary>
+		public void DeleteBinding(MachineItem machine, string source, Dictionary<string, string> properties)
+		{
+			if (!(machine is RMQMachineItem rmq))
+				throw Unsupported(machine.MessagingSystemType, "delete-binding");
+			var members = new Dictionary<string, string>(properties, StringComparer.OrdinalIgnoreCase);
+			var wanted = new RMQBinding { Source = source, Vhost = members.TryGetValue("Vhost", out var vhost) ? vhost : "/", RoutingKey = "" };
+			members.Remove("Vhost");
+			Commands.SetMembers(wanted, members);
+			var broker = (RMQBrokerService)GetBrokerService(rmq);
+			var binding = broker.GetBindingsForExchange(new RMQExchangeDataInfo(source, wanted.Vhost, rmq, RMQExchangeType.Direct))
+				.FirstOrDefault(b => b.Source == source && b.Destination == wanted.Destination && b.DestinationType == wanted.DestinationType && b.RoutingKey == wanted.RoutingKey)
+				?? throw new ArgumentException("No binding " + wanted.SchemaTreeLabel + " in vhost " + wanted.Vhost);
+			broker.DeleteBinding(binding.GetNative());
+		}
+
+		/// <summary>
 		/// Takes the Service Bus rules, Rule=<name>:<SQL filter> (one per line), out of the properties.
 		/// </summary>
 		private static List<ASBRuleInfo> TakeASBRules(Dictionary<string, string> properties)

@@ -160,6 +160,20 @@ namespace MQExplorer.Tests.RabbitMQ
 		}
 
 		[Fact]
+		public void PropertiesListTheBindingsThatDeleteBindingRemoves()
+		{
+			string q = NewQueue("bound"), ex = "bind-ex-" + Run;
+			Ok("create", M, "exchange", ex, "ExchangeType=Topic");
+			Ok("create", M, "binding", ex, "Destination=" + q, "DestinationType=Queue", "RoutingKey=a.*");
+			string binding = "Binding: Source: " + ex + ", Destination: " + q + ", Destination Type: Queue, Routing Key: a.*, Arguments: ";
+			Assert.Contains(binding, Ok("properties", M, Exchange(ex)));
+			Assert.Contains(binding, Ok("properties", M, Queue(q)));
+			Ok("delete-binding", M, ex, "Destination=" + q, "DestinationType=Queue", "RoutingKey=a.*");
+			Assert.DoesNotContain("Binding:", Ok("properties", M, Queue(q)));
+			Assert.Contains("No binding " + ex + " => " + q, Cli.Run("delete-binding", M, ex, "Destination=" + q, "RoutingKey=a.*").Output);
+		}
+
+		[Fact]
 		public void DeleteQueueRemovesIt()
 		{
 			string q = NewQueue("gone");
