@@ -293,13 +293,14 @@ namespace MQExplorer
 		private void PrintProperties(string machineName, string path)
 		{
 			var machine = FindMachine(machineName);
-			// A tree item that is no queue (a subscriber) shows the columns of its Tag.
+			// A tree item that is no queue (a subscriber, a group of policies or shovels) shows the columns of what its Tag holds.
 			var items = AllItems(LoadTree(machine), "").ToList();
 			var item = items.FirstOrDefault(i => i.Key == path && i.Value.Queue == null).Value;
 			if (item?.Tag != null && DisplayFieldRepository.ItemFieldFactories.TryGetValue(item.Tag.GetType(), out var itemFields))
 			{
-				foreach (var field in itemFields().AllAvailableFields)
-					output.WriteLine(field.DisplayName + ": " + field.GetFormattedValue(field.GetValue(item.Tag)));
+				foreach (var tagItem in DisplayFieldRepository.ItemsOf(item.Tag))
+					foreach (var field in itemFields())
+						output.WriteLine(field.DisplayName + ": " + field.GetFormattedValue(field.GetValue(tagItem)));
 				return;
 			}
 			var queue = FindQueue(machine, items, path);

@@ -6,7 +6,11 @@ using Evbevik.Common;
 using Evbevik.MSMQ;
 using Evbevik.GUI.Shared.MQ;
 using Evbevik.Kafka;
+using Evbevik.RabbitMQ;
+using Evbevik.RabbitMQ.Projects;
+using EasyNetQ.Management.Client.Model;
 using MessageProxyLib.MQ;
+using MQExplorer.Schema.Specific;
 
 namespace MQExplorer
 {
@@ -111,10 +115,21 @@ namespace MQExplorer
 		/// <summary>
 		/// Columns of tree items that are no queue (their Tag), by the Tag's type.
 		/// </summary>
-		public static readonly Dictionary<Type, Func<IDisplayableFieldsFactory>> ItemFieldFactories = new Dictionary<Type, Func<IDisplayableFieldsFactory>>
+		public static readonly Dictionary<Type, Func<DisplayableField[]>> ItemFieldFactories = new Dictionary<Type, Func<DisplayableField[]>>
 		{
-			[typeof(AMQTopicSubscriber)] = () => new AMQSubscriberFieldFactory(),
+			[typeof(AMQTopicSubscriber)] = () => new AMQSubscriberFieldFactory().AllAvailableFields,
+			// RabbitMQ: a vhost's user or operator policies, and shovels (see ItemsOf)
+			[typeof(RawPolicy[])] = () => new[] { RMQPolicyFieldFactory.Name, RMQPolicyFieldFactory.Pattern, RMQPolicyFieldFactory.ApplyTo, RMQPolicyFieldFactory.Priority, RMQSchemaExporter.PolicyDefinitionField },
+			[typeof(RMQLoadedShovels)] = RMQShovelFieldFactory.GetAvailableFields,
 		};
+
+		/// <summary>
+		/// The items a Tag holds: the policies or shovels of a group, otherwise the Tag itself.
+		/// </summary>
+		public static IEnumerable<object> ItemsOf(object tag)
+		{
+			return tag is RMQLoadedShovels shovels ? shovels.Shovels : tag as object[] ?? new[] { tag };
+		}
 
 		private readonly Dictionary<QueueType, Func<IDisplayableFieldsFactory>> factories;
 		private readonly bool areMessageFields;

@@ -52,6 +52,21 @@ namespace MQExplorer.Tests.RabbitMQ
 		}
 
 		/// <summary>
+		/// Runs the program until its output has the text, as the broker's statistics lag some seconds.
+		/// </summary>
+		public static string OkOnceItShows(string text, params string[] args)
+		{
+			string output = Ok(args);
+			for (int i = 0; i < 30 && !output.Contains(text); i++)
+			{
+				System.Threading.Thread.Sleep(500);
+				output = Ok(args);
+			}
+			Assert.Contains(text, output);
+			return output;
+		}
+
+		/// <summary>
 		/// Runs rabbitmqctl on the local broker's node, with the cookie .ci/hosts/rabbitmq.sh keeps in its folder.
 		/// </summary>
 		public static void Ctl(params string[] args)

@@ -42,12 +42,20 @@ namespace MQExplorer.Tests.RabbitMQ
 			string q = NewQueue("policed"), policy = "capped-" + Run;
 			Ctl("set_policy", policy, q, "{\"max-length\":9}", "--apply-to", "queues");
 			Send(M, Queue(q), "x", "MessageId=r1");
-			// The broker's statistics lag some seconds behind.
-			string properties = "";
-			for (int i = 0; i < 30 && !properties.Contains("Messages Ready: 1"); i++, System.Threading.Thread.Sleep(500))
-				properties = Ok("properties", M, Queue(q));
-			Assert.Contains("Messages Ready: 1", properties);
-			Assert.Contains("Policy: " + policy, properties);
+			Assert.Contains("Policy: " + policy, OkOnceItShows("Messages Ready: 1", "properties", M, Queue(q)));
+		}
+
+		[Fact]
+		public void PropertiesOfThePoliciesAndShovelsNodesShowEachOne()
+		{
+			string from = NewQueue("shovel-from"), to = NewQueue("shovel-to"), shovel = "shovel-" + Run, policy = "limit-" + Run;
+			string uri = "amqp://test:test@" + Host + ":" + (System.Environment.GetEnvironmentVariable("MQE_RMQ_AMQP_PORT") ?? "5672");
+			Ctl("set_parameter", "shovel", shovel, "{\"src-uri\":\"" + uri + "\",\"src-queue\":\"" + from + "\",\"dest-uri\":\"" + uri + "\",\"dest-queue\":\"" + to + "\"}");
+			Ctl("set_policy", policy, "^none-" + Run, "{\"max-length\":3}");
+			string shovels = OkOnceItShows("Name: " + shovel, "properties", M, "VHost: //Shovels");
+			Assert.Contains("Src Queue: " + from, shovels);
+			Assert.Contains("Dest Queue: " + to, shovels);
+			Assert.Contains("Pattern: ^none-" + Run, Ok("properties", M, "VHost: //Policies/User policies"));
 		}
 
 		[Fact]
