@@ -301,7 +301,11 @@ namespace MQExplorer
 			var arguments = new Evbevik.Common.Utils.SerializableDictionary<string, object>();
 			foreach (var argument in members.Where(p => p.Key.StartsWith("x-")).ToList())
 			{
-				arguments[argument.Key] = long.TryParse(argument.Value, out long number) ? (object)number : argument.Value;
+				// A known argument goes as PredefinedParams types it; another as a number if it reads as one.
+				var type = PredefinedHeaderParamsFactory.QueueParams.FirstOrDefault(p => p.Key == argument.Key)?.Type;
+				arguments[argument.Key] = type == RMQArgType.Boolean ? bool.Parse(argument.Value)
+					: type == RMQArgType.Number ? long.Parse(argument.Value)
+					: type == null && long.TryParse(argument.Value, out long number) ? (object)number : argument.Value;
 				members.Remove(argument.Key);
 			}
 			switch (kind)
@@ -328,6 +332,25 @@ namespace MQExplorer
 				default:
 					throw Unsupported(machine.MessagingSystemType, "create " + kind);
 			}
+		}
+
+		/// <summary>
+		/// Deletes the binding of the source exchange that the members of create ... binding name
+		/// (Vhost=, default "/", Destination=, DestinationType=, RoutingKey=).
+		/// </summary>
+		public void DeleteBinding(MachineItem machine, string source, Dictionary<string, string> properties)
+		{
+			if (!(machine is RMQMachineItem rmq))
+				throw Unsupported(machine.MessagingSystemType, "delete-binding");
+			var members = new Dictionary<string, string>(properties, StringComparer.OrdinalIgnoreCase);
+			var wanted = new RMQBinding { Source = source, Vhost = members.TryGetValue("Vhost", out var vhost) ? vhost : "/", RoutingKey = "" };
+			members.Remove("Vhost");
+			Commands.SetMembers(wanted, members);
+			var broker = (RMQBrokerService)GetBrokerService(rmq);
+			var binding = broker.GetBindingsForExchange(new RMQExchangeDataInfo(source, wanted.Vhost, rmq, RMQExchangeType.Direct))
+				.FirstOrDefault(b => b.Source == source && b.Destination == wanted.Destination && b.DestinationType == wanted.DestinationType && b.RoutingKey == wanted.RoutingKey)
+				?? throw new ArgumentException("No binding " + wanted.SchemaTreeLabel + " in vhost " + wanted.Vhost);
+			broker.DeleteBinding(binding.GetNative());
 		}
 
 		/// <summary>

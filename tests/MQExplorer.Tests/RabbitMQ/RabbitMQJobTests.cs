@@ -37,6 +37,35 @@ namespace MQExplorer.Tests.RabbitMQ
 		}
 
 		[Fact]
+		public void PropertiesShowThePolicyAndTheReadyMessages()
+		{
+			string q = NewQueue("policed"), policy = "capped-" + Run;
+			Ctl("set_policy", policy, q, "{\"max-length\":9}", "--apply-to", "queues");
+			Send(M, Queue(q), "x", "MessageId=r1");
+			Assert.Contains("Policy: " + policy, OkOnceItShows("Messages Ready: 1", "properties", M, Queue(q)));
+		}
+
+		[Fact]
+		public void PropertiesOfThePoliciesAndShovelsNodesShowEachOne()
+		{
+			string from = NewQueue("shovel-from"), to = NewQueue("shovel-to"), shovel = "shovel-" + Run, policy = "limit-" + Run;
+			string uri = "amqp://test:test@" + Host + ":" + (System.Environment.GetEnvironmentVariable("MQE_RMQ_AMQP_PORT") ?? "5672");
+			Ctl("set_parameter", "shovel", shovel, "{\"src-uri\":\"" + uri + "\",\"src-queue\":\"" + from + "\",\"dest-uri\":\"" + uri + "\",\"dest-queue\":\"" + to + "\"}");
+			Ctl("set_policy", policy, "^none-" + Run, "{\"max-length\":3}");
+			string shovels = OkOnceItShows("Name: " + shovel, "properties", M, "VHost: //Shovels");
+			Assert.Contains("Src Queue: " + from, shovels);
+			Assert.Contains("Dest Queue: " + to, shovels);
+			Assert.Contains("Pattern: ^none-" + Run, Ok("properties", M, "VHost: //Policies/User policies"));
+		}
+
+		[Fact]
+		public void CreateSendsKnownArgumentsAsTheirType()
+		{
+			string q = NewQueue("solo", "x-single-active-consumer=true", "x-dead-letter-exchange=42");
+			Assert.Contains("Arguments: x-dead-letter-exchange=42; x-single-active-consumer=True", Ok("properties", M, Queue(q)));
+		}
+
+		[Fact]
 		public void ViewAddsAColumnThatMessagesShow()
 		{
 			string q = NewQueue("view");
@@ -139,6 +168,20 @@ namespace MQExplorer.Tests.RabbitMQ
 		}
 
 		[Fact]
+		public void PropertiesListTheBindingsThatDeleteBindingRemoves()
+		{
+			string q = NewQueue("bound"), ex = "bind-ex-" + Run;
+			Ok("create", M, "exchange", ex, "ExchangeType=Topic");
+			Ok("create", M, "binding", ex, "Destination=" + q, "DestinationType=Queue", "RoutingKey=a.*");
+			string binding = "Binding: Source: " + ex + ", Destination: " + q + ", Destination Type: Queue, Routing Key: a.*, Arguments: ";
+			Assert.Contains(binding, Ok("properties", M, Exchange(ex)));
+			Assert.Contains(binding, Ok("properties", M, Queue(q)));
+			Ok("delete-binding", M, ex, "Destination=" + q, "DestinationType=Queue", "RoutingKey=a.*");
+			Assert.DoesNotContain("Binding:", Ok("properties", M, Queue(q)));
+			Assert.Contains("No binding " + ex + " => " + q, Cli.Run("delete-binding", M, ex, "Destination=" + q, "RoutingKey=a.*").Output);
+		}
+
+		[Fact]
 		public void DeleteQueueRemovesIt()
 		{
 			string q = NewQueue("gone");
@@ -163,6 +206,21 @@ namespace MQExplorer.Tests.RabbitMQ
 			Ok("import-schema", M, file, "VHost: " + target);
 			Assert.Contains("No differences.", Ok("compare-schema", M, file, "VHost: " + target));
 			Assert.Contains("Arguments: x-max-length=5", Ok("properties", M, Queue("orders", target)));
+		}
+
+		[Fact]
+		public void MachineSchemaComparesWithAndImportsIntoTheMachine()
+		{
+			string source = "msrc-" + Run, fresh = "mnew-" + Run, file = Path.GetTempFileName();
+			Ok("create", M, "vhost", source);
+			Ok("create", M, "queue", "stock", "Vhost=" + source, "Durable=true");
+			Assert.Contains("Exported Machine", Ok("export-schema", M, file));
+			Assert.Contains("No differences.", Ok("compare-schema", M, file));
+			// The same schema with that vhost renamed: one the broker lacks, created first.
+			File.WriteAllText(file, File.ReadAllText(file).Replace("\"" + source + "\"", "\"" + fresh + "\""));
+			Assert.Contains("Create: VHost: " + fresh, Ok("import-schema", M, file));
+			Assert.Contains("No differences.", Ok("compare-schema", M, file));
+			Assert.Contains("Durable: True", Ok("properties", M, Queue("stock", fresh)));
 		}
 	}
 }
