@@ -157,9 +157,12 @@ namespace MQExplorer
 				if (dot > 0 && target.GetType().GetProperty(pair.Key.Substring(0, dot), flags)?.GetValue(target) is System.Collections.IDictionary dictionary)
 				{
 					// Name.Key=value sets one entry of a dictionary, e.g. Properties.source=test;
-					// an entry of type object takes the text's UTF-8 bytes, as received headers are.
+					// an entry of type object takes the text's UTF-8 bytes, as received headers are,
+					// except on a Service Bus message, whose user properties are typed (a string here).
 					var valueType = dictionary.GetType().GetGenericArguments().LastOrDefault() ?? typeof(object);
-					dictionary[pair.Key.Substring(dot + 1)] = ConvertText(pair.Value, valueType == typeof(object) ? typeof(byte[]) : valueType);
+					if (valueType == typeof(object))
+						valueType = (target as IMessage)?.MessagingSystemType == MessagingSystemType.AzureSB ? typeof(string) : typeof(byte[]);
+					dictionary[pair.Key.Substring(dot + 1)] = ConvertText(pair.Value, valueType);
 					continue;
 				}
 				var property = target.GetType().GetProperty(pair.Key, flags);

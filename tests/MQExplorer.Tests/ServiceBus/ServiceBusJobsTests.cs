@@ -72,6 +72,16 @@ namespace MQExplorer.Tests.ServiceBus
 		}
 
 		[Fact]
+		public void ARuleOnAUserPropertyRoutesTheMessage()
+		{
+			Ok("create", M, "topic", S + "user-t");
+			Ok("create", M, "subscription", S + "user-t/high", "Rule=high:severity = 'high'");
+			Send("Topics/" + S + "user-t", "h", "Properties.severity=high");
+			Send("Topics/" + S + "user-t", "l", "Properties.severity=low");
+			Assert.Equal("h", Ids("Topics/" + S + "user-t/high"));
+		}
+
+		[Fact]
 		public void PropertiesShowTheEntitySettingsAndCounts()
 		{
 			Ok("create", M, "queue", S + "props-q", "LockDuration=00:00:45");
