@@ -92,7 +92,11 @@ namespace MQExplorer
 					break;
 				case "delete-queue":
 					var machineItem = FindMachine(Arg(args, 1, "machine"));
-					Program.Services.GetBrokerService(machineItem).DeleteQueueAsync(FindQueue(machineItem, Arg(args, 2, "queue"))).Wait();
+					var deleted = FindQueue(machineItem, Arg(args, 2, "queue"));
+					// Only what the item says can be deleted (no subqueue: its path may be its queue's).
+					if (!deleted.CanDeleteQueue)
+						throw new InvalidOperationException(Arg(args, 2, "queue") + " cannot be deleted.");
+					Program.Services.GetBrokerService(machineItem).DeleteQueueAsync(deleted).Wait();
 					break;
 				case "set":
 					Program.Services.SetQueue(FindQueue(Arg(args, 1, "machine"), Arg(args, 2, "queue")), Properties(args, 3));

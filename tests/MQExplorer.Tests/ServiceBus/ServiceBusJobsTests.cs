@@ -196,5 +196,16 @@ namespace MQExplorer.Tests.ServiceBus
 			Assert.DoesNotContain("[Topics/" + S + "gone-t/s]", tree);
 			Assert.Contains("[Topics/" + S + "gone-t]", tree);
 		}
+
+		[Fact]
+		public void DeleteQueueRefusesASubqueue()
+		{
+			Ok("create", M, "queue", S + "kept-q");
+			Send("Queues/" + S + "kept-q", "k");
+			var refused = Cli.Run("delete-queue", M, "Queues/" + S + "kept-q/Scheduled");
+			Assert.Equal(1, refused.Code);
+			Assert.Contains("cannot be deleted", refused.Output);
+			Assert.Equal("k", Ids("Queues/" + S + "kept-q"));
+		}
 	}
 }
