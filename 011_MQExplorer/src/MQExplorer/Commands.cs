@@ -116,7 +116,10 @@ namespace MQExplorer
 					break;
 				case "compare-schema":
 				case "import-schema":
-					CompareSchema(FindMachine(Arg(args, 1, "machine")), Arg(args, 2, "file"), command == "import-schema", args.Count > 3 ? args[3] : null);
+					// [target] [Exclude=false]: Exclude=false takes in what the importer can exclude too.
+					var exclude = args.Skip(3).FirstOrDefault(a => a.StartsWith("Exclude=", StringComparison.OrdinalIgnoreCase));
+					CompareSchema(FindMachine(Arg(args, 1, "machine")), Arg(args, 2, "file"), command == "import-schema", args.Skip(3).FirstOrDefault(a => a != exclude),
+						exclude == null || bool.Parse(exclude.Substring("Exclude=".Length)));
 					break;
 				default:
 					throw new ArgumentException("Unknown command: " + args[0]);
@@ -337,10 +340,10 @@ namespace MQExplorer
 
 		/// <summary>
 		/// Prints what importing the schema file would create or change; with apply it does so.
-		/// Items the importer can exclude (e.g. advisory topics) are left out. The target is the
-		/// item at the path of the schema tree (e.g. a RabbitMQ vhost), or the whole machine.
+		/// Items the importer can exclude (e.g. advisory topics) are left out unless exclude is false.
+		/// The target is the item at the path of the schema tree (e.g. a RabbitMQ vhost), or the whole machine.
 		/// </summary>
-		private void CompareSchema(MachineItem machine, string file, bool apply, string path)
+		private void CompareSchema(MachineItem machine, string file, bool apply, string path, bool exclude)
 		{
 			var imported = SchemaImporter.ImportSchema(File.ReadAllText(file), machine);
 			var broker = Program.Services.GetBrokerService(machine);
@@ -354,14 +357,16 @@ namespace MQExplorer
 			var importer = SchemaFactoriesRepository.Instance.GetSpecificImporter(machine.MessagingSystemType, machine);
 			importer.LoadMissingDataAsync(broker, machine, currentTree, worker).Wait();
 			var changes = new SchemaComparer(machine, importedTree, currentTree).CompareSchemas(target).GetChanges();
+			int differences = 0;
 			foreach (var change in changes)
 			{
 				string name = change.Item.Queue?.Path ?? change.Item.TreeLabel;
-				if (importer.CanItemBeExcluded(change.Item))
+				if (exclude && importer.CanItemBeExcluded(change.Item))
 				{
 					output.WriteLine("Excluded (" + importer.TextThatCanBeExcluded() + "): " + name);
 					continue;
 				}
+				differences++;
 				output.WriteLine(change.ChangeType + ": " + name + (change.IsConflict ? " (conflict, not applied: " + change.AllChangesText + ")" : ""));
 				if (change.IsConflict)
 					continue;
@@ -370,7 +375,7 @@ namespace MQExplorer
 				else if (apply)
 					importer.UpdateObjectAsync(machine, change, worker).Wait();
 			}
-			if (changes.Count == 0)
+			if (differences == 0)
 				output.WriteLine("No differences.");
 		}
 

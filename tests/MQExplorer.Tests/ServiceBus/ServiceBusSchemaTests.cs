@@ -24,8 +24,8 @@ namespace MQExplorer.Tests.ServiceBus
 			return name;
 		}
 
-		static string SchemaFile(string queuesJson) => WriteTemp(
-			"{ \"MachineName\": \"other\", \"MessagingSystem\": \"Azure\", \"SchemaType\": \"Machine\", \"Tier\": \"Standard\", \"Queues\": [" + queuesJson + "], \"Topics\": [] }");
+		static string SchemaFile(string queuesJson, string topicsJson = "") => WriteTemp(
+			"{ \"MachineName\": \"other\", \"MessagingSystem\": \"Azure\", \"SchemaType\": \"Machine\", \"Tier\": \"Standard\", \"Queues\": [" + queuesJson + "], \"Topics\": [" + topicsJson + "] }");
 
 		static string WriteTemp(string text)
 		{
@@ -63,6 +63,19 @@ namespace MQExplorer.Tests.ServiceBus
 			Ok("import-schema", m, file);
 			Assert.Contains("Max Delivery Count: 4", Ok("properties", m, "Queues/" + S + "-changed"));
 			Assert.Contains("[Queues/" + S + "-new]", Ok("tree", m));
+		}
+
+		[Fact]
+		public void ImportWithExcludeFalseTakesSubscriptionsAndTheirRules()
+		{
+			string m = Machine("Standard");
+			string Topic(string rule) => SchemaFile("", "{ \"Name\": \"" + S + "-imt\", \"Subscriptions\": [ { \"Name\": \"red\", \"Rules\": [ { \"Name\": \"red\", \"FilterType\": \"SQL\", \"SQLFilterText\": \"" + rule + "\" } ] } ] }");
+			Ok("import-schema", m, Topic("sys.Label = 'red'"), "Exclude=false");
+			Assert.Contains("SQL: sys.Label = 'red'", Ok("properties", m, "Topics/" + S + "-imt/red"));
+			// Without Exclude=false a changed subscription is left out, and nothing else differs.
+			var compared = Ok("compare-schema", m, Topic("sys.Label = 'blue'"));
+			Assert.Contains("Excluded (Subscriptions): ", compared);
+			Assert.Contains("No differences.", compared);
 		}
 
 		[Fact]
