@@ -216,6 +216,9 @@ namespace MQExplorer
 			SetMembers(machine, properties);
 			if (project.GetAllMachines().Any(m => string.Equals(m.UserFriendlyName, machine.UserFriendlyName, StringComparison.OrdinalIgnoreCase)))
 				throw new ArgumentException("The project has " + machine.UserFriendlyName + " already.");
+			// A Service Bus machine takes its tier from the namespace unless the user names one.
+			if (machine is Evbevik.ASB.ASBMachineItem asbMachine && !properties.ContainsKey("SelectedTier"))
+				asbMachine.SelectedTier = new Evbevik.ASB.Services.ASB2ConnectionService().GetASBTierASync(asbMachine).Result;
 			project.AddItem(machine);
 			output.WriteLine("Added " + machine.UserFriendlyName);
 		}

@@ -59,6 +59,15 @@ namespace MQExplorer.Tests.ServiceBus
 		}
 
 		[Fact]
+		public void AddMachineTakesTheTierFromTheNamespace()
+		{
+			Ok("add-machine", "ServiceBus", M + "-basic", "ConnectionType=Emulator", "EmulatorHost=127.0.0.1",
+				"EmulatorPort=" + (Environment.GetEnvironmentVariable("MQE_ASB_BASIC_AMQP_PORT") ?? "5683"),
+				"EmulatorAdminPort=" + (Environment.GetEnvironmentVariable("MQE_ASB_BASIC_ADMIN_PORT") ?? "5311"));
+			Assert.Contains(M + "-basic (Azure SB Emulator)\tAzure\tAzure Service Bus - Basic", Ok("machines"));
+		}
+
+		[Fact]
 		public void CreateQueueTopicAndSubscriptionWithRules()
 		{
 			Ok("create", M, "queue", S + "create-q", "MaxDeliveryCount=7");
