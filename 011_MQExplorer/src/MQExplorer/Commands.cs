@@ -94,7 +94,11 @@ namespace MQExplorer
 					break;
 				case "delete-queue":
 					var machineItem = FindMachine(Arg(args, 1, "machine"));
-					Program.Services.GetBrokerService(machineItem).DeleteQueueAsync(FindQueue(machineItem, Arg(args, 2, "queue"))).Wait();
+					var deleted = FindQueue(machineItem, Arg(args, 2, "queue"));
+					// Only what the item says can be deleted (no subqueue: its path may be its queue's).
+					if (!deleted.CanDeleteQueue)
+						throw new InvalidOperationException(Arg(args, 2, "queue") + " cannot be deleted.");
+					Program.Services.GetBrokerService(machineItem).DeleteQueueAsync(deleted).Wait();
 					break;
 				case "delete-binding":
 					Program.Services.DeleteBinding(FindMachine(Arg(args, 1, "machine")), Arg(args, 2, "exchange"), Properties(args, 3));
@@ -117,7 +121,10 @@ namespace MQExplorer
 					break;
 				case "compare-schema":
 				case "import-schema":
-					CompareSchema(FindMachine(Arg(args, 1, "machine")), Arg(args, 2, "file"), command == "import-schema", args.Count > 3 ? args[3] : null);
+					// [target] [Exclude=false]: Exclude=false takes in what the importer can exclude too.
+					var exclude = args.Skip(3).FirstOrDefault(a => a.StartsWith("Exclude=", StringComparison.OrdinalIgnoreCase));
+					CompareSchema(FindMachine(Arg(args, 1, "machine")), Arg(args, 2, "file"), command == "import-schema", args.Skip(3).FirstOrDefault(a => a != exclude),
+						exclude == null || bool.Parse(exclude.Substring("Exclude=".Length)));
 					break;
 				default:
 					throw new ArgumentException("Unknown command: " + args[0]);
@@ -162,9 +169,12 @@ namespace MQExplorer
 				if (dot > 0 && target.GetType().GetProperty(pair.Key.Substring(0, dot), flags)?.GetValue(target) is System.Collections.IDictionary dictionary)
 				{
 					// Name.Key=value sets one entry of a dictionary, e.g. Properties.source=test;
-					// an entry of type object takes the text's UTF-8 bytes, as received headers are.
+					// an entry of type object takes the text's UTF-8 bytes, as received headers are,
+					// except on a Service Bus message, whose user properties are typed (a string here).
 					var valueType = dictionary.GetType().GetGenericArguments().LastOrDefault() ?? typeof(object);
-					dictionary[pair.Key.Substring(dot + 1)] = ConvertText(pair.Value, valueType == typeof(object) ? typeof(byte[]) : valueType);
+					if (valueType == typeof(object))
+						valueType = (target as IMessage)?.MessagingSystemType == MessagingSystemType.AzureSB ? typeof(string) : typeof(byte[]);
+					dictionary[pair.Key.Substring(dot + 1)] = ConvertText(pair.Value, valueType);
 					continue;
 				}
 				var property = target.GetType().GetProperty(pair.Key, flags);
@@ -211,6 +221,9 @@ namespace MQExplorer
 			SetMembers(machine, properties);
 			if (project.GetAllMachines().Any(m => string.Equals(m.UserFriendlyName, machine.UserFriendlyName, StringComparison.OrdinalIgnoreCase)))
 				throw new ArgumentException("The project has " + machine.UserFriendlyName + " already.");
+			// A Service Bus machine takes its tier from the namespace unless the user names one.
+			if (machine is Evbevik.ASB.ASBMachineItem asbMachine && !properties.ContainsKey("SelectedTier"))
+				asbMachine.SelectedTier = new Evbevik.ASB.Services.ASB2ConnectionService().GetASBTierASync(asbMachine).Result;
 			project.AddItem(machine);
 			output.WriteLine("Added " + machine.UserFriendlyName);
 		}
@@ -350,10 +363,10 @@ namespace MQExplorer
 
 		/// <summary>
 		/// Prints what importing the schema file would create or change; with apply it does so.
-		/// Items the importer can exclude (e.g. advisory topics) are left out. The target is the
-		/// item at the path of the schema tree (e.g. a RabbitMQ vhost), or the whole machine.
+		/// Items the importer can exclude (e.g. advisory topics) are left out unless exclude is false.
+		/// The target is the item at the path of the schema tree (e.g. a RabbitMQ vhost), or the whole machine.
 		/// </summary>
-		private void CompareSchema(MachineItem machine, string file, bool apply, string path)
+		private void CompareSchema(MachineItem machine, string file, bool apply, string path, bool exclude)
 		{
 			var imported = SchemaImporter.ImportSchema(File.ReadAllText(file), machine);
 			var broker = Program.Services.GetBrokerService(machine);
@@ -367,14 +380,16 @@ namespace MQExplorer
 			var importer = SchemaFactoriesRepository.Instance.GetSpecificImporter(machine.MessagingSystemType, machine);
 			importer.LoadMissingDataAsync(broker, machine, currentTree, worker).Wait();
 			var changes = new SchemaComparer(machine, importedTree, currentTree).CompareSchemas(target).GetChanges();
+			int differences = 0;
 			foreach (var change in changes)
 			{
 				string name = change.Item.Queue?.Path ?? change.Item.TreeLabel;
-				if (importer.CanItemBeExcluded(change.Item))
+				if (exclude && importer.CanItemBeExcluded(change.Item))
 				{
 					output.WriteLine("Excluded (" + importer.TextThatCanBeExcluded() + "): " + name);
 					continue;
 				}
+				differences++;
 				output.WriteLine(change.ChangeType + ": " + name + (change.IsConflict ? " (conflict, not applied: " + change.AllChangesText + ")" : ""));
 				if (change.IsConflict)
 					continue;
@@ -383,7 +398,7 @@ namespace MQExplorer
 				else if (apply)
 					importer.UpdateObjectAsync(machine, change, worker).Wait();
 			}
-			if (changes.Count == 0)
+			if (differences == 0)
 				output.WriteLine("No differences.");
 		}
 

@@ -59,6 +59,15 @@ namespace MQExplorer.Tests.ServiceBus
 		}
 
 		[Fact]
+		public void AddMachineTakesTheTierFromTheNamespace()
+		{
+			Ok("add-machine", "ServiceBus", M + "-basic", "ConnectionType=Emulator", "EmulatorHost=127.0.0.1",
+				"EmulatorPort=" + (Environment.GetEnvironmentVariable("MQE_ASB_BASIC_AMQP_PORT") ?? "5683"),
+				"EmulatorAdminPort=" + (Environment.GetEnvironmentVariable("MQE_ASB_BASIC_ADMIN_PORT") ?? "5311"));
+			Assert.Contains(M + "-basic (Azure SB Emulator)\tAzure\tAzure Service Bus - Basic", Ok("machines"));
+		}
+
+		[Fact]
 		public void CreateQueueTopicAndSubscriptionWithRules()
 		{
 			Ok("create", M, "queue", S + "create-q", "MaxDeliveryCount=7");
@@ -69,6 +78,16 @@ namespace MQExplorer.Tests.ServiceBus
 			Send("Topics/" + S + "create-t", "r", "MessageLabel=red");
 			Send("Topics/" + S + "create-t", "b", "MessageLabel=blue");
 			Assert.Equal("r", Ids("Topics/" + S + "create-t/red"));
+		}
+
+		[Fact]
+		public void ARuleOnAUserPropertyRoutesTheMessage()
+		{
+			Ok("create", M, "topic", S + "user-t");
+			Ok("create", M, "subscription", S + "user-t/high", "Rule=high:severity = 'high'");
+			Send("Topics/" + S + "user-t", "h", "Properties.severity=high");
+			Send("Topics/" + S + "user-t", "l", "Properties.severity=low");
+			Assert.Equal("h", Ids("Topics/" + S + "user-t/high"));
 		}
 
 		[Fact]
@@ -185,6 +204,17 @@ namespace MQExplorer.Tests.ServiceBus
 			Assert.DoesNotContain("[Queues/" + S + "gone-q]", tree);
 			Assert.DoesNotContain("[Topics/" + S + "gone-t/s]", tree);
 			Assert.Contains("[Topics/" + S + "gone-t]", tree);
+		}
+
+		[Fact]
+		public void DeleteQueueRefusesASubqueue()
+		{
+			Ok("create", M, "queue", S + "kept-q");
+			Send("Queues/" + S + "kept-q", "k");
+			var refused = Cli.Run("delete-queue", M, "Queues/" + S + "kept-q/Scheduled");
+			Assert.Equal(1, refused.Code);
+			Assert.Contains("cannot be deleted", refused.Output);
+			Assert.Equal("k", Ids("Queues/" + S + "kept-q"));
 		}
 	}
 }
