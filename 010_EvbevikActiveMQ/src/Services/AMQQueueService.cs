@@ -13,8 +13,8 @@ namespace Evbevik.ActiveMQ.Services
 {
     /// <summary>
     /// The messages of one queue or topic through the destination's MBean: send (text only, since
-    /// JMX carries no bytes), delete by message id and purge, where the destination's Can* flags
-    /// allow it (a topic allows neither). Messages are never requeued or sent back.
+    /// JMX carries no bytes), delete by message id and purge, where the destination's CanPurge
+    /// allows it (a topic's does not; the start checks CanDeleteMessages). Messages are never requeued or sent back.
     /// </summary>
     public class AMQQueueService : IQueueService, IProgressiveDeleteService
     {
@@ -54,8 +54,6 @@ namespace Evbevik.ActiveMQ.Services
 
         public Task DeleteMessageAsync(IMessage message, IWorker worker)
         {
-            if (!destination.CanDeleteMessages)
-                throw NotSupported("Deleting messages");
             if (!proxy.RemoveMessage(destination, message.MessageId))
                 throw new InvalidOperationException("ActiveMQ did not remove message " + message.MessageId + " from " + destination.QueueName + ".");
             return Task.CompletedTask;

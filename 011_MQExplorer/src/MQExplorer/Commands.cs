@@ -81,6 +81,9 @@ namespace MQExplorer
 					break;
 				case "delete":
 					var queue = FindQueue(Arg(args, 1, "machine"), Arg(args, 2, "queue"));
+					// What the queue's flags say, before its messages are looked for (a topic's browse is empty).
+					if (!queue.CanDeleteMessages)
+						throw new NotSupportedException("Deleting messages is not supported for " + Arg(args, 2, "queue") + ".");
 					Program.Services.GetQueueService(queue).DeleteMessagesAsync(FindMessages(queue, args.Skip(3)), worker).Wait();
 					break;
 				case "purge":

@@ -193,6 +193,8 @@ namespace MQExplorer.Tests.ActiveMQ
 			Ok("create", M, "topic", "t.refused");
 			var purge = Cli.Run("purge", M, "Topics/t.refused");
 			Assert.Equal((1, true), (purge.Code, purge.Output.Contains("Purge is not supported for the ActiveMQ topic t.refused.")));
+			var delete = Cli.Run("delete", M, "Topics/t.refused", "ID:any");
+			Assert.Equal((1, true), (delete.Code, delete.Output.Contains("Deleting messages is not supported for Topics/t.refused.")));
 
 			string queue = QueueWith("t.zipped");
 			Ok("view", M, queue, "Compression=GZIP");
