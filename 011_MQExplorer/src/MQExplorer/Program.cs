@@ -65,7 +65,6 @@ namespace MQExplorer
 			SchemaFactoriesRepository.Instance = new SchemaFactories();
 			DisplayFieldsFactory.CreateMessageFieldRepository = () => new DisplayFieldRepository(true);
 			DisplayFieldsFactory.CreateQueueFieldRepository = () => new DisplayFieldRepository(false);
-			SchemaFactoriesRepository.Instance = new SchemaFactories();
 			UserSettings.Load();
 			QueueViewsRepository.ResetInstances();
 

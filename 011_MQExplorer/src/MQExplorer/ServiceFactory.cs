@@ -20,7 +20,6 @@ using Evbevik.Kafka.Services;
 using MessageProxyLib.MQ;
 using MQExplorer.MQ;
 using MQExplorer.Utils;
-using Evbevik.GUI.Shared.Settings;
 using Evbevik.RabbitMQ;
 using Evbevik.RabbitMQ.Projects;
 using Evbevik.RabbitMQ.Services;
