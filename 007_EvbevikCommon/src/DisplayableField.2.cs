@@ -88,8 +88,8 @@ namespace Evbevik.Common
 
         /// <summary>
         /// Precedence is Formatter, then FormatString, then compact JToken text, then ToString.
-        /// With no formatter or format string, a null value yields null. String.Format renders a
-        /// null argument as empty.
+        /// With no formatter or format string, a null value yields null. FormatString is a number
+        /// format (e.g. "0\\%") that formats the value itself; with it a null value yields empty.
         /// </summary>
         public string GetFormattedValue(object value)
         {
@@ -101,7 +101,7 @@ namespace Evbevik.Common
 
             if (FormatString != null)
             {
-                return string.Format(FormatString, value);
+                return value is IFormattable formattable ? formattable.ToString(FormatString, null) : value?.ToString() ?? "";
             }
 
             if (value is JToken jtoken)

@@ -93,6 +93,15 @@ namespace MQExplorer.Tests.MSMQ
 		}
 
 		[Fact]
+		public void QuotaUsedShowsItsPercentage()
+		{
+			var queue = NewQueue("quota");
+			Ok("set", Machine, queue, "MaximumQueueSize=4");
+			Send(queue, "q");
+			Assert.Matches(@"\nQuota Used: [1-9]\d*%\r?\n", Ok("properties", Machine, queue));
+		}
+
+		[Fact]
 		public void ViewAddsAColumnToMessages()
 		{
 			var queue = NewQueue("view");
