@@ -87,11 +87,15 @@ namespace MQExplorer
 				result = Failure;
 			}
 
-			UserSettings.Save();
-			if (projectFile != null)
-				ProjectPersistence.Save(project, projectFile);
-			else
-				ProjectPersistence.Save(project);
+			// The agent runs for long: what the user changed meanwhile stays as it is on disk.
+			if (!string.Equals(positional.FirstOrDefault(), "msmq-agent", StringComparison.OrdinalIgnoreCase))
+			{
+				UserSettings.Save();
+				if (projectFile != null)
+					ProjectPersistence.Save(project, projectFile);
+				else
+					ProjectPersistence.Save(project);
+			}
 			UpdateManager.OnAppEnd(new SystemStats(project.GetAllMachines()));
 			return result;
 		}

@@ -197,6 +197,21 @@ namespace MQExplorer.Tests.MSMQ
 		protected override (int Code, string Output) Run(params string[] args) => agent.Run(args);
 	}
 
+	public class MSMQAgentStopTests
+	{
+		[Fact]
+		public void AMachineAddedWhileTheAgentRunsStaysAfterItStops()
+		{
+			string project;
+			using (var agent = new MSMQAgent())
+			{
+				project = agent.Project;
+				Assert.Equal(0, Cli.Run("-Project=" + project, "add-machine", "MSMQ", "added-meanwhile").Code);
+			}
+			Assert.Contains("added-meanwhile (Remote MSMQ)", Cli.Run("-Project=" + project, "machines").Output);
+		}
+	}
+
 	/// <summary>
 	/// `MQExplorer.exe msmq-agent` in a process of its own, serving until its input closes. The
 	/// commands that reach it run in an application domain of their own: Mono's WCF client leaves
@@ -204,6 +219,7 @@ namespace MQExplorer.Tests.MSMQ
 	/// </summary>
 	public sealed class MSMQAgent : IDisposable
 	{
+		public readonly string Project = Path.Combine(Path.GetTempPath(), "mqe-msmq-agent-" + Guid.NewGuid().ToString("N") + ".xml");
 		private readonly Process process;
 		private readonly AppDomain domain;
 		private readonly ClientRunner client;
@@ -211,8 +227,7 @@ namespace MQExplorer.Tests.MSMQ
 		public MSMQAgent()
 		{
 			var exe = new Uri(typeof(Program).Assembly.CodeBase).LocalPath;
-			var project = Path.Combine(Path.GetTempPath(), "mqe-msmq-agent-" + Guid.NewGuid().ToString("N") + ".xml");
-			process = Process.Start(new ProcessStartInfo("mono", "\"" + exe + "\" -Project=" + project + " msmq-agent")
+			process = Process.Start(new ProcessStartInfo("mono", "\"" + exe + "\" -Project=" + Project + " msmq-agent")
 			{
 				UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true
 			});
