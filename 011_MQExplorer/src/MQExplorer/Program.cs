@@ -6,6 +6,7 @@ using CommandLine.Utility;
 using Evbevik.Common;
 using Evbevik.Common.Projects;
 using Evbevik.GUI.Shared.MQ;
+using Evbevik.GUI.Shared.MessageViews;
 using Evbevik.GUI.Shared.Projects;
 using Evbevik.GUI.Shared.Schema;
 using Evbevik.GUI.Shared.Services;
@@ -65,6 +66,8 @@ namespace MQExplorer
 			SchemaFactoriesRepository.Instance = new SchemaFactories();
 			DisplayFieldsFactory.CreateMessageFieldRepository = () => new DisplayFieldRepository(true);
 			DisplayFieldsFactory.CreateQueueFieldRepository = () => new DisplayFieldRepository(false);
+			BodyTextDecoder.DotNetTextDecoder = BodyDecoders.DotNetText;
+			BodyTextDecoder.WcfTextDecoder = BodyDecoders.WcfText;
 			UserSettings.Load();
 			QueueViewsRepository.ResetInstances();
 

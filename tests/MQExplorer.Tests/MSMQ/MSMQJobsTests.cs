@@ -2,6 +2,8 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Runtime.Serialization.Formatters.Binary;
+using System.ServiceModel.Channels;
 using System.Text.RegularExpressions;
 using Evbevik.Common;
 using Evbevik.MSMQ;
@@ -99,6 +101,24 @@ namespace MQExplorer.Tests.MSMQ
 			Ok("set", Machine, queue, "MaximumQueueSize=4");
 			Send(queue, "q");
 			Assert.Matches(@"\nQuota Used: [1-9]\d*%\r?\n", Ok("properties", Machine, queue));
+		}
+
+		[Fact]
+		public void NetBinaryAndWcfBodiesShowAsText()
+		{
+			var serialized = new MemoryStream();
+			new BinaryFormatter().Serialize(serialized, "order 42");
+			var encoded = new MemoryStream();
+			new BinaryMessageEncodingBindingElement().CreateMessageEncoderFactory().Encoder.WriteMessage(Message.CreateMessage(MessageVersion.Default, "urn:place", "order 43"), encoded);
+			foreach (var (encoding, body, property, shown) in new[] { ("NET_BINARY", serialized, "BodyType=768", "Body: order 42\n"), ("WCF", encoded, "Label=wcf", ">order 43</string>") })
+			{
+				var queue = NewQueue(encoding.ToLowerInvariant());
+				string file = Path.GetTempFileName();
+				File.WriteAllBytes(file, body.ToArray());
+				Ok("send", Machine, queue, file, property);
+				Ok("view", Machine, queue, "Encoding=" + encoding);
+				Assert.Contains(shown, Ok("messages", Machine, queue).Replace("\r", ""));
+			}
 		}
 
 		[Fact]
