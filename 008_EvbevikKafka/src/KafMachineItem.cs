@@ -62,11 +62,11 @@ namespace Evbevik.Kafka
             return retVal;
         }
 
-        public IProducer<string, string> CreateProducer()
+        public IProducer<string, byte[]> CreateProducer()
         {
             var producerConfig = new ProducerConfig();
             ConfigureClient(producerConfig);
-            return new ProducerBuilder<string, string>(producerConfig).Build();
+            return new ProducerBuilder<string, byte[]>(producerConfig).Build();
         }
 
         private void ConfigureClient(ClientConfig config)

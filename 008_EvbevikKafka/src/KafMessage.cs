@@ -72,14 +72,14 @@ namespace Evbevik.Kafka
         }
 
         /// <summary>
-        /// Builds an outgoing message from Key, the UTF-8 body and Properties as headers.
+        /// Builds an outgoing message from Key, the body's bytes and Properties as headers.
         /// </summary>
-        public Message<string, string> CreateKafkaMessage()
+        public Message<string, byte[]> CreateKafkaMessage()
         {
-            var message = new Message<string, string>
+            var message = new Message<string, byte[]>
             {
                 Key = Key,
-                Value = MessageBodyString,
+                Value = MessageBody,
                 Headers = new Headers(),
             };
             foreach (var kvp in Properties)

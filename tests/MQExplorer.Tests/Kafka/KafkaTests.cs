@@ -115,6 +115,18 @@ namespace MQExplorer.Tests.Kafka
 		}
 
 		[Fact]
+		public void ABinaryBodyReachesTheBrokerUnchanged()
+		{
+			// A compressing view makes every body binary on the wire.
+			const string queue = "Topics/mqe-range/Partition 0";
+			Ok("view", M, queue, "Compression=GZIP", "Encoding=UTF8");
+			string text = "zipped " + Guid.NewGuid();
+			Ok("send", M, queue, Body(text));
+			Assert.Contains("Body: " + text + "\n", Ok("messages", M, queue, "1000"));
+			Ok("view", M, queue, "Compression=NONE");
+		}
+
+		[Fact]
 		public void PurgeAndDeleteSayTheyAreNotSupported()
 		{
 			const string queue = "Topics/mqe-orders/Partition 2";
@@ -157,7 +169,7 @@ namespace MQExplorer.Tests.Kafka
 			message.Properties["h"] = new byte[] { 1, 2 };
 			var built = message.CreateKafkaMessage();
 			Assert.Equal("k", built.Key);
-			Assert.Equal("body", built.Value);
+			Assert.Equal("body", System.Text.Encoding.UTF8.GetString(built.Value));
 			Assert.Equal(new byte[] { 1, 2 }, built.Headers.GetLastBytes("h"));
 			Assert.Equal("Kafka Partition", QueueTypeService.GetDescription(QueueType.KafPartition));
 		}
