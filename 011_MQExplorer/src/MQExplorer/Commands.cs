@@ -27,6 +27,7 @@ namespace MQExplorer
 	public class Commands
 	{
 		private static readonly string[] ChangingCommands = { "send", "delete", "purge", "move", "create", "delete-queue", "set", "import-schema" };
+		private static readonly string[] SchemaCommands = { "export-schema", "compare-schema", "import-schema" };
 
 		private readonly ProjectGroup project;
 		private readonly TextWriter output;
@@ -47,6 +48,8 @@ namespace MQExplorer
 			string command = args[0].ToLowerInvariant();
 			if (readOnly && ChangingCommands.Contains(command))
 				throw new InvalidOperationException("Read-only mode: '" + command + "' would change the broker.");
+			if (SchemaCommands.Contains(command) && !FeaturesManager.Instance.SchemaOperations)
+				throw new InvalidOperationException("Schema operations need the Professional edition.");
 
 			switch (command)
 			{
@@ -373,6 +376,8 @@ namespace MQExplorer
 			var view = repository.GetView(queue);
 			if (settings.Count > 0)
 			{
+				if (settings.ContainsKey("column") && !FeaturesManager.Instance.CustomColumns)
+					throw new InvalidOperationException("Custom columns need the Professional edition.");
 				if (!FeaturesManager.Instance.QueueViews)
 					throw new InvalidOperationException("Saved queue views need the Professional edition.");
 				// A copy, so the columns added here stay out of the user's defaults and other views.

@@ -58,6 +58,26 @@ namespace MQExplorer.Tests.Core
 		}
 
 		[Fact]
+		public void StandardRefusesSchemaOperationsAndCustomColumns()
+		{
+			Assert.Equal(0, Cli.Run("machines").Code);
+			const string machine = "localhost (MSMQ)";
+			Cli.Run("add-machine", "MSMQ", "localhost");
+			Cli.Run("create", machine, "queue", "private$\\standard");
+			new DemoDataProvider().ChooseEdition(Edition.Standard);
+			try
+			{
+				foreach (var command in new[] { "export-schema", "compare-schema", "import-schema" })
+					Assert.Contains("Schema operations need the Professional edition.", Cli.Run(command, machine, "schema.json").Output);
+				Assert.Contains("Custom columns need the Professional edition.", Cli.Run("view", machine, "Private queues/standard", "Column=Id:json:id").Output);
+			}
+			finally
+			{
+				new DemoDataProvider().ChooseEdition(Edition.Professional);
+			}
+		}
+
+		[Fact]
 		public void ReadOnlyRefusesCommandsThatChangeABroker()
 		{
 			var result = Cli.Run("-ReadOnly", "purge", "any", "queue");
