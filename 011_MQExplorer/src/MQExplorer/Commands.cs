@@ -227,9 +227,12 @@ namespace MQExplorer
 		private MachineItem FindMachine(string name)
 		{
 			var machines = project.GetAllMachines().ToList();
-			return machines.FirstOrDefault(m => string.Equals(m.UserFriendlyName, name, StringComparison.OrdinalIgnoreCase))
-			       ?? machines.FirstOrDefault(m => string.Equals(m.MachineName, name, StringComparison.OrdinalIgnoreCase))
-			       ?? throw new ArgumentException("No machine named " + name);
+			var named = machines.Where(m => string.Equals(m.MachineName, name, StringComparison.OrdinalIgnoreCase)).ToList();
+			var found = machines.FirstOrDefault(m => string.Equals(m.UserFriendlyName, name, StringComparison.OrdinalIgnoreCase));
+			// A bare name that fits machines of two systems picks none: the full name picks one.
+			if (found == null && named.Count > 1)
+				throw new ArgumentException(name + " is ambiguous: name one of " + string.Join(", ", named.Select(m => m.UserFriendlyName)));
+			return found ?? named.FirstOrDefault() ?? throw new ArgumentException("No machine named " + name);
 		}
 
 		private TreeItem LoadTree(MachineItem machine)

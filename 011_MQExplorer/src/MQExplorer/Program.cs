@@ -72,8 +72,10 @@ namespace MQExplorer
 			QueueViewsRepository.ResetInstances();
 
 			string projectFile = new Arguments(args)["Project"];
-			var project = (projectFile != null ? ProjectPersistence.Load(projectFile) : ProjectPersistence.Load())
-			              ?? new ProjectGroup { GroupName = "Servers" };
+			// The application's project; with no saved project it is the sample connection.
+			QEApplicationState.Instance.Project = projectFile != null ? ProjectPersistence.Load(projectFile) : ProjectPersistence.Load();
+			QEApplicationState.Instance.InitWithSampleConnection();
+			var project = QEApplicationState.Instance.Project;
 			UpdateManager.Init();
 			UpdateManager.OnAppStart(new SystemStats(project.GetAllMachines()), licenseManager);
 

@@ -47,13 +47,30 @@ namespace MQExplorer.Tests.Core
 			string file = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".qeproj");
 			Assert.Equal(0, Cli.Run("-Project=" + file, "add-machine", "RabbitMQ", "p1", "Username=u", "AmqpPort=5673").Code);
 			Assert.Equal(1, Cli.Run("-Project=" + file, "add-machine", "RabbitMQ", "p1").Code);
-			var machine = (RMQMachineItem)ProjectPersistence.Load(file).GetAllMachines().Single();
+			var machine = (RMQMachineItem)ProjectPersistence.Load(file).GetAllMachines().Single(m => m.MachineName == "p1");
 			Assert.Equal(("p1", "u", 5673), (machine.MachineName, machine.Username, machine.AmqpPort));
 			Assert.Contains("p1 (RabbitMQ)", Cli.Run("-Project=" + file, "machines").Output);
 
 			Assert.Equal(0, Cli.Run("-Project=" + file, "remove-machine", "p1").Code);
-			Assert.Empty(ProjectPersistence.Load(file).GetAllMachines());
+			Assert.Equal(new[] { "localhost (RabbitMQ)" }, ProjectPersistence.Load(file).GetAllMachines().Select(m => m.UserFriendlyName));
 			Assert.Equal(1, Cli.Run("-Project=" + file, "add-machine", "RabbitMQ", "p2", "NoSuchProperty=1").Code);
+			File.Delete(file);
+		}
+
+		[Fact]
+		public void AFirstStartHasTheSampleMachineAndABareNameOfTwoSystemsIsAmbiguous()
+		{
+			string file = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".qeproj");
+			Assert.Contains("localhost (RabbitMQ)\t", Cli.Run("-Project=" + file, "machines").Output);
+			var sample = (RMQMachineItem)ProjectPersistence.Load(file).GetAllMachines().Single();
+			Assert.Equal(("localhost", "test"), (sample.MachineName, sample.Username));
+
+			Assert.Equal(0, Cli.Run("-Project=" + file, "add-machine", "MSMQ", "localhost").Code);
+			var ambiguous = Cli.Run("-Project=" + file, "remove-machine", "localhost");
+			Assert.Equal(1, ambiguous.Code);
+			Assert.Contains("localhost is ambiguous", ambiguous.Output);
+			Assert.Contains("Removed localhost (MSMQ)", Cli.Run("-Project=" + file, "remove-machine", "localhost (MSMQ)").Output);
+			Assert.Contains("Removed localhost (RabbitMQ)", Cli.Run("-Project=" + file, "remove-machine", "localhost").Output);
 			File.Delete(file);
 		}
 
