@@ -29,6 +29,7 @@ namespace MQExplorer
 	public class Commands
 	{
 		private static readonly string[] ChangingCommands = { "send", "delete", "purge", "move", "create", "delete-queue", "delete-binding", "set", "import-schema" };
+		private static readonly string[] SchemaCommands = { "export-schema", "compare-schema", "import-schema" };
 
 		private readonly ProjectGroup project;
 		private readonly TextWriter output;
@@ -49,6 +50,8 @@ namespace MQExplorer
 			string command = args[0].ToLowerInvariant();
 			if (readOnly && ChangingCommands.Contains(command))
 				throw new InvalidOperationException("Read-only mode: '" + command + "' would change the broker.");
+			if (SchemaCommands.Contains(command) && !FeaturesManager.Instance.SchemaOperations)
+				throw new InvalidOperationException("Schema operations need the Professional edition.");
 
 			switch (command)
 			{
@@ -245,9 +248,12 @@ namespace MQExplorer
 		private MachineItem FindMachine(string name)
 		{
 			var machines = project.GetAllMachines().ToList();
-			return machines.FirstOrDefault(m => string.Equals(m.UserFriendlyName, name, StringComparison.OrdinalIgnoreCase))
-			       ?? machines.FirstOrDefault(m => string.Equals(m.MachineName, name, StringComparison.OrdinalIgnoreCase))
-			       ?? throw new ArgumentException("No machine named " + name);
+			var named = machines.Where(m => string.Equals(m.MachineName, name, StringComparison.OrdinalIgnoreCase)).ToList();
+			var found = machines.FirstOrDefault(m => string.Equals(m.UserFriendlyName, name, StringComparison.OrdinalIgnoreCase));
+			// A bare name that fits machines of two systems picks none: the full name picks one.
+			if (found == null && named.Count > 1)
+				throw new ArgumentException(name + " is ambiguous: name one of " + string.Join(", ", named.Select(m => m.UserFriendlyName)));
+			return found ?? named.FirstOrDefault() ?? throw new ArgumentException("No machine named " + name);
 		}
 
 		private TreeItem LoadTree(MachineItem machine)
@@ -411,6 +417,8 @@ namespace MQExplorer
 			var view = repository.GetView(queue);
 			if (settings.Count > 0)
 			{
+				if (settings.ContainsKey("column") && !FeaturesManager.Instance.CustomColumns)
+					throw new InvalidOperationException("Custom columns need the Professional edition.");
 				if (!FeaturesManager.Instance.QueueViews)
 					throw new InvalidOperationException("Saved queue views need the Professional edition.");
 				// A copy, so the columns added here stay out of the user's defaults and other views.

@@ -6,6 +6,7 @@ using CommandLine.Utility;
 using Evbevik.Common;
 using Evbevik.Common.Projects;
 using Evbevik.GUI.Shared.MQ;
+using Evbevik.GUI.Shared.MessageViews;
 using Evbevik.GUI.Shared.Projects;
 using Evbevik.GUI.Shared.Schema;
 using Evbevik.GUI.Shared.Services;
@@ -65,13 +66,16 @@ namespace MQExplorer
 			SchemaFactoriesRepository.Instance = new SchemaFactories();
 			DisplayFieldsFactory.CreateMessageFieldRepository = () => new DisplayFieldRepository(true);
 			DisplayFieldsFactory.CreateQueueFieldRepository = () => new DisplayFieldRepository(false);
-			SchemaFactoriesRepository.Instance = new SchemaFactories();
+			BodyTextDecoder.DotNetTextDecoder = BodyDecoders.DotNetText;
+			BodyTextDecoder.WcfTextDecoder = BodyDecoders.WcfText;
 			UserSettings.Load();
 			QueueViewsRepository.ResetInstances();
 
 			string projectFile = new Arguments(args)["Project"];
-			var project = (projectFile != null ? ProjectPersistence.Load(projectFile) : ProjectPersistence.Load())
-			              ?? new ProjectGroup { GroupName = "Servers" };
+			// The application's project; with no saved project it is the sample connection.
+			QEApplicationState.Instance.Project = projectFile != null ? ProjectPersistence.Load(projectFile) : ProjectPersistence.Load();
+			QEApplicationState.Instance.InitWithSampleConnection();
+			var project = QEApplicationState.Instance.Project;
 			UpdateManager.Init();
 			UpdateManager.OnAppStart(new SystemStats(project.GetAllMachines()), licenseManager);
 
@@ -88,11 +92,15 @@ namespace MQExplorer
 				result = Failure;
 			}
 
-			UserSettings.Save();
-			if (projectFile != null)
-				ProjectPersistence.Save(project, projectFile);
-			else
-				ProjectPersistence.Save(project);
+			// The agent runs for long: what the user changed meanwhile stays as it is on disk.
+			if (!string.Equals(positional.FirstOrDefault(), "msmq-agent", StringComparison.OrdinalIgnoreCase))
+			{
+				UserSettings.Save();
+				if (projectFile != null)
+					ProjectPersistence.Save(project, projectFile);
+				else
+					ProjectPersistence.Save(project);
+			}
 			UpdateManager.OnAppEnd(new SystemStats(project.GetAllMachines()));
 			return result;
 		}

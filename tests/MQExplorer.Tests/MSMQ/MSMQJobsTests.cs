@@ -2,6 +2,8 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Runtime.Serialization.Formatters.Binary;
+using System.ServiceModel.Channels;
 using System.Text.RegularExpressions;
 using Evbevik.Common;
 using Evbevik.MSMQ;
@@ -90,6 +92,33 @@ namespace MQExplorer.Tests.MSMQ
 			Assert.Contains("Label: Orders", properties);
 			Assert.Contains("Use Journal: True", properties);
 			Assert.Contains("Quota: 2048 KB", properties);
+		}
+
+		[Fact]
+		public void QuotaUsedShowsItsPercentage()
+		{
+			var queue = NewQueue("quota");
+			Ok("set", Machine, queue, "MaximumQueueSize=4");
+			Send(queue, "q");
+			Assert.Matches(@"\nQuota Used: [1-9]\d*%\r?\n", Ok("properties", Machine, queue));
+		}
+
+		[Fact]
+		public void NetBinaryAndWcfBodiesShowAsText()
+		{
+			var serialized = new MemoryStream();
+			new BinaryFormatter().Serialize(serialized, "order 42");
+			var encoded = new MemoryStream();
+			new BinaryMessageEncodingBindingElement().CreateMessageEncoderFactory().Encoder.WriteMessage(Message.CreateMessage(MessageVersion.Default, "urn:place", "order 43"), encoded);
+			foreach (var (encoding, body, property, shown) in new[] { ("NET_BINARY", serialized, "BodyType=768", "Body: order 42\n"), ("WCF", encoded, "Label=wcf", ">order 43</string>") })
+			{
+				var queue = NewQueue(encoding.ToLowerInvariant());
+				string file = Path.GetTempFileName();
+				File.WriteAllBytes(file, body.ToArray());
+				Ok("send", Machine, queue, file, property);
+				Ok("view", Machine, queue, "Encoding=" + encoding);
+				Assert.Contains(shown, Ok("messages", Machine, queue).Replace("\r", ""));
+			}
 		}
 
 		[Fact]
@@ -188,6 +217,21 @@ namespace MQExplorer.Tests.MSMQ
 		protected override (int Code, string Output) Run(params string[] args) => agent.Run(args);
 	}
 
+	public class MSMQAgentStopTests
+	{
+		[Fact]
+		public void AMachineAddedWhileTheAgentRunsStaysAfterItStops()
+		{
+			string project;
+			using (var agent = new MSMQAgent())
+			{
+				project = agent.Project;
+				Assert.Equal(0, Cli.Run("-Project=" + project, "add-machine", "MSMQ", "added-meanwhile").Code);
+			}
+			Assert.Contains("added-meanwhile (Remote MSMQ)", Cli.Run("-Project=" + project, "machines").Output);
+		}
+	}
+
 	/// <summary>
 	/// `MQExplorer.exe msmq-agent` in a process of its own, serving until its input closes. The
 	/// commands that reach it run in an application domain of their own: Mono's WCF client leaves
@@ -195,6 +239,7 @@ namespace MQExplorer.Tests.MSMQ
 	/// </summary>
 	public sealed class MSMQAgent : IDisposable
 	{
+		public readonly string Project = Path.Combine(Path.GetTempPath(), "mqe-msmq-agent-" + Guid.NewGuid().ToString("N") + ".xml");
 		private readonly Process process;
 		private readonly AppDomain domain;
 		private readonly ClientRunner client;
@@ -202,8 +247,7 @@ namespace MQExplorer.Tests.MSMQ
 		public MSMQAgent()
 		{
 			var exe = new Uri(typeof(Program).Assembly.CodeBase).LocalPath;
-			var project = Path.Combine(Path.GetTempPath(), "mqe-msmq-agent-" + Guid.NewGuid().ToString("N") + ".xml");
-			process = Process.Start(new ProcessStartInfo("mono", "\"" + exe + "\" -Project=" + project + " msmq-agent")
+			process = Process.Start(new ProcessStartInfo("mono", "\"" + exe + "\" -Project=" + Project + " msmq-agent")
 			{
 				UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true
 			});
