@@ -15,9 +15,15 @@ case "${1:-}" in
     mkdir -p "$STATE"
     rm -rf "$STORE" && mkdir -p "$STORE"
     { echo "export MSMQ_STORE=$STORE"; echo "export MSMQ_DS_ENABLED=1"; } >> "$STATE/env"
+    # The agent's port 39010 lies in Linux's ephemeral range: reserve it, so that no client connection holds it when the agent starts.
+    reserved="$(cat /proc/sys/net/ipv4/ip_local_reserved_ports 2>/dev/null || true)"
+    echo "$reserved" > "$STATE/reserved-ports"
+    sysctl -qw net.ipv4.ip_local_reserved_ports="${reserved:+$reserved,}39010" 2>/dev/null || true
     ;;
   stop)
     rm -rf "$STORE"
+    [ -f "$STATE/reserved-ports" ] && sysctl -qw net.ipv4.ip_local_reserved_ports="$(cat "$STATE/reserved-ports")" 2>/dev/null || true
+    rm -f "$STATE/reserved-ports"
     ;;
   *) echo "usage: $0 install|start|stop" >&2; exit 2 ;;
 esac
