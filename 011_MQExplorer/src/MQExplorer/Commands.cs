@@ -417,13 +417,15 @@ namespace MQExplorer
 			var view = repository.GetView(queue);
 			if (settings.Count > 0)
 			{
-				if (settings.ContainsKey("column") && !FeaturesManager.Instance.CustomColumns)
+				if (settings.TryGetValue("column", out var columns) && columns.Contains(':') && !FeaturesManager.Instance.CustomColumns)
 					throw new InvalidOperationException("Custom columns need the Professional edition.");
 				if (!FeaturesManager.Instance.QueueViews)
 					throw new InvalidOperationException("Saved queue views need the Professional edition.");
 				// A copy, so the columns added here stay out of the user's defaults and other views.
 				view = view.Copy();
 				view.Name = queue.Path;
+				if (settings.TryGetValue("reset", out var reset) && bool.Parse(reset))
+					view.MessageFieldSet.ResetFields();
 				foreach (var setting in settings)
 				{
 					switch (setting.Key.ToLowerInvariant())
@@ -435,8 +437,15 @@ namespace MQExplorer
 							view.BodyTextEncoding = (BodyTextEncoding)Enum.Parse(typeof(BodyTextEncoding), setting.Value, true);
 							break;
 						case "column":
+							// A built-in column by its name, as view prints it, or a custom one.
 							foreach (var column in setting.Value.Split('\n'))
-								view.MessageFieldSet.SelectedFields.Add(CreateColumn(column));
+								view.MessageFieldSet.SelectedFields.Add(column.Contains(':') ? CreateColumn(column) : FindColumn(view.MessageFieldSet.AllAvailableFields, column).ShallowClone());
+							break;
+						case "remove":
+							foreach (var column in setting.Value.Split('\n'))
+								view.MessageFieldSet.SelectedFields.Remove(FindColumn(view.MessageFieldSet.SelectedFields, column));
+							break;
+						case "reset":
 							break;
 						default:
 							throw new ArgumentException("Unknown view setting: " + setting.Key);
@@ -451,6 +460,18 @@ namespace MQExplorer
 			output.WriteLine("Encoding: " + view.BodyTextEncoding);
 			foreach (var field in view.MessageFieldSet.SelectedFields)
 				output.WriteLine("Column: " + field.ColumnPickerName);
+			if (settings.Count == 0)
+				foreach (var field in view.MessageFieldSet.AllAvailableFields.Except(view.MessageFieldSet.SelectedFields))
+					output.WriteLine("Can add: " + field.ColumnPickerName);
+		}
+
+		/// <summary>
+		/// The column of that name, as view prints it; an unknown name is refused with the names there are.
+		/// </summary>
+		private static DisplayableField FindColumn(IEnumerable<DisplayableField> fields, string name)
+		{
+			return fields.FirstOrDefault(f => string.Equals(f.ColumnPickerName, name, StringComparison.OrdinalIgnoreCase))
+				?? throw new ArgumentException("No column " + name + "; columns: " + string.Join(", ", fields.Select(f => f.ColumnPickerName)));
 		}
 
 		/// <summary>

@@ -155,6 +155,24 @@ namespace MQExplorer.Tests.ActiveMQ
 			Assert.Contains("\"JMSCorrelationID\":\"c-1\"", Jmx(",destinationType=Queue,destinationName=" + queue.Substring(7), "browse()"));
 		}
 
+		/// <summary>
+		/// Built-in columns picked and removed by name are kept in the view for the next run; an
+		/// unknown name is refused with the names there are.
+		/// </summary>
+		[Fact]
+		public void ViewPicksBuiltInColumns()
+		{
+			string queue = QueueWith("t.columns");
+			Ok("send", M, queue, Body("order"), "CorrelationID=c-2", "JmsType=order");
+			Assert.Contains("Can add: Correlation ID", Ok("view", M, queue));
+			Ok("view", M, queue, "Column=Correlation ID", "Column=jms type", "Remove=Body Size");
+			string messages = Ok("messages", M, queue);
+			Assert.Contains("Correlation ID: c-2\nJMS Type: order\nBody: order", messages.Replace("\r", ""));
+			Assert.DoesNotContain("Body Size", messages);
+			var unknown = Cli.Run("view", M, queue, "Column=Colour");
+			Assert.Equal((1, true), (unknown.Code, unknown.Output.Contains("No column Colour; columns: Body, Id, Sent Time")));
+		}
+
 		[Fact]
 		public void DeleteRemovesOnlyTheGivenId()
 		{

@@ -87,6 +87,7 @@ namespace MQExplorer.Tests.Core
 				foreach (var command in new[] { "export-schema", "compare-schema", "import-schema" })
 					Assert.Contains("Schema operations need the Professional edition.", Cli.Run(command, machine, "schema.json").Output);
 				Assert.Contains("Custom columns need the Professional edition.", Cli.Run("view", machine, "Private queues/standard", "Column=Id:json:id").Output);
+				Assert.Contains("Saved queue views need the Professional edition.", Cli.Run("view", machine, "Private queues/standard", "Column=Priority").Output);
 			}
 			finally
 			{
