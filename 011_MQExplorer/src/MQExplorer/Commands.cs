@@ -516,8 +516,13 @@ namespace MQExplorer
 					if (message == null)
 						break;
 					output.WriteLine("--- " + (i + 1));
+					if (!message.AreAllFieldsLoaded)
+					{
+						Program.Services.GetQueueService(queue).LoadFullMessages(new MessageGroup { Messages = { message } }, worker);
+						BodyCompressor.Decompress(message, view.BodyCompression);
+					}
 					foreach (var field in view.MessageFieldSet.SelectedFields)
-						output.WriteLine(field.DisplayName + ": " + field.GetFormattedValue(field.GetValue(message)));
+						output.WriteLine(field.DisplayName + ": " + field.GetFormattedValue(field is OrderedNumberMessageField ? (uint)(i + 1) : field.GetValue(message)));
 					output.WriteLine("Body: " + BodyTextDecoder.Decode(message, message.MessageBody, view.BodyTextEncoding, view.BodyViewSettings));
 				}
 			}

@@ -126,8 +126,15 @@ namespace MQExplorer.Tests.MSMQ
 		{
 			var queue = NewQueue("view");
 			Send(queue, "v");
+			Send(queue, "w");
 			Ok("view", Machine, queue, "Column=Field a:json:a");
 			Assert.Contains("Field a: 1", Ok("messages", Machine, queue));
+			// With no column that reads the body, the listing leaves it unread until messages loads it.
+			Ok("view", Machine, queue, "Reset=true", "Remove=Body size", "Column=Msg #");
+			var messages = Ok("messages", Machine, queue).Replace("\r", "");
+			Assert.Equal(2, Regex.Matches(messages, "Body: \\{\"a\":1}").Count);
+			Assert.Contains("Msg #: 1\n", messages);
+			Assert.Contains("Msg #: 2\n", messages);
 		}
 
 		[Fact]
