@@ -137,8 +137,12 @@ namespace Evbevik.ASB.Services
             var subscriptionDescription = NamespaceManager.GetSubscription(subscription.SubsDescription.TopicPath, subscription.SubsDescription.Name);
             ASBSerializableObjectFactory.UpdateFromSerializableDescription(subscription.SubsDescription, subscriptionDescription);
             NamespaceManager.UpdateSubscription(subscriptionDescription);
-            // Here rules goes straight to SaveRules, which makes the broker's rule set match it.
-            SaveRules(subscriptionDescription, rules);
+            // Non-null rules go straight to SaveRules, which makes the broker's rule set match
+            // them. Null rules skip the sync.
+            if (rules != null)
+            {
+                SaveRules(subscriptionDescription, rules);
+            }
             return Task.CompletedTask;
         }
 
