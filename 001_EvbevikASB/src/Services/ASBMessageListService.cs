@@ -136,7 +136,14 @@ namespace Evbevik.ASB.Services
             try
             {
                 // Errors on dispose are ignored so that closing never throws to the caller.
-                queueClient?.Dispose();
+                try
+                {
+                    messageEnumerator?.Dispose();
+                }
+                finally
+                {
+                    queueClient?.Dispose();
+                }
             }
             catch
             {
