@@ -21,6 +21,7 @@ namespace MQExplorer.Tests.Core
 			var xml = new BodyMessage("<?xml version=\"1.0\"?><order xmlns=\"urn:o\" xmlns:c=\"urn:c\"><c:customer>Ann</c:customer><total>9.5</total></order>");
 			Assert.Equal("Ann", new CustomXPathField("//c:customer", "Customer", typeof(string), FieldSourceType.Body).GetValue(xml));
 			Assert.Equal("9.5", new CustomXPathField("/_default:order/_default:total", "Total", typeof(string), FieldSourceType.Body).GetValue(xml));
+			Assert.Equal("9.5", new CustomXPathField("_default:order/_default:total", "Total", typeof(string), FieldSourceType.Body).GetValue(xml));
 			Assert.Equal(3.0, new CustomXPathField("count(//*)", "Count", typeof(double), FieldSourceType.Body).GetValue(xml));
 
 			var text = new BodyMessage("status=shipped; code=7");

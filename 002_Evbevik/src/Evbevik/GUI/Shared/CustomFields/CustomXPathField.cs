@@ -69,6 +69,7 @@ namespace Evbevik.GUI.Shared.CustomFields
             }
 
             // use the manager in the evaluate
+            navigator.MoveToRoot();
             var obj = navigator.Evaluate(XPath, mgr);
 
             // A node-set result yields the inner XML of the first matching node only, or null if
