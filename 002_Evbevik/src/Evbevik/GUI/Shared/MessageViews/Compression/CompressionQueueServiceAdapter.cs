@@ -70,26 +70,43 @@ namespace Evbevik.GUI.Shared.MessageViews.Compression
 
         public async Task<string> SendMessageAsync(IMessage message, SendingParams sendingParam)
         {
-            // The inner send must see compressed bytes. AfterSending is skipped if the send
-            // throws, which leaves the compressed body on the message.
+            // The inner send must see compressed bytes. AfterSending runs even if the send
+            // throws, so the message gets its original body back.
             BodyCompressor.BeforeSending(message, viewSettings);
-            var messageUniqueId = await queueService.SendMessageAsync(message, sendingParam);
-            BodyCompressor.AfterSending(message, viewSettings);
-            return messageUniqueId;
+            try
+            {
+                return await queueService.SendMessageAsync(message, sendingParam);
+            }
+            finally
+            {
+                BodyCompressor.AfterSending(message, viewSettings);
+            }
         }
 
         public void SendMessages(IWorker worker, MessageGroup messages, SendingParams sendingParam)
         {
             BodyCompressor.BeforeSending(messages, viewSettings);
-            queueService.SendMessages(worker, messages, sendingParam);
-            BodyCompressor.AfterSending(messages, viewSettings);
+            try
+            {
+                queueService.SendMessages(worker, messages, sendingParam);
+            }
+            finally
+            {
+                BodyCompressor.AfterSending(messages, viewSettings);
+            }
         }
 
         public void SendToBack(MQExplorer.Utils.IWorker worker, MessageGroup messages)
         {
             BodyCompressor.BeforeSending(messages, viewSettings);
-            queueService.SendToBack(worker, messages);
-            BodyCompressor.AfterSending(messages, viewSettings);
+            try
+            {
+                queueService.SendToBack(worker, messages);
+            }
+            finally
+            {
+                BodyCompressor.AfterSending(messages, viewSettings);
+            }
         }
 
         public IMessage PeekFirstMessage()
