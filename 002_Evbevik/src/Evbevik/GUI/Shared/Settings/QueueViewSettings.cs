@@ -208,7 +208,9 @@ namespace Evbevik.GUI.Shared.Settings
 				AutoRefreshMessages = this.AutoRefreshMessages,
 				MessagesRefreshInterval = this.MessagesRefreshInterval,
 				BodyCompression = this.BodyCompression,
-				BodyViewSettings = this.BodyViewSettings.Clone()
+				BodyViewSettings = this.BodyViewSettings.Clone(),
+				Filter = this.Filter,
+				Sort = this.Sort
 			};
 
 			return copy;
