@@ -1,4 +1,5 @@
 using System.IO;
+using System.Text.RegularExpressions;
 using Xunit;
 using static MQExplorer.Tests.RabbitMQ.RMQ;
 
@@ -221,6 +222,11 @@ namespace MQExplorer.Tests.RabbitMQ
 			Assert.Contains("Create: VHost: " + fresh, Ok("import-schema", M, file));
 			Assert.Contains("No differences.", Ok("compare-schema", M, file));
 			Assert.Contains("Durable: True", Ok("properties", M, Queue("stock", fresh)));
+
+			// Items of two vhosts: the same-named queue of the other vhost stays out.
+			Ok("create", M, "queue", "spare", "Vhost=" + fresh);
+			Ok("export-schema", M, file, "VHost: " + source + "/Queues/stock", "VHost: " + fresh + "/Queues/spare");
+			Assert.Single(Regex.Matches(File.ReadAllText(file), "\"stock\""));
 		}
 	}
 }

@@ -202,9 +202,9 @@ namespace MQExplorer.Schema.Specific
 
         private bool IsIncludedInSelection(QueueDataInfo targetQueue, IEnumerable<QueueDataInfo> includedQueues)
         {
-            // A null selection means everything matches. Matching uses name and type only, not
-            // vhost, so a same-named item of the same type in another exported vhost also matches.
-            return includedQueues == null || includedQueues.Any(q => q.QueueName == targetQueue.QueueName && q.QueueType == targetQueue.QueueType);
+            // A null selection means everything matches. Matching uses name, type and vhost.
+            return includedQueues == null || includedQueues.Any(q => q.QueueName == targetQueue.QueueName && q.QueueType == targetQueue.QueueType
+                && ((RMQBaseQueueDataInfo)q).VHostName == ((RMQBaseQueueDataInfo)targetQueue).VHostName);
         }
 
         private void ExportVhost(RMQLoadedVHost vhost, JArray vhostArray,
@@ -245,9 +245,9 @@ namespace MQExplorer.Schema.Specific
                 // These arrays are the whole policy list of the selected item's vhost, not single
                 // policies.
                 if (includedUserPolicies != null)
-                    ExportPolicies(includedUserPolicies, json, PolicyType.User);
+                    ExportPolicies(includedUserPolicies.Where(p => p.Vhost == vhost.Vhost.Name).ToArray(), json, PolicyType.User);
                 if (includedOperatorPolicies != null)
-                    ExportPolicies(includedOperatorPolicies, json, PolicyType.Operator);
+                    ExportPolicies(includedOperatorPolicies.Where(p => p.Vhost == vhost.Vhost.Name).ToArray(), json, PolicyType.Operator);
 
             }
         }
