@@ -82,11 +82,12 @@ namespace Evbevik.RabbitMQ
                 {
                     if (result.ContainsKey(pair.Key))
                     {
-                        // Both values must convert to Int32 when a key is in both policies; a
+                        // Both values must convert to Int64 when a key is in both policies; a
                         // non-numeric value such as a string throws here.
-                        var val1 = Convert.ToInt32(result[pair.Key]);
-                        var val2 = Convert.ToInt32(pair.Value);
-                        result[pair.Key] = Math.Min(val1, val2);
+                        var val1 = Convert.ToInt64(result[pair.Key]);
+                        var val2 = Convert.ToInt64(pair.Value);
+                        var min = Math.Min(val1, val2);
+                        result[pair.Key] = min >= int.MinValue && min <= int.MaxValue ? (object)(int)min : min;
                     }
                     else
                     {
@@ -101,7 +102,7 @@ namespace Evbevik.RabbitMQ
         /// <summary>
         /// Same merge rule as GetAllDefinitions, for one argument: returns null if neither policy
         /// has it, otherwise the user value, the operator value, or the smaller of the two as an
-        /// int.
+        /// int, or as a long when it does not fit one.
         /// </summary>
         public object GetDefinition(string argumentName, string userPolicyName, string operatorPolicyName)
         {
@@ -128,9 +129,10 @@ namespace Evbevik.RabbitMQ
                     }
                     else
                     {
-                        var val1 = Convert.ToInt32(definitionInPolicy);
-                        var val2 = Convert.ToInt32(operatorValue);
-                        definitionInPolicy = Math.Min(val1, val2);
+                        var val1 = Convert.ToInt64(definitionInPolicy);
+                        var val2 = Convert.ToInt64(operatorValue);
+                        var min = Math.Min(val1, val2);
+                        definitionInPolicy = min >= int.MinValue && min <= int.MaxValue ? (object)(int)min : min;
                     }
                 }
             }

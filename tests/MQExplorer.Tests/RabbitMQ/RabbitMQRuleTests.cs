@@ -48,8 +48,8 @@ namespace MQExplorer.Tests.RabbitMQ
 		{
 			var vhost = new RMQVhost
 			{
-				UserPolicies = new[] { Policy("u", ".*", ApplyMode.All, 0, ("max-length", 1000L), ("message-ttl", 60000L)) },
-				OperatorPolicies = new[] { Policy("o", ".*", ApplyMode.All, 0, ("max-length", 500L), ("expires", 100L)) },
+				UserPolicies = new[] { Policy("u", ".*", ApplyMode.All, 0, ("max-length", 1000L), ("message-ttl", 60000L), ("max-length-bytes", 4000000000L)) },
+				OperatorPolicies = new[] { Policy("o", ".*", ApplyMode.All, 0, ("max-length", 500L), ("expires", 100L), ("max-length-bytes", 3000000000L)) },
 			};
 			var merged = vhost.GetAllDefinitions("u", "o");
 			Assert.Equal(500, merged["max-length"]);
@@ -57,6 +57,9 @@ namespace MQExplorer.Tests.RabbitMQ
 			Assert.Equal(100L, merged["expires"]);
 			Assert.Equal(500, vhost.GetDefinition("max-length", "u", "o"));
 			Assert.Null(vhost.GetDefinition("expires", "u", null));
+			// Byte limits above the Int32 range still merge.
+			Assert.Equal(3000000000L, merged["max-length-bytes"]);
+			Assert.Equal(3000000000L, vhost.GetDefinition("max-length-bytes", "u", "o"));
 		}
 
 		[Fact]
