@@ -99,11 +99,11 @@ namespace Evbevik.ASB
       {
         var hashCode = (Name != null ? Name.GetHashCode() : 0);
         hashCode = (hashCode*397) ^ (int) FilterType;
-        hashCode = (hashCode*397) ^ (SQLFilterText != null ? SQLFilterText.GetHashCode() : 0);
+        hashCode = (hashCode*397) ^ (FilterType == ASBFilterType.SQL && SQLFilterText != null ? SQLFilterText.GetHashCode() : 0);
         hashCode = (hashCode*397) ^ (ActionText != null ? ActionText.GetHashCode() : 0);
         // Correlation filters are hashed through their ToString text, the same form Equals
         // compares.
-        hashCode = (hashCode*397) ^ (CorrelationFilter != null ? CorrelationFilter.ToString().GetHashCode() : 0);
+        hashCode = (hashCode*397) ^ (FilterType == ASBFilterType.Correlation ? (CorrelationFilter != null ? CorrelationFilter.ToString() : "").GetHashCode() : 0);
         return hashCode;
       }
     }
