@@ -98,9 +98,9 @@ namespace Evbevik.ASB
         {
             unchecked
             {
-                var filterTypeHash = ((((Name != null ? Name.GetHashCode() : 0) * 397) ^ (int) FilterType) * 397) ^ (SQLFilterText != null ? SQLFilterText.GetHashCode() : 0);
+                var filterTypeHash = ((((Name != null ? Name.GetHashCode() : 0) * 397) ^ (int) FilterType) * 397) ^ (FilterType == ASBFilterType.SQL && SQLFilterText != null ? SQLFilterText.GetHashCode() : 0);
 
-                return ((filterTypeHash * 397) ^ (ActionText != null ? ActionText.GetHashCode() : 0)) * 397 ^ (CorrelationFilter != null ? CorrelationFilter.ToString().GetHashCode() : 0);
+                return ((filterTypeHash * 397) ^ (ActionText != null ? ActionText.GetHashCode() : 0)) * 397 ^ (FilterType == ASBFilterType.Correlation ? (CorrelationFilter != null ? CorrelationFilter.ToString() : "").GetHashCode() : 0);
             }
         }
 
