@@ -99,7 +99,10 @@ namespace Evbevik.ASB.Services
             var serviceSubscription = adminClient.GetSubscriptionAsync(subscription.SubsDescription.TopicPath, subscription.SubsDescription.Name).GetAwaiter().GetResult().Value;
             ReflectionUtil.CopyObjWithFieldsToObjWithProps(subscription.SubsDescription, serviceSubscription);
             adminClient.UpdateSubscriptionAsync(serviceSubscription).GetAwaiter().GetResult();
-            SaveRules(subscription, rules);
+            if (rules != null)
+            {
+                SaveRules(subscription, rules);
+            }
         }
 
         public void DeleteQueue(QueueDataInfo queue)
@@ -171,11 +174,11 @@ namespace Evbevik.ASB.Services
         /// <summary>
         /// Reads the subscription's current rules from the broker and makes them match newRules.
         /// </summary>
-        private async void SaveRules(ASBSubscriptionInfo subscription, List<ASBRuleInfo> newRules)
+        private void SaveRules(ASBSubscriptionInfo subscription, List<ASBRuleInfo> newRules)
         {
             var topicPath = subscription.ParentTopicName;
             var subscriptionName = subscription.AzurePath;
-            var properties = await adminClient.GetRulesAsync(topicPath, subscriptionName).LoadAllElementsAsync();
+            var properties = adminClient.GetRulesAsync(topicPath, subscriptionName).LoadAllElementsAsync().GetAwaiter().GetResult();
             var oldRulesInfo = properties.Select(ASBRuleInfo.CreateFromRuleProperties).ToList();
             // Old rules missing from the new list are deleted before new ones are created, so a
             // changed rule that keeps its name is gone before it is recreated. Rules found in both
