@@ -44,9 +44,8 @@ namespace Evbevik.ASB.Services
         public void StartFetchingMessages(QueueDataInfo sourceQueue, List<DisplayableField> messageFields, IMessageLoadingDetails details = null)
         {
             queue = (ASBDestinationInfo) sourceQueue;
-            // The client is shared per machine through ASB2ConnectionFactory. Disposing it in
-            // Close makes the next GetClient build a new one, because the old one then reports
-            // IsClosed.
+            // The client is shared per machine through ASB2ConnectionFactory. Close only disposes
+            // this service's receiver and leaves the client open for the other services using it.
             client = ASB2ConnectionFactory.GetClient((ASBMachineItem)sourceQueue.Machine);
             receiver = client.CreateReceiver(queue.AzurePath, new ServiceBusReceiverOptions { ReceiveMode = ServiceBusReceiveMode.PeekLock });
         }
@@ -134,8 +133,9 @@ namespace Evbevik.ASB.Services
             // Errors while disposing are swallowed, so Close and Dispose never throw.
             try
             {
+                messageEnumerator?.Dispose();
                 receiver?.DisposeAsync().AsTask().Wait();
-                client?.DisposeAsync().AsTask().Wait();
+                client = null;
             }
             // ReSharper disable once EmptyGeneralCatchClause
             catch
