@@ -392,9 +392,12 @@ namespace Evbevik.ASB.Services
                     await messageSender.SendMessagesAsync(messageBatch);
                     messageBatch.Dispose();
                     messageBatch = await messageSender.CreateMessageBatchAsync();
-                    // The return value is not checked, so a message too large for an empty batch
-                    // is not added to it.
-                    messageBatch.TryAddMessage(brokeredMessage);
+                    // A message too large for an empty batch cannot be sent at all.
+                    if (!messageBatch.TryAddMessage(brokeredMessage))
+                    {
+                        messageBatch.Dispose();
+                        throw new InvalidOperationException($"Message {count} is too large to fit in a batch for {queue.DestinationPath}");
+                    }
                 }
             }
 
