@@ -134,6 +134,7 @@ namespace Evbevik.ASB.Services
         {
             try
             {
+                messageEnumerator?.Dispose();
                 queueClient?.Dispose();
             }
             catch { }
