@@ -318,6 +318,7 @@ namespace Evbevik.ASB.Services
 			if(this.requeueService != null)
 			{
 				this.requeueService.Dispose();
+				this.requeueService = null;
 				return new List<QueueDataInfo>() { this.requeueDestinationInfo };
 			}
 			return null;
