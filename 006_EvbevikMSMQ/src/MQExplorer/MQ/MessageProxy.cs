@@ -177,7 +177,7 @@ namespace MQExplorer.MQ
 
         FillMessageUsingReflection(realMessage);
 
-        if (((AuthenticationProviderType != CryptographicProviderType.None || this.AuthenticationProviderName != "" ||
+        if (((AuthenticationProviderType != CryptographicProviderType.None || !string.IsNullOrEmpty(this.AuthenticationProviderName) ||
             (this.DestinationSymmetricKey != null && this.DestinationSymmetricKey.Length > 0) ||
             (this.DigitalSignature != null && this.DigitalSignature.Length > 0)) ||
             (this.MessageType != MessageType.Normal || (this.SenderId != null && this.SenderId.Length > 0))) && this.ConnectorType == Guid.Empty)
@@ -244,7 +244,7 @@ namespace MQExplorer.MQ
       {
         using (Message realMessage = this.Message)
         {
-          object res = GetObjectFromBody(realMessage, new BinaryMessageFormatter());
+          object res = GetObjectFromBinaryBody(realMessage);
 
           if (res == null)
             res = GetObjectFromBody(realMessage, new XmlMessageFormatter());
@@ -254,6 +254,18 @@ namespace MQExplorer.MQ
           return res;
         }
       }
+    }
+
+    private object GetObjectFromBinaryBody(Message message)
+    {
+      if (new BinaryMessageFormatter().CanRead(message))
+      {
+        BinaryFormatter formatter = new BinaryFormatter();
+        formatter.Binder = new MessageProxySerializationBinder();
+        return formatter.Deserialize(message.BodyStream);
+      }
+
+      return null;
     }
 
     private object GetObjectFromBody(Message message, IMessageFormatter formatter)
