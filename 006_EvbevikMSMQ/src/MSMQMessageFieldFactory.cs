@@ -67,10 +67,13 @@ namespace Evbevik.MSMQ
                 try
                 {
                     //try to resolve the name from AD
-                    var context = new PrincipalContext(ContextType.Domain);
+                    using (var context = new PrincipalContext(ContextType.Domain))
                     // Directory lookup needs a reachable domain; when it fails, the SID string is
                     // shown instead of an account name.
-                    return UserPrincipal.FindByIdentity(context, IdentityType.Sid, sid.Value).Name;
+                    using (var principal = UserPrincipal.FindByIdentity(context, IdentityType.Sid, sid.Value))
+                    {
+                        return principal.Name;
+                    }
                 }
                 catch
                 {

@@ -26,7 +26,7 @@ namespace System.DirectoryServices.AccountManagement
         public void Dispose() { }
     }
 
-    public class UserPrincipal
+    public class UserPrincipal : IDisposable
     {
         public string Name { get; private set; }
 
@@ -37,5 +37,7 @@ namespace System.DirectoryServices.AccountManagement
                 throw new ArgumentNullException(nameof(context));
             return null;
         }
+
+        public void Dispose() { }
     }
 }
