@@ -443,9 +443,10 @@ namespace Evbevik.MSMQ
 					mgmtprops.aPropID = Marshal.AllocHGlobal(4);
 					Marshal.WriteInt32(mgmtprops.aPropID, PROPID_MGMT_QUEUE_LOCATION);
 
-					// Resets the local copy only; the native variant buffer still holds the
-					// previous result.
+					// Resets both the local copy and the native variant buffer so MSMQ
+					// allocates a fresh result.
 					localvar.vt = VT_NULL;
+					Marshal.StructureToPtr(new MQPROPVariant() { vt = VT_NULL }, mgmtprops.aPropVar, false);
 
 					string formatname = "Queue=" + queues[i];
 
