@@ -167,9 +167,12 @@ namespace Evbevik.MSMQ
                 List<QueueProxy> allQueues = new List<QueueProxy>();
                 if(this.PublicQueues != null)
                     allQueues.AddRange(this.PublicQueues);
-                allQueues.AddRange(this.PrivateQueues);
-                allQueues.AddRange(this.SystemQueues);
-                allQueues.AddRange(this.OutgoingQueues);
+                if(this.PrivateQueues != null)
+                    allQueues.AddRange(this.PrivateQueues);
+                if(this.SystemQueues != null)
+                    allQueues.AddRange(this.SystemQueues);
+                if(this.OutgoingQueues != null)
+                    allQueues.AddRange(this.OutgoingQueues);
                 return allQueues;
             }
         }
