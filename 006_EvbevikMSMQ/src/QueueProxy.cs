@@ -322,7 +322,14 @@ namespace Evbevik.MSMQ
                             var message = queue.PeekByLookupId(lookupIdToSend);
                             Send(sendingQueue, message, transaction);
                             queue.MessageReadPropertyFilter.ClearAll();
-                            queue.ReceiveByLookupId(lookupIdToSend);
+                            if (transaction != null)
+                            {
+                                queue.ReceiveByLookupId(lookupIdToSend, transaction);
+                            }
+                            else
+                            {
+                                queue.ReceiveByLookupId(lookupIdToSend);
+                            }
                         }, useTransaction);
                     }
                 }
