@@ -68,7 +68,7 @@ namespace Evbevik.MSMQ.Services.Messaging
         public IMessage GetNextMessage()
         {
             var message = new MessageProxy();
-            if (msgEnumerator.MoveNext())
+            if (msgEnumerator != null && msgEnumerator.MoveNext())
             {
                 try
                 {
