@@ -56,7 +56,7 @@ namespace Evbevik.MSMQ.Services.Messaging
     public IMessage GetNextMessage()
     {
       var message = new MessageProxy();
-      if (this.msgEnumerator.MoveNext())
+      if (this.msgEnumerator != null && this.msgEnumerator.MoveNext())
       {
         try
         {
