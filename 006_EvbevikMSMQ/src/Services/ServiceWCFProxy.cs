@@ -54,6 +54,7 @@ namespace Evbevik.MSMQ.Services
                 }
                 else
                 {
+                    Close();
                     throw;
                 }
             }
@@ -124,7 +125,7 @@ namespace Evbevik.MSMQ.Services
         }
 
         /// <summary>
-        /// Failures reach the caller without closing the channel, so the next call reuses it.
+        /// Failures reach the caller unretried; the channel is closed so the next call builds a new one.
         /// </summary>
         protected override bool IsRetriable => false;
     }
