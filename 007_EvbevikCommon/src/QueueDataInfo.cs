@@ -31,19 +31,19 @@ namespace Evbevik.Common
         public MachineItem Machine;
         [DataMember]
         public long Count { get; set; }
-        [DataMember]
+        [IgnoreDataMember]
         public abstract bool CanWrite { get; }
-        [DataMember]
+        [IgnoreDataMember]
         public abstract bool CanReadProperties { get; }
-        [DataMember]
+        [IgnoreDataMember]
         public abstract bool CanDeleteQueue { get; }
-        [DataMember]
+        [IgnoreDataMember]
         public abstract bool CanRequeueMessages { get; }
-        [DataMember]
+        [IgnoreDataMember]
         public abstract MessagingSystemType MessagingSystemType { get; }
-        [DataMember]
+        [IgnoreDataMember]
         public abstract bool CanSendBack { get; }
-        [DataMember]
+        [IgnoreDataMember]
         public abstract QueueIcon DefaultIcon { get; }
 
         protected QueueDataInfo() { }
@@ -68,11 +68,11 @@ namespace Evbevik.Common
         /// </summary>
         public virtual string SuffixForTree => " (" + CountString + ")";
         protected virtual string CountString => Count.ToString();
-        [DataMember]
+        [IgnoreDataMember]
         public virtual bool CanPurge => true;
-        [DataMember]
+        [IgnoreDataMember]
         public virtual bool CanDeleteMessages => true;
-        [DataMember]
+        [IgnoreDataMember]
         public virtual bool IsSubscription => false;
 
         /// <summary>
