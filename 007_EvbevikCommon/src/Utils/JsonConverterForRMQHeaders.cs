@@ -22,7 +22,7 @@ namespace Evbevik.Common.Utils
         {
             if (reader.TokenType == JsonToken.String)
             {
-                string text = existingValue as string;
+                string text = reader.Value as string;
                 if (text != null)
                 {
                     return EncodingUtil.UTF8WithoutBOM.GetBytes(text);
