@@ -38,7 +38,7 @@ namespace Evbevik.Common.Utils
         public void Write(string errorDescription, Exception exception, params object[] descriptionParams)
         {
             var sb = new StringBuilder();
-            sb.AppendFormat(errorDescription, descriptionParams);
+            sb.Append(GetMessage(errorDescription, descriptionParams));
 
             string lb = Environment.NewLine;
             string description = sb.ToString();
