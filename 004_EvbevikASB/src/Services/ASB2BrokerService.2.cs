@@ -124,9 +124,11 @@ namespace Evbevik.ASB.Services
             EntityStatusConverter.CopySettings(subscription.SubsDescription, properties);
             await adminClient.UpdateSubscriptionAsync(properties);
 
-            // Unlike creation, rules are synced on every update, so a null list here reaches
-            // SaveRulesAsync as it stands.
-            await SaveRulesAsync(subscription, rules);
+            // A null rule list leaves the subscription's rules as they are, as on creation.
+            if (rules != null)
+            {
+                await SaveRulesAsync(subscription, rules);
+            }
         }
 
         public async Task DeleteQueueAsync(QueueDataInfo queue)

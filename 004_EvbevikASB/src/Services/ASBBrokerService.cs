@@ -111,9 +111,10 @@ namespace Evbevik.ASB.Services
         public void UpdateSubscription(SubscriptionDescription subDescription, List<ASBRuleInfo> rules)
         {
             NamespaceManager.UpdateSubscription(subDescription);
-            // Unlike creation, an update always diffs the rules against what the server currently
-            // holds.
-            SaveRules(subDescription, rules);
+            // An update diffs the rules against what the server currently holds; null rules skip
+            // the sync.
+            if (rules != null)
+                SaveRules(subDescription, rules);
         }
 
         public void DeleteQueue(QueueDataInfo queue)
