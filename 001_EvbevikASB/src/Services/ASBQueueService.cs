@@ -355,6 +355,7 @@ namespace Evbevik.ASB.Services
             if (requeueService != null)
             {
                 await requeueService.CloseAsync();
+                requeueService = null;
                 return new List<QueueDataInfo> { requeueDestinationInfo };
             }
             return null;
