@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Runtime.Serialization.Formatters.Binary;
 using System.ServiceModel.Channels;
+using Evbevik.MSMQ.Utils;
 using Evbevik.Plugin;
 using MessageProxyLib.MQ;
 using MQExplorer.MQ;
@@ -19,7 +20,7 @@ namespace MQExplorer
 			try
 			{
 				// MSMQ's own formatters (binary, then XML, then ActiveX); other bodies as binary-formatted bytes.
-				object body = message is MessageProxy proxy ? proxy.BodyObject : new BinaryFormatter().Deserialize(new MemoryStream(message.MessageBody));
+				object body = message is MessageProxy proxy ? proxy.BodyObject : new BinaryFormatter { Binder = new MQDeserializationBinder() }.Deserialize(new MemoryStream(message.MessageBody));
 				return body?.ToString();
 			}
 			catch (Exception e)
