@@ -11,7 +11,7 @@ namespace MQExplorer
 	{
 		public void DisplayError(string message, Exception exception, params object[] descriptionParams)
 		{
-			Console.Error.WriteLine(string.Format(message, descriptionParams) + (exception != null ? ": " + exception.Message : ""));
+			Console.Error.WriteLine((descriptionParams.Length > 0 ? string.Format(message, descriptionParams) : message) + (exception != null ? ": " + exception.Message : ""));
 		}
 	}
 
