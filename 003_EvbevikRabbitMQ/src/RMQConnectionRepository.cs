@@ -47,9 +47,9 @@ namespace Evbevik.RabbitMQ
         {
             lock (connections)
             {
-                foreach (var ch in connections.Values)
+                foreach (var connection in connections.Values)
                 {
-                    ch.Close();
+                    connection.Close();
                 }
                 connections.Clear();
             }
@@ -62,12 +62,12 @@ namespace Evbevik.RabbitMQ
         {
             get
             {
-                string ss = "";
-                foreach (var ch in connections.Values)
+                string status = "";
+                foreach (var connection in connections.Values)
                 {
-                    ss = ss + ch.vhost + ":" + ch.IsOpen.ToString() + ";";
+                    status = status + connection.vhost + ":" + connection.IsOpen.ToString() + ";";
                 }
-                return ss;
+                return status;
             }
         }
 

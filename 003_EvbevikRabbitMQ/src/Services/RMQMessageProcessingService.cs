@@ -128,8 +128,8 @@ namespace Evbevik.RabbitMQ.Services
 			log.Debug($"We wanted to delete {cntToBeProcessed} msgs");
 			if (messageListService is RMQMessageListService msgList)
 				msgList.LogDetails(log);
-			else if (messageListService is RMQSharedMessageListService mmList)
-				mmList.LogDetails(log);
+			else if (messageListService is RMQSharedMessageListService sharedList)
+				sharedList.LogDetails(log);
 			if (messagesToProcess.Count > 0)
 				log.Debug($"{messagesToProcess.Count} messages(s) that should be deleted were not found while processing");
 			Dispose();

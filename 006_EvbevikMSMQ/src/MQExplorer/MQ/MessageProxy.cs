@@ -359,8 +359,8 @@ namespace MQExplorer.MQ
           {
             if (prop != null)
             {
-              var ogg = prop.GetValue(message, null);
-              field.SetValue(messageProxy, ogg);
+              var value = prop.GetValue(message, null);
+              field.SetValue(messageProxy, value);
             }
           }
           catch

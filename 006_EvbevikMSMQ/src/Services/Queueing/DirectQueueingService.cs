@@ -336,9 +336,9 @@ namespace Evbevik.MSMQ.Services.Queueing
             {
                 // Transactional status and queue type are placeholders; only the journal's
                 // properties are read from this object.
-                var pojo = new UserQueueDataInfo(journalQueue.ParentPath, QueueTransactionalStatus.Unknown, QueueType.Private, this.machine);
-                pojo.Journal = journalQueue;
-                LoadFullUserQueueProperties(pojo);
+                var parentQueue = new UserQueueDataInfo(journalQueue.ParentPath, QueueTransactionalStatus.Unknown, QueueType.Private, this.machine);
+                parentQueue.Journal = journalQueue;
+                LoadFullUserQueueProperties(parentQueue);
                 return;
             }
         }
@@ -445,23 +445,23 @@ namespace Evbevik.MSMQ.Services.Queueing
 
             try
             {
-                var managementProps1 = new QueueManagementPropertyVariants();
-                managementProps1.SetUI4(PROPID_MGMT_QUEUE_USED_QUOTA, 0);
-                managementProps1.SetUI4(PROPID_MGMT_QUEUE_JOURNAL_USED_QUOTA, 0);
-                managementProps1.SetUI4(PROPID_MGMT_QUEUE_MESSAGE_COUNT, 0);
-                managementProps1.SetUI4(PROPID_MGMT_QUEUE_JOURNAL_MESSAGE_COUNT, 0);
-                MSMQProxy.GetQueueManagementProperties(pf.MachineName, pf.CountPath, managementProps1);
+                var managementProps = new QueueManagementPropertyVariants();
+                managementProps.SetUI4(PROPID_MGMT_QUEUE_USED_QUOTA, 0);
+                managementProps.SetUI4(PROPID_MGMT_QUEUE_JOURNAL_USED_QUOTA, 0);
+                managementProps.SetUI4(PROPID_MGMT_QUEUE_MESSAGE_COUNT, 0);
+                managementProps.SetUI4(PROPID_MGMT_QUEUE_JOURNAL_MESSAGE_COUNT, 0);
+                MSMQProxy.GetQueueManagementProperties(pf.MachineName, pf.CountPath, managementProps);
 
-                int rawSQuota = managementProps1.GetUI4(PROPID_MGMT_QUEUE_USED_QUOTA);
+                int rawSQuota = managementProps.GetUI4(PROPID_MGMT_QUEUE_USED_QUOTA);
                 // Used quota comes in bytes and is shown rounded up to whole kilobytes, e.g. 1025
                 // bytes gives 2 and 1024 gives 1.
                 props["MessageQuotaUsed"] = (uint)Math.Ceiling(rawSQuota / 1024D);
 
-                int rawSJQuota = managementProps1.GetUI4(PROPID_MGMT_QUEUE_JOURNAL_USED_QUOTA);
+                int rawSJQuota = managementProps.GetUI4(PROPID_MGMT_QUEUE_JOURNAL_USED_QUOTA);
                 jprops["JournalQuotaUsed"] = props["JournalQuotaUsed"] = (uint)Math.Ceiling(rawSJQuota / 1024D);
 
-                queue.Count = managementProps1.GetUI4(PROPID_MGMT_QUEUE_MESSAGE_COUNT);
-                queue.Journal.Count = managementProps1.GetUI4(PROPID_MGMT_QUEUE_JOURNAL_MESSAGE_COUNT);
+                queue.Count = managementProps.GetUI4(PROPID_MGMT_QUEUE_MESSAGE_COUNT);
+                queue.Journal.Count = managementProps.GetUI4(PROPID_MGMT_QUEUE_JOURNAL_MESSAGE_COUNT);
             }
             catch
             {

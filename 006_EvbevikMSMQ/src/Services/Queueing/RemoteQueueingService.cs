@@ -191,10 +191,10 @@ namespace Evbevik.MSMQ.Services.Queueing
     {
       using (var service = this.CreateServiceProxy())
       {
-        uint index1 = (uint)messages.Count;
-        for (int index2 = 0; index2 < messages.Count; ++index2)
+        uint progressMax = (uint)messages.Count;
+        for (int progress = 0; progress < messages.Count; ++progress)
         {
-          var message = (MessageProxy)messages.Messages[index2];
+          var message = (MessageProxy)messages.Messages[progress];
           if (!message.AreAllFieldsLoaded)
           {
             service.InvokeAction(s =>
@@ -203,7 +203,7 @@ namespace Evbevik.MSMQ.Services.Queueing
             });
           }
 
-          worker.ReportProgress("Loading message", (uint)index2, index1);
+          worker.ReportProgress("Loading message", (uint)progress, progressMax);
         }
       }
     }
