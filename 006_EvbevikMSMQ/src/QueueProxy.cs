@@ -600,7 +600,7 @@ namespace Evbevik.MSMQ
 
         public void Purge()
         {
-            using (MessageQueue queue = (MessageQueue)CreateQueue(QueueAccessMode.SendAndReceive))
+            using (MessageQueue queue = CreateQueue(QueueAccessMode.SendAndReceive))
             {
                 queue.Purge();
             }

@@ -22,7 +22,7 @@ namespace Evbevik.Kafka
         {
         }
 
-        public override string UserFriendlyName => string.Format("{0} (Kafka)", (object)base.UserFriendlyName);
+        public override string UserFriendlyName => string.Format("{0} (Kafka)", base.UserFriendlyName);
 
         public override string StatusBarDescription
         {

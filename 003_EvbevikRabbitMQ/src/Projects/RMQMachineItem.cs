@@ -45,7 +45,7 @@ namespace Evbevik.RabbitMQ.Projects
             return new ManagementClient((tls ? "https://" : "http://") + MachineName, Username, Password, ManagementPort);
         }
 
-        public override string UserFriendlyName => string.Format("{0} (RabbitMQ)", (object)base.UserFriendlyName);
+        public override string UserFriendlyName => string.Format("{0} (RabbitMQ)", base.UserFriendlyName);
 
         public override string StatusBarDescription => "RabbitMQ";
 

@@ -274,7 +274,7 @@ namespace Evbevik.RabbitMQ.Services
 
 		private RMQQueueDataInfo CreateQueueDataInfo(Queue queue, RMQVhost vhost, RMQBindingRepository bindings)
 		{
-			RMQQueueSubtype subtype = GetQueueSubtype((Queue) queue);
+			RMQQueueSubtype subtype = GetQueueSubtype(queue);
 			RMQQueueDataInfo qdi = new RMQQueueDataInfo(queue.Name, vhost, subtype, machine, bindings);
 
 			FillQueueData(qdi, queue);
