@@ -191,8 +191,7 @@ namespace Evbevik.MSMQ
 		{
 			get
 			{
-				QueueProxy[] copyOfQueues = this.systemQueues;
-				return copyOfQueues;
+				return this.systemQueues;
 			}
 		}
 
@@ -200,8 +199,7 @@ namespace Evbevik.MSMQ
 		{
 			get
 			{
-				QueueProxy[] copyOfQueues = this.outgoingQueues;
-				return copyOfQueues;
+				return this.outgoingQueues;
 			}
 		}
 

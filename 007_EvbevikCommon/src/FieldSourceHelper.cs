@@ -53,9 +53,7 @@ namespace Evbevik.Common
         public static string GetSourceString(IMessage message, FieldSourceType fieldSourceType)
 		{
 	        var sourceStream = GetSourceStream(message, fieldSourceType);
-	        string res = sourceStream.ReadToEnd();
-
-	        return res;
+	        return sourceStream.ReadToEnd();
 		}
 
         public static void SaveFieldSource(FieldSourceType fieldSource, PersistableField persistableField) => persistableField["FieldSource"] = fieldSource.ToString();

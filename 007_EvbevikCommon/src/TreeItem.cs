@@ -400,20 +400,17 @@ namespace Evbevik.Common
 
         public static TreeItem CreateForRMQPolicy(string name, TreeItemType treeItemType, object policy)
         {
-            TreeItem item = new TreeItem(name, name, name, treeItemType, QueueIcon.Policies, policy);
-            return item;
+            return new TreeItem(name, name, name, treeItemType, QueueIcon.Policies, policy);
         }
 
         public static TreeItem CreateForRMQBinding(string name, object binding)
         {
-            TreeItem item = new TreeItem(name, name, name, TreeItemType.RMQBinding, QueueIcon.Topic, binding);
-            return item;
+            return new TreeItem(name, name, name, TreeItemType.RMQBinding, QueueIcon.Topic, binding);
         }
 
         public static TreeItem CreateForRMQShovels(string name, object shovels)
         {
-            TreeItem item = new TreeItem(name, name, name, TreeItemType.RMQShovels, QueueIcon.Shovel, shovels);
-            return item;
+            return new TreeItem(name, name, name, TreeItemType.RMQShovels, QueueIcon.Shovel, shovels);
         }
 
         /// <summary>

@@ -106,8 +106,7 @@ public class RMQStreamNamedPipeProxy : IDisposable {
    public async Task<StreamReadResponse> ReadNextMessageAsync() {
       try {
          string jsonResponse = await ReadResponseAsync();
-         var serializationResult = JsonSerializer.Deserialize<StreamReadResponse>(jsonResponse);
-         return serializationResult;
+         return JsonSerializer.Deserialize<StreamReadResponse>(jsonResponse);
       } catch (Exception ex) {
          throw new InvalidOperationException($"Failed to read messages from stream: {ex.Message}", ex);
       }
@@ -116,8 +115,7 @@ public class RMQStreamNamedPipeProxy : IDisposable {
    public async Task<StreamOffsets> ReadStreamOffsetsAsync() {
       try {
          string jsonResponse = await ReadResponseAsync();
-         var serializationResult = JsonSerializer.Deserialize<StreamOffsets>(jsonResponse);
-         return serializationResult;
+         return JsonSerializer.Deserialize<StreamOffsets>(jsonResponse);
       } catch (Exception ex) {
          throw new InvalidOperationException($"Failed to read stream offsets from stream: {ex.Message}", ex);
       }

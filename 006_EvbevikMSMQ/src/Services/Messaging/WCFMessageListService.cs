@@ -35,8 +35,7 @@ namespace Evbevik.MSMQ.Services.Messaging
         memoryStream.Position = 0L;
         memoryStream.SetLength(0L);
         this.binaryFormatter.Serialize(memoryStream, message);
-        byte[] messageBytes = this.memoryStream.ToArray();
-        return messageBytes;
+        return this.memoryStream.ToArray();
       }
 
       return null;

@@ -155,10 +155,9 @@ namespace Evbevik.MSMQ.Services.Queueing
         {
           if (worker.CancellationPending)
             return;
-          var currentMessage = message;
           worker.ReportProgress("Sending message", progress, (uint)messages.Count);
           ++progress;
-          service.InvokeAction(s => { s.SendMessage(queue, currentMessage.GetSerializedObject()); });
+          service.InvokeAction(s => { s.SendMessage(queue, message.GetSerializedObject()); });
         }
       }
     }

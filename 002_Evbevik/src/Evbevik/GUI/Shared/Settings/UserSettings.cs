@@ -265,8 +265,7 @@ namespace Evbevik.GUI.Shared.Settings
 
         public int GetTextSize()
         {
-            var cached = cachedTextSize != 0 ? cachedTextSize : this.cachedTextSize = this.TextSize;
-            var size = cached;
+            var size = cachedTextSize != 0 ? cachedTextSize : this.cachedTextSize = this.TextSize;
             if (size < 100)
             {
                 size = 100;

@@ -69,12 +69,10 @@ namespace Evbevik.GUI.Shared.Utils
                         var group = groupedItems[prefix];
                         if (group.Count > 1)
                         {
-                            var prefixedItems = group; // Используем уже подготовленную группу
-
                             TreeItem collapsedGroup = TreeItem.CreateForCollapsedGroup(prefix, machine, treeItem);
                             childItems[i] = collapsedGroup;
 
-                            prefixedItems.ForEach(iwsp =>
+                            group.ForEach(iwsp =>
                             {
                                 RemovePrefix(prefix, iwsp);
                                 collapsedGroup.Add(iwsp);
