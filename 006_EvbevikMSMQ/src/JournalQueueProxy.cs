@@ -16,7 +16,7 @@ namespace Evbevik.MSMQ
         {
             if (parentQueueName != null)
             {
-                this.messageCount = (int)MSMQProxy.GetQueueUintInformation(machineName, CountPath, 9);
+                this.messageCount = (int)MSMQProxy.GetQueueUintInformation(machineName, CountPath, MSMQProxy.PROPID_MGMT_QUEUE_JOURNAL_MESSAGE_COUNT);
             }
         }
 

@@ -75,7 +75,7 @@ public abstract class MSMQQueueDataInfo : QueueDataInfo
         {
             // Caps the shown count: 11 or more messages show as "10+", 10 or fewer show the exact
             // number.
-            if (Count > 10) return 10 + "+";
+            if (Count > QueueProxy.MAX_MANUAL_COUNT) return QueueProxy.MAX_MANUAL_COUNT + "+";
 
             return Count.ToString();
         }

@@ -80,7 +80,7 @@ namespace Evbevik.MSMQ
 
         public virtual void LoadCount()
         {
-            this.messageCount = (int)MSMQProxy.GetQueueUintInformation(machineName, CountPath, 7);
+            this.messageCount = (int)MSMQProxy.GetQueueUintInformation(machineName, CountPath, MSMQProxy.PROPID_MGMT_QUEUE_MESSAGE_COUNT);
         }
 
         public void LoadCountManually()
