@@ -4,7 +4,7 @@ using Evbevik.AzureSB;
 using Evbevik.Common;
 using Evbevik.Common.Services;
 using Evbevik.Common.Utils;
-using Microsoft.GalnoRa.ServiceBusExtensions;
+using Microsoft.Azure.ServiceBusExtensions;
 using Microsoft.ServiceBus.Messaging;
 using MQExplorer.MQ;
 using MQExplorer.Utils;

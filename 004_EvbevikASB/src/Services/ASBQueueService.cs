@@ -11,7 +11,7 @@ using MQExplorer.MQ;
 using MQExplorer.Utils;
 using Microsoft.ServiceBus.Messaging;
 using MessageProxyLib.MQ;
-using Microsoft.GalnoRa.ServiceBusExtensions;
+using Microsoft.Azure.ServiceBusExtensions;
 
 namespace Evbevik.ASB.Services
 {

@@ -1,4 +1,4 @@
-namespace Microsoft.GalnoRa.ServiceBusExtensions
+namespace Microsoft.Azure.ServiceBusExtensions
 {
     public static class Constants
     {

@@ -1,4 +1,4 @@
-namespace Microsoft.GalnoRa.ServiceBusExtensions
+namespace Microsoft.Azure.ServiceBusExtensions
 {
     /// <summary>
     /// Class to hold constant values.
