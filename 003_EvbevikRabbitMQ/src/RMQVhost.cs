@@ -84,10 +84,7 @@ namespace Evbevik.RabbitMQ
                     {
                         // Both values must convert to Int64 when a key is in both policies; a
                         // non-numeric value such as a string throws here.
-                        var val1 = Convert.ToInt64(result[pair.Key]);
-                        var val2 = Convert.ToInt64(pair.Value);
-                        var min = Math.Min(val1, val2);
-                        result[pair.Key] = min >= int.MinValue && min <= int.MaxValue ? (object)(int)min : min;
+                        result[pair.Key] = SmallerLimit(result[pair.Key], pair.Value);
                     }
                     else
                     {
@@ -97,6 +94,15 @@ namespace Evbevik.RabbitMQ
             }
 
             return result;
+        }
+
+        /// <summary>
+        /// The smaller of two numeric limits, as an int, or as a long when it does not fit one.
+        /// </summary>
+        private static object SmallerLimit(object userValue, object operatorValue)
+        {
+            var min = Math.Min(Convert.ToInt64(userValue), Convert.ToInt64(operatorValue));
+            return min >= int.MinValue && min <= int.MaxValue ? (object)(int)min : min;
         }
 
         /// <summary>
@@ -129,10 +135,7 @@ namespace Evbevik.RabbitMQ
                     }
                     else
                     {
-                        var val1 = Convert.ToInt64(definitionInPolicy);
-                        var val2 = Convert.ToInt64(operatorValue);
-                        var min = Math.Min(val1, val2);
-                        definitionInPolicy = min >= int.MinValue && min <= int.MaxValue ? (object)(int)min : min;
+                        definitionInPolicy = SmallerLimit(definitionInPolicy, operatorValue);
                     }
                 }
             }
