@@ -124,6 +124,23 @@ namespace MQExplorer.Tests.MSMQ
 		}
 
 		[Fact]
+		public void QueuesLoadedForAMachineCarryThatMachine()
+		{
+			NewQueue("rules_machine", false);
+			var other = new MSMQMachineItem { MachineName = "127.0.0.1" };
+			var queues = service.LoadQueuesForType(other, new ForegroundWorker(), QueueType.Private);
+			Assert.NotEmpty(queues);
+			Assert.All(queues, queue => Assert.Same(other, queue.Machine));
+		}
+
+		[Fact]
+		public void PropertiesOfALocalQueueThatCannotBeReadFail()
+		{
+			var missing = new UserQueueDataInfo(@"localhost\private$\rules_missing", QueueTransactionalStatus.Unknown, QueueType.Private, machine);
+			Assert.Throws<MSMQException>(() => service.LoadProperties(missing));
+		}
+
+		[Fact]
 		public void LegacySavedMessageGroupsLoad()
 		{
 			LegacyMSMQMessageDeserialzer.RegisterLegacyDeserializer();

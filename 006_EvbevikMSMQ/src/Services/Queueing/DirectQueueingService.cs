@@ -14,7 +14,7 @@ namespace Evbevik.MSMQ.Services.Queueing
 {
     /// <summary>
     /// One instance serves every call, so the machine field is shared and is replaced by each
-    /// GetMachineQueues call.
+    /// call that loads a machine's queues.
     /// </summary>
     [ServiceBehavior(InstanceContextMode = InstanceContextMode.Single, IncludeExceptionDetailInFaults = true)]
     public class DirectQueueingService : IMSMQQueueingService, IMSMQRemoteQueueLoadingService
@@ -109,6 +109,7 @@ namespace Evbevik.MSMQ.Services.Queueing
 
         public UserQueueDataInfo[] GetPrivateQueues(MSMQMachineItem machine)
         {
+            this.machine = machine;
             using var imp = new MSMQImpersonationService(machine);
             using var loader = GetLoader(machine.MachineName);
             var queues = loader.LoadPrivateQueues();
@@ -121,6 +122,7 @@ namespace Evbevik.MSMQ.Services.Queueing
 
         public UserQueueDataInfo[] GetPublicQueues(MSMQMachineItem machine)
         {
+            this.machine = machine;
             using var imp = new MSMQImpersonationService(machine);
             using var loader = GetLoader(machine.MachineName);
             var queues = loader.LoadPublicQueues();
@@ -134,6 +136,7 @@ namespace Evbevik.MSMQ.Services.Queueing
 
         public QueueDataInfo[] GetOutgoingQueues(MSMQMachineItem machine)
         {
+            this.machine = machine;
             using var imp = new MSMQImpersonationService(machine);
             using var loader = GetLoader(machine.MachineName);
             var queueProxies = loader.LoadOutgoingQueues();
@@ -147,6 +150,7 @@ namespace Evbevik.MSMQ.Services.Queueing
 
         public QueueDataInfo[] GetSystemQueues(MSMQMachineItem machine)
         {
+            this.machine = machine;
             using var imp = new MSMQImpersonationService(machine);
             using var loader = GetLoader(machine.MachineName);
             var queueProxies = loader.LoadSystemQueues();
@@ -441,7 +445,9 @@ namespace Evbevik.MSMQ.Services.Queueing
                 props["EncryptionRequired"] = (EncryptionRequired)queueProps.GetUI4(PROPID_Q_PRIV_LEVEL);
                 queue.TransactionalStatus = queueProps.GetBool(PROPID_Q_TRANSACTION) ? QueueTransactionalStatus.Transactional : QueueTransactionalStatus.NonTransactional;
             }
-            catch { }
+            // MSMQ may refuse the queue properties of a remote queue (it reads none of a remote
+            // private queue); its counts below still load. A local queue's failure is the caller's.
+            catch when (RemoteMSMQUtil.IsRemoteMachine(pf.MachineName)) { }
 
             try
             {
