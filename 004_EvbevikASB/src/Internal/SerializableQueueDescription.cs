@@ -101,8 +101,8 @@ namespace Evbevik.ASB.Internal
         {
             var description = new CreateQueueOptions(Path);
             // Path goes through the constructor. The other settings are copied by
-            // ReflectionUtil.CopyObjWithFieldsToObjWithProps.
-            ReflectionUtil.CopyObjWithFieldsToObjWithProps(this, description);
+            // EntityStatusConverter.CopySettings, which knows the SDK's names.
+            EntityStatusConverter.CopySettings(this, description);
             return description;
         }
     }

@@ -59,7 +59,7 @@ namespace Evbevik.ASB.Services
             // The broker's current properties are fetched and the local description is copied over
             // them, so the update sends a complete object with the local values on top.
             var queueProperties = adminClient.GetQueueAsync(queue.AzurePath).GetAwaiter().GetResult().Value;
-            ReflectionUtil.CopyObjWithFieldsToObjWithProps(queue.QueueDescription, queueProperties);
+            EntityStatusConverter.CopySettings(queue.QueueDescription, queueProperties);
             adminClient.UpdateQueueAsync(queueProperties).GetAwaiter().GetResult();
         }
 
@@ -74,7 +74,7 @@ namespace Evbevik.ASB.Services
         public void UpdateTopic(ASBTopicDataInfo topic)
         {
             var topicProperties = adminClient.GetTopicAsync(topic.AzurePath).GetAwaiter().GetResult().Value;
-            ReflectionUtil.CopyObjWithFieldsToObjWithProps(topic.TopicDescription, topicProperties);
+            EntityStatusConverter.CopySettings(topic.TopicDescription, topicProperties);
             adminClient.UpdateTopicAsync(topicProperties).GetAwaiter().GetResult();
         }
 
@@ -97,7 +97,7 @@ namespace Evbevik.ASB.Services
         public void UpdateSubscription(ASBSubscriptionInfo subscription, List<ASBRuleInfo> rules)
         {
             var serviceSubscription = adminClient.GetSubscriptionAsync(subscription.SubsDescription.TopicPath, subscription.SubsDescription.Name).GetAwaiter().GetResult().Value;
-            ReflectionUtil.CopyObjWithFieldsToObjWithProps(subscription.SubsDescription, serviceSubscription);
+            EntityStatusConverter.CopySettings(subscription.SubsDescription, serviceSubscription);
             adminClient.UpdateSubscriptionAsync(serviceSubscription).GetAwaiter().GetResult();
             if (rules != null)
             {

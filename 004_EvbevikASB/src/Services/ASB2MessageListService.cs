@@ -47,7 +47,7 @@ namespace Evbevik.ASB.Services
             // The client is shared per machine through ASB2ConnectionFactory. Close only disposes
             // this service's receiver and leaves the client open for the other services using it.
             client = ASB2ConnectionFactory.GetClient((ASBMachineItem)sourceQueue.Machine);
-            receiver = client.CreateReceiver(queue.AzurePath, new ServiceBusReceiverOptions { ReceiveMode = ServiceBusReceiveMode.PeekLock });
+            receiver = ASB2ConnectionFactory.CreateReceiver(client, queue, ServiceBusReceiveMode.PeekLock);
         }
 
         public MessageProxyLib.MQ.IMessage GetNextMessage()

@@ -31,7 +31,7 @@ namespace Evbevik.ASB.Services
             // the session has no cached messages.
             if (peekingTask == null && !session.AreMessagesLoaded)
             {
-                messageSession = client.AcceptSessionAsync(queue.AzurePath, session.SessionId).Result;
+                messageSession = ASB2QueueServiceFactory.AcceptSessionAsync(client, queue, session.SessionId).Result;
                 peekingTask = messageSession.PeekMessagesAsync(ASB2MessageListService.BatchSize);
             }
         }
